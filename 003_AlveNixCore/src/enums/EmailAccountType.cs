@@ -1,0 +1,11 @@
+namespace AlveNix.Core.enums;
+
+public enum EmailAccountType
+{
+    /// <summary>
+    /// Explicit values are persisted with each account; keep them stable.
+    /// </summary>
+    Generic = 0,
+    Gmail = 1,
+    Office365 = 2
+}
