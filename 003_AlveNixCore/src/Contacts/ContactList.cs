@@ -37,6 +37,9 @@ public sealed class ContactList
     [JsonIgnore] public string Summary =>
         $"{Members.Count} {(Members.Count == 1 ? "person" : "people")}" + (string.IsNullOrEmpty(Describe) ? "" : " · " + Describe);
 
+    /// <summary>The members in one line, names where known — what the list window shows under the name.</summary>
+    [JsonIgnore] public string Preview => string.Join(", ", Members.Select(m => string.IsNullOrWhiteSpace(m.Name) ? m.Email : m.Name));
+
     /// <summary>The addresses alone.</summary>
     [JsonIgnore] public IEnumerable<string> Addresses => Members.Select(m => m.Email);
 }

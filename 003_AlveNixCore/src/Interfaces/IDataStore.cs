@@ -165,7 +165,7 @@ public interface IDataStore
     // The whole queue, optionally only the still-actionable rows (not Done and not
     // Failed). The reconcile service loads the actionable rows on init to re-enqueue a
     // pass a previous session interrupted.
-    Task<List<AlveNix.Core.Records.FilingQueueItem>> GetFilingQueueAsync(bool includeDone);
+    Task<List<AlveNix.Core.Records.FilingQueueItem>> GetFilingQueueAsync(bool includeTerminal);
 
     // The messages still wearing their arrival category — the honest list of what
     // reconciliation hasn't reached yet.

@@ -147,7 +147,7 @@ public interface IEmailService
     /// GetEmailBodyAsync so audit can keep the on-disk MIME cache capped while completed-thread
     /// audits still benefit from durable raw-message reuse.
     /// </summary>
-    Task<byte[]> GetRawMessageAsync(string folderPath, uint uid, CancellationToken cancellationToken);
+    Task<byte[]> GetRawMessageAsync(string folderPath, uint uid, CancellationToken cancellationToken = default);
 
     // ---- Portal (server) search ----
     //

@@ -30,8 +30,20 @@ public class LargeFileService
     readonly Func<string> _baseUrl;
 
     /// <summary>
-    /// Private, so outside callers get an instance only through ForTests. The base URL is a
-    /// function, so availability is re-read on every call rather than fixed once at construction.
+    /// The app's instance: the Portal from ApiEndpoints, the user's access token on each upload,
+    /// and no client timeout, since a 1 GB upload outlasts any fixed one (the caller's token stops it).
+    /// </summary>
+    public LargeFileService(ILoggerService logger, Auth.IAccessTokenProvider? tokenProvider = null)
+        : this(logger,
+               new HttpClient(tokenProvider is null ? new HttpClientHandler() : new Auth.BearerTokenHandler(tokenProvider))
+               { Timeout = Timeout.InfiniteTimeSpan },
+               () => AppData.ApiEndpoints.PortalApiUrl)
+    {
+    }
+
+    /// <summary>
+    /// The base URL is a function, so availability is re-read on every call rather than fixed once
+    /// at construction.
     /// </summary>
     LargeFileService(ILoggerService logger, HttpClient http, Func<string> baseUrl)
     {

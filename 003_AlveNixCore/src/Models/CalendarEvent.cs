@@ -18,6 +18,12 @@ public class CalendarEvent
     public long? ServerId { get; set; }
     public string ColorHex { get; set; } = "#1A73E8";
 
+    /// <summary>The booked meeting room, kept so an edit does not drop it; null for none.</summary>
+    public Guid? RoomId { get; set; }
+
+    /// <summary>Online meeting link made for the event, kept so an edit does not drop it.</summary>
+    public string? MeetingLink { get; set; }
+
     // ── Meeting / call fields ────────────────────────────────────────────
     /// <summary>"Meeting" = meeting invite, "Call" = call; other values mark leave, holidays, breaks and away time.</summary>
     public string EventType { get; set; } = "Meeting";

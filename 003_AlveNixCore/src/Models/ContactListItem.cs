@@ -3,21 +3,6 @@ using System;
 namespace AlveNix.Core.Models;
 
 /// <summary>
-/// Where a contact row came from. The Directory screen draws two lists and a
-/// section header, and each should say what it is and whether it can be edited —
-/// saying it once, here, keeps the label and the editing behaviour from drifting
-/// apart on different platforms.
-/// </summary>
-public enum ContactSource
-{
-    /// <summary>The company directory — managed by your employer, read-only here.</summary>
-    Directory,
-
-    /// <summary>Learned from mail this device has shown you — editable.</summary>
-    Recent
-}
-
-/// <summary>
 /// One row on the Directory screen, already reduced to what a person reads: a
 /// two-letter badge in place of a face, a single subtitle line, and which list it
 /// belongs to. Kept free of any UI type so it lives beside the rest of the models

@@ -88,6 +88,17 @@ public class OutOfOfficeApiClient
     // Looked up at call time, so changing the server needs no restart.
     private readonly Func<string> _baseUrl;
 
+    /// <summary>
+    /// The app's instance: the Portal from ApiEndpoints, with the user's access token on each call.
+    /// </summary>
+    public OutOfOfficeApiClient(ILoggerService logger, Auth.IAccessTokenProvider? tokenProvider = null)
+        : this(logger,
+               new HttpClient(tokenProvider is null ? new HttpClientHandler() : new Auth.BearerTokenHandler(tokenProvider))
+               { Timeout = TimeSpan.FromSeconds(30) },
+               () => ApiEndpoints.PortalApiUrl)
+    {
+    }
+
     private OutOfOfficeApiClient(ILoggerService logger, HttpClient http, Func<string> baseUrl)
     {
         _logger = logger;

@@ -25,4 +25,11 @@ public enum OutOfOfficeStatus
     /// <summary>Something (connection, provider, or the reply itself) failed. It is NOT always
     /// from the last run, so the message says what failed and when.</summary>
     Error = 5,
+
+    /// <summary>The mailbox provider withdrew the permission replies are sent with (a Gmail
+    /// approval revoked, say). Nothing is sent until the account is connected again.</summary>
+    LostPermission = 6,
+
+    /// <summary>The reply limit for this period is reached; replies resume in the next one.</summary>
+    OverLimit = 7,
 }

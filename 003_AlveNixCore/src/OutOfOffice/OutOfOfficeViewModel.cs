@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
 using AlveNix.Core.Helper;
+using RelayCommand = CommunityToolkit.Mvvm.Input.RelayCommand;
 using AlveNix.Core.ViewModels;
 
 namespace AlveNix.Core.OutOfOffice;
@@ -66,7 +67,7 @@ public class OutOfOfficeViewModel : ViewModelBase
         if (existing is not null)
         {
             _isOn = existing.Enabled;
-            _companyOnly = existing.Audience == OutOfOfficeAudience.InternalOnly;
+            _companyOnly = existing.Audience == OutOfOfficeAudience.CompanyOnly;
             _externalMessage = existing.ExternalMessage;
             _internalMessage = existing.InternalMessage;
             // Consent only counts for what is on the server; if out of office needs it
@@ -249,7 +250,7 @@ public class OutOfOfficeViewModel : ViewModelBase
             TimeZone = TimeZoneInfo.Local.Id,
             ExternalMessage = ExternalMessage?.Trim() ?? "",
             InternalMessage = IsGmail ? "" : (InternalMessage?.Trim() ?? ""),
-            Audience = CompanyOnly ? OutOfOfficeAudience.InternalOnly : OutOfOfficeAudience.AllSenders,
+            Audience = CompanyOnly ? OutOfOfficeAudience.CompanyOnly : OutOfOfficeAudience.Everyone,
             Method = Method,
             Consent = IsOn && !IsGmail,
         }, null);

@@ -13,7 +13,7 @@ public class FilingLocationNode : System.ComponentModel.INotifyPropertyChanged
     /// The whole subtree is built eagerly and recursively, with each child one level deeper and
     /// linked back to this node as its parent.
     /// </summary>
-    public FilingLocationNode(FilingTreeNode node, int depth, FilingLocationNode? parent)
+    public FilingLocationNode(FilingTreeNode node, int depth, FilingLocationNode? parent = null)
     {
         Node = node;
         Depth = depth;

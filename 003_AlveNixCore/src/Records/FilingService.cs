@@ -1003,8 +1003,8 @@ public partial class FilingService : IAsyncDisposable
             MoveFromRecordId = moveFromRecordId,
             ConversationKey = conversationKey,
             ConversationTitle = conversationTitle,
-            // Confirmed when the user kept the destination that was shown,
-            // Corrected when they chose another.
+            // Accepted when the user kept the destination that was shown,
+            // Changed when they chose another.
             //
             // Only when it WAS shown: a filing that never showed a recommendation
             // was not a decision, and writing one anyway would record an outcome
@@ -1017,8 +1017,8 @@ public partial class FilingService : IAsyncDisposable
                     shown.Reason,
                     shown.WorkspaceId, shown.FolderId, shown.DocumentTypeId,
                     Outcome = shown.WorkspaceId == choice.WorkspaceId && shown.FolderId == choice.FolderId
-                        ? RecommendationOutcome.Confirmed
-                        : RecommendationOutcome.Corrected,
+                        ? RecommendationOutcome.Accepted
+                        : RecommendationOutcome.Changed,
                 },
                 Json),
         };

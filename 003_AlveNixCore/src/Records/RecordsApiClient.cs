@@ -40,6 +40,9 @@ public partial class RecordsApiClient
  /// </summary>
  private string Records => $"{BaseUrl}/portal/api/v1/tenants/{_session.TenantId}/records";
 
+ /// <summary>A Portal address and a signed-in tenant; without both no Records call is made.</summary>
+ public bool IsConfigured => !string.IsNullOrEmpty(BaseUrl) && _session.TenantId != null;
+
  /// <summary>Ask the tenant Vault a question.</summary>
  public async Task<(AskResultDto? Result, string? Error)> AskAsync(string question, CancellationToken ct = default)
  {

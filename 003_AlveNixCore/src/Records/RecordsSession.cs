@@ -87,7 +87,7 @@ public class RecordsSession : IDisposable
 	/// Is the module switched on for this tenant at all (enabled or upsell)? Everyone else sees
 	/// nothing, as if the button did not exist.
 	/// </summary>
-	public bool IsVisible => Flags.Records != FeatureMode.Disabled;
+	public bool IsVisible => Flags.Records != FeatureMode.Hidden;
 
 	/// <summary>
 	/// Is the module genuinely open for business right now. Records are only read and written

@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using CommunityToolkit.Mvvm.Input;
 using AlveNix.Core.Helper;
+using RelayCommand = CommunityToolkit.Mvvm.Input.RelayCommand;
 using AlveNix.Core.Interfaces;
 using AlveNix.Core.Models;
 using AlveNix.Core.Services;

@@ -26,8 +26,8 @@ public class CompanySignatureService
     private readonly Func<string> _baseUrl;
     private Timer _timer;
 
-    public CompanySignatureService(IdentitySession identity, ILoggerService logger)
-        : this(identity, logger, SignatureApiClient.CreateHttpClient(),
+    public CompanySignatureService(IdentitySession identity, ILoggerService logger, Auth.IAccessTokenProvider? tokenProvider = null)
+        : this(identity, logger, SignatureApiClient.CreateHttpClient(tokenProvider),
                () => AppData.ApiEndpoints.PortalApiUrl)
     {
     }

@@ -27,6 +27,7 @@ public class ComposeLaunchService : IComposeLaunchService
     private readonly AlveNix.Core.Records.FilingService _filingService;
     private readonly SignatureService _signatureService;
     private readonly AlveNix.Core.LargeFiles.LargeFileService _largeFiles;
+    private readonly IdentitySession _identitySession;
 
     public ComposeLaunchService(
         IDataStore dataStore,
@@ -44,8 +45,10 @@ public class ComposeLaunchService : IComposeLaunchService
         AlveNix.Core.Records.RecordsSession recordsSession,
         AlveNix.Core.Records.FilingService filingService,
         SignatureService signatureService = null,
-        AlveNix.Core.LargeFiles.LargeFileService largeFiles = null)
+        AlveNix.Core.LargeFiles.LargeFileService largeFiles = null,
+        IdentitySession identitySession = null)
     {
+        _identitySession = identitySession;
         _signatureService = signatureService;
         _largeFiles = largeFiles;
         _dataStore = dataStore;
@@ -87,7 +90,7 @@ public class ComposeLaunchService : IComposeLaunchService
         var composer = new ComposeViewModel(_dataStore, accountService, _aiService, signatureService,
             _dialogService, _smtpService, account, _jobManager, _fileService,
             _dispatcherService, _settingsVM, _mlEngineApi, _directoryApi, _undoSendService,
-            _recordsSession, _filingService)
+            _recordsSession, _filingService, _identitySession)
         {
             To = to,
             Cc = cc ?? string.Empty,

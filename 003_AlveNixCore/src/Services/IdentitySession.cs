@@ -16,6 +16,9 @@ public class IdentitySession
     public string? Email { get; private set; }
     public Guid? UserId { get; private set; }
 
+    /// <summary>True once sign-in claims with a user id (sub) are set; false again after <see cref="Clear"/>.</summary>
+    public bool IsSignedIn => UserId != null;
+
     /// <summary>
     /// True only if the OIDC sign-in happened in the current process launch. False for sessions
     /// restored from secure storage.

@@ -1,5 +1,6 @@
 using System.IO;
 using System.IO.Compression;
+using System.Text;
 using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Search;

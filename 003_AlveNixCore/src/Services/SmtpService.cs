@@ -62,6 +62,19 @@ namespace AlveNix.Core.Services
             /* E6 calendar */ string calendarIcs = null, string calendarMethod = null,
             /* E11 S/MIME  */ bool isSigned = false)
         {
+            var message = BuildMessage(account, to, cc, bcc, subject, htmlBody, attachments, isHighPriority, isConfidential,
+                requestReadReceipt, isEncrypted, messageId, inReplyTo, references, calendarIcs, calendarMethod, isSigned);
+            await SendMessageAsync(account, message, calendarIcs);
+        }
+
+        /// <summary>
+        /// The message exactly as SendEmailAsync sends it, so the outbox can hand the same message to another transport or keep a copy of it.
+        /// </summary>
+        public MimeMessage BuildMessage(EmailAccount account, string to, string cc, string bcc, string subject, string htmlBody, IEnumerable<string> attachments, bool isHighPriority = false, bool isConfidential = false, bool requestReadReceipt = false, bool isEncrypted = false,
+            string messageId = null, string inReplyTo = null, string references = null,
+            string calendarIcs = null, string calendarMethod = null,
+            bool isSigned = false)
+        {
             var message = new MimeMessage();
             message.From.Add(new MailboxAddress(account.EmailAddress, account.EmailAddress));
             // Threading headers are set before EnsureMessageId, so it runs after any messageId the
@@ -126,6 +139,12 @@ namespace AlveNix.Core.Services
                     isSigned, isEncrypted);
             }
 
+            return message;
+        }
+
+        /// <summary>Sends a built message over the account's SMTP server.</summary>
+        public async Task SendMessageAsync(EmailAccount account, MimeMessage message, string calendarIcs = null)
+        {
             using (var client = new SmtpClient())
             {
                 client.CheckCertificateRevocation = MailTransportSecurity.CheckRevocation;

@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
 using AlveNix.Core.Helper;
+using RelayCommand = CommunityToolkit.Mvvm.Input.RelayCommand;
 using AlveNix.Core.ViewModels;
 
 namespace AlveNix.Core.Support;

@@ -21,11 +21,17 @@ public sealed class AttendeeChip : INotifyPropertyChanged
     /// BusyText is computed from IsBusy, so it is announced here too, or bound labels would go
     /// stale. Both events fire even when the value is unchanged.
     /// </summary>
-    public bool? IsBusy { get => _isBusy; set { _isBusy = value; OnPropertyChanged(); OnPropertyChanged(nameof(BusyText)); } }
+    public bool? IsBusy { get => _isBusy; set { _isBusy = value; OnPropertyChanged(); OnPropertyChanged(nameof(BusyText)); OnPropertyChanged(nameof(HasAvailability)); OnPropertyChanged(nameof(AvailabilityColor)); } }
 
     public string BusyText =>
         IsBusy is null ? string.Empty :
         IsBusy == true ? "Busy" : "Free";
+
+    /// <summary>False until the availability check has answered for this attendee.</summary>
+    public bool HasAvailability => IsBusy is not null;
+
+    /// <summary>Colour token for the availability label: busy red, free green.</summary>
+    public string AvailabilityColor => IsBusy == true ? "#D93025" : "#188038";
 
     /// <summary>RSVP status as friendly string. Empty if unknown.</summary>
     public string ResponseText => Response switch

@@ -163,7 +163,7 @@ namespace AlveNix.Core.ViewModels
                 // once so every row in this batch shows the same age.
                 var now = DateTime.UtcNow;
                 Replace(local.Select(c => new ContactListItem(
-                    c, ContactSource.Mail, lastSeenFromDB: now)));
+                    c, ContactSource.Mail, nowUtc: now)));
                 _hasLoaded = true;
                 OnPropertyChanged(nameof(IsEmpty));
                 StatusMessage = null;
@@ -216,7 +216,7 @@ namespace AlveNix.Core.ViewModels
                     // inside the directory result itself.
                     if (!seen.Add(c.EmailAddress)) continue;
                     Contacts.Add(new ContactListItem(
-                        c, ContactSource.Directory, lastSeenFromDB: now));
+                        c, ContactSource.Directory, nowUtc: now));
                 }
 
                 // Only when both sources are empty. This can replace the "Directory unavailable"

@@ -20,7 +20,7 @@ public static class VoiceIntentResolver
 
         var ai = await fallback.ResolveAsync(transcript, accountId, ct);
         // Folder commands from the AI are dropped, so only the grammar path can open a folder.
-        if (ai is null || ai.Kind is VoiceIntentKind.None or VoiceIntentKind.CommandOpenFolder)
+        if (ai is null || ai.Kind is VoiceIntentKind.None or VoiceIntentKind.OpenFolder)
             // AI can have a folder name off the list, or invent one — don't route it.
             return new Resolution(VoiceIntent.None, false);
 

@@ -213,7 +213,7 @@ public sealed class VoiceSessionManager
         {
             stt = await _stt.TranscribeAsync(wav, PreferredLanguage,
                 Guid.NewGuid().ToString("N"),
-                dictation ? VoiceSttMode.Dictation : VoiceSttMode.Command, ct).ConfigureAwait(false);
+                VoiceSttMode.Transcribe, ct).ConfigureAwait(false);
             // An empty detected language leaves the previous LastDetected in place.
             if (!string.IsNullOrWhiteSpace(stt.Language))
                 VoiceLanguage.LastDetected = stt.Language;
@@ -245,7 +245,7 @@ public sealed class VoiceSessionManager
         if (dictation)
         {
             // Dictation skips intent resolution and returns the raw transcript.
-            return new VoiceSessionOutcome(VoiceOutcomeKind.Dictated, stt.Transcript, null, stt.Language, null, null, false, heldSeconds);
+            return new VoiceSessionOutcome(VoiceOutcomeKind.Dictation, stt.Transcript, null, stt.Language, null, null, false, heldSeconds);
         }
 
         (VoiceIntent intent, bool usedLlm) = await VoiceIntentResolver
@@ -254,7 +254,7 @@ public sealed class VoiceSessionManager
         {
             VoiceIntentKind.None => new VoiceSessionOutcome(VoiceOutcomeKind.NotUnderstood, stt.Transcript, null, stt.Language),
             VoiceIntentKind.Cancel => new VoiceSessionOutcome(VoiceOutcomeKind.Cancelled, stt.Transcript, null, null),
-            _ => new VoiceSessionOutcome(VoiceOutcomeKind.Understood, stt.Transcript, intent, stt.Language, null, null, usedLlm),
+            _ => new VoiceSessionOutcome(VoiceOutcomeKind.Command, stt.Transcript, intent, stt.Language, null, null, usedLlm),
         };
     }
 }

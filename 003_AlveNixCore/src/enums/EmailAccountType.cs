@@ -7,5 +7,9 @@ public enum EmailAccountType
     /// </summary>
     Generic = 0,
     Gmail = 1,
-    Office365 = 2
+    Office365 = 2,
+    /// <summary>
+    /// No type stored yet; the account manager detects the type from the address.
+    /// </summary>
+    Unknown = -1
 }

@@ -5,6 +5,7 @@ using MimeKit;
 using MimeKit.Cryptography;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.X509;
+using X509KeyUsageFlags = System.Security.Cryptography.X509Certificates.X509KeyUsageFlags;
 
 namespace AlveNix.Core.Security.SMime;
 
