@@ -107,6 +107,7 @@ namespace AlveNix.Desktop
                     .Build();
                 AlveNix.Core.AppData.AppBranding.Configure(configRoot["AppData:FolderName"]);
                 ApiEndpoints.Configure(configRoot); // Spec 037 R3 — one source of URLs
+                AlveNix.Core.Services.Gmail.GmailAuthService.Configure(configRoot);
 
                 // Spec 036/038 — holder password in the Keychain (no per-machine key derivation).
                 SecureCredentialHelper.Protector = KeychainCredentialKey.CreateProtector();
@@ -144,7 +145,7 @@ namespace AlveNix.Desktop
                 }
                 // The offline limit is enforced before sign-in, so stored mail is never shown
                 // after too long without a connection.
-                if (offlineAccessCheck == AccessCheckResult.Offline && _accessGuard.IsOfflineTooLong(DateTime.UtcNow))
+                if (offlineAccessCheck == AccessCheckResult.Unreachable && _accessGuard.IsOfflineTooLong(DateTime.UtcNow))
                 {
                     await MessageDialog.ShowAsync("Connect to the internet",
                         "Connect to the internet to keep using Telnotor. For security, stored mail is hidden after 24 hours without a connection.", null);
@@ -398,7 +399,7 @@ namespace AlveNix.Desktop
 
             // Only Offline past the limit hides the mail; a brief outage or an API error leaves
             // the app running.
-            if (result == AccessCheckResult.Offline && _accessGuard.IsOfflineTooLong(DateTime.UtcNow))
+            if (result == AccessCheckResult.Unreachable && _accessGuard.IsOfflineTooLong(DateTime.UtcNow))
             {
                 // The timer is stopped so another tick can't open a second dialog while this one
                 // is open.
@@ -696,11 +697,11 @@ namespace AlveNix.Desktop
                             var persisted = session.UserId is { } sid
                                 ? accessStore?.Load(sid)
                                 : null;
-                            // A recorded Terminated level blocks offline; with nothing recorded
-                            // the level defaults to Normal.
-                            if (persisted != null && persisted.Level == PortalAccessLevel.Terminated)
+                            // A recorded Blocked level blocks offline; with nothing recorded
+                            // the level defaults to Full.
+                            if (persisted != null && persisted.Level == PortalAccessLevel.Blocked)
                                 return (false, "Your Telnotor subscription has ended. Please contact your administrator or renew in the Telnotor Portal.");
-                            session.SetPersistedAccess(persisted?.Level ?? PortalAccessLevel.Normal, persisted?.ReadOnlyUntil);
+                            session.SetPersistedAccess(persisted?.Level ?? PortalAccessLevel.Full, persisted?.ReadOnlyUntil);
                             return (true, null);
                         }
                     }
@@ -713,7 +714,7 @@ namespace AlveNix.Desktop
             if (!status.IsRegistered || !status.IsActive)
                 return (false, "This app is available only to users registered in the Telnotor Portal. Please contact your administrator.");
 
-            if (session.AccessLevel == PortalAccessLevel.Terminated)
+            if (session.AccessLevel == PortalAccessLevel.Blocked)
                 return (false, "Your Telnotor subscription has ended and this app is no longer available. Renew in the Telnotor Portal to restore access.");
 
             return (true, null);

@@ -495,7 +495,7 @@ namespace SyvaNix
                 if (uid != null)
                 {
                     // Saved before the registration checks, so a later offline launch sees the
-                    // latest level, including Revoked.
+                    // latest level, including Blocked.
                     store?.Save(uid.Value, status.EffectiveAccessLevel, status.ReadOnlyUntil);
                 }
 
@@ -506,7 +506,7 @@ namespace SyvaNix
 
                 // Reads the level that SetRegistrationStatus derived from the status, not the
                 // status object directly.
-                if (session.AccessLevel == AlveNix.Core.Services.PortalAccessLevel.Revoked)
+                if (session.AccessLevel == AlveNix.Core.Services.PortalAccessLevel.Blocked)
                 {
                     return (false, "Your Telnotor subscription has ended and this app is no longer available. Renew in the Telnotor Portal to restore access.");
                 }
@@ -515,7 +515,7 @@ namespace SyvaNix
             }
 
             // Portal unreachable: fall back to the last cached entitlement.
-            // Revoked stays locked even during a network outage.
+            // Blocked stays locked even during a network outage.
             try
             {
                 var accountManager = AppServices.Services.GetService<AlveNix.Core.Services.AccountManagerService>();
@@ -529,7 +529,7 @@ namespace SyvaNix
                         var uid = session.UserId;
                         var cached = uid != null ? store?.Load(uid.Value) : null;
                         if (cached != null
-                            && cached.Level == AlveNix.Core.Services.PortalAccessLevel.Revoked)
+                            && cached.Level == AlveNix.Core.Services.PortalAccessLevel.Blocked)
                         {
                             return (false, "Your Telnotor subscription has ended. Please contact your administrator or renew in the Telnotor Portal.");
                         }

@@ -57,6 +57,7 @@ namespace SyvaNix
             serviceCollection.AddSingleton<IThemeService, WpfThemeService>();
             serviceCollection.AddSingleton<ISmtpService, SmtpService>();
             serviceCollection.AddSingleton<IFileService, WpfFileService>();
+            serviceCollection.AddSingleton<ILinkService, WpfLinkService>();
             serviceCollection.AddSingleton<AlveNixHelper>();
             serviceCollection.AddSingleton<ISemanticSearchService, SemanticSearchService>();
 

@@ -1,3 +1,4 @@
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using AlveNix.Core.Interfaces;
 using AlveNix.Core.Services;

@@ -114,6 +114,12 @@ internal static partial class MacNative
 	/// </summary>
 	private static Action<string>? _onNotificationClick;
 
+	[DllImport(Lib)]
+	private static extern unsafe void mx_notify_set_click_handler(delegate* unmanaged<byte*, void> handler);
+
+	[DllImport(Lib)]
+	private static extern unsafe void mx_notify_set_wake_handler(delegate* unmanaged<void> handler);
+
 	/// <summary>Called when a notification posted by this process is clicked; argument is its payload.</summary>
 	public static unsafe void OnNotificationClicked(Action<string> handler)
 	{
@@ -210,6 +216,9 @@ internal static partial class MacNative
 	/// </summary>
 	private static TaskCompletionSource<bool>? _touchId;
 
+	[DllImport(Lib)]
+	private static extern unsafe void mx_touchid_run([MarshalAs(UnmanagedType.LPUTF8Str)] string reason, delegate* unmanaged<int, void> done);
+
 	/// <summary>Asks for device authentication; false when it cannot be offered or the
 	/// person cancels.</summary>
 	public static unsafe Task<bool> AuthenticateAsync(string reason)
@@ -251,6 +260,12 @@ internal static partial class MacNative
 
 	// --------------------------------------------------------- microphone
 	[DllImport(Lib)] static extern void mx_mic_stop();
+
+	[DllImport(Lib)]
+	private static extern unsafe void mx_mic_request(delegate* unmanaged<int, void> done);
+
+	[DllImport(Lib)]
+	private static extern unsafe bool mx_mic_start(delegate* unmanaged<short*, int, void> onPcm);
 
 	/// <summary>
 	/// Like the Touch ID request, a new permission request replaces the pending one.

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using AlveNix.Core.Models;
-using AlveNix.Desktop.ViewModels;
 
 namespace AlveNix.Desktop.Views;
 

@@ -10,10 +10,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using AlveNix.Core.Models;
 using AlveNix.Core.Services;
-using AlveNix.Core.Services.HtmlFilter;
-using AlveNix.Desktop.Controls;
-using AlveNix.Desktop.Controls.Dialogs;
-using AlveNix.Desktop.ViewFactories.UI;
 
 namespace AlveNix.Desktop.Views;
 
@@ -30,6 +26,7 @@ public partial class ComposeWindow : Window
     public ComposeWindow()
     {
         InitializeComponent();
+        WireUp();
     }
 
     private void InitializeComponent()

@@ -237,7 +237,9 @@ public partial class ComposeWindow : Window
     private void LoadContent(string body)
     {
         // The body may already hold a quoted trail, so it is cleaned before it goes into the editor.
-        string html = EmailHtmlSafety.CleanQuotedHtml(HtmlTextHelper.PlainTextToHtml(body ?? string.Empty));
+        // A body that is HTML already (a reply's quote, the editor's own content) goes in as it is.
+        body ??= string.Empty;
+        string html = EmailHtmlSafety.CleanQuotedHtml(HtmlTextHelper.LooksLikeHtml(body) ? body : HtmlTextHelper.PlainTextToHtml(body));
         // The font name goes inside a single-quoted CSS string. Backslashes are doubled before
         // quotes are escaped, because the reverse order would double the backslash that was just
         // added: O'Neil becomes O\'Neil.

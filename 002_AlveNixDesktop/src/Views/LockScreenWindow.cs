@@ -182,7 +182,7 @@ public sealed class LockScreenWindow : Window
             Core.Security.PinUnlockResult result = PinSecurityManager.TryUnlock(_pin.Text ?? string.Empty);
             switch (result.Status)
             {
-                case Core.Security.PinUnlockStatus.Allowed:
+                case Core.Security.PinUnlockStatus.Unlocked:
                     if (_renewing)
                     {
                         // In renewal, a correct PIN does not unlock. It sets the flag that makes
@@ -196,7 +196,7 @@ public sealed class LockScreenWindow : Window
                     }
                     Close();
                     break;
-                case Core.Security.PinUnlockStatus.SignedOut:
+                case Core.Security.PinUnlockStatus.MustSignOut:
                     // Failing to clear tokens is ignored so the signed-out message and window
                     // close still happen.
                     try

@@ -16,7 +16,6 @@ using Avalonia.Threading;
 using Material.Icons;
 using Material.Icons.Avalonia;
 using AlveNix.Core.Models;
-using SyvaNix.Services;
 using SyvaNix.ViewModels;
 
 namespace AlveNix.Desktop.Views;
@@ -43,6 +42,7 @@ public partial class MailWorkspaceView : UserControl
     {
         var nameScope = new NameScope();
 
+        LoadXaml();
         AddStyles();
 
         Columns = new Grid { Name = "Columns", ColumnDefinitions = new ColumnDefinitions("232,*,0,0") };
@@ -54,15 +54,16 @@ public partial class MailWorkspaceView : UserControl
         ReadingPane = new ReadingPaneView { Name = "ReadingPane" };
         nameScope.Register("ReadingPane", ReadingPane);
         Grid.SetColumn(ReadingPane, 2);
-        ReadingPane.Bind(DataContextProperty, new Binding("Reader"));
+        ReadingPane.Bind(DataContextProperty, new Binding("ReadingPaneVM"));
         Columns.Children.Add(ReadingPane);
 
         var filing = new FilingPanelView();
         Grid.SetColumn(filing, 3);
-        filing.Bind(DataContextProperty, new Binding("Filing"));
+        filing.Bind(DataContextProperty, new Binding("FilingPanelVM"));
         Columns.Children.Add(filing);
 
-        Content = Columns;
+        // The account switcher lies over the columns while it is open.
+        Content = new Panel { Children = { Columns, BuildAccountSwitcherOverlay() } };
 
         NameScope.SetNameScope(this, nameScope);
         nameScope.Complete();
@@ -307,8 +308,8 @@ public partial class MailWorkspaceView : UserControl
             VerticalContentAlignment = VerticalAlignment.Center,
             Content = CreateIcon(MaterialIconKind.ChevronDoubleRight, 22),
         };
-        expand.Bind(Button.CommandProperty, new Binding("FolderPane.ToggleCollapseCommand"));
-        expand.Bind(ToolTip.TipProperty, new Binding("FolderPane.ToggleTooltip"));
+        expand.Bind(Button.CommandProperty, new Binding("FolderPane.ToggleCommand"));
+        expand.Bind(ToolTip.TipProperty, new Binding("FolderPane.ToggleTip"));
         rail.Children.Add(expand);
 
         var composeIcon = CreateIcon(MaterialIconKind.Pencil, 20);
@@ -381,8 +382,8 @@ public partial class MailWorkspaceView : UserControl
             Content = collapseIcon,
         };
         Grid.SetColumn(collapse, 1);
-        collapse.Bind(Button.CommandProperty, new Binding("FolderPane.ToggleCollapseCommand"));
-        collapse.Bind(ToolTip.TipProperty, new Binding("FolderPane.ToggleTooltip"));
+        collapse.Bind(Button.CommandProperty, new Binding("FolderPane.ToggleCommand"));
+        collapse.Bind(ToolTip.TipProperty, new Binding("FolderPane.ToggleTip"));
         header.Children.Add(collapse);
 
         folders.Children.Add(header);
@@ -395,7 +396,7 @@ public partial class MailWorkspaceView : UserControl
         };
         nameScope.Register("FolderTree", FolderTree);
         Grid.SetRow(FolderTree, 1);
-        FolderTree.Bind(ItemsControl.ItemsSourceProperty, new Binding("Navigation.Accounts"));
+        FolderTree.Bind(ItemsControl.ItemsSourceProperty, new Binding("FolderListVM.AccountNodes"));
         ScrollViewer.SetHorizontalScrollBarVisibility(FolderTree, ScrollBarVisibility.Disabled);
         // Every tree item is forced expanded, and the expander toggle is made invisible and
         // unclickable, so accounts and folders always show in full and cannot be collapsed by the
@@ -415,7 +416,7 @@ public partial class MailWorkspaceView : UserControl
         // Accounts list their Folders and folders list their Children, so the tree recurses
         // through nested folders to any depth.
         FolderTree.DataTemplates.Add(new FuncTreeDataTemplate<AccountTreeItem>(
-            (_, _) => BuildAccountItem(), account => account.Folders));
+            (_, _) => BuildMailboxNode(), account => account.Folders));
         FolderTree.DataTemplates.Add(new FuncTreeDataTemplate<Folder>(
             (_, _) => BuildFolderItem(), folder => folder.Children));
         folders.Children.Add(FolderTree);
@@ -432,7 +433,7 @@ public partial class MailWorkspaceView : UserControl
         var dashboard = new MailDashboard();
         // The dashboard shows only while no message is open in the reader; it sits in row 0 of the
         // mail column.
-        dashboard.Bind(IsVisibleProperty, new Binding("Reader.Email") { Converter = ObjectConverters.IsNull });
+        dashboard.Bind(IsVisibleProperty, new Binding("ReadingPaneVM.DisplayedEmail") { Converter = ObjectConverters.IsNull });
         column.Children.Add(dashboard);
 
         column.Children.Add(BuildListHeader());
@@ -441,10 +442,10 @@ public partial class MailWorkspaceView : UserControl
         var cards = new StackPanel();
         Grid.SetRow(cards, 3);
         var briefing = new BriefingCardView();
-        briefing.Bind(DataContextProperty, new Binding("Briefing"));
+        briefing.Bind(DataContextProperty, new Binding("BriefingVM"));
         cards.Children.Add(briefing);
         var jobWork = new JobWorkCardView();
-        jobWork.Bind(DataContextProperty, new Binding("JobWork"));
+        jobWork.Bind(DataContextProperty, new Binding("JobWorkVM"));
         cards.Children.Add(jobWork);
         column.Children.Add(cards);
 
@@ -453,16 +454,16 @@ public partial class MailWorkspaceView : UserControl
             Name = "MailList",
             Background = Brushes.Transparent,
             Padding = new Thickness(0),
-            ItemTemplate = new FuncDataTemplate<EmailSummary>((_, _) => BuildMailRow()),
+            ItemTemplate = new FuncDataTemplate<EmailSummary>((_, _) => BuildMessageRow()),
         };
         nameScope.Register("MailList", MailList);
         Grid.SetRow(MailList, 4);
         MailList.Classes.Add("mail");
-        // Items and selection both bind to the MailList sub-model, with the default TwoWay mode
+        // Items and selection both bind to the EmailListVM sub-model, with the default TwoWay mode
         // for SelectedItem, so clicking a row updates the model and setting the model's selection
         // highlights the row.
-        MailList.Bind(ItemsControl.ItemsSourceProperty, new Binding("MailList.Items"));
-        MailList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("MailList.SelectedItem"));
+        MailList.Bind(ItemsControl.ItemsSourceProperty, new Binding("EmailListVM.Emails"));
+        MailList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("EmailListVM.SelectedSummary"));
         ScrollViewer.SetHorizontalScrollBarVisibility(MailList, ScrollBarVisibility.Disabled);
         column.Children.Add(MailList);
 
@@ -477,10 +478,10 @@ public partial class MailWorkspaceView : UserControl
             Margin = new Thickness(20, 12, 16, 4),
         };
         Grid.SetRow(header, 1);
-        // The header and toolbar rebind their DataContext to the MailList sub-model, so the
+        // The header and toolbar rebind their DataContext to the EmailListVM sub-model, so the
         // relative paths inside them, such as "PageLabel" and "SortCommand", resolve against that
         // model and not against the workspace.
-        header.Bind(DataContextProperty, new Binding("MailList"));
+        header.Bind(DataContextProperty, new Binding("EmailListVM"));
 
         var titles = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         var title = new TextBlock
@@ -489,7 +490,7 @@ public partial class MailWorkspaceView : UserControl
             FontWeight = FontWeight.Bold,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        title.Bind(TextBlock.TextProperty, new Binding("CurrentFolder") { Converter = Conv.FolderTitle });
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
         BindResource(title, TextBlock.ForegroundProperty, "TextPrimaryBrush");
         titles.Children.Add(title);
 
@@ -508,7 +509,12 @@ public partial class MailWorkspaceView : UserControl
         Grid.SetColumn(paging, 1);
         // The labels follow the list's newest-first order, so "previous page" means newer mail and
         // "next page" means older mail.
-        paging.Children.Add(CreateIconButton("PreviousPageCommand", "Newer", CreateIcon(MaterialIconKind.ChevronLeft, 20)));
+        var switcher = new Button { Content = CreateIcon(MaterialIconKind.AccountSwitch, 20) };
+        switcher.Classes.Add("icon");
+        ToolTip.SetTip(switcher, "Switch account");
+        switcher.Click += OnAccountSwitcherClick;
+        paging.Children.Add(switcher);
+        paging.Children.Add(CreateIconButton("LoadPreviousPageCommand", "Newer", CreateIcon(MaterialIconKind.ChevronLeft, 20)));
 
         var pageLabel = new TextBlock
         {
@@ -520,7 +526,7 @@ public partial class MailWorkspaceView : UserControl
         BindResource(pageLabel, TextBlock.ForegroundProperty, "TextSecondaryBrush");
         paging.Children.Add(pageLabel);
 
-        paging.Children.Add(CreateIconButton("NextPageCommand", "Older", CreateIcon(MaterialIconKind.ChevronRight, 20)));
+        paging.Children.Add(CreateIconButton("LoadNextPageCommand", "Older", CreateIcon(MaterialIconKind.ChevronRight, 20)));
         header.Children.Add(paging);
 
         return header;
@@ -535,7 +541,7 @@ public partial class MailWorkspaceView : UserControl
         };
         Grid.SetRow(toolbar, 2);
         BindResource(toolbar, Border.BorderBrushProperty, "DividerBrush");
-        toolbar.Bind(DataContextProperty, new Binding("MailList"));
+        toolbar.Bind(DataContextProperty, new Binding("EmailListVM"));
 
         // The list actions and the selection actions share one Panel and are switched by
         // HasSelection and its negation, so exactly one toolbar is visible at a time.
@@ -649,7 +655,7 @@ public partial class MailWorkspaceView : UserControl
     private Grid BuildSelectionActions()
     {
         var selection = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
-        selection.Bind(IsVisibleProperty, new Binding("HasSelection"));
+        selection.Bind(IsVisibleProperty, new Binding("HasSelection") { FallbackValue = false });
 
         var label = new TextBlock
         {

@@ -9,13 +9,9 @@ namespace AlveNix.Desktop.Views;
 
 public partial class MailWorkspaceView : UserControl
 {
-    public MailWorkspaceView()
-    {
-    }
-
     /// <summary>
     /// Builds the mailbox row from code; every binding resolves against the row's DataContext, so
-    /// the tree item's data must expose Initials, AvatarColor and DisplayName.
+    /// the tree item's data must expose AvatarLetter, ColorHex and EmailAddress.
     /// </summary>
     private static Control BuildMailboxNode()
     {
@@ -31,7 +27,7 @@ public partial class MailWorkspaceView : UserControl
         var newFolderItem = new MenuItem { Header = "New Folder…" };
         // The menu lives outside the visual tree, so the command comes from the enclosing
         // TreeView's DataContext, not the row's.
-        newFolderItem.Bind(MenuItem.CommandProperty, new Binding("DataContext.Folders.NewFolderCommand")
+        newFolderItem.Bind(MenuItem.CommandProperty, new Binding("DataContext.FolderListVM.NewFolderCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(TreeView) }
         });
@@ -51,7 +47,7 @@ public partial class MailWorkspaceView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        initials.Bind(TextBlock.TextProperty, new Binding("Initials"));
+        initials.Bind(TextBlock.TextProperty, new Binding("AvatarLetter"));
 
         var avatar = new Border
         {
@@ -61,7 +57,7 @@ public partial class MailWorkspaceView : UserControl
             Margin = new Thickness(0, 0, 10, 0),
             Child = initials
         };
-        avatar.Bind(Border.BackgroundProperty, new Binding("AvatarColor") { Converter = Conv.HexBrush });
+        avatar.Bind(Border.BackgroundProperty, new Binding("ColorHex") { Converter = Conv.HexBrush });
         root.Children.Add(avatar);
 
         var details = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
@@ -73,7 +69,7 @@ public partial class MailWorkspaceView : UserControl
             FontSize = 13,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        name.Bind(TextBlock.TextProperty, new Binding("EmailAddress"));
         // Bound to the resource rather than set once, so the colour follows theme changes.
         name.Bind(TextBlock.ForegroundProperty, name.GetResourceObservable("TextPrimaryBrush"));
         details.Children.Add(name);

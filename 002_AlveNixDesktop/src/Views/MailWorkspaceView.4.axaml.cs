@@ -12,18 +12,16 @@ namespace AlveNix.Desktop.Views
 {
     public partial class MailWorkspaceView : UserControl
     {
-        public MailWorkspaceView()
+        // Optional host services; each stays null when the host registers none.
+        private IRichTextEditorService? _richTextService;
+        private IRawMailReaderService? _rawMailReader;
+        private IMailRendererService? _mailRenderer;
+
+        private void InitializeServices()
         {
-            InitializeComponent();
-            
             _richTextService = ServiceLocator.GetOptional<IRichTextEditorService>();
             _rawMailReader = ServiceLocator.GetOptional<IRawMailReaderService>();
             _mailRenderer = ServiceLocator.GetOptional<IMailRendererService>();
-            
-            // Loaded and Unloaded are paired, so work started on load has a matching exit when the
-            // view leaves the tree.
-            Loaded += OnLoaded;
-            Unloaded += OnUnloaded;
         }
 
         private void OnAccountSwitcherClick(object? sender, RoutedEventArgs e)

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Documents;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
@@ -34,10 +35,10 @@ public partial class MailWorkspaceView : UserControl
         };
 
     /// <summary>
-    /// Row commands live on the list's view model under MessageList, so every command binding
+    /// Row commands live on the list's view model under EmailListVM, so every command binding
     /// reaches through the ListBox's DataContext rather than the row item.
     /// </summary>
-    private static Binding ListCommand(string command) => ListBinding("DataContext.MessageList." + command);
+    private static Binding ListCommand(string command) => ListBinding("DataContext.EmailListVM." + command);
 
     /// <summary>
     /// A resource observable keeps updating when the resource changes, for example after a theme
@@ -80,7 +81,7 @@ public partial class MailWorkspaceView : UserControl
     {
         var badge = new Border { Margin = margin, VerticalAlignment = VerticalAlignment.Center };
         badge.Classes.Add("badge");
-        badge.Bind(Border.BackgroundProperty, ItemBinding("CategoryColor", Conv.HexBrush));
+        badge.Bind(Border.BackgroundProperty, ItemBinding("Category", Conv.CategoryBrush));
         badge.Bind(Visual.IsVisibleProperty, ItemBinding("Category", Conv.NotEmpty));
 
         var text = new TextBlock
@@ -108,7 +109,7 @@ public partial class MailWorkspaceView : UserControl
             Height = size,
             Margin = margin
         };
-        icon.Bind(Visual.IsVisibleProperty, ItemBinding("IsHighImportance"));
+        icon.Bind(Visual.IsVisibleProperty, ItemBinding("IsHighPriority"));
         return icon;
     }
 
@@ -149,11 +150,11 @@ public partial class MailWorkspaceView : UserControl
 
         var menu = new ContextMenu();
         menu.Items.Add(RowMenuItem("Reply", "ReplyCommand"));
-        menu.Items.Add(RowMenuItem("Delete", "DeleteCommand"));
-        menu.Items.Add(RowMenuItem("Move to Junk", "MoveToJunkCommand"));
+        menu.Items.Add(RowMenuItem("Delete", "DeleteEmailCommand"));
+        menu.Items.Add(RowMenuItem("Move to Junk", "MarkAsSpamCommand"));
         menu.Items.Add(RowMenuItem("Not junk", "NotJunkCommand"));
         menu.Items.Add(RowMenuItem("Block sender…", "BlockSenderCommand"));
-        menu.Items.Add(RowMenuItem("File to Vault…", "FileToVaultCommand"));
+        menu.Items.Add(RowMenuItem("File to Vault…", "FileCommand"));
         root.ContextMenu = menu;
 
         var rowBackground = new Border { BorderThickness = new Thickness(0, 0, 0, 1) };
@@ -317,7 +318,7 @@ public partial class MailWorkspaceView : UserControl
         };
         accountTag.Bind(TextBlock.TextProperty, ItemBinding("AccountLabel"));
         accountTag.Bind(TextBlock.ForegroundProperty, ItemBinding("AccountColor", Conv.HexBrush));
-        accountTag.Bind(Visual.IsVisibleProperty, ItemBinding("ShowAccountTag"));
+        accountTag.Bind(Visual.IsVisibleProperty, new Binding("ShowAccountTag") { FallbackValue = false });
         accountTag.Bind(ToolTip.TipProperty, ItemBinding("AccountLabel"));
         senderColumn.Children.Add(accountTag);
 
@@ -333,7 +334,7 @@ public partial class MailWorkspaceView : UserControl
         };
         Grid.SetColumn(reminderBadge, 2);
         reminderBadge.Classes.Add("badge");
-        reminderBadge.Bind(Visual.IsVisibleProperty, ItemBinding("ShowReminder"));
+        reminderBadge.Bind(Visual.IsVisibleProperty, ItemBinding("HasDeadline"));
         reminderBadge.Bind(Border.BackgroundProperty, ItemBinding("ReminderBackground", Conv.HexBrush));
         reminderBadge.Bind(Border.BorderBrushProperty, ItemBinding("ReminderColor", Conv.HexBrush));
         var reminderContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
@@ -341,7 +342,7 @@ public partial class MailWorkspaceView : UserControl
         reminderIcon.Bind(TemplatedControl.ForegroundProperty, ItemBinding("ReminderColor", Conv.HexBrush));
         reminderContent.Children.Add(reminderIcon);
         var reminderText = new TextBlock { FontSize = 11, FontWeight = FontWeight.SemiBold };
-        reminderText.Bind(TextBlock.TextProperty, ItemBinding("ReminderText"));
+        reminderText.Bind(TextBlock.TextProperty, ItemBinding("DeadlineKind"));
         reminderText.Bind(TextBlock.ForegroundProperty, ItemBinding("ReminderColor", Conv.HexBrush));
         reminderContent.Children.Add(reminderText);
         reminderBadge.Child = reminderContent;
@@ -355,7 +356,7 @@ public partial class MailWorkspaceView : UserControl
         };
         Grid.SetColumn(filedBadge, 3);
         filedBadge.Classes.Add("badge");
-        filedBadge.Bind(Visual.IsVisibleProperty, ItemBinding("IsFiled"));
+        filedBadge.Bind(Visual.IsVisibleProperty, new Binding("IsFiled") { FallbackValue = false });
         filedBadge.Bind(ToolTip.TipProperty, ItemBinding("FiledTooltip"));
         filedBadge.Bind(Border.BackgroundProperty, ItemBinding("FiledBackground", Conv.HexBrush));
         filedBadge.Bind(Border.BorderBrushProperty, ItemBinding("FiledColor", Conv.HexBrush));
@@ -405,8 +406,8 @@ public partial class MailWorkspaceView : UserControl
 
         var attachments = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel>(BuildAttachmentsPanel),
-            ItemTemplate = new FuncDataTemplate<AttachmentInfo>((_, _) => BuildAttachmentChip())
+            ItemsPanel = AttachmentItemsPanel,
+            ItemTemplate = AttachmentChipTemplate
         };
         attachments.Bind(ItemsControl.ItemsSourceProperty, ItemBinding("Attachments"));
         // Visibility follows HasAttachments and not the item count, so the two must be kept
@@ -435,7 +436,7 @@ public partial class MailWorkspaceView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         date.Classes.Add("date");
-        date.Bind(TextBlock.TextProperty, ItemBinding("Date", Conv.ShortDate));
+        date.Bind(TextBlock.TextProperty, ItemBinding("ReceivedDate", Conv.ShortDate));
         BindResource(date, TextBlock.ForegroundProperty, "TextMutedBrush");
         trailing.Children.Add(date);
 
@@ -447,15 +448,15 @@ public partial class MailWorkspaceView : UserControl
         actions.Classes.Add("actions");
         trailing.Children.Add(actions);
 
-        actions.Children.Add(RowActionButton("Delete", "DeleteCommand", MaterialIconKind.TrashCanOutline));
+        actions.Children.Add(RowActionButton("Delete", "DeleteEmailCommand", MaterialIconKind.TrashCanOutline));
 
-        var markUnread = RowActionButton("Mark as unread", "MarkUnreadCommand", MaterialIconKind.EmailMarkAsUnread);
+        var markUnread = RowActionButton("Mark as unread", "MarkAsUnreadCommand", MaterialIconKind.EmailMarkAsUnread);
         // Mark-unread shows only for read messages and mark-read only for unread ones. The two
         // bindings are opposites, so exactly one of them is visible.
         markUnread.Bind(Visual.IsVisibleProperty, ItemBinding("IsRead"));
         actions.Children.Add(markUnread);
 
-        var markRead = RowActionButton("Mark as read", "MarkReadCommand", MaterialIconKind.EmailOpenOutline);
+        var markRead = RowActionButton("Mark as read", "MarkAsReadCommand", MaterialIconKind.EmailOpenOutline);
         markRead.Bind(Visual.IsVisibleProperty, ItemBinding("!IsRead"));
         actions.Children.Add(markRead);
 

@@ -8,7 +8,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media.Imaging;
 using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Messaging;
-using AlveNix.Core.Messages;
 using AlveNix.Core.Models;
 using AlveNix.Core.Services;
 using AlveNix.Core.ViewModels;
@@ -21,7 +20,8 @@ namespace AlveNix.Desktop.Views;
 
 public partial class MailWorkspaceView : UserControl
 {
-    public MailWorkspaceView()
+    /// <summary>Loads MailWorkspaceView.axaml: the view's resources and styles.</summary>
+    private void LoadXaml()
     {
         AvaloniaXamlLoader.Load(this);
     }

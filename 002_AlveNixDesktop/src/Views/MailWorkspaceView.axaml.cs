@@ -14,6 +14,7 @@ public partial class MailWorkspaceView : UserControl
     public MailWorkspaceView()
     {
         InitializeComponent();
+        InitializeServices();
 
         var tree = this.FindControl<TreeView>("FolderTree")!;
         tree.SelectionChanged += (_, _) =>
@@ -105,7 +106,7 @@ public partial class MailWorkspaceView : UserControl
             or nameof(ReadingPaneViewModel.DisplayedEmail)
             or nameof(FilingPanelViewModel.IsVisible)
             or nameof(FilingPanelViewModel.IsPanelOpen)
-            or nameof(FolderPaneViewModel.ColumnWidth))
+            or nameof(FolderPaneLayout.ColumnWidth))
             Dispatcher.UIThread.Post(UpdateColumns);
     }
 

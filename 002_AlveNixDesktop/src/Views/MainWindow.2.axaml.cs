@@ -72,7 +72,7 @@ public partial class MainWindow : Window
             button.Bind(Visual.IsVisibleProperty, new Binding("IsVisible"));
             // Items carry their own DataContext, so the command is looked up on the enclosing
             // Window's view model. All entries share that one command.
-            button.Bind(Button.CommandProperty, new Binding("DataContext." + nameof(MainViewModel.Command))
+            button.Bind(Button.CommandProperty, new Binding("DataContext." + nameof(MainViewModel.NavigateCommand))
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {

@@ -57,6 +57,21 @@ public partial class MainWindow : Window
         SupportWindows.Open((sender as Control)?.Tag as string);
     }
 
+    private AskTelnotorWindow? _ask;
+
+    // Ask TelnoTor: one window, brought to the front when it is already open.
+    private void AskTelnotor_Click(object? sender, RoutedEventArgs e)
+    {
+        if (_ask is { IsVisible: true })
+        {
+            _ask.Activate();
+            return;
+        }
+        _ask = new AskTelnotorWindow();
+        _ask.Closed += (_, _) => _ask = null;
+        _ask.Show(this);
+    }
+
     protected override void OnDataContextChanged(EventArgs e)
     {
         base.OnDataContextChanged(e);

@@ -42,7 +42,7 @@ public partial class MessageViewerWindow : Window
     private void UpdateColumn()
     {
         if (DataContext is not MessageViewerViewModel vm ||
-            FindControl<Grid>("Columns") is not Grid grid) return;
+            this.FindControl<Grid>("Columns") is not Grid grid) return;
 
         var p = vm.FilingPanelVM;
         // Nested ternary: hidden panel gives 0, collapsed gives 36, open gives 300, matching the

@@ -10,8 +10,6 @@ using Avalonia.Media.Immutable;
 using Avalonia.Platform.Storage;
 using Material.Icons;
 using Material.Icons.Avalonia;
-using AlveNix.Desktop.Models;
-using AlveNix.Desktop.ViewModels;
 using System;
 using System.IO;
 
@@ -19,11 +17,6 @@ namespace AlveNix.Desktop.Views;
 
 public partial class ReadingPaneView : UserControl
 {
-    public ReadingPaneView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Binding to the resource observable rather than reading the value once keeps the property in
     /// step when the resource changes, such as on a theme switch, and it resolves once the control
@@ -140,7 +133,7 @@ public partial class ReadingPaneView : UserControl
 
             var size = new TextBlock();
             // Size is shown through Conv.FileSize instead of as the raw value.
-            size.Bind(TextBlock.TextProperty, new ReflectionBinding("Size") { Converter = Conv.FileSize });
+            size.Bind(TextBlock.TextProperty, new ReflectionBinding("FileSize") { Converter = Conv.FileSize });
             size.FontSize = 12;
             BindResource(size, TextBlock.ForegroundProperty, "TextMutedBrush");
             info.Children.Add(size);

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using AlveNix.Core.Helper;
@@ -25,6 +26,14 @@ public partial class ReadingPaneView : UserControl
     public ReadingPaneView()
     {
         InitializeComponent();
+        // The lists' item templates are built in code (ReadingPaneView.2.axaml.cs, .axaml.g.cs).
+        CategoryList.ItemTemplate = new FuncDataTemplate<object>((_, _) => ItemTemplates.BuildCategoryButton());
+        ActionList.ItemsPanel = new FuncTemplate<Panel?>(ItemTemplates.BuildActionsPanel);
+        ActionList.ItemTemplate = new FuncDataTemplate<object>((_, _) => ItemTemplates.BuildActionButton());
+        DraftList.ItemsPanel = new FuncTemplate<Panel?>(ItemTemplates.BuildDraftsPanel);
+        DraftList.ItemTemplate = new FuncDataTemplate<object>((_, _) => ItemTemplates.BuildDraftCard());
+        AttachmentList.ItemsPanel = CreateAttachmentsPanelTemplate();
+        AttachmentList.ItemTemplate = CreateAttachmentTemplate();
         AttachedToVisualTree += (_, _) => EnsureWebView();
     }
 

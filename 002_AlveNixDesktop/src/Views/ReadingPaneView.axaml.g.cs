@@ -6,7 +6,6 @@ namespace AlveNix.Desktop.Views {
     using Avalonia.Layout;
     using Avalonia.Media;
     using Avalonia.Media.Immutable;
-    using AlveNix.Desktop.Views.Converters;
 
     partial class ReadingPaneView
     {

@@ -8,7 +8,7 @@ using AlveNix.Desktop.Services;
 
 namespace AlveNix.Desktop.Views;
 
-public class ReportProblemWindow : Window
+public partial class ReportProblemWindow : Window
 {
     private readonly ReportProblemViewModel? _vm;
 

@@ -7,7 +7,8 @@ namespace AlveNix.Desktop.Views;
 public partial class SettingsView : UserControl
 {
     /// <summary>
-    /// Loads the paired XAML at construction, so every child control exists once this returns.
+    /// Loads the paired XAML, so every child control exists once this returns. The constructor in
+    /// SettingsView.cs does the same through the generated InitializeComponent.
     /// </summary>
-    public SettingsView() => AvaloniaXamlLoader.Load(this);
+    private void LoadXaml() => AvaloniaXamlLoader.Load(this);
 }

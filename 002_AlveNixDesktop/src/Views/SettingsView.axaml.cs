@@ -42,7 +42,7 @@ public partial class SettingsView : UserControl
         // Round avatar with the account's initials.
         var avatar = new Border { Width = 48, Height = 48, CornerRadius = new CornerRadius(24) };
         // AvatarColor is converted to a brush by Conv.HexBrush.
-        avatar.Bind(Border.BackgroundProperty, new Binding("AvatarColor") { Converter = Conv.HexBrush });
+        avatar.Bind(Border.BackgroundProperty, new Binding("ColorHex") { Converter = Conv.HexBrush });
         var initials = new TextBlock
         {
             Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF),
@@ -51,7 +51,7 @@ public partial class SettingsView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        initials.Bind(TextBlock.TextProperty, new Binding("Initials"));
+        initials.Bind(TextBlock.TextProperty, new Binding("AvatarLetter"));
         avatar.Child = initials;
         grid.Children.Add(avatar);
 
@@ -63,8 +63,8 @@ public partial class SettingsView : UserControl
         // Long names are trimmed with an ellipsis, and the tooltip bound below shows the full
         // name.
         var name = new TextBlock { FontWeight = FontWeight.SemiBold, FontSize = 16, TextTrimming = TextTrimming.CharacterEllipsis };
-        name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
-        name.Bind(ToolTip.TipProperty, new Binding("DisplayName"));
+        name.Bind(TextBlock.TextProperty, new Binding("EmailAddress"));
+        name.Bind(ToolTip.TipProperty, new Binding("EmailAddress"));
         details.Children.Add(name);
 
         var infoRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(0, 4, 0, 0) };
@@ -91,7 +91,7 @@ public partial class SettingsView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        address.Bind(TextBlock.TextProperty, new Binding("Email"));
+        address.Bind(TextBlock.TextProperty, new Binding("EmailAddress"));
         infoRow.Children.Add(address);
 
         var defaultBadge = new Border
@@ -125,7 +125,7 @@ public partial class SettingsView : UserControl
                 Foreground = new ImmutableSolidColorBrush(0xFFB06000)
             }
         };
-        sharedBadge.Bind(Visual.IsVisibleProperty, new Binding("IsShared"));
+        sharedBadge.Bind(Visual.IsVisibleProperty, new Binding("IsSharedMailbox"));
         ToolTip.SetTip(sharedBadge, "A company shared mailbox. Your admin adds and removes it in the Portal.");
         infoRow.Children.Add(sharedBadge);
 
@@ -204,8 +204,8 @@ public partial class SettingsView : UserControl
             FontSize = 12,
             Foreground = new ImmutableSolidColorBrush(0xFF1A73E8)
         };
-        status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
-        status.Bind(Visual.IsVisibleProperty, new Binding("HasStatusText"));
+        status.Bind(TextBlock.TextProperty, new Binding("ExportStatus"));
+        status.Bind(Visual.IsVisibleProperty, new Binding("IsExporting"));
         // The status text sits in the wrap order between the export and phone buttons, so it flows
         // with them when the row wraps.
         actions.Children.Add(status);
@@ -213,7 +213,7 @@ public partial class SettingsView : UserControl
         var setUpOnPhone = ActionButton("Set up on phone");
         // Only the user's own accounts offer phone setup. Shared mailboxes are managed in the
         // Portal, as the Shared badge tooltip says.
-        setUpOnPhone.Bind(Visual.IsVisibleProperty, new Binding("IsOwnAccount"));
+        setUpOnPhone.Bind(Visual.IsVisibleProperty, new Binding("IsPersonalAccount"));
         setUpOnPhone.Bind(Control.TagProperty, new Binding());
         setUpOnPhone.Click += SetUpOnPhone_Click;
         ToolTip.SetTip(setUpOnPhone, "Show a QR code that configures this account in the Android app");
@@ -232,7 +232,7 @@ public partial class SettingsView : UserControl
         var remove = ActionButton("Remove");
         // Remove is hidden for accounts that are not the user's own, matching the Shared badge
         // tooltip.
-        remove.Bind(Visual.IsVisibleProperty, new Binding("IsOwnAccount"));
+        remove.Bind(Visual.IsVisibleProperty, new Binding("IsPersonalAccount"));
         // These locally set brushes take precedence over anything the "outline" class style sets.
         remove.BorderBrush = new ImmutableSolidColorBrush(0xFFD32F2F);
         remove.Foreground = new ImmutableSolidColorBrush(0xFFD32F2F);

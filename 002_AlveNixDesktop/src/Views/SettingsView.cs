@@ -1,5 +1,6 @@
 using System;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using AlveNix.Core.Models;
@@ -18,6 +19,9 @@ namespace AlveNix.Desktop.Views
         public SettingsView()
         {
             InitializeComponent();
+            // Each account in the list is shown as the card BuildAccountCard makes.
+            this.FindControl<ItemsControl>("AccountList")!.ItemTemplate =
+                new FuncDataTemplate<EmailAccount>((_, _) => BuildAccountCard());
             var password = this.FindControl<TextBox>("PasswordBox");
             password.TextChanged += (_, _) =>
             {
@@ -61,7 +65,7 @@ namespace AlveNix.Desktop.Views
                     return;
                 }
 
-                var window = new OutOfOfficeWindow(new OutOfOfficeViewModel(service, account));
+                var window = new OutOfOfficeWindow(new OutOfOfficeViewModel(service, account, service.For(account.EmailAddress)));
                 // Falling back to a plain Show when no owning Window exists keeps the window
                 // usable, but it is then not modal.
                 var owner = TopLevel.GetTopLevel(this) as Window;

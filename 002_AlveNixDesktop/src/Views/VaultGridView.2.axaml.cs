@@ -70,6 +70,8 @@ public partial class VaultGridView : UserControl
         tag.Setters.Add(new Setter(Border.CornerRadiusProperty, new Avalonia.CornerRadius(4)));
         tag.Setters.Add(new Setter(Decorator.PaddingProperty, new Avalonia.Thickness(6, 1)));
         Styles.Add(tag);
+
+        WireInput();
     }
 
     /// <summary>
@@ -110,7 +112,7 @@ public partial class VaultGridView : UserControl
         };
         nameScope.Register("SearchBox", SearchBox);
         Grid.SetColumn(SearchBox, 1);
-        SearchBox.Bind(TextBox.TextProperty, new Binding("SearchText"));
+        SearchBox.Bind(TextBox.TextProperty, new Binding("Query"));
         header.Children.Add(SearchBox);
 
         var searchButton = new Button { Content = "Search" };
@@ -122,7 +124,7 @@ public partial class VaultGridView : UserControl
         var tools = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, Margin = new Thickness(8, 0, 0, 0) };
         Grid.SetColumn(tools, 3);
         var busy = new ProgressBar { IsIndeterminate = true, Width = 50, VerticalAlignment = VerticalAlignment.Center };
-        busy.Bind(IsVisibleProperty, new Binding("IsSearching"));
+        busy.Bind(IsVisibleProperty, new Binding("IsBusy"));
         tools.Children.Add(busy);
         var refresh = new Button
         {
@@ -149,12 +151,12 @@ public partial class VaultGridView : UserControl
             HorizontalContentAlignment = HorizontalAlignment.Left,
         };
         everywhere.Classes.Add("plain");
-        everywhere.Bind(Button.CommandProperty, new Binding("SearchEverywhereCommand"));
+        everywhere.Bind(Button.CommandProperty, new Binding("ClearLocationCommand"));
         var locationNodes = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<FilingLocationNode>((_, _) => BuildLocationNodeItem()),
+            ItemTemplate = new FuncDataTemplate<FilingLocationNode>((_, _) => BuildEntryRow()),
         };
-        locationNodes.Bind(ItemsControl.ItemsSourceProperty, new Binding("LocationNodes"));
+        locationNodes.Bind(ItemsControl.ItemsSourceProperty, new Binding("LocationRows"));
         var locationPanel = new StackPanel { Width = 320, MaxHeight = 420 };
         locationPanel.Children.Add(everywhere);
         locationPanel.Children.Add(new ScrollViewer { MaxHeight = 380, Content = locationNodes });
@@ -177,8 +179,8 @@ public partial class VaultGridView : UserControl
         filters.Children.Add(LocationButton);
 
         var kind = new ComboBox { Width = 160 };
-        kind.Bind(ItemsControl.ItemsSourceProperty, new Binding("KindOptions"));
-        kind.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("SelectedKindIndex"));
+        kind.Bind(ItemsControl.ItemsSourceProperty, new Binding("ChannelOptions"));
+        kind.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("ChannelIndex"));
         filters.Children.Add(kind);
 
         var fromDate = new CalendarDatePicker { Watermark = "From date", Width = 150 };
@@ -196,7 +198,7 @@ public partial class VaultGridView : UserControl
         var clearFilters = new Button { Content = "Clear filters" };
         clearFilters.Classes.Add("plain");
         clearFilters.Bind(Button.CommandProperty, new Binding("ClearFiltersCommand"));
-        clearFilters.Bind(IsVisibleProperty, new Binding("HasActiveFilters"));
+        clearFilters.Bind(IsVisibleProperty, new Binding("HasAnyFilter"));
         filters.Children.Add(clearFilters);
 
         // Column headers
@@ -226,7 +228,7 @@ public partial class VaultGridView : UserControl
             Margin = new Thickness(0, 40, 0, 0),
             TextWrapping = TextWrapping.Wrap,
         };
-        empty.Bind(TextBlock.TextProperty, new Binding("EmptyMessage"));
+        empty.Bind(TextBlock.TextProperty, new Binding("EmptyText"));
         empty.Bind(IsVisibleProperty, new Binding("IsEmpty"));
         BindResource(empty, TextBlock.ForegroundProperty, "TextSecondaryBrush");
         results.Children.Add(empty);
@@ -238,7 +240,7 @@ public partial class VaultGridView : UserControl
             Margin = new Thickness(0, 40, 0, 0),
             TextWrapping = TextWrapping.Wrap,
         };
-        error.Bind(TextBlock.TextProperty, new Binding("ErrorMessage"));
+        error.Bind(TextBlock.TextProperty, new Binding("Error"));
         error.Bind(IsVisibleProperty, new Binding("HasError"));
         results.Children.Add(error);
 
@@ -247,10 +249,10 @@ public partial class VaultGridView : UserControl
             Name = "Records",
             Background = Brushes.Transparent,
             Padding = new Thickness(20, 0, 20, 0),
-            ItemTemplate = new FuncDataTemplate<VaultRecordDto>((_, _) => BuildRecordRow()),
+            ItemTemplate = new FuncDataTemplate<VaultRecordDto>((_, _) => BuildRow()),
         };
         nameScope.Register("Records", Records);
-        Records.Bind(ItemsControl.ItemsSourceProperty, new Binding("Results"));
+        Records.Bind(ItemsControl.ItemsSourceProperty, new Binding("Items"));
         Records.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedRecord"));
         results.Children.Add(Records);
 
@@ -260,7 +262,7 @@ public partial class VaultGridView : UserControl
         BindResource(footer, Border.BorderBrushProperty, "DividerBrush");
         var footerGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         var status = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        status.Bind(TextBlock.TextProperty, new Binding("TotalText"));
         BindResource(status, TextBlock.ForegroundProperty, "TextSecondaryBrush");
         footerGrid.Children.Add(status);
 
@@ -321,7 +323,7 @@ public partial class VaultGridView : UserControl
         inspectorPanel.Children.Add(retention);
 
         var loadingDetail = new ProgressBar { IsIndeterminate = true };
-        loadingDetail.Bind(IsVisibleProperty, new Binding("IsLoadingDetail"));
+        loadingDetail.Bind(IsVisibleProperty, new Binding("IsDetailLoading"));
         inspectorPanel.Children.Add(loadingDetail);
 
         var detail = new StackPanel { Spacing = 8 };
@@ -330,23 +332,23 @@ public partial class VaultGridView : UserControl
         var version = new StackPanel();
         version.Children.Add(CreateCaption("Version"));
         var versionText = new TextBlock();
-        versionText.Bind(TextBlock.TextProperty, new Binding("SelectedDetail.Version"));
+        versionText.Bind(TextBlock.TextProperty, new Binding("Detail.Version"));
         version.Children.Add(versionText);
         detailGrid.Children.Add(version);
         var role = new StackPanel();
         Grid.SetColumn(role, 1);
         role.Children.Add(CreateCaption("My role"));
         var roleText = new TextBlock();
-        roleText.Bind(TextBlock.TextProperty, new Binding("SelectedDetail.MyRole"));
+        roleText.Bind(TextBlock.TextProperty, new Binding("Detail.MyRole"));
         role.Children.Add(roleText);
         detailGrid.Children.Add(role);
         detail.Children.Add(detailGrid);
         detail.Children.Add(CreateCaption("In the Vault"));
         var objects = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<RecordObjectDto>((_, _) => BuildRecordObjectItem()),
+            ItemTemplate = new FuncDataTemplate<RecordObjectDto>((_, _) => BuildDownloadButton()),
         };
-        objects.Bind(ItemsControl.ItemsSourceProperty, new Binding("SelectedDetail.Objects"));
+        objects.Bind(ItemsControl.ItemsSourceProperty, new Binding("Detail.Objects"));
         detail.Children.Add(objects);
         inspectorPanel.Children.Add(detail);
 

@@ -27,7 +27,7 @@ public partial class VaultGridView : UserControl
         ToolTip.SetTip(button, "Download");
         // The button's own DataContext is the row item, so the command is taken from the enclosing
         // ItemsControl's DataContext.
-        button.Bind(Button.CommandProperty, new Binding("DataContext.DownloadCommand")
+        button.Bind(Button.CommandProperty, new Binding("DataContext.DownloadObjectCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) },
         });

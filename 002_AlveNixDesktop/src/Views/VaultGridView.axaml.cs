@@ -5,7 +5,6 @@ namespace AlveNix.Desktop.Views
     using Avalonia.Input;
     using Avalonia.Interactivity;
     using Avalonia.LogicalTree;
-    using Avalonia.Markup.Xaml;
     using System.Linq;
 
     public partial class VaultGridView : UserControl
@@ -16,15 +15,32 @@ namespace AlveNix.Desktop.Views
         /// </summary>
         private VaultGridViewModel? Vm => DataContext as VaultGridViewModel;
 
-        public VaultGridView()
+        /// <summary>
+        /// Wires the search box and the column headers. Runs from the constructor once
+        /// InitializeComponent has built the view in code.
+        /// </summary>
+        private void WireInput()
         {
-            AvaloniaXamlLoader.Load(this);
-
             // Wire search box Enter key
             this.FindControl<TextBox>("SearchBox")!.KeyDown += (_, e) =>
             {
                 if (e.Key == Key.Enter && Vm?.SearchCommand.CanExecute(null) == true)
                     Vm.SearchCommand.Execute(null);
+            };
+
+            // The location picker's rows are built when the view model hears that the picker
+            // opened; picking a place closes it again through the same property.
+            var picker = (Flyout)LocationButton.Flyout!;
+            picker.Opened += (_, _) => { if (Vm is { } vm) vm.IsLocationPickerOpen = true; };
+            picker.Closed += (_, _) => { if (Vm is { IsLocationPickerOpen: true } vm) vm.IsLocationPickerOpen = false; };
+            DataContextChanged += (_, _) =>
+            {
+                if (Vm is { } vm)
+                    vm.PropertyChanged += (_, e) =>
+                    {
+                        if (e.PropertyName == nameof(VaultGridViewModel.IsLocationPickerOpen) && !vm.IsLocationPickerOpen)
+                            Avalonia.Threading.Dispatcher.UIThread.Post(picker.Hide);
+                    };
             };
 
             // Wire sortable header buttons

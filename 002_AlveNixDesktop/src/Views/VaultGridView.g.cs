@@ -13,7 +13,7 @@ namespace AlveNix.Desktop.Views
             {
                 Orientation = Orientation.Horizontal
             };
-            row.Bind(Layoutable.MarginProperty, new Binding("IndentationMargin")
+            row.Bind(Layoutable.MarginProperty, new Binding("Depth")
             {
                 Converter = Conv.IndentMargin
             });
@@ -23,8 +23,8 @@ namespace AlveNix.Desktop.Views
             iconButton.Classes.Add("plain");
             iconButton.Width = 24D;
             iconButton.Padding = new Thickness(0D, 0D, 0D, 0D);
-            iconButton.Bind(ContentControl.ContentProperty, new Binding("IconContent"));
-            iconButton.Bind(Button.CommandProperty, ListCommandBinding("IconCommand"));
+            iconButton.Bind(ContentControl.ContentProperty, new Binding("ExpanderGlyph"));
+            iconButton.Bind(Button.CommandProperty, ListCommandBinding("ToggleLocationNodeCommand"));
             iconButton.Bind(Button.CommandParameterProperty, new Binding());
 
             var nameButton = new Button();
@@ -33,7 +33,7 @@ namespace AlveNix.Desktop.Views
             nameButton.HorizontalContentAlignment = HorizontalAlignment.Left;
             nameButton.Padding = new Thickness(6D, 4D, 6D, 4D);
             nameButton.Bind(ContentControl.ContentProperty, new Binding("Name"));
-            nameButton.Bind(Button.CommandProperty, ListCommandBinding("Command"));
+            nameButton.Bind(Button.CommandProperty, ListCommandBinding("SelectLocationCommand"));
             nameButton.Bind(Button.CommandParameterProperty, new Binding());
 
             return row;

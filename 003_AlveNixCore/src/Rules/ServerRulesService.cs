@@ -53,6 +53,13 @@ public class ServerRulesService
         _baseUrl = baseUrl;
     }
 
+    public ServerRulesService(ILoggerService logger, IAccessTokenProvider? tokenProvider = null)
+        : this(logger,
+               tokenProvider is null ? new HttpClient() : new HttpClient(new BearerTokenHandler(tokenProvider)),
+               () => ApiEndpoints.PortalApiUrl)
+    {
+    }
+
     /// <summary>Standalone for tests.</summary>
     public static ServerRulesService ForTests(ILoggerService logger, HttpMessageHandler handler, string baseUrl)
     {

@@ -358,11 +358,19 @@ public class ImapEmailService : IImapEmailService, IAsyncDisposable
     public Task ExecuteSyncAsync(Func<ImapClient, Task> operation) =>
         RunAsync(_sync, operation, CancellationToken.None);
 
-    private static async Task<IMailFolder> OpenAsync(ImapClient client, string folderPath, FolderAccess access, CancellationToken ct)
+    /// <summary>
+    /// Selects the folder unless it is already open with enough access. With
+    /// <paramref name="refresh"/> an already open folder is brought up to date first (NOOP), so
+    /// messages another session added or expunged meanwhile are counted.
+    /// </summary>
+    private static async Task<IMailFolder> OpenAsync(ImapClient client, string folderPath, FolderAccess access,
+        CancellationToken ct, bool refresh = false)
     {
         var folder = await GetFolderAsync(client, folderPath, ct);
         if (!folder.IsOpen || (access == FolderAccess.ReadWrite && folder.Access != FolderAccess.ReadWrite))
             await folder.OpenAsync(access, ct);
+        else if (refresh)
+            await client.NoOpAsync(ct);
         return folder;
     }
 
@@ -430,13 +438,26 @@ public class ImapEmailService : IImapEmailService, IAsyncDisposable
 
     public char GetPathDelimiter() => _delimiter;
 
-    public Task CreateFolderAsync(string fullPath)
-    {
-        var cut = fullPath.LastIndexOf(_delimiter);
-        return cut > 0
-            ? CreateFolderAsync(fullPath[(cut + 1)..], fullPath[..cut])
-            : CreateFolderAsync(fullPath, string.Empty);
-    }
+    /// <summary>Creates the folder and any missing folders above it.</summary>
+    public Task CreateFolderAsync(string fullPath) =>
+        RunAsync(_interactive, async client =>
+        {
+            var segments = fullPath.Split(_delimiter, StringSplitOptions.RemoveEmptyEntries);
+            var parent = PersonalRoot(client);
+            for (var i = 0; i < segments.Length - 1; i++)
+            {
+                var path = string.Join(_delimiter, segments.Take(i + 1));
+                try
+                {
+                    parent = await GetFolderAsync(client, path, CancellationToken.None);
+                }
+                catch (FolderNotFoundException)
+                {
+                    parent = await parent.CreateAsync(segments[i], true);
+                }
+            }
+            await parent.CreateAsync(segments[^1], true);
+        }, CancellationToken.None);
 
     public Task CreateFolderAsync(string folderName, string parentPath) =>
         RunAsync(_interactive, async client =>
@@ -532,7 +553,7 @@ public class ImapEmailService : IImapEmailService, IAsyncDisposable
     public Task<List<EmailMessage>> GetEmails(string folderName, int count) =>
         RunAsync(_sync, async client =>
         {
-            var folder = await OpenAsync(client, folderName, FolderAccess.ReadOnly, CancellationToken.None);
+            var folder = await OpenAsync(client, folderName, FolderAccess.ReadOnly, CancellationToken.None, refresh: true);
             if (folder.Count == 0 || count <= 0) return new List<EmailMessage>();
             var uids = await folder.SearchAsync(SearchQuery.All);
             var newest = uids.OrderByDescending(u => u.Id).Take(count).ToList();
@@ -542,7 +563,7 @@ public class ImapEmailService : IImapEmailService, IAsyncDisposable
     public Task<HashSet<uint>> GetAllEmailUidsAsync(string folderName) =>
         RunAsync(_sync, async client =>
         {
-            var folder = await OpenAsync(client, folderName, FolderAccess.ReadOnly, CancellationToken.None);
+            var folder = await OpenAsync(client, folderName, FolderAccess.ReadOnly, CancellationToken.None, refresh: true);
             if (folder.Count == 0) return new HashSet<uint>();
             var uids = await folder.SearchAsync(SearchQuery.All);
             return uids.Select(u => u.Id).ToHashSet();
@@ -562,7 +583,7 @@ public class ImapEmailService : IImapEmailService, IAsyncDisposable
     public Task<List<EmailMessage>> GetRecentEmailsAsync(string folderName, int days) =>
         RunAsync(_sync, async client =>
         {
-            var folder = await OpenAsync(client, folderName, FolderAccess.ReadOnly, CancellationToken.None);
+            var folder = await OpenAsync(client, folderName, FolderAccess.ReadOnly, CancellationToken.None, refresh: true);
             var uids = await folder.SearchAsync(SearchQuery.DeliveredAfter(DateTime.Today.AddDays(-Math.Max(days, 0))));
             return await FetchSummariesAsync(folder, folderName, uids, CancellationToken.None);
         }, CancellationToken.None);
@@ -900,7 +921,7 @@ public class ImapEmailService : IImapEmailService, IAsyncDisposable
         {
             return await RunAsync(_sync, async client =>
             {
-                var folder = await OpenAsync(client, folderPath, FolderAccess.ReadOnly, CancellationToken.None);
+                var folder = await OpenAsync(client, folderPath, FolderAccess.ReadOnly, CancellationToken.None, refresh: true);
                 for (var start = 0; start < wanted.Count; start += FetchBatch * 5)
                 {
                     var batch = wanted.Skip(start).Take(FetchBatch * 5).ToList();

@@ -49,6 +49,17 @@ namespace AlveNix.Core.Services
             _baseUrl = baseUrl;
         }
 
+        public SharedMailboxService(
+            IdentitySession identity,
+            AccountManagerService accounts,
+            ILoggerService logger,
+            AlveNix.Core.Auth.IAccessTokenProvider? tokenProvider = null)
+            : this(identity, accounts, logger,
+                   tokenProvider is null ? new HttpClient() : new HttpClient(new AlveNix.Core.Auth.BearerTokenHandler(tokenProvider)),
+                   () => AlveNix.Core.AppData.ApiEndpoints.PortalApiUrl)
+        {
+        }
+
         /// <summary>For tests: supply the message handler and the base URL.</summary>
         public static SharedMailboxService ForTests(
             IdentitySession identity,

@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using AlveNix.Core.AppData;
+using AlveNix.Core.Auth;
 using AlveNix.Core.Interfaces;
 using AlveNix.Core.Services;
 
@@ -50,6 +51,14 @@ public class ReplyTemplatesService
         _cachePath = cachePath;
         // Start from what we last knew so the UI is not empty until the first request returns.
         Templates = LoadCache();
+    }
+
+    public ReplyTemplatesService(ILoggerService logger, IAccessTokenProvider? tokenProvider = null)
+        : this(logger,
+               tokenProvider is null ? new HttpClient() : new HttpClient(new BearerTokenHandler(tokenProvider)),
+               () => ApiEndpoints.PortalApiUrl,
+               DefaultCachePath())
+    {
     }
 
     public static ReplyTemplatesService ForTests(
@@ -222,7 +231,7 @@ public class ReplyTemplatesService
         // application data folder itself.
         var appData = OperatingSystem.IsWindows()
             ? Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)
-            : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
 
         if (string.IsNullOrEmpty(appData))
         {

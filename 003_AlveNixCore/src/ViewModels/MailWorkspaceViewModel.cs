@@ -22,6 +22,21 @@ public class MailWorkspaceViewModel : ViewModelBase
     /// <summary>Layout state of the folder column in the main three-pane UI.</summary>
     public FolderPaneLayout FolderPane { get; } = new();
 
+    private string _systemMessage = string.Empty;
+    /// <summary>A short prompt the workspace shows, such as the account switcher's heading.</summary>
+    public string SystemMessage
+    {
+        get => _systemMessage;
+        set
+        {
+            if (_systemMessage != value)
+            {
+                _systemMessage = value;
+                OnPropertyChanged();
+            }
+        }
+    }
+
     private bool _isReadingPaneMaximized;
     public bool IsReadingPaneMaximized
     {

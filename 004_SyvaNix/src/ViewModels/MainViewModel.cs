@@ -142,7 +142,7 @@ namespace SyvaNix.ViewModels
             {
                 if (!_identitySession.IsSignedIn) return null;
                 if (!_identitySession.IsRegistered) return "Not registered in Telnotor Portal";
-                if (_identitySession.AccessLevel == PortalAccessLevel.None) return "Registered · Subscription ended";
+                if (_identitySession.AccessLevel == PortalAccessLevel.Blocked) return "Registered · Subscription ended";
                 if (_identitySession.IsReadOnly) return "Registered · Read-only (subscription expired)";
                 if (!_identitySession.IsPortalSeatActive) return "Registered · Seat inactive";
                 return "Registered · Active";
@@ -968,7 +968,7 @@ namespace SyvaNix.ViewModels
                     }
 
                     await EmailListVM.LoadEmailsForFolder(selectedFolder.Path, accountIdToUse);
-                    _jobManager.EnqueueFolderSync(accountIdToUse, selectedFolder.Path, priority: true);
+                    _jobManager.EnqueueFolderSync(accountIdToUse, selectedFolder.Path, isHighPriority: true);
                 }
             }
             catch (Exception ex)
@@ -1321,7 +1321,7 @@ namespace SyvaNix.ViewModels
             }
 
             return new ComposeViewModel(
-                _dataStore, sendService, _aiService, sigService, _dialogService, _smtpService, sendingAccount, _jobManager, _fileService, _dispatcherService, SettingsVM, _mlEngineApi, _directoryApi, _undoSendService)
+                _dataStore, sendService, _aiService, sigService, _dialogService, _smtpService, sendingAccount, _jobManager, _fileService, _dispatcherService, SettingsVM, _mlEngineApi, _directoryApi, _undoSendService, identitySession: _identitySession)
             {
                 To = to,
                 Subject = subject,

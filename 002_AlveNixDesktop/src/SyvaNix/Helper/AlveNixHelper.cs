@@ -1,7 +1,6 @@
 using System.Text.Json;
 using AlveNix.Desktop;
 using AlveNix.Desktop.Services;
-using AlveNix.Desktop.Services.Mail;
 using Serilog;
 
 

@@ -1,6 +1,5 @@
 using Avalonia.Controls.ApplicationLifetimes;
 using CommunityToolkit.Mvvm.Input;
-using Material.Colors;
 using AlveNix.Core.Interfaces;
 using AlveNix.Core.Models;
 using AlveNix.Core.OutOfOffice;
@@ -32,6 +31,7 @@ using AlveNix.Desktop.Services;
 using AlveNix.Desktop.Views;
 using Timer = System.Timers.Timer;
 using TaskExtensions = AlveNix.Core.TaskExtensions;
+using RelayCommand = CommunityToolkit.Mvvm.Input.RelayCommand;
 
 namespace SyvaNix.ViewModels
 {
@@ -335,13 +335,13 @@ namespace SyvaNix.ViewModels
 
         /// <summary>
         /// The clauses are tested in order and the first match wins. For example, a registered user
-        /// whose access level is Expired sees "Subscription ended" even when SignInLost or
+        /// whose access level is Blocked sees "Subscription ended" even when SignInLost or
         /// IsReadOnly is also true.
         /// </summary>
         public string? PortalSubscriptionStatusText =>
             !_identitySession.IsSignedIn              ? null :
             !_identitySession.IsRegistered            ? "Not registered in Telnotor Portal" :
-            _identitySession.AccessLevel == PortalAccessLevel.Expired
+            _identitySession.AccessLevel == PortalAccessLevel.Blocked
                                                       ? "Registered · Subscription ended" :
             _identitySession.SignInLost               ? "Signed out · Read-only" :
             _identitySession.IsReadOnly               ? "Registered · Read-only (subscription expired)" :
