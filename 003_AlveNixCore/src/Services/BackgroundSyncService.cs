@@ -287,9 +287,14 @@ public class BackgroundSyncService : IAsyncDisposable
             }
 
             foreach (var account in _accounts.Accounts.ToList())
-                _jobs.EnqueueFolderSync(account.Id, Inbox, true);
+                if (AllowsBackgroundTraffic(account.Id))
+                    _jobs.EnqueueFolderSync(account.Id, Inbox, true);
         }
     }
+
+    /// <summary>False while the OS has turned background network activity off for the account.</summary>
+    private bool AllowsBackgroundTraffic(string accountId) =>
+        _accounts.GetServiceForAccount(accountId) is not ImapEmailService { KeepAliveEnabled: false };
 
     private async Task RefreshFolderListAsync(string accountId)
     {
@@ -326,7 +331,7 @@ public class BackgroundSyncService : IAsyncDisposable
             {
                 await imap.WaitForNewEmailsAsync(Inbox);
                 delay = TimeSpan.Zero;
-                if (!ct.IsCancellationRequested)
+                if (!ct.IsCancellationRequested && AllowsBackgroundTraffic(accountId))
                     _jobs.EnqueueFolderSync(accountId, Inbox, true);
                 continue;
             }
