@@ -6,12 +6,17 @@
 #   IMAP        127.0.0.1:${IMAP_PORT:-1143}   (no TLS)
 #   SMTP        127.0.0.1:${SMTP_PORT:-1587}   (no TLS, AUTH PLAIN/LOGIN)
 #   user        ${MAIL_USER:-tester@alvenix.test} / ${MAIL_PASSWORD:-tester-pass}
+#   XOAUTH2     IMAP also takes XOAUTH2/OAUTHBEARER with an access token of the Microsoft sign-in
+#               stand-in (stubs/SignInServer, ${SIGNIN_URL:-http://127.0.0.1:5090}), checked at its
+#               /microsoft/introspect when a client signs in; the address is the token's email.
+#               SMTP offers them too, but dovecot's submission-login refuses an AUTH line over 1 KiB.
 #
 # Usage: stubs/mailserver/start.sh [stop]    (state in ${MAIL_STATE:-/tmp/alvenix-mail})
 set -euo pipefail
 STATE=${MAIL_STATE:-/tmp/alvenix-mail}
 IMAP_PORT=${IMAP_PORT:-1143}; SMTP_PORT=${SMTP_PORT:-1587}; RELAY_PORT=${RELAY_PORT:-2525}
 USER_ADDR=${MAIL_USER:-tester@alvenix.test}; PASS=${MAIL_PASSWORD:-tester-pass}
+SIGNIN_URL=${SIGNIN_URL:-http://127.0.0.1:5090}
 DOMAIN=${USER_ADDR#*@}
 
 stop() {
@@ -30,6 +35,14 @@ rm -rf "$STATE"; mkdir -p "$STATE/mail" "$STATE/run"
 chown -R mail:mail "$STATE/mail"; chmod 755 "$STATE"
 
 echo "$USER_ADDR:{PLAIN}$PASS::::::" > "$STATE/passwd"
+# Tokens are looked up only when a client signs in with one, so the server starts without the stand-in.
+cat > "$STATE/oauth2.conf.ext" <<CONF
+introspection_mode = post
+introspection_url = $SIGNIN_URL/microsoft/introspect
+username_attribute = email
+active_attribute = active
+active_value = true
+CONF
 
 cat > "$STATE/dovecot.conf" <<CONF
 protocols = imap lmtp submission
@@ -38,13 +51,18 @@ state_dir = $STATE/run
 listen = 127.0.0.1
 ssl = no
 disable_plaintext_auth = no
-auth_mechanisms = plain login
+auth_mechanisms = plain login xoauth2 oauthbearer
 log_path = $STATE/dovecot.log
 first_valid_uid = 1
 mail_location = maildir:$STATE/mail/%u
 passdb {
   driver = passwd-file
   args = $STATE/passwd
+}
+passdb {
+  driver = oauth2
+  mechanisms = xoauth2 oauthbearer
+  args = $STATE/oauth2.conf.ext
 }
 userdb {
   driver = static

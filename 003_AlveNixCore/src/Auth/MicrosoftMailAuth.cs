@@ -58,6 +58,8 @@ public sealed class MicrosoftMailAuth : IMailOAuthTokenSource
     /// </summary>
     private readonly string? _redirectUri;
     private readonly string? _clientId;
+    /// <summary>The sign-in authority: <see cref="Authority"/> unless the host names another.</summary>
+    private readonly string _authority;
     private readonly ILoggerService _logger;
     /// <summary>
     /// Built lazily on first use, so constructing this class never touches the network or the
@@ -66,7 +68,7 @@ public sealed class MicrosoftMailAuth : IMailOAuthTokenSource
     private OidcClient? _oidc;
 
     public MicrosoftMailAuth(ILoggerService logger, IBrowser? browser = null, string? redirectUri = null,
-        string? clientId = null)
+        string? clientId = null, string? authority = null)
     {
         _logger = logger;
         _browser = browser;
@@ -74,6 +76,7 @@ public sealed class MicrosoftMailAuth : IMailOAuthTokenSource
         // A blank client ID is stored as null so that IsConfigured fails instead of sending an
         // empty ID to Microsoft.
         _clientId = string.IsNullOrWhiteSpace(clientId) ? null : clientId.Trim();
+        _authority = string.IsNullOrWhiteSpace(authority) ? Authority : authority.Trim();
     }
 
     /// <summary>
@@ -108,15 +111,16 @@ public sealed class MicrosoftMailAuth : IMailOAuthTokenSource
     /// Not thread-guarded: two first callers at once may each build a client, and the last one
     /// assigned is kept.
     /// </summary>
-    private OidcClient Client => _oidc ??= new OidcClient(BuildOptions(_clientId, _redirectUri, _browser));
+    private OidcClient Client => _oidc ??= new OidcClient(BuildOptions(_clientId, _redirectUri, _browser, _authority));
 
     /// <summary>
     /// Exposed as a pure function so the option set (scopes, loopback redirect, PKCE) is
     /// unit‑testable without trying to open a browser.
     /// </summary>
-    public static OidcClientOptions BuildOptions(string? clientId, string? redirectUri, IBrowser? browser) => new()
+    public static OidcClientOptions BuildOptions(string? clientId, string? redirectUri, IBrowser? browser,
+        string? authority = null) => new()
     {
-        Authority = Authority,
+        Authority = string.IsNullOrWhiteSpace(authority) ? Authority : authority,
         ClientId = clientId!,
         Scope = Scopes,
         RedirectUri = redirectUri,

@@ -346,7 +346,7 @@ public class SettingsViewModel : ViewModelBase
         {
             _logger.LogWarning($"Adding an account failed ({ex.GetType().Name})");
             IsAdvanced = true;
-            _dialogService.ShowError("Couldn't connect", UserFacingError.Explain(ex, "The mailbox did not accept the sign-in"));
+            _dialogService.ShowError("Couldn't connect", UserFacingError.Explain(ex, "The mailbox did not accept the sign-in."));
         }
         finally
         {

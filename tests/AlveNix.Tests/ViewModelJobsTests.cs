@@ -1,0 +1,529 @@
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using AlveNix.Core.Factories;
+using AlveNix.Core.Interfaces;
+using AlveNix.Core.LargeFiles;
+using AlveNix.Core.Models;
+using AlveNix.Core.Records;
+using AlveNix.Core.Services;
+using AlveNix.Core.ViewModels;
+using CommunityToolkit.Mvvm.Input;
+using MailKit;
+using MailKit.Net.Imap;
+using MailKit.Search;
+using MailKit.Security;
+using MimeKit;
+using Xunit;
+
+namespace AlveNix.Tests;
+
+/// <summary>
+/// Core's view models driven through a job the way the desktop app wires them (DesktopServices and
+/// SyvaNix.ViewModels.MainViewModel), against the mail stand-in (dovecot) and the company stand-in.
+/// The mailbox is reached as a mail provider offers it: the app insists on STARTTLS, so the tests
+/// put a TLS front with a certificate this test run trusts before dovecot.
+/// </summary>
+public class ViewModelJobsTests
+{
+    private const string Me = "tester@alvenix.test", MyPassword = "tester-pass";
+
+    // ---- add an account -------------------------------------------------------------------------
+
+    [Fact]
+    public async Task AddAccount_FromSettings_SignsInAndSavesTheAccount()
+    {
+        await using var desk = await Desk.StartAsync(addAccount: false);
+
+        await desk.AddAccountAsync(MyPassword);
+
+        Assert.Empty(desk.Ui.Errors);
+        var account = Assert.Single(desk.Accounts.Accounts);
+        Assert.Equal(Me, account.EmailAddress);
+        Assert.True(account.IsDefault);
+        Assert.Equal(1, desk.SavedEvents);
+        Assert.Equal(0, desk.Settings.SelectedTabIndex);
+        Assert.Equal(string.Empty, desk.Settings.Password);
+        // Kept on disk, with the password encrypted.
+        var reloaded = desk.NewAccountManager();
+        await reloaded.LoadAccountsAsync();
+        Assert.Equal(Me, Assert.Single(reloaded.Accounts).EmailAddress);
+        Assert.DoesNotContain(MyPassword, File.ReadAllText(Path.Combine(desk.AccountsFolder, "accounts", "accounts.json")));
+    }
+
+    [Fact]
+    public async Task AddAccount_WrongPasswordOrNoEncryption_ShowsTheErrorAndSavesNothing()
+    {
+        await using var desk = await Desk.StartAsync(addAccount: false);
+
+        await desk.AddAccountAsync("not-the-password");
+        Assert.Equal(("Couldn't connect", "The mailbox did not accept the sign-in. The mail server didn't accept your email address or password. Check them in Settings."),
+            Assert.Single(desk.Ui.Errors));
+
+        // Straight to dovecot, which offers no encryption: the password is never sent.
+        desk.Ui.Errors.Clear();
+        await desk.AddAccountAsync(MyPassword, imapPort: 1143);
+        var (title, text) = Assert.Single(desk.Ui.Errors);
+        Assert.Equal("Couldn't connect", title);
+        Assert.Contains("didn't offer an encrypted connection, so Telnotor didn't send your password", text);
+
+        Assert.Empty(desk.Accounts.Accounts);
+        Assert.Equal(0, desk.SavedEvents);
+        Assert.True(desk.Settings.IsAdvanced);
+        Assert.False(desk.NewAccountManager().HasSavedAccounts());
+    }
+
+    // ---- select a folder and list its mail ------------------------------------------------------
+
+    [Fact]
+    public async Task SelectInbox_ListsTheSyncedMail_AndOpensTheChosenMessage()
+    {
+        var subject = await Mailbox.DeliverAsync("Planning notes", "The site visit moves to Tuesday.");
+        await using var desk = await Desk.StartAsync();
+
+        var inbox = await desk.SelectInboxAsync();
+
+        Assert.Equal("Inbox", desk.List.Title);
+        var onServer = await Mailbox.CountAsync("INBOX");
+        Assert.Equal(onServer, desk.List.TotalCount);
+        Assert.Equal(Math.Min(onServer, EmailListViewModel.PageSize), desk.List.Emails.Count);
+        Assert.Equal(desk.List.Emails.OrderByDescending(e => e.ReceivedDate).Select(e => e.Id), desk.List.Emails.Select(e => e.Id));
+        Assert.True(inbox.UnreadCount > 0);
+
+        var opened = await desk.OpenAsync(subject);
+        Assert.Equal(desk.Account!.Id, opened.AccountId);
+        Assert.Same(opened, desk.Pane.DisplayedEmail);
+        Assert.Contains("The site visit moves to Tuesday.", opened.Body);
+    }
+
+    // ---- compose a reply and queue it -----------------------------------------------------------
+
+    [Fact]
+    public async Task Reply_WhileUnpaid_StopsAtTheAccessCheck_OncePaid_IsQueuedAndArrives()
+    {
+        var subject = await Mailbox.DeliverAsync("Roof repair", "Can you confirm Monday for the roofers?");
+        await using var desk = await Desk.StartAsync();
+        await desk.SelectInboxAsync();
+        var original = await desk.OpenAsync(subject);
+
+        // As MainViewModel.ReplyToEmail opens it.
+        var composer = desk.Launch.CreateComposer(original, ReplyRecipients.ForReply(original).To,
+            "Re: " + original.Subject, desk.Launch.BuildQuotedBodyAsHtml(original, "reply"));
+        Assert.Equal("Test User <" + Me + ">", composer.To);
+        composer.Body = "<p>Monday is confirmed.</p>" + composer.Body;
+        var closed = false;
+        composer.RequestClose += _ => closed = true;
+
+        await desk.SendAsync(composer);
+        Assert.Equal(("Sending is paused", "Your AlveNix access is read-only right now, so mail can't be sent. Your message is still here — save it as a draft."),
+            Assert.Single(desk.Ui.Errors));
+        Assert.False(closed);
+        Assert.False(desk.Undo.HasPending);
+        Assert.Empty(await desk.Store.GetUnsentEmailsAsync());
+
+        desk.Ui.Errors.Clear();
+        await desk.PayAsync();
+        await desk.SendAsync(composer);
+
+        Assert.Empty(desk.Ui.Errors);
+        Assert.True(closed);
+        Assert.Equal("Re: " + subject, desk.Undo.Current?.Subject);
+        var arrived = await Mailbox.WaitForAsync("INBOX", "Re: " + subject);
+        Assert.Equal(original.MessageId?.Trim('<', '>'), arrived.InReplyTo);
+        Assert.Contains("Monday is confirmed.", arrived.HtmlBody ?? "");
+        await Mailbox.WaitForAsync("Sent", "Re: " + subject);
+        Assert.False(desk.Undo.HasPending);
+    }
+
+    [Fact]
+    public async Task Compose_NoRecipientBadAddressOrAttachmentOver25MB_IsRefusedWithTheCodesMessage()
+    {
+        await using var desk = await Desk.StartAsync();
+        await desk.PayAsync();
+        // As MainViewModel.OpenNewComposer opens an empty one.
+        var composer = desk.Launch.CreateComposer(null!, "", "", null!, desk.Account!);
+        composer.Subject = "Site photos";
+
+        await desk.SendAsync(composer);
+        composer.To = "asha.rao@alvenix.test; not-an-address";
+        await desk.SendAsync(composer);
+        composer.To = "asha.rao@alvenix.test";
+        var big = Path.Combine(TestSetup.Home, "site-photos.zip");
+        using (var f = File.Create(big)) f.SetLength(ComposeViewModel.MaxAttachmentBytes + 1);
+        composer.Attachments.Add(big);
+        await desk.SendAsync(composer);
+
+        const string tooBig = "site-photos.zip is over 25 MB. Most mail servers refuse a message that big — share it as a link instead.";
+        Assert.Equal(new[]
+        {
+            ("No recipient", "Add at least one recipient in To, Cc or Bcc before sending."),
+            ("Check the addresses", "'not-an-address' doesn't look like an email address."),
+            ("File too large", tooBig),
+        }, desk.Ui.Errors);
+        Assert.False(desk.Undo.HasPending);
+        Assert.Empty(await desk.Store.GetUnsentEmailsAsync());
+
+        // Picked with Attach, the file is turned away before it is attached.
+        composer.Attachments.Clear();
+        desk.Ui.Errors.Clear();
+        desk.Ui.PickedFiles = new List<string> { big };
+        await ((IAsyncRelayCommand)composer.AttachFilesCommand).ExecuteAsync(null);
+        Assert.Equal(("File too large", tooBig), Assert.Single(desk.Ui.Errors));
+        Assert.Empty(composer.Attachments);
+    }
+
+    // ---- create an event ------------------------------------------------------------------------
+
+    [Fact]
+    public async Task NewEvent_WhileUnpaid_IsRefused_OncePaid_IsCreatedOnTheCalendar()
+    {
+        await using var desk = await Desk.StartAsync(addAccount: false);
+        var day = DateTime.Today.AddDays(3);
+        var title = "Site visit " + Guid.NewGuid().ToString("N")[..6];
+        var saved = new List<CalendarEvent>();
+
+        // As CalendarVM.OpenEventEditorAction builds the editor for a day.
+        EventComposeViewModel NewEditor()
+        {
+            var vm = new EventComposeViewModel(day, desk.Ui, desk.Calendar, StandIn.Log, desk.Directory, desk.Smtp, desk.Account, desk.MeetingLinks);
+            vm.OnSave = saved.Add;
+            vm.Subject = title;
+            vm.Location = "Baker Street";
+            return vm;
+        }
+
+        await ((IAsyncRelayCommand)NewEditor().SaveCommand).ExecuteAsync(null);
+        Assert.Equal(("Calendar", "Calendar changes need full TelnoTor access. Your plan is read-only right now."), Assert.Single(desk.Ui.Errors));
+        Assert.Empty(saved);
+
+        desk.Ui.Errors.Clear();
+        await desk.PayAsync();
+        await ((IAsyncRelayCommand)NewEditor().SaveCommand).ExecuteAsync(null);
+
+        Assert.Empty(desk.Ui.Errors);
+        var created = Assert.Single(saved);
+        Assert.Equal(title, created.Subject);
+        Assert.Equal(day.AddHours(9), created.StartTime);
+        Assert.Equal(day.AddHours(10), created.EndTime);
+        var onServer = await desk.Calendar.GetEventsAsync(Me, day.ToUniversalTime(), day.AddDays(1).ToUniversalTime());
+        var stored = Assert.Single(onServer, e => e.Title == title);
+        Assert.Equal(created.ServerId, stored.Id);
+        Assert.Equal("Baker Street", stored.Location);
+    }
+
+    // ---- the app, as DesktopServices and MainViewModel put it together --------------------------
+
+    private sealed class Desk : IAsyncDisposable
+    {
+        private static readonly TlsFront ImapFront = new(1143, smtp: false);
+        private static readonly TlsFront SmtpFront = new(1587, smtp: true);
+
+        public readonly TestUi Ui = new();
+        public readonly string AccountsFolder = Path.Combine(TestSetup.Home, "desk-" + Guid.NewGuid().ToString("N"));
+        public IdentitySession Identity = null!;
+        public AccessRecheckService Recheck = null!;
+        public IDataStore Store = null!;
+        public AccountManagerService Accounts = null!;
+        public SettingsViewModel Settings = null!;
+        public FolderListViewModel Folders = null!;
+        public ReadingPaneViewModel Pane = null!;
+        public EmailListViewModel List = null!;
+        public EmailSyncService Sync = null!;
+        public SmtpService Smtp = null!;
+        public UndoSendService Undo = null!;
+        public EmailOutboxService Outbox = null!;
+        public ComposeLaunchService Launch = null!;
+        public CalendarApiService Calendar = null!;
+        public DirectoryApiService Directory = null!;
+        public ChatMeetingLinkService MeetingLinks = null!;
+        public int SavedEvents;
+        private Task _folderLoad = Task.CompletedTask;
+
+        public EmailAccount? Account => Accounts.Accounts.FirstOrDefault();
+
+        /// <summary>A signed-in user whose access came from the stand-in (unpaid), with the mail account added from Settings.</summary>
+        public static async Task<Desk> StartAsync(bool addAccount = true)
+        {
+            await StandIn.ResetAsync();
+            var d = new Desk();
+            var log = StandIn.Log;
+            var tokens = StandIn.Tokens;
+            d.Identity = StandIn.SignedIn();
+            var portal = new PortalApiService(log, tokens);
+            d.Recheck = new AccessRecheckService(portal, d.Identity, log, new AccessStateStore());
+            await d.Recheck.RecheckNowAsync();
+
+            d.Store = new LiteDbDataStore(log, null, Path.Combine(d.AccountsFolder, "mail-cache.db"));
+            await d.Store.InitializeAsync();
+            d.Accounts = d.NewAccountManager();
+            d.Smtp = new SmtpService();
+            var jobs = new BackgroundJobManager(log);
+            d.Sync = new EmailSyncService(d.Accounts, d.Store, log);
+            var ai = new AiAssistantService(d.Accounts, d.Identity, log, tokens);
+            var ml = new MlEngineApiService(d.Accounts, d.Identity, log, tokens);
+            d.Directory = new DirectoryApiService(d.Accounts, log, tokens);
+            d.MeetingLinks = new ChatMeetingLinkService(d.Identity, log, tokens);
+            d.Calendar = new CalendarApiService(d.Identity, log, tokens);
+            d.Undo = new UndoSendService(d.Store, log);
+            d.Outbox = new EmailOutboxService(d.Store, d.Accounts, d.Smtp, log, d.Undo);
+            var recordsApi = new RecordsApiClient(d.Identity, log, tokens);
+            var records = new RecordsSession(recordsApi, d.Identity, log);
+            var filing = new FilingService(d.Store, recordsApi, records, d.Accounts, log,
+                new RecommendationEngine(records, recordsApi, ai, log), d.Sync);
+
+            d.Settings = new SettingsViewModel(d.Accounts, new ImapClientFactory(), d.Ui, d.Ui, log, d.Identity, portal, StandIn.Ui);
+            d.Folders = new FolderListViewModel(d.Accounts, d.Store, d.Ui, log);
+            d.Pane = new ReadingPaneViewModel(ai, d.Store, d.Ui, d.Ui, ml, d.Accounts, null, log);
+            d.List = new EmailListViewModel(d.Store, d.Accounts, d.Ui, d.Ui, log, jobs, d.Pane, null, ml);
+            d.Launch = new ComposeLaunchService(d.Store, d.Accounts, ai, d.Ui, d.Smtp, jobs, d.Ui, d.Ui, d.Settings, ml,
+                d.Directory, d.Undo, records, filing, new SignatureService(), new LargeFileService(log, tokens), d.Identity);
+
+            // MainViewModel's own handlers: a picked folder loads its mail; a saved account is counted.
+            d.Folders.FolderSelected += (_, folder) => d._folderLoad = d.List.LoadEmailsForFolder(folder.Path, folder.AccountId);
+            d.Settings.OnConfigurationSaved += (_, _) => d.SavedEvents++;
+            d.Settings.UndoSendDelayIndex = 1; // 5 seconds
+            d.Outbox.Start();
+
+            if (addAccount)
+            {
+                await d.AddAccountAsync(MyPassword);
+                Assert.NotNull(d.Account);
+            }
+            return d;
+        }
+
+        public AccountManagerService NewAccountManager() => new(new ImapClientFactory(), StandIn.Log, Store, null, AccountsFolder);
+
+        /// <summary>The Add New form filled in and Connect Account pressed.</summary>
+        public Task AddAccountAsync(string password, int? imapPort = null)
+        {
+            Settings.NewEmail = Me;
+            Settings.Password = password;
+            Settings.ImapServer = "127.0.0.1";
+            Settings.ImapPortStr = (imapPort ?? ImapFront.Port).ToString();
+            Settings.SmtpServer = "127.0.0.1";
+            Settings.SmtpPortStr = SmtpFront.Port.ToString();
+            return Settings.AddAccount();
+        }
+
+        /// <summary>What MainViewModel does after an account was saved (folder list, first sync), then a click on Inbox.</summary>
+        public async Task<Folder> SelectInboxAsync()
+        {
+            var service = Accounts.GetServiceForAccount(Account!.Id)!;
+            await Store.SaveFoldersAsync(await service.GetFoldersAsync(), Account.Id);
+            await Sync.SynchronizeFolderAsync(Account.Id, "INBOX", false);
+            await Folders.LoadFoldersForAccountAsync(Account.Id);
+
+            var inbox = Folders.AccountNodes.Single().Folders.First();
+            Folders.SelectedFolder = inbox;
+            await _folderLoad;
+            return inbox;
+        }
+
+        /// <summary>Clicks the row with this subject and waits for the message in the reading pane.</summary>
+        public async Task<EmailMessage> OpenAsync(string subject)
+        {
+            List.SelectedSummary = Assert.Single(List.Emails, e => e.Subject == subject);
+            for (var i = 0; i < 100 && !(List.SelectedEmail is { IsBodyDownloaded: true }); i++) await Task.Delay(100);
+            return Assert.IsType<EmailMessage>(List.SelectedEmail);
+        }
+
+        /// <summary>The test's own call that sets a paid level, then the app's access re-check.</summary>
+        public async Task PayAsync()
+        {
+            await StandIn.PostAsync("/_test/access-level", new { level = "Full" });
+            await Recheck.RecheckNowAsync();
+            Assert.True(Identity.CanSendMail);
+        }
+
+        public Task SendAsync(ComposeViewModel composer) => ((IAsyncRelayCommand)composer.SendEmailCommand).ExecuteAsync(null);
+
+        public async ValueTask DisposeAsync()
+        {
+            Undo.ReleaseAllNow();
+            await Outbox.StopAsync();
+            (Store as IDisposable)?.Dispose();
+        }
+    }
+
+    /// <summary>The dispatcher, dialogs and file pickers: inline, with the errors shown kept for the test.</summary>
+    private sealed class TestUi : IDispatcherService, IDialogService, IFileService
+    {
+        public readonly List<(string Title, string Text)> Errors = new();
+        public List<string>? PickedFiles;
+
+        public void Invoke(Action action) => action();
+        public Task InvokeAsync(Action action) { action(); return Task.CompletedTask; }
+        public void ShowEmojiPicker() { }
+        public void RefreshUI() { }
+        public void EnableCollectionSynchronization(System.Collections.IEnumerable collection, object lockObject) { }
+
+        public void ShowMessage(string title, string message) { }
+        public void ShowError(string title, string error) { lock (Errors) Errors.Add((title, error)); }
+        public bool AskQuestion(string title, string question) => false;
+        public Task<string?> GetInputAsync(string title, string prompt, string defaultValue = "") => Task.FromResult<string?>(null);
+        public Task<DateTime?> PickDateTimeAsync(string title, DateTime defaultTime) => Task.FromResult<DateTime?>(null);
+        public Task<bool> AskQuestionAsync(string title, string message) => Task.FromResult(false);
+        public void ShowSignatureEditor() { }
+        public string? ShowSaveFileDialog(string defaultFileName) => null;
+        public Task<List<string>?> PickAttachmentFilesAsync() => Task.FromResult(PickedFiles);
+
+        public string? PickFile() => null;
+        public Task<string?> PickFileAsync() => Task.FromResult<string?>(null);
+        public Task<string?> SaveBytesAsync(string suggestedFileName, byte[] bytes, string? mimeType = null) => Task.FromResult<string?>(null);
+        public Task<string?> SaveFileAsync(string suggestedFileName, string sourcePath, string? mimeType = null) => Task.FromResult<string?>(null);
+    }
+
+    /// <summary>The test mailbox seen directly on dovecot: mail arriving from a colleague, and what the app sent.</summary>
+    private static class Mailbox
+    {
+        private static async Task<ImapClient> ConnectAsync()
+        {
+            var client = new ImapClient();
+            await client.ConnectAsync("127.0.0.1", 1143, SecureSocketOptions.None);
+            await client.AuthenticateAsync(Me, MyPassword);
+            return client;
+        }
+
+        /// <summary>A message from the user's own address (the only one the stand-in delivers to) with a unique subject.</summary>
+        public static async Task<string> DeliverAsync(string subject, string text)
+        {
+            subject += " " + Guid.NewGuid().ToString("N")[..6];
+            var message = new MimeMessage { Subject = subject, Body = new TextPart("plain") { Text = text } };
+            message.From.Add(new MailboxAddress("Test User", Me));
+            message.To.Add(MailboxAddress.Parse(Me));
+            message.MessageId = MimeKit.Utils.MimeUtils.GenerateMessageId("alvenix.test");
+            using var client = await ConnectAsync();
+            await client.Inbox.AppendAsync(message);
+            await client.DisconnectAsync(true);
+            return subject;
+        }
+
+        public static async Task<int> CountAsync(string folder)
+        {
+            using var client = await ConnectAsync();
+            var f = await client.GetFolderAsync(folder);
+            await f.OpenAsync(FolderAccess.ReadOnly);
+            return f.Count;
+        }
+
+        public static async Task<MimeMessage> WaitForAsync(string folder, string subject)
+        {
+            for (var i = 0; i < 60; i++)
+            {
+                using (var client = await ConnectAsync())
+                {
+                    var f = await client.GetFolderAsync(folder);
+                    await f.OpenAsync(FolderAccess.ReadOnly);
+                    var uid = (await f.SearchAsync(SearchQuery.SubjectContains(subject))).FirstOrDefault();
+                    if (uid.IsValid) return await f.GetMessageAsync(uid);
+                }
+                await Task.Delay(500);
+            }
+            throw new TimeoutException($"'{subject}' did not arrive in {folder}");
+        }
+    }
+
+    /// <summary>
+    /// Dovecot behind STARTTLS: offers STARTTLS to the client, then passes the encrypted session
+    /// through to the plain stand-in. Its certificate (for 127.0.0.1) is trusted by this test run only.
+    /// </summary>
+    private sealed class TlsFront
+    {
+        private static readonly X509Certificate2 Certificate = TrustedCertificate();
+        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+        private readonly int _upstream;
+        private readonly bool _smtp;
+
+        public TlsFront(int upstream, bool smtp)
+        {
+            _upstream = upstream;
+            _smtp = smtp;
+            _listener.Start();
+            _ = AcceptAsync();
+        }
+
+        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+        private async Task AcceptAsync()
+        {
+            while (true) _ = ServeAsync(await _listener.AcceptTcpClientAsync());
+        }
+
+        private async Task ServeAsync(TcpClient client)
+        {
+            using var _ = client;
+            using var upstream = new TcpClient();
+            try
+            {
+                await upstream.ConnectAsync(IPAddress.Loopback, _upstream);
+                var server = upstream.GetStream();
+                var plain = client.GetStream();
+                await ReadLineAsync(server); // the stand-in's greeting; the client gets one offering STARTTLS
+                await WriteAsync(plain, _smtp ? "220 mail.alvenix.test ESMTP\r\n" : "* OK ready\r\n");
+                while (true)
+                {
+                    var line = await ReadLineAsync(plain);
+                    if (line == null) return;
+                    var words = line.Split(' ');
+                    var verb = (_smtp ? words[0] : words.ElementAtOrDefault(1) ?? "").ToUpperInvariant();
+                    var tag = words[0];
+                    if (verb == "STARTTLS")
+                    {
+                        await WriteAsync(plain, _smtp ? "220 go ahead\r\n" : $"{tag} OK begin TLS\r\n");
+                        break;
+                    }
+                    await WriteAsync(plain, (_smtp, verb) switch
+                    {
+                        (true, "EHLO") => "250-mail.alvenix.test\r\n250 STARTTLS\r\n",
+                        (true, _) => "530 STARTTLS first\r\n",
+                        (false, "CAPABILITY") => $"* CAPABILITY IMAP4rev1 STARTTLS LOGINDISABLED\r\n{tag} OK done\r\n",
+                        _ => $"{tag} BAD STARTTLS first\r\n",
+                    });
+                }
+                using var tls = new SslStream(plain);
+                await tls.AuthenticateAsServerAsync(Certificate);
+                await Task.WhenAny(tls.CopyToAsync(server), server.CopyToAsync(tls));
+            }
+            catch (Exception)
+            {
+                // The client went away, or refused the handshake.
+            }
+        }
+
+        private static async Task<string?> ReadLineAsync(NetworkStream stream)
+        {
+            var line = new StringBuilder();
+            var one = new byte[1];
+            while (await stream.ReadAsync(one) == 1)
+            {
+                if (one[0] == '\n') return line.ToString().TrimEnd('\r');
+                line.Append((char)one[0]);
+            }
+            return null;
+        }
+
+        private static Task WriteAsync(NetworkStream stream, string text) => stream.WriteAsync(Encoding.ASCII.GetBytes(text)).AsTask();
+
+        private static X509Certificate2 TrustedCertificate()
+        {
+            using var key = RSA.Create(2048);
+            var request = new CertificateRequest("CN=mail.alvenix.test", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var names = new SubjectAlternativeNameBuilder();
+            names.AddIpAddress(IPAddress.Loopback);
+            request.CertificateExtensions.Add(names.Build());
+            request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new("1.3.6.1.5.5.7.3.1") }, false));
+            using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(7));
+            // The user's root store lives under the test run's temporary HOME.
+            using (var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                roots.Open(OpenFlags.ReadWrite);
+                roots.Add(X509CertificateLoader.LoadCertificate(certificate.RawData));
+            }
+            return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
+        }
+    }
+}
