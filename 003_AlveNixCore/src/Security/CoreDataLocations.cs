@@ -21,8 +21,10 @@ public class CoreDataLocations : IDeviceDataLocations
             yield return Path.Combine(Path.GetTempPath(), AppBranding.RoamingFolderName);
 
 #pragma warning disable CA1416 // LocalApplicationData is ~/.local/share on non-Windows by design
-            if (!OperatingSystem.IsWindows())
-                yield return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Logs", "Protocol");
+            var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            // A missing folder reads as "", which would make this a path relative to the working directory.
+            if (!OperatingSystem.IsWindows() && !string.IsNullOrEmpty(local))
+                yield return Path.Combine(local, "Logs", "Protocol");
 #pragma warning restore CA1416
         }
     }
@@ -31,9 +33,9 @@ public class CoreDataLocations : IDeviceDataLocations
     {
         get
         {
-            var db = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                AppBranding.LocalFolderName + "_Cache.db3");
+            var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            if (string.IsNullOrEmpty(local)) return Array.Empty<string>();
+            var db = Path.Combine(local, AppBranding.LocalFolderName + "_Cache.db3");
             // The write-ahead log, shared-memory and rollback journal companions are listed too,
             // since deleting only the main database file would leave data in them.
             return new[] { db, db + "-wal", db + "-shm", db + "-journal" };
