@@ -173,7 +173,8 @@ public static class DesktopServices
         // Voice Intelligence (gateway) — open mic + wake-word session.
         // ---- Phase 5B voice assistant wiring --------------------------
         // Use the native Mac capture/playback implementations.
-        services.AddSingleton<IVoiceAudioCapture, MacVoiceCapture>();
+        if (OperatingSystem.IsMacOS()) services.AddSingleton<IVoiceAudioCapture, MacVoiceCapture>();
+        else services.AddSingleton<IVoiceAudioCapture, AlveNix.Stubs.WavVoiceCapture>();
         services.AddSingleton<IAudioPlayback, MacWavPlayback>();
         services.AddSingleton<GatewayTextToSpeechClient>();
         // The composite takes a new MacTextToSpeech that the container does not own, so the
@@ -233,7 +234,7 @@ public static class DesktopServices
             sp.GetRequiredService<ILoggerService>(),
             sp.GetRequiredService<LoopbackSystemBrowser>(),
             sp.GetRequiredService<LoopbackSystemBrowser>().RedirectUri,
-            Configuration["Microsoft:ClientId"]));
+            Configuration["Microsoft:ClientId"], Configuration["Microsoft:Authority"]));
         // Forwards to the MicrosoftMailAuth singleton, so both service types share one instance
         // instead of creating a second one.
         services.AddSingleton<IMailOAuthTokenSource>(sp => sp.GetRequiredService<MicrosoftMailAuth>());
@@ -280,6 +281,7 @@ public static class DesktopServices
         // Null means no overrides.
         overrides?.Invoke(services);
         Services = services.BuildServiceProvider();
+        AlveNix.Core.DependencyInjection.ServiceLocator.Provider = Services;
         // The start-up calls run only after the provider is built, and they run in this order.
         // Each GetRequiredService creates the singleton and everything it depends on. A
         // constructor that throws here ends Configure before the remaining services are started.

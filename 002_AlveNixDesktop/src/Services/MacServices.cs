@@ -190,6 +190,10 @@ public static class KeychainCredentialKey
     private const string Account = "account-password-key";
     private const string CacheKeyAccount = "mail-cache-key";
 
+    // security(1); off macOS only a stand-in named by ALVENIX_SECURITY_COMMAND (stubs/keychain/security) reaches a Keychain.
+    private static readonly string? SecurityCommand = OperatingSystem.IsMacOS() ? "/usr/bin/security"
+        : Environment.GetEnvironmentVariable("ALVENIX_SECURITY_COMMAND") is { Length: > 0 } c && File.Exists(c) ? c : null;
+
     /// <summary>
     /// Returns the protector to use, or <c>null</c> when the Keychain cannot be reached.
     /// Creating the key when none exists is deliberately here and nowhere else - a second
@@ -197,7 +201,7 @@ public static class KeychainCredentialKey
     /// </summary>
     public static ICredentialProtector? CreateProtector()
     {
-        if (!OperatingSystem.IsMacOS())
+        if (SecurityCommand is null)
             return null;
         try
         {
@@ -229,7 +233,7 @@ public static class KeychainCredentialKey
 
     public static void Delete()
     {
-        if (!OperatingSystem.IsMacOS())
+        if (SecurityCommand is null)
             return;
         try
         {
@@ -244,7 +248,7 @@ public static class KeychainCredentialKey
     /// <summary>The mail database's SQLCipher key, or null when it is not there yet.</summary>
     internal static string? LoadCacheKey()
     {
-        if (!OperatingSystem.IsMacOS())
+        if (SecurityCommand is null)
             return null;
         try
         {
@@ -264,7 +268,7 @@ public static class KeychainCredentialKey
 
     internal static bool SaveCacheKey(string key)
     {
-        if (!OperatingSystem.IsMacOS())
+        if (SecurityCommand is null)
             return false;
         try
         {
@@ -322,7 +326,7 @@ public static class KeychainCredentialKey
         // Refused, so the caller takes the argument form.
         if (secret.IndexOfAny(['"', '\\', '\n', '\r']) >= 0)
             return false;          // base64 never, but the caller passes free text too
-        var start = new ProcessStartInfo("/usr/bin/security")
+        var start = new ProcessStartInfo(SecurityCommand!)
         {
             RedirectStandardInput = true,
             RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
@@ -385,7 +389,7 @@ public static class KeychainCredentialKey
 
     private static (int Code, string Output) Run(params string[] args)
     {
-        var start = new ProcessStartInfo("/usr/bin/security") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        var start = new ProcessStartInfo(SecurityCommand!) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
         foreach (var a in args) start.ArgumentList.Add(a);
         using var p = Process.Start(start)!;
         // Drained before the exit is waited on; a command that fills the pipe otherwise waits
