@@ -30,6 +30,10 @@ static class Program
         // Must exist before the first Log call, which otherwise fails silently.
         Directory.CreateDirectory(Path.GetDirectoryName(LogPath)!);
         Log("start " + string.Join(' ', args));
+        // A per-user folder that doesn't exist yet reads as an empty path off macOS, which would put
+        // the app's files in the working directory.
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
 
         // Registered before the UI starts so even startup crashes reach the log.
         AppDomain.CurrentDomain.UnhandledException += (_, e) => Log($"UNHANDLED {e.ExceptionObject}");
