@@ -3,8 +3,8 @@
 # submission with AUTH) relaying through OpenSMTPD, which delivers into dovecot over LMTP.
 # One test user with a few messages in the inbox. Everything listens on 127.0.0.1 only.
 #
-#   IMAP        127.0.0.1:${IMAP_PORT:-1143}   (no TLS)
-#   SMTP        127.0.0.1:${SMTP_PORT:-1587}   (no TLS, AUTH PLAIN/LOGIN)
+#   IMAP        127.0.0.1:${IMAP_PORT:-1143}   (STARTTLS, certificate in $STATE/cert.pem)
+#   SMTP        127.0.0.1:${SMTP_PORT:-1587}   (STARTTLS, AUTH PLAIN/LOGIN)
 #   user        ${MAIL_USER:-tester@alvenix.test} / ${MAIL_PASSWORD:-tester-pass}
 #   XOAUTH2     IMAP also takes XOAUTH2/OAUTHBEARER with an access token of the Microsoft sign-in
 #               stand-in (stubs/SignInServer, ${SIGNIN_URL:-http://127.0.0.1:5090}), checked at its
@@ -36,6 +36,16 @@ chown -R mail:mail "$STATE/mail"; chmod 755 "$STATE"
 
 echo "$USER_ADDR:{PLAIN}$PASS::::::" > "$STATE/passwd"
 # Tokens are looked up only when a client signs in with one, so the server starts without the stand-in.
+# STARTTLS, as a real mail server offers it: a certificate for 127.0.0.1, trusted by .NET for the
+# user who runs this script (the per-user root store .NET reads on Linux).
+openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=127.0.0.1" \
+  -addext "subjectAltName=IP:127.0.0.1,DNS:localhost" -addext "basicConstraints=critical,CA:TRUE" \
+  -keyout "$STATE/key.pem" -out "$STATE/cert.pem" 2>/dev/null
+ROOTS="$HOME/.dotnet/corefx/cryptography/x509stores/root"
+mkdir -p "$ROOTS"
+THUMB=$(openssl x509 -in "$STATE/cert.pem" -noout -fingerprint -sha1 | cut -d= -f2 | tr -d :)
+openssl pkcs12 -export -nokeys -in "$STATE/cert.pem" -out "$ROOTS/$THUMB.pfx" -passout pass:
+
 cat > "$STATE/oauth2.conf.ext" <<CONF
 introspection_mode = post
 introspection_url = $SIGNIN_URL/microsoft/introspect
@@ -49,7 +59,9 @@ protocols = imap lmtp submission
 base_dir = $STATE/run
 state_dir = $STATE/run
 listen = 127.0.0.1
-ssl = no
+ssl = yes
+ssl_cert = <$STATE/cert.pem
+ssl_key = <$STATE/key.pem
 disable_plaintext_auth = no
 auth_mechanisms = plain login xoauth2 oauthbearer
 log_path = $STATE/dovecot.log

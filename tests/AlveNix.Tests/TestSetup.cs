@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using System.Security.Cryptography.X509Certificates;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -17,5 +18,14 @@ internal static class TestSetup
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
+
+        // The mail stand-in's STARTTLS certificate, trusted as stubs/mailserver/start.sh trusts it for its user.
+        var cert = Path.Combine(Environment.GetEnvironmentVariable("MAIL_STATE") ?? "/tmp/alvenix-mail", "cert.pem");
+        if (File.Exists(cert))
+        {
+            using var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            roots.Open(OpenFlags.ReadWrite);
+            roots.Add(X509CertificateLoader.LoadCertificateFromFile(cert));
+        }
     }
 }

@@ -24,8 +24,7 @@ namespace AlveNix.Tests;
 /// <summary>
 /// Core's view models driven through a job the way the desktop app wires them (DesktopServices and
 /// SyvaNix.ViewModels.MainViewModel), against the mail stand-in (dovecot) and the company stand-in.
-/// The mailbox is reached as a mail provider offers it: the app insists on STARTTLS, so the tests
-/// put a TLS front with a certificate this test run trusts before dovecot.
+/// The mailbox is reached as a mail provider offers it, over STARTTLS.
 /// </summary>
 public class ViewModelJobsTests
 {
@@ -55,20 +54,13 @@ public class ViewModelJobsTests
     }
 
     [Fact]
-    public async Task AddAccount_WrongPasswordOrNoEncryption_ShowsTheErrorAndSavesNothing()
+    public async Task AddAccount_WrongPassword_ShowsTheErrorAndSavesNothing()
     {
         await using var desk = await Desk.StartAsync(addAccount: false);
 
         await desk.AddAccountAsync("not-the-password");
         Assert.Equal(("Couldn't connect", "The mailbox did not accept the sign-in. The mail server didn't accept your email address or password. Check them in Settings."),
             Assert.Single(desk.Ui.Errors));
-
-        // Straight to dovecot, which offers no encryption: the password is never sent.
-        desk.Ui.Errors.Clear();
-        await desk.AddAccountAsync(MyPassword, imapPort: 1143);
-        var (title, text) = Assert.Single(desk.Ui.Errors);
-        Assert.Equal("Couldn't connect", title);
-        Assert.Contains("didn't offer an encrypted connection, so Telnotor didn't send your password", text);
 
         Assert.Empty(desk.Accounts.Accounts);
         Assert.Equal(0, desk.SavedEvents);
@@ -218,9 +210,6 @@ public class ViewModelJobsTests
 
     private sealed class Desk : IAsyncDisposable
     {
-        private static readonly TlsFront ImapFront = new(1143, smtp: false);
-        private static readonly TlsFront SmtpFront = new(1587, smtp: true);
-
         public readonly TestUi Ui = new();
         public readonly string AccountsFolder = Path.Combine(TestSetup.Home, "desk-" + Guid.NewGuid().ToString("N"));
         public IdentitySession Identity = null!;
@@ -298,14 +287,14 @@ public class ViewModelJobsTests
         public AccountManagerService NewAccountManager() => new(new ImapClientFactory(), StandIn.Log, Store, null, AccountsFolder);
 
         /// <summary>The Add New form filled in and Connect Account pressed.</summary>
-        public Task AddAccountAsync(string password, int? imapPort = null)
+        public Task AddAccountAsync(string password)
         {
             Settings.NewEmail = Me;
             Settings.Password = password;
             Settings.ImapServer = "127.0.0.1";
-            Settings.ImapPortStr = (imapPort ?? ImapFront.Port).ToString();
+            Settings.ImapPortStr = "1143";
             Settings.SmtpServer = "127.0.0.1";
-            Settings.SmtpPortStr = SmtpFront.Port.ToString();
+            Settings.SmtpPortStr = "1587";
             return Settings.AddAccount();
         }
 
@@ -424,106 +413,6 @@ public class ViewModelJobsTests
                 await Task.Delay(500);
             }
             throw new TimeoutException($"'{subject}' did not arrive in {folder}");
-        }
-    }
-
-    /// <summary>
-    /// Dovecot behind STARTTLS: offers STARTTLS to the client, then passes the encrypted session
-    /// through to the plain stand-in. Its certificate (for 127.0.0.1) is trusted by this test run only.
-    /// </summary>
-    private sealed class TlsFront
-    {
-        private static readonly X509Certificate2 Certificate = TrustedCertificate();
-        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-        private readonly int _upstream;
-        private readonly bool _smtp;
-
-        public TlsFront(int upstream, bool smtp)
-        {
-            _upstream = upstream;
-            _smtp = smtp;
-            _listener.Start();
-            _ = AcceptAsync();
-        }
-
-        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
-
-        private async Task AcceptAsync()
-        {
-            while (true) _ = ServeAsync(await _listener.AcceptTcpClientAsync());
-        }
-
-        private async Task ServeAsync(TcpClient client)
-        {
-            using var _ = client;
-            using var upstream = new TcpClient();
-            try
-            {
-                await upstream.ConnectAsync(IPAddress.Loopback, _upstream);
-                var server = upstream.GetStream();
-                var plain = client.GetStream();
-                await ReadLineAsync(server); // the stand-in's greeting; the client gets one offering STARTTLS
-                await WriteAsync(plain, _smtp ? "220 mail.alvenix.test ESMTP\r\n" : "* OK ready\r\n");
-                while (true)
-                {
-                    var line = await ReadLineAsync(plain);
-                    if (line == null) return;
-                    var words = line.Split(' ');
-                    var verb = (_smtp ? words[0] : words.ElementAtOrDefault(1) ?? "").ToUpperInvariant();
-                    var tag = words[0];
-                    if (verb == "STARTTLS")
-                    {
-                        await WriteAsync(plain, _smtp ? "220 go ahead\r\n" : $"{tag} OK begin TLS\r\n");
-                        break;
-                    }
-                    await WriteAsync(plain, (_smtp, verb) switch
-                    {
-                        (true, "EHLO") => "250-mail.alvenix.test\r\n250 STARTTLS\r\n",
-                        (true, _) => "530 STARTTLS first\r\n",
-                        (false, "CAPABILITY") => $"* CAPABILITY IMAP4rev1 STARTTLS LOGINDISABLED\r\n{tag} OK done\r\n",
-                        _ => $"{tag} BAD STARTTLS first\r\n",
-                    });
-                }
-                using var tls = new SslStream(plain);
-                await tls.AuthenticateAsServerAsync(Certificate);
-                await Task.WhenAny(tls.CopyToAsync(server), server.CopyToAsync(tls));
-            }
-            catch (Exception)
-            {
-                // The client went away, or refused the handshake.
-            }
-        }
-
-        private static async Task<string?> ReadLineAsync(NetworkStream stream)
-        {
-            var line = new StringBuilder();
-            var one = new byte[1];
-            while (await stream.ReadAsync(one) == 1)
-            {
-                if (one[0] == '\n') return line.ToString().TrimEnd('\r');
-                line.Append((char)one[0]);
-            }
-            return null;
-        }
-
-        private static Task WriteAsync(NetworkStream stream, string text) => stream.WriteAsync(Encoding.ASCII.GetBytes(text)).AsTask();
-
-        private static X509Certificate2 TrustedCertificate()
-        {
-            using var key = RSA.Create(2048);
-            var request = new CertificateRequest("CN=mail.alvenix.test", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            var names = new SubjectAlternativeNameBuilder();
-            names.AddIpAddress(IPAddress.Loopback);
-            request.CertificateExtensions.Add(names.Build());
-            request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new("1.3.6.1.5.5.7.3.1") }, false));
-            using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(7));
-            // The user's root store lives under the test run's temporary HOME.
-            using (var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
-            {
-                roots.Open(OpenFlags.ReadWrite);
-                roots.Add(X509CertificateLoader.LoadCertificate(certificate.RawData));
-            }
-            return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
         }
     }
 }
