@@ -48,6 +48,14 @@ public class EmailSummary : INotifyPropertyChanged
         set { if (_category != value) { _category = value; OnPropertyChanged(nameof(Category)); } }
     }
 
+    private bool _isChecked;
+    /// <summary>The row's box in the list is ticked, for the bulk actions.</summary>
+    public bool IsChecked
+    {
+        get => _isChecked;
+        set { if (_isChecked != value) { _isChecked = value; OnPropertyChanged(nameof(IsChecked)); } }
+    }
+
     public event PropertyChangedEventHandler? PropertyChanged;
 
     protected void OnPropertyChanged(string propertyName)

@@ -36,6 +36,7 @@ public class EmailListViewModel : ViewModelBase
     private readonly ReadingPaneViewModel _readingPane;
     private readonly BlockedSendersService? _blockedSenders;
     private readonly MlEngineApiService? _mlEngineApi;
+    private readonly BlockSenderActions? _blockSender;
 
     // The folder shown before a search, to go back to when the search is cleared.
     private (string Folder, string AccountId)? _beforeSearch;
@@ -53,7 +54,8 @@ public class EmailListViewModel : ViewModelBase
         BackgroundJobManager jobManager,
         ReadingPaneViewModel readingPane,
         BlockedSendersService? blockedSenders = null,
-        MlEngineApiService? mlEngineApi = null)
+        MlEngineApiService? mlEngineApi = null,
+        BlockSenderActions? blockSender = null)
     {
         _dataStore = dataStore;
         _accountManager = accountManager;
@@ -64,6 +66,7 @@ public class EmailListViewModel : ViewModelBase
         _readingPane = readingPane;
         _blockedSenders = blockedSenders;
         _mlEngineApi = mlEngineApi;
+        _blockSender = blockSender;
 
         // A message archived or deleted from the pane leaves the list too.
         _readingPane.EmailRemoved += email => RemoveRows(new[] { email.Id });
@@ -86,7 +89,7 @@ public class EmailListViewModel : ViewModelBase
         MoveEmailCommand = new AsyncRelayCommand<string?>(destination =>
             string.IsNullOrEmpty(destination)
                 ? Task.CompletedTask
-                : MoveToAsync(null, _ => Task.FromResult(destination), "Couldn't move"));
+                : MoveToAsync(CheckedOrNull(), _ => Task.FromResult(destination), "Couldn't move"));
         DeleteEmailCommand = new AsyncRelayCommand<object?>(DeleteAsync);
         ReplyAllCommand = new RelayCommand(() => { if (SelectedEmail is { } e) ReplyAllRequested?.Invoke(e); }, () => SelectedEmail != null);
         ForwardCommand = new RelayCommand(() => { if (SelectedEmail is { } e) ForwardRequested?.Invoke(e); }, () => SelectedEmail != null);
@@ -94,6 +97,23 @@ public class EmailListViewModel : ViewModelBase
         EditDraftCommand = new AsyncRelayCommand<object?>(EditDraftAsync);
         CategorizeCommand = new RelayCommand(Categorize, () => !string.IsNullOrEmpty(CurrentAccountId));
         RecheckImportanceCommand = new AsyncRelayCommand(RecheckImportanceAsync, () => _mlEngineApi != null && Emails.Count > 0);
+
+        ReplyCommand = new AsyncRelayCommand<object?>(ReplyAsync);
+        BlockSenderCommand = new AsyncRelayCommand<object?>(p =>
+            Targets(p).FirstOrDefault() is { } row && _blockSender != null
+                ? _blockSender.BlockSenderAsync(row.AccountId, row.From)
+                : Task.CompletedTask);
+
+        // The bulk bar acts on the rows whose boxes are ticked.
+        SelectCommand = new RelayCommand<string?>(Select);
+        CheckedChangedCommand = new RelayCommand(RaiseSelection);
+        ArchiveSelectedCommand = new AsyncRelayCommand(() => MoveToAsync(Checked(), s => s.GetArchiveFolderAsync(), "Couldn't archive"));
+        DeleteSelectedCommand = new AsyncRelayCommand(() => DeleteAsync(Checked()));
+        MarkSelectedReadCommand = new AsyncRelayCommand(() => SetReadAsync(Checked(), true));
+        MarkSelectedUnreadCommand = new AsyncRelayCommand(() => SetReadAsync(Checked(), false));
+        OpenMoveTargetsCommand = new AsyncRelayCommand(LoadMoveTargetsAsync);
+        CreateFolderCommand = new AsyncRelayCommand(CreateFolderAndMoveAsync);
+        Emails.CollectionChanged += (_, _) => RaiseSelection();
     }
 
     // ------------------------------------------------------------------ events for the host
@@ -108,6 +128,8 @@ public class EmailListViewModel : ViewModelBase
     public event Action<EmailMessage>? ReplyAllRequested;
     /// <summary>Forward the selected message (the host opens the composer).</summary>
     public event Action<EmailMessage>? ForwardRequested;
+    /// <summary>"Reply" on a row: the host opens a composer replying to the message.</summary>
+    public event Action<EmailMessage>? ReplyRequested;
 
     // ------------------------------------------------------------------ commands
 
@@ -136,6 +158,118 @@ public class EmailListViewModel : ViewModelBase
     public ICommand CategorizeCommand { get; }
     /// <summary>Asks the ML engine again whether each message on the page is high-importance.</summary>
     public ICommand RecheckImportanceCommand { get; }
+    /// <summary>Reply to the row given as parameter (the selection without).</summary>
+    public ICommand ReplyCommand { get; }
+    /// <summary>Opens the block-sender dialog for the row's sender.</summary>
+    public ICommand BlockSenderCommand { get; }
+    /// <summary>Ticks rows by the parameter: "All", "None", "Read" or "Unread".</summary>
+    public ICommand SelectCommand { get; }
+    /// <summary>A row's box was ticked or cleared.</summary>
+    public ICommand CheckedChangedCommand { get; }
+    public ICommand ArchiveSelectedCommand { get; }
+    public ICommand DeleteSelectedCommand { get; }
+    public ICommand MarkSelectedReadCommand { get; }
+    public ICommand MarkSelectedUnreadCommand { get; }
+    /// <summary>Fills <see cref="MoveTargets"/> with the folders the ticked rows can go to.</summary>
+    public ICommand OpenMoveTargetsCommand { get; }
+    /// <summary>Asks for a name, creates the folder and moves the ticked rows into it.</summary>
+    public ICommand CreateFolderCommand { get; }
+
+    // ------------------------------------------------------------------ bulk selection
+
+    /// <summary>The folders offered by "Move to".</summary>
+    public ObservableCollection<MoveTargetFolder> MoveTargets { get; } = new();
+
+    /// <summary>Some rows are ticked: the bulk bar shows instead of the list actions.</summary>
+    public bool HasSelection => Emails.Any(e => e.IsChecked);
+
+    public string SelectionLabel => $"{Emails.Count(e => e.IsChecked)} selected";
+
+    private List<EmailSummary> Checked() => Emails.Where(e => e.IsChecked).ToList();
+
+    private List<EmailSummary>? CheckedOrNull() => Checked() is { Count: > 0 } rows ? rows : null;
+
+    private void RaiseSelection()
+    {
+        OnPropertyChanged(nameof(HasSelection));
+        OnPropertyChanged(nameof(SelectionLabel));
+    }
+
+    private void Select(string? which)
+    {
+        foreach (var row in Emails)
+            row.IsChecked = which switch
+            {
+                "All" => true,
+                "Read" => row.IsRead,
+                "Unread" => !row.IsRead,
+                _ => false,
+            };
+        RaiseSelection();
+    }
+
+    /// <summary>The account the bulk actions work in: the ticked rows', else the one shown.</summary>
+    private string? BulkAccountId()
+        => Checked().Select(r => r.AccountId).FirstOrDefault()
+           ?? (UnifiedInbox.Is(CurrentAccountId) ? null : CurrentAccountId);
+
+    private async Task LoadMoveTargetsAsync()
+    {
+        var accountId = BulkAccountId();
+        var folders = string.IsNullOrEmpty(accountId) ? new List<Folder>() : await _dataStore.GetFoldersAsync(accountId) ?? new List<Folder>();
+        await _dispatcher.InvokeAsync(() =>
+        {
+            MoveTargets.Clear();
+            foreach (var folder in FlattenFolders(folders)
+                         .Where(f => !string.IsNullOrEmpty(f.Path) && f.Path != CurrentFolderName)
+                         .OrderBy(f => f.Path, StringComparer.OrdinalIgnoreCase))
+                MoveTargets.Add(new MoveTargetFolder { Name = folder.Name, Path = folder.Path });
+        });
+    }
+
+    private async Task CreateFolderAndMoveAsync()
+    {
+        var accountId = BulkAccountId();
+        var service = string.IsNullOrEmpty(accountId) ? null : _accountManager.GetServiceForAccount(accountId);
+        if (service == null) return;
+        var name = (await _dialogService.GetInputAsync("New folder", "Name of the new folder:"))?.Trim();
+        if (string.IsNullOrEmpty(name)) return;
+        try
+        {
+            await service.CreateFolderAsync(name);
+            var folders = await service.GetFoldersAsync();
+            await _dataStore.SaveFoldersAsync(folders, accountId!);
+            RefreshRequested?.Invoke(new[] { accountId! });
+            var path = FlattenFolders(folders).FirstOrDefault(f => f.Name == name)?.Path ?? name;
+            if (CheckedOrNull() is { } rows) await MoveToAsync(rows, _ => Task.FromResult(path), "Couldn't move");
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError("[EmailList] creating a folder failed", ex);
+            _dialogService.ShowError("New folder", UserFacingError.Explain(ex, "The folder wasn't created."));
+        }
+    }
+
+    private static IEnumerable<Folder> FlattenFolders(IEnumerable<Folder> folders)
+        => folders.SelectMany(f => new[] { f }.Concat(FlattenFolders(f.Children ?? Enumerable.Empty<Folder>())));
+
+    private async Task ReplyAsync(object? row)
+    {
+        var target = Targets(row).FirstOrDefault();
+        if (target == null) return;
+        var email = SelectedEmail?.Id == target.Id ? SelectedEmail : await _dataStore.GetEmailByIdAsync(target.Id);
+        if (email == null) return;
+        await _readingPane.EnsureBodyLoadedAsync(email, false, _logger);
+        ReplyRequested?.Invoke(email);
+    }
+
+    /// <summary>Reloads the page when a sync changed the folder on show (or an inbox under "All inboxes").</summary>
+    public void ReloadIfShowing(string folderPath)
+    {
+        if (IsSearchActive || string.IsNullOrEmpty(CurrentAccountId)) return;
+        if (!string.Equals(folderPath, CurrentFolderName, StringComparison.OrdinalIgnoreCase)) return;
+        LoadPageAsync().SafeFireAndForget(_logger, nameof(ReloadIfShowing));
+    }
 
     // ------------------------------------------------------------------ state
 

@@ -22,6 +22,7 @@ public class FolderListViewModel : ViewModelBase
     private readonly IDataStore _dataStore;
     private readonly IDispatcherService _dispatcher;
     private readonly ILoggerService _logger;
+    private readonly IDialogService? _dialogService;
 
     /// <summary>One node per account (plus "All inboxes" for several accounts), each with its folders.</summary>
     public ObservableCollection<AccountTreeItem> AccountNodes { get; } = new();
@@ -34,6 +35,9 @@ public class FolderListViewModel : ViewModelBase
 
     /// <summary>Asks for the filing location of the folder given as parameter (the selected one without).</summary>
     public ICommand RequestFilingLocationCommand { get; }
+
+    /// <summary>"New Folder…" on a mailbox: asks for a name and creates the folder at the top of the mailbox given as parameter.</summary>
+    public ICommand NewFolderCommand { get; }
 
     // Set while the list itself moves the selection (HighlightFolder), so that no load is
     // started for a folder the list is already showing.
@@ -61,12 +65,15 @@ public class FolderListViewModel : ViewModelBase
         AccountManagerService accountManager,
         IDataStore dataStore,
         IDispatcherService dispatcher,
-        ILoggerService logger)
+        ILoggerService logger,
+        IDialogService? dialogService = null)
     {
         _accountManager = accountManager;
         _dataStore = dataStore;
         _dispatcher = dispatcher;
         _logger = logger;
+        _dialogService = dialogService;
+        NewFolderCommand = new AsyncRelayCommand<AccountTreeItem?>(NewFolderAsync);
 
         RequestFilingLocationCommand = new RelayCommand<Folder?>(folder =>
         {
@@ -175,6 +182,26 @@ public class FolderListViewModel : ViewModelBase
             _logger.LogWarning($"[Folders] server folder list not fetched ({ex.GetType().Name})");
         }
         await LoadFoldersForAccountAsync(accountId);
+    }
+
+    private async Task NewFolderAsync(AccountTreeItem? node)
+    {
+        if (node == null || UnifiedInbox.Is(node.AccountId) || _dialogService == null) return;
+        var service = _accountManager.GetServiceForAccount(node.AccountId);
+        if (service == null) return;
+        var name = (await _dialogService.GetInputAsync("New folder", $"Name of the new folder in {node.EmailAddress}:"))?.Trim();
+        if (string.IsNullOrEmpty(name)) return;
+        try
+        {
+            await service.CreateFolderAsync(name);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError("[Folders] creating a folder failed", ex);
+            _dialogService.ShowError("New folder", Helper.UserFacingError.Explain(ex, "The folder wasn't created."));
+            return;
+        }
+        await RefreshFoldersFromServerAsync(node.AccountId);
     }
 
     /// <summary>

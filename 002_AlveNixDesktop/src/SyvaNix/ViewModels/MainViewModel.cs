@@ -896,6 +896,8 @@ namespace SyvaNix.ViewModels
             _backgroundSyncService.FoldersUpdated += OnFoldersUpdatedFromServer;
             _emailSyncService.OnNewEmailReceived += OnNewEmailReceived_ShowNotification;
             _emailSyncService.SyncCompleted += OnSyncCompleted_UpdateUnreadCounts;
+            _emailSyncService.FolderContentChanged += EmailListVM.ReloadIfShowing;
+            EmailListVM.ReplyRequested += email => { if (_identitySession.CanSendMail) ReplyToEmailWithContent(email, string.Empty); };
             EmailListVM.PropertyChanged += EmailListVM_PropertyChanged;
 
             // (2026-09-08, DD-47) A saved, unsent draft opened via the list's
