@@ -152,6 +152,9 @@ public class ServerClientsTests
         var ask = new AskTelnotorViewModel(api, session, identity, StandIn.Ui, StandIn.Ui);
         Assert.False(ask.CanAsk);
         Assert.True(session.IsEnabled);
+        ask.Question = "anything about invoices?";
+        await ((AsyncRelayCommand)ask.AskCommand).ExecuteAsync(null);
+        Assert.Equal("Records AI isn't in your plan yet — ask your administrator.", ask.ErrorText);
 
         // The server refuses it too, with the upsell reason the client turns into the plan message.
         var (result, error) = await api.AskAsync("anything about invoices?");

@@ -91,6 +91,9 @@ public class AskTelnotorViewModel : INotifyPropertyChanged
     {
         var question = Question.Trim();
         if (question.Length == 0) return;
+        // The feature gate: without Records AI (tenant switch and the user's own AI entitlement)
+        // the question is not sent.
+        if (!CanAsk) { _dispatcher.Invoke(() => ErrorText = "Records AI isn't in your plan yet — ask your administrator."); return; }
 
         // All state changes go through the dispatcher because bound collections and properties
         // must be changed on the UI thread, and the API call below runs off it.

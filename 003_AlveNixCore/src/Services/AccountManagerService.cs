@@ -110,12 +110,18 @@ public class AccountManagerService
         }
     }
 
+    /// <summary>The accounts file has been read (or there is none yet); until then Accounts is not the saved list.</summary>
+    public bool IsLoaded { get; private set; }
+
     public async Task LoadAccountsAsync()
     {
         try
         {
             if (!File.Exists(_accountsFilePath))
+            {
+                IsLoaded = true;
                 return;
+            }
 
             // File reading, credential upgrades and decryption run off the calling thread. Only
             // the resulting list comes back, and Accounts is touched afterwards.
@@ -235,6 +241,7 @@ public class AccountManagerService
                     SaveAccountsToDisk();
                 }
             }
+            IsLoaded = true;
         }
         catch (Exception ex)
         {

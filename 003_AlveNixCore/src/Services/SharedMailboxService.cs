@@ -111,6 +111,11 @@ namespace AlveNix.Core.Services
             var root = Root();
             if (root is null)
                 return -1;
+            // The saved accounts are read first; a mailbox added to an unread list would be saved over them.
+            if (!_accounts.IsLoaded)
+                await _accounts.LoadAccountsAsync();
+            if (!_accounts.IsLoaded)
+                return -1;
 
             // A zero timeout means a tick that overlaps a running refresh returns 0 at once
             // instead of queueing behind it.
