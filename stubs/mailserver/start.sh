@@ -6,6 +6,7 @@
 #   IMAP        127.0.0.1:${IMAP_PORT:-1143}   (STARTTLS, certificate in $STATE/cert.pem)
 #   SMTP        127.0.0.1:${SMTP_PORT:-1587}   (STARTTLS, AUTH PLAIN/LOGIN)
 #   user        ${MAIL_USER:-tester@alvenix.test} / ${MAIL_PASSWORD:-tester-pass}
+#   shared      shared@<domain> / ${SHARED_PASSWORD:-shared-pass} (for a shared mailbox granted by the portal stand-in)
 #   XOAUTH2     IMAP also takes XOAUTH2/OAUTHBEARER with an access token of the Microsoft sign-in
 #               stand-in (stubs/SignInServer, ${SIGNIN_URL:-http://127.0.0.1:5090}), checked at its
 #               /microsoft/introspect when a client signs in; the address is the token's email.
@@ -35,6 +36,7 @@ rm -rf "$STATE"; mkdir -p "$STATE/mail" "$STATE/run"
 chown -R mail:mail "$STATE/mail"; chmod 755 "$STATE"
 
 echo "$USER_ADDR:{PLAIN}$PASS::::::" > "$STATE/passwd"
+echo "shared@$DOMAIN:{PLAIN}${SHARED_PASSWORD:-shared-pass}::::::" >> "$STATE/passwd"
 # Tokens are looked up only when a client signs in with one, so the server starts without the stand-in.
 # STARTTLS, as a real mail server offers it: a certificate for 127.0.0.1, trusted by .NET for the
 # user who runs this script (the per-user root store .NET reads on Linux).

@@ -54,7 +54,11 @@ public partial class MailWorkspaceView : UserControl
     private static MenuItem RowMenuItem(string header, string command)
     {
         var item = new MenuItem { Header = header };
-        item.Bind(MenuItem.CommandProperty, ListCommand(command));
+        // The menu opens in a popup outside the list's visual tree; the ListBox is found through
+        // the logical tree, where the menu hangs from its row.
+        var binding = ListCommand(command);
+        binding.RelativeSource!.Tree = TreeType.Logical;
+        item.Bind(MenuItem.CommandProperty, binding);
         // A Binding with no path passes the row's own item, so the command knows which message the
         // menu item acts on.
         item.Bind(MenuItem.CommandParameterProperty, new Binding());

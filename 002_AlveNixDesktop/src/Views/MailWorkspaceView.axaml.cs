@@ -31,6 +31,12 @@ public partial class MailWorkspaceView : UserControl
         };
         list.SizeChanged += (_, e) =>
             list.Classes.Set("narrow", e.NewSize.Width < 600);
+        // A double-click opens the message in its own window.
+        list.DoubleTapped += (_, _) =>
+        {
+            if (list.SelectedItem is EmailSummary mail && TopLevel.GetTopLevel(this)?.DataContext is SyvaNix.ViewModels.MainViewModel main)
+                _ = main.OpenEmailInWindowAsync(mail.Id);
+        };
 
         var edge = this.FindControl<Thumb>("FolderPaneEdge")!;
         edge.DragDelta += (_, e) => _vm?.FolderPane.ResizeBy(e.Vector.X);

@@ -100,7 +100,8 @@ public partial class ReadingPaneView : UserControl
             // The command is looked up on the enclosing Window's DataContext, because each
             // button's own DataContext is the attachment item; outside a Window or without that
             // command on the window's view model, the binding fails and the button does nothing.
-            button.Bind(Button.CommandProperty, new ReflectionBinding("$parent[Window].DataContext.DownloadAttachmentCommand"));
+            button.Bind(Button.CommandProperty, new ReflectionBinding("DataContext.DownloadAttachmentCommand")
+                { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) } });
             // The path "." passes the whole attachment item as the parameter, so the command
             // receives the item itself rather than a single property.
             button.Bind(Button.CommandParameterProperty, new ReflectionBinding("."));

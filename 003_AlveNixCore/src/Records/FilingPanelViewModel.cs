@@ -305,12 +305,15 @@ public class FilingPanelViewModel : ViewModelBase
         return null;
     }
 
+    /// <summary>Messages queued from this rail; the service drops them from its nudges on its next pass.</summary>
+    private readonly HashSet<string> _queued = new();
+
     private void RebuildNudges()
     {
         Nudges.Clear();
         if (_requested != null) Nudges.Add(_requested);
         foreach (var n in _filing.Nudges)
-            if (_requested == null || n.Email.Id != _requested.Email.Id)
+            if ((_requested == null || n.Email.Id != _requested.Email.Id) && !_queued.Contains(n.Email.Id))
                 Nudges.Add(n);
     }
 
@@ -341,6 +344,7 @@ public class FilingPanelViewModel : ViewModelBase
 
             if (moveFrom != null) MoveFromRecordId = null;
             if (ReferenceEquals(nudge, _requested)) _requested = null;
+            _queued.Add(nudge.Email.Id);
             // A filed inbox nudge is done with; the service recomputes the rest on its next pass.
             RebuildNudges();
             Nudges.Remove(nudge);

@@ -87,7 +87,7 @@ public class VaultGridViewModel : INotifyPropertyChanged
         ClearFiltersCommand = new AsyncRelayCommand(ClearFiltersAsync);
         SortByCommand = new AsyncRelayCommand<string?>(SortByAsync);
         SelectLocationCommand = new RelayCommand<FilingLocationNode?>(SelectLocation);
-        ClearLocationCommand = new AsyncRelayCommand(() => { SetLocation(null); return LoadAsync(1); });
+        ClearLocationCommand = new AsyncRelayCommand(() => { SetLocation(null); IsLocationPickerOpen = false; return LoadAsync(1); });
         OpenInVaultCommand = new AsyncRelayCommand<VaultRecordDto?>(OpenInVaultAsync);
         OpenMessageCommand = new RelayCommand<VaultRecordDto?>(r =>
         {

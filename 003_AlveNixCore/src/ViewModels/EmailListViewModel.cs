@@ -319,6 +319,7 @@ public class EmailListViewModel : ViewModelBase
             _currentAccountId = value;
             OnPropertyChanged();
             OnPropertyChanged(nameof(IsUnifiedView));
+            OnPropertyChanged(nameof(Title));
         }
     }
 

@@ -128,13 +128,14 @@ public class FolderListViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Reloads one account's folders from the local store into its node (adding the node when the
-    /// account has none yet). Without any node yet, every account is loaded.
+    /// Reloads one account's folders from the local store into its node. Without any node yet, or
+    /// for an account that has none yet, every account is loaded, so a second account brings the
+    /// "All inboxes" node.
     /// </summary>
     public async Task LoadFoldersForAccountAsync(string accountId)
     {
         if (string.IsNullOrEmpty(accountId)) return;
-        if (AccountNodes.Count == 0)
+        if (AccountNodes.All(n => n.AccountId != accountId))
         {
             await LoadAllAccountsAsync();
             return;
