@@ -106,6 +106,9 @@ namespace inbox {
     auto = create
   }
 }
+protocol imap {
+  mail_max_userip_connections = 50
+}
 service imap-login {
   inet_listener imap {
     address = 127.0.0.1

@@ -66,7 +66,18 @@ namespace AlveNix.Desktop.Views
         /// <summary>A folder in the tree: its name and, when there is unread mail, the unread count.</summary>
         private static Control BuildFolderItem()
         {
-            var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(0, 4, 4, 4) };
+            var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(0, 4, 4, 4), Background = Brushes.Transparent };
+
+            // Where the folder's mail is filed in the Vault. The menu opens in a popup, so the
+            // command is found through the logical tree, on the tree's view model; the folder is
+            // the row's own DataContext.
+            var filingItem = new MenuItem { Header = "Vault filing…" };
+            filingItem.Bind(MenuItem.CommandProperty, new Binding("DataContext.FolderListVM.RequestFilingLocationCommand")
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(TreeView), Tree = TreeType.Logical }
+            });
+            filingItem.Bind(MenuItem.CommandParameterProperty, new Binding());
+            row.ContextMenu = new ContextMenu { Items = { filingItem } };
 
             var name = new TextBlock { FontSize = 13, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
             name.Bind(TextBlock.TextProperty, new Binding("Name"));
