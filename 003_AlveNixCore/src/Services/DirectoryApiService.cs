@@ -51,7 +51,10 @@ public class DirectoryApiService
     {
         var account = _accounts.Accounts.FirstOrDefault(a => a.Id == accountId);
         if (account is null || !account.UseDirectoryApi) return null;
-        var url = account.DirectoryApiUrl?.Trim().TrimEnd('/');
+        // The directory is served beside the calendar API, so an account with no address of its
+        // own uses that one.
+        var url = (string.IsNullOrWhiteSpace(account.DirectoryApiUrl) ? AppData.ApiEndpoints.CalendarApiUrl : account.DirectoryApiUrl)
+            .Trim().TrimEnd('/');
         return string.IsNullOrEmpty(url) ? null : url;
     }
 

@@ -877,7 +877,9 @@ public class ImapEmailService : IImapEmailService, IAsyncDisposable
     public Task MoveMessageAsync(uint uid, string sourceFolderPath, string destinationFolderPath) =>
         RunAsync(_interactive, async client =>
         {
-            var source = await OpenAsync(client, sourceFolderPath, FolderAccess.ReadWrite, CancellationToken.None);
+            // Refreshed: the UID may have arrived through the sync connection, and a UID the
+            // session has not seen yet is silently skipped by the server.
+            var source = await OpenAsync(client, sourceFolderPath, FolderAccess.ReadWrite, CancellationToken.None, refresh: true);
             var destination = await GetFolderAsync(client, destinationFolderPath, CancellationToken.None);
             // MailKit uses MOVE when the server has it and COPY + \Deleted + EXPUNGE otherwise.
             await source.MoveToAsync(new UniqueId(uid), destination);
@@ -905,7 +907,7 @@ public class ImapEmailService : IImapEmailService, IAsyncDisposable
     private Task SetFlagAsync(string folderPath, uint uid, MessageFlags flag, bool set) =>
         RunAsync(_interactive, async client =>
         {
-            var folder = await OpenAsync(client, folderPath, FolderAccess.ReadWrite, CancellationToken.None);
+            var folder = await OpenAsync(client, folderPath, FolderAccess.ReadWrite, CancellationToken.None, refresh: true);
             if (set)
                 await folder.AddFlagsAsync(new UniqueId(uid), flag, true);
             else
