@@ -154,6 +154,7 @@ public partial class MailWorkspaceView : UserControl
 
         var menu = new ContextMenu();
         menu.Items.Add(RowMenuItem("Reply", "ReplyCommand"));
+        menu.Items.Add(RowMenuItem("Edit draft", "EditDraftCommand"));
         menu.Items.Add(RowMenuItem("Delete", "DeleteEmailCommand"));
         menu.Items.Add(RowMenuItem("Move to Junk", "MarkAsSpamCommand"));
         menu.Items.Add(RowMenuItem("Not junk", "NotJunkCommand"));
