@@ -789,17 +789,7 @@ public class ImapEmailService : IImapEmailService, IAsyncDisposable
         if (string.IsNullOrEmpty(html))
             html = PlainToHtml(message.TextBody ?? string.Empty);
 
-        // Images referenced by cid: are embedded as data: URIs, so the HTML shows without
-        // looking up the other parts.
-        foreach (var image in message.BodyParts.OfType<MimePart>()
-                     .Where(m => !string.IsNullOrEmpty(m.ContentId) && m.ContentType.MediaType == "image"))
-        {
-            using var data = new MemoryStream();
-            image.Content?.DecodeTo(data);
-            html = html.Replace("cid:" + image.ContentId,
-                "data:" + image.ContentType.MimeType + ";base64," + Convert.ToBase64String(data.ToArray()),
-                StringComparison.OrdinalIgnoreCase);
-        }
+        html = InlineCidImages(message, html);
 
         var parts = message.Attachments.ToList();
         var infos = parts.Select((a, i) => new AttachmentInfo
@@ -813,6 +803,22 @@ public class ImapEmailService : IImapEmailService, IAsyncDisposable
             Index = i,
         }).ToList();
         return (html, infos, parts);
+    }
+
+    /// <summary>Images referenced by cid: are embedded as data: URIs, so the HTML shows without
+    /// looking up the other parts.</summary>
+    internal static string InlineCidImages(MimeMessage message, string html)
+    {
+        foreach (var image in message.BodyParts.OfType<MimePart>()
+                     .Where(m => !string.IsNullOrEmpty(m.ContentId) && m.ContentType.MediaType == "image"))
+        {
+            using var data = new MemoryStream();
+            image.Content?.DecodeTo(data);
+            html = html.Replace("cid:" + image.ContentId,
+                "data:" + image.ContentType.MimeType + ";base64," + Convert.ToBase64String(data.ToArray()),
+                StringComparison.OrdinalIgnoreCase);
+        }
+        return html;
     }
 
     private static long SizeOf(MimeEntity entity)

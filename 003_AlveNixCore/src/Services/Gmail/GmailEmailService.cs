@@ -485,15 +485,7 @@ public class GmailEmailService : IEmailService
         if (string.IsNullOrEmpty(html))
             html = "<pre style=\"white-space:pre-wrap;font-family:inherit\">" + WebUtility.HtmlEncode(message.TextBody ?? string.Empty) + "</pre>";
 
-        foreach (var image in message.BodyParts.OfType<MimePart>()
-                     .Where(m => !string.IsNullOrEmpty(m.ContentId) && m.ContentType.MediaType == "image"))
-        {
-            using var data = new MemoryStream();
-            image.Content?.DecodeTo(data);
-            html = html.Replace("cid:" + image.ContentId,
-                "data:" + image.ContentType.MimeType + ";base64," + Convert.ToBase64String(data.ToArray()),
-                StringComparison.OrdinalIgnoreCase);
-        }
+        html = ImapEmailService.InlineCidImages(message, html);
 
         var parts = message.Attachments.ToList();
         var infos = parts.Select((a, i) =>
