@@ -85,6 +85,15 @@ public class MailEngineTests
         Assert.Equal("Email", hit.Type);
         Assert.Equal(subject, hit.Title);
         Assert.Empty(await search.SearchAsync($"from:{sender} -pumpkin", mail.Account.Id));
+
+        // Mail the sync hasn't brought down is found on the server, under its status line; the
+        // synced message is not listed twice.
+        var late = MailWorld.Unique("Pumpkin invoice");
+        await MailWorld.ArriveAsync($"Quill Supplies <{sender}@example.net>", late, "Pay for forty pumpkins.");
+        var withServer = await new SearchService(mail.Data, StandIn.Log, null, mail.Accounts).SearchAsync(sender, mail.Account.Id);
+        var rows = withServer.SkipWhile(r => r.Title != "Found 1 more on the server.").ToList();
+        Assert.Equal($"{late} · Inbox", Assert.Single(rows, r => !r.IsHeader).Title);
+        Assert.Single(withServer, r => r.Title == subject);
     }
 
     [Fact]

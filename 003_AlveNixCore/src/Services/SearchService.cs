@@ -13,6 +13,8 @@ namespace AlveNix.Core.Services;
 /// terms: <c>from:</c>, <c>to:</c>, <c>subject:</c> (a value may be quoted), <c>has:attachment</c>,
 /// <c>is:unread</c>, <c>is:important</c>, <c>newer:Nd</c> (also <c>w</c>, <c>m</c>, <c>y</c>),
 /// <c>in:folder</c> and <c>-word</c> to leave out messages containing a word.
+/// After the device's own matches, the accounts' mail servers are asked (see <see cref="ServerSearch"/>)
+/// for mail the sync hasn't brought down; those come last, under the server's status line.
 /// </summary>
 public class SearchService
 {
@@ -25,12 +27,15 @@ public class SearchService
     private readonly IDataStore _dataStore;
     private readonly ILoggerService _logger;
     private readonly ISemanticSearchService? _semantic;
+    private readonly AccountManagerService? _accounts;
 
-    public SearchService(IDataStore dataStore, ILoggerService logger, ISemanticSearchService? semantic = null)
+    public SearchService(IDataStore dataStore, ILoggerService logger, ISemanticSearchService? semantic = null,
+        AccountManagerService? accounts = null)
     {
         _dataStore = dataStore;
         _logger = logger;
         _semantic = semantic;
+        _accounts = accounts;
     }
 
     public Task<List<SearchResultItem>> SearchAsync(string text, string accountId) =>
@@ -106,7 +111,47 @@ public class SearchService
             _logger.LogError("[Search] local search failed", ex);
         }
 
+        if (_accounts == null) return results;
+        // A search that found nothing anywhere stays empty, so the "no mail matches" line shows.
+        var server = await SearchServersAsync(query, accountIds);
+        if (results.Count > 0 || server.Count > 1 || server[0].Title == ServerSearch.OfflineStatus) results.AddRange(server);
         return results;
+    }
+
+    /// <summary>The server's hits that aren't on this device, under a status header; the offline status when a server can't be reached.</summary>
+    private async Task<List<SearchResultItem>> SearchServersAsync(string query, IReadOnlyList<string> accountIds)
+    {
+        var fresh = new List<EmailMessage>();
+        var offline = false;
+        foreach (var accountId in accountIds.Where(a => !string.IsNullOrEmpty(a)).Distinct())
+        {
+            if (_accounts!.GetServiceForAccount(accountId) is not { } service) continue;
+            try
+            {
+                var hits = await service.SearchServerAsync(query, CancellationToken.None);
+                var cached = new Dictionary<string, HashSet<uint>>();
+                foreach (var folder in hits.Select(h => h.FolderPath ?? string.Empty).Distinct())
+                    cached[folder] = (await _dataStore.GetEmailUidsAsync(folder, accountId)).ToHashSet();
+                fresh.AddRange(ServerSearch.NotYetCached(hits, cached));
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError("[Search] server search failed", ex);
+                offline = true;
+            }
+        }
+
+        var rows = new List<SearchResultItem>
+        {
+            new() { Title = offline && fresh.Count == 0 ? ServerSearch.OfflineStatus : ServerSearch.StatusFor(fresh.Count), Type = "Email", IsHeader = true },
+        };
+        rows.AddRange(ServerSearch.Merge(Array.Empty<EmailMessage>(), fresh).Select(e => new SearchResultItem
+        {
+            Title = $"{(string.IsNullOrWhiteSpace(e.Subject) ? "(No subject)" : e.Subject)} · {ServerSearch.FolderLabel(e.FolderPath)}",
+            Type = "Email",
+            DataObject = e,
+        }));
+        return rows;
     }
 
     private static bool IsPlain(SearchFilter f) =>
