@@ -70,6 +70,27 @@ public class MailEngineTests
     }
 
     [Fact]
+    public async Task Invitation_ItsCalendarPartReachesTheReadingPaneAsTheInviteToAddToTheCalendar()
+    {
+        await using var mail = await MailWorld.OpenAsync();
+        var subject = MailWorld.Unique("Planning");
+        var ics = "BEGIN:VCALENDAR\r\nVERSION:2.0\r\nMETHOD:REQUEST\r\nBEGIN:VEVENT\r\nUID:engine-" + subject.Replace(' ', '-') +
+                  "\r\nDTSTART:20300105T140000Z\r\nDTEND:20300105T150000Z\r\nSUMMARY:" + subject +
+                  "\r\nORGANIZER:mailto:olga@example.net\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n";
+        var calendar = new TextPart("calendar") { Text = ics };
+        calendar.ContentType.Parameters.Add("method", "REQUEST");
+        await MailWorld.ArriveAsync("Olga <olga@example.net>", subject,
+            new MultipartAlternative { new TextPart("plain") { Text = "You are invited." }, calendar });
+
+        var row = await mail.FindAsync("INBOX", subject);
+        var (body, _) = await mail.Service.GetEmailBodyAsync("INBOX", row!.Uid);
+
+        var invite = AlveNix.Core.Helper.IcsInvite.Parse(AlveNix.Core.Helper.IcsInvite.ExtractMarker(body));
+        Assert.Equal(subject, invite.Summary);
+        Assert.Equal(new DateTime(2030, 1, 5, 14, 0, 0, DateTimeKind.Utc), invite.StartUtc);
+    }
+
+    [Fact]
     public async Task Search_FromTermFindsTheSendersMail_AndAnExcludedWordDropsIt()
     {
         await using var mail = await MailWorld.OpenAsync();
@@ -250,13 +271,16 @@ internal sealed class MailWorld : IAsyncDisposable
     public static string Unique(string subject) => $"{subject} {Guid.NewGuid().ToString("N")[..8]}";
 
     /// <summary>Mail from someone else landing in the test user's Inbox.</summary>
-    public static async Task ArriveAsync(string from, string subject, string text)
+    public static Task ArriveAsync(string from, string subject, string text) =>
+        ArriveAsync(from, subject, new TextPart("plain") { Text = text });
+
+    public static async Task ArriveAsync(string from, string subject, MimeEntity body)
     {
         var message = new MimeMessage();
         message.From.Add(InternetAddress.Parse(from));
         message.To.Add(MailboxAddress.Parse(Address));
         message.Subject = subject;
-        message.Body = new TextPart("plain") { Text = text };
+        message.Body = body;
         using var client = new ImapClient();
         await client.ConnectAsync("127.0.0.1", ImapPort, SecureSocketOptions.None);
         await client.AuthenticateAsync(Address, Password);

@@ -4,6 +4,8 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Net.Http.Json;
+using AlveNix.Core.DependencyInjection;
 using AlveNix.Core.Factories;
 using AlveNix.Core.Interfaces;
 using AlveNix.Core.LargeFiles;
@@ -16,6 +18,7 @@ using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Search;
 using MailKit.Security;
+using Microsoft.Extensions.DependencyInjection;
 using MimeKit;
 using Xunit;
 
@@ -165,6 +168,60 @@ public class ViewModelJobsTests
         await ((IAsyncRelayCommand)composer.AttachFilesCommand).ExecuteAsync(null);
         Assert.Equal(("File too large", tooBig), Assert.Single(desk.Ui.Errors));
         Assert.Empty(composer.Attachments);
+    }
+
+    // ---- AI help in mail -------------------------------------------------------------------------
+
+    [Fact]
+    public async Task RecheckImportance_WhileUnpaid_ShowsTheAiCheck_OncePaid_MarksTheUrgentMail()
+    {
+        var subject = await Mailbox.DeliverAsync("Boiler", "This is urgent: the boiler is leaking.");
+        await using var desk = await Desk.StartAsync();
+        desk.Account!.MlEngineApiUrl = StandIn.BaseUrl;
+        await desk.SelectInboxAsync();
+        var recheck = (IAsyncRelayCommand)desk.List.RecheckImportanceCommand;
+
+        await recheck.ExecuteAsync(null);
+        Assert.Equal(("Recheck importance", "AI features need a TelnoTor plan with full access."), Assert.Single(desk.Ui.Errors));
+
+        await desk.PayAsync();
+        await recheck.ExecuteAsync(null);
+        Assert.True(desk.List.Emails.Single(e => e.Subject == subject).IsHighPriority);
+    }
+
+    // ---- signatures -----------------------------------------------------------------------------
+
+    [Fact]
+    public async Task Signature_SavedInTheEditor_GoesOnANewMessage_AfterTheCompanyBlock()
+    {
+        await using var desk = await Desk.StartAsync();
+        using var http = new HttpClient();
+        (await http.PutAsJsonAsync(StandIn.BaseUrl + "/_test/company-signature",
+            new { enabled = true, html = "<p>AlveNix Test Co.</p>", allowPersonalLine = true })).EnsureSuccessStatusCode();
+        var company = new CompanySignatureService(desk.Identity, StandIn.Log, StandIn.Tokens);
+        await company.RefreshAsync();
+
+        // As MainViewModel.OpenSignatureSettings opens the editor: the account's signature, saved.
+        var editor = new SignatureEditorViewModel(desk.Accounts, new SignatureService());
+        var saved = new TaskCompletionSource();
+        editor.RequestClose += () => saved.TrySetResult();
+        while (editor.IsLoading) await Task.Delay(10);
+        editor.HtmlContent = "<p>Kind regards, Test User</p>";
+        editor.SaveCommand.Execute(null);
+        await saved.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        ServiceLocator.Provider = new ServiceCollection().AddSingleton(company).BuildServiceProvider();
+        try
+        {
+            var composer = desk.Launch.CreateComposer(null!, "", "", null!, desk.Account!);
+            for (var i = 0; i < 200 && !composer.Body.Contains("Kind regards"); i++) await Task.Delay(10);
+            Assert.Matches("AlveNix Test Co\\..*<br><p>Kind regards, Test User</p>", composer.Body);
+        }
+        finally
+        {
+            ServiceLocator.Provider = null;
+            await http.DeleteAsync(StandIn.BaseUrl + "/_test/company-signature");
+        }
     }
 
     // ---- create an event ------------------------------------------------------------------------

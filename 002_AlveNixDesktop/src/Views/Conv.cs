@@ -35,6 +35,10 @@ public static class Conv
     public static readonly IValueConverter OverdueDot =
         new FuncValueConverter<bool, IBrush?>(overdue => ParseBrush(overdue ? "#D93025" : "#9AA0A6"));
 
+    /// <summary>A picture file on this device as an image; nothing when there is no such file.</summary>
+    public static readonly IValueConverter FileBitmap =
+        new FuncValueConverter<string?, IImage?>(p => File.Exists(p) ? new Avalonia.Media.Imaging.Bitmap(p) : null);
+
     // ---- text ----------------------------------------------------------------------------------
 
     /// <summary>The display name of a "Name &lt;address&gt;" sender.</summary>

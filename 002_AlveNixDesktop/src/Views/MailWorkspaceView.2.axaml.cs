@@ -726,7 +726,7 @@ public partial class MailWorkspaceView : UserControl
     }
 
     private static Binding CreateComposeBinding() =>
-        new("DataContext.ComposeCommand")
+        new("DataContext.NewMessageCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) },
         };

@@ -790,6 +790,9 @@ public class ImapEmailService : IImapEmailService, IAsyncDisposable
             html = PlainToHtml(message.TextBody ?? string.Empty);
 
         html = InlineCidImages(message, html);
+        // An invitation rides along as the marker the reading pane reads its "Add to calendar" from.
+        if (message.BodyParts.OfType<TextPart>().FirstOrDefault(p => p.ContentType.IsMimeType("text", "calendar") && p.Text.Contains("METHOD:REQUEST", StringComparison.OrdinalIgnoreCase)) is { } invite)
+            html = IcsInvite.AppendMarker(html, invite.Text);
 
         var parts = message.Attachments.ToList();
         var infos = parts.Select((a, i) => new AttachmentInfo

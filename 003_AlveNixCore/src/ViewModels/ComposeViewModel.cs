@@ -10,6 +10,7 @@ using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
 using AlveNix.Core.Contacts;
 using AlveNix.Core.Interfaces;
+using AlveNix.Core.DependencyInjection;
 using AlveNix.Core.LargeFiles;
 using AlveNix.Core.Models;
 using AlveNix.Core.Records;
@@ -543,9 +544,13 @@ public class ComposeViewModel : ViewModelBase, IComposeVoiceTarget
     {
         try
         {
-            return _signatureService == null || string.IsNullOrEmpty(_account?.EmailAddress)
+            var personal = _signatureService == null || string.IsNullOrEmpty(_account?.EmailAddress)
                 ? string.Empty
                 : await _signatureService.GetPersonalSignatureAsync(_account.EmailAddress) ?? string.Empty;
+            // Where the company signature applies to this mailbox its block comes first.
+            return ServiceLocator.GetOptional<CompanySignatureService>() is { } company && _account != null
+                ? company.Combine(_account.EmailAddress, personal)
+                : personal;
         }
         catch (Exception ex)
         {
@@ -554,7 +559,7 @@ public class ComposeViewModel : ViewModelBase, IComposeVoiceTarget
         }
     }
 
-    /// <summary>Puts the personal signature in once, ahead of any quoted history, without counting as an edit.</summary>
+    /// <summary>Puts the signature (the company block where it applies, then the personal one) in once, ahead of any quoted history, without counting as an edit.</summary>
     private async Task ApplySignatureWhenReadyAsync()
     {
         if (_signatureApplied || _signature == null) return;

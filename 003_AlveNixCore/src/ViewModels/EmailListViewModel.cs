@@ -824,14 +824,19 @@ public class EmailListViewModel : ViewModelBase
         if (_mlEngineApi == null) return;
         var rows = Emails.ToList();
         var updates = new List<(string Id, bool IsPriority)>();
+        string? refused = null;
+        var answered = 0;
         foreach (var row in rows)
         {
             var email = await _dataStore.GetEmailByIdAsync(row.Id);
             if (email == null) continue;
             var result = await _mlEngineApi.PredictImportanceAsync(email);
-            if (!result.Success) continue;
+            if (!result.Success) { refused ??= result.Error; continue; }
+            answered++;
             if (result.Value != row.IsHighPriority) updates.Add((row.Id, result.Value));
         }
+        // When no message got an answer, the engine's reason is shown (e.g. the plan's AI check).
+        if (answered == 0 && refused != null) _dialogService.ShowError("Recheck importance", refused);
         if (updates.Count == 0) return;
         await _dataStore.UpdateEmailPriorityAsync(updates);
         var changed = updates.ToDictionary(u => u.Id, u => u.IsPriority);
