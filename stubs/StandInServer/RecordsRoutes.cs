@@ -291,7 +291,7 @@ public static class RecordsRoutes
                 var domain = address != null && address.Contains('@') ? address[(address.LastIndexOf('@') + 1)..] : null;
                 ((JsonArray)t.MasterData["workspaces"]!).Add(new JsonObject
                 {
-                    ["id"] = id, ["name"] = name, ["collectionId"] = collectionId, ["status"] = "Open",
+                    ["id"] = id.ToString(), ["name"] = name, ["collectionId"] = collectionId.ToString(), ["status"] = "Open",
                     ["accessType"] = "Public", ["isFavourite"] = false, ["canFile"] = true, ["canAutoFile"] = false,
                     ["addresses"] = address is { Length: > 0 } ? new JsonArray(address) : new JsonArray(),
                     ["domains"] = domain != null ? new JsonArray(domain) : new JsonArray(),

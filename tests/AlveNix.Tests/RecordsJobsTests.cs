@@ -33,13 +33,7 @@ public class RecordsJobsTests
         var email = await rig.DeliverAsync("Orders <orders@shop.example>", $"Shelving delivery {rig.Tag}");
 
         // As MailWorkspaceViewModel wires them: the pane's File command opens the filing rail.
-        var pane = new ReadingPaneViewModel(rig.Ai, rig.Store, StandIn.Ui, rig.Dialogs,
-            new MlEngineApiService(rig.Accounts, rig.Identity, StandIn.Log), rig.Accounts, logger: StandIn.Log);
-        var panel = new FilingPanelViewModel(rig.Session, rig.Engine, rig.Filing, pane, StandIn.Ui, rig.Dialogs, StandIn.Log,
-            new ConversationGrouper(rig.Store), rig.Identity, StandIn.Ui, new NoFiles(),
-            new VaultBrowserViewModel(rig.Session, rig.Api, StandIn.Log), rig.Store);
-        pane.RequestFile += e => panel.RequestFile(e);
-        pane.DisplayedEmail = email;
+        var (pane, panel) = FilingRail(rig, email);
         pane.FileCommand.Execute(null);
 
         var nudge = await RecordsRig.UntilAsync(() => Task.FromResult(panel.Nudges.FirstOrDefault(n => n.Email.Id == email.Id)));
@@ -252,6 +246,78 @@ public class RecordsJobsTests
         var inVault = await rig.Api.LookupBySourceIdsAsync(new[] { kept.MessageId!, dropped.MessageId! });
         Assert.Equal(filed.FiledRecordId, Assert.Single(inVault[kept.MessageId!]).RecordId);
         Assert.False(inVault.ContainsKey(dropped.MessageId!));
+    }
+
+    [Fact]
+    public async Task FilingChip_OfAFailedFiling_CancelClearsIt_AndRetryFilesOnceAllowed()
+    {
+        await using var rig = await RecordsRig.StartAsync();
+        var email = await rig.DeliverAsync("Billing <billing@shop.example>", $"Ladder invoice {rig.Tag}");
+        var (pane, panel) = FilingRail(rig, email);
+        var groups = $"/_test/records/{rig.Identity.TenantId}/groups";
+        await RecordsRig.PutAsync(groups, new[] { "Delete", "FolderSync" });
+        rig.Filing.Start();
+
+        async Task FileUntilStuckAsync()
+        {
+            pane.FileCommand.Execute(null);
+            var nudge = await RecordsRig.UntilAsync(() => Task.FromResult(panel.Nudges.FirstOrDefault(n => n.Email.Id == email.Id)));
+            await ((IAsyncRelayCommand<FilingService.Nudge>)panel.OpenNudgeCommand).ExecuteAsync(nudge);
+            await RecordsRig.UntilAsync(() => Task.FromResult(panel.IsFilingStuck ? "" : null));
+        }
+
+        await FileUntilStuckAsync();
+        Assert.Equal("Couldn't file to Clients · Shop Supplies", $"{panel.Email!.FilingChipVerb} {panel.Email.FilingChipLabel}");
+        Assert.Equal("Ask your admin to add you to the Filing group.", panel.Email.FilingError);
+        await ((IAsyncRelayCommand)panel.CancelFilingCommand).ExecuteAsync(null);
+        await RecordsRig.UntilAsync(() => Task.FromResult(panel.IsFilingStuck ? null : ""));
+        Assert.False(email.HasInFlightChip);
+        Assert.Empty(await rig.Filing.GetQueueAsync());
+
+        await FileUntilStuckAsync();
+        await RecordsRig.PutAsync(groups, new[] { "Filing", "Delete", "FolderSync" });
+        await ((IAsyncRelayCommand)panel.RetryFilingCommand).ExecuteAsync(null);
+        await rig.UntilFiledAsync(email.Id);
+        await RecordsRig.UntilAsync(() => Task.FromResult(email.IsFiled ? "" : null));
+        Assert.Equal("Filed to Clients · Shop Supplies", $"{email.FilingChipVerb} {email.FilingChipLabel}");
+    }
+
+    [Fact]
+    public async Task NewWorkspace_CreatedWhileFiling_TakesTheMessage_AndItsRecordIsInTheVaultGrid()
+    {
+        await using var rig = await RecordsRig.StartAsync();
+        var email = await rig.DeliverAsync("Kim <kim@newco.test>", $"First order {rig.Tag}");
+        var (pane, panel) = FilingRail(rig, email);
+        pane.FileCommand.Execute(null);
+        await RecordsRig.UntilAsync(() => Task.FromResult(rig.Dialogs.Shown.FirstOrDefault(m => m.StartsWith("There is no suggestion"))));
+
+        rig.Filing.Start();
+        panel.NewWorkspaceCollection = panel.Collections.Single(c => c.Name == "Clients");
+        panel.NewWorkspaceName = "NewCo " + rig.Tag;
+        await ((IAsyncRelayCommand)panel.CreateWorkspaceCommand).ExecuteAsync(null);
+        var filed = await rig.UntilFiledAsync(email.Id);
+        Assert.Contains(rig.Session.MasterData!.Workspaces, w => w.Name == "NewCo " + rig.Tag);
+
+        var grid = new VaultGridViewModel(rig.Session, rig.Api, rig.Identity, StandIn.Ui, new NoFiles(), rig.Dialogs, StandIn.Log)
+        {
+            Query = rig.Tag,
+        };
+        await ((IAsyncRelayCommand)grid.SearchCommand).ExecuteAsync(null);
+        var row = Assert.Single(grid.Items);
+        Assert.Equal((filed.FiledRecordId, $"Clients · NewCo {rig.Tag}"), (row.Id.ToString(), row.Path));
+    }
+
+    /// <summary>The reading pane and the filing rail beside it, wired as MailWorkspaceViewModel wires them.</summary>
+    private static (ReadingPaneViewModel, FilingPanelViewModel) FilingRail(RecordsRig rig, EmailMessage shown)
+    {
+        var pane = new ReadingPaneViewModel(rig.Ai, rig.Store, StandIn.Ui, rig.Dialogs,
+            new MlEngineApiService(rig.Accounts, rig.Identity, StandIn.Log), rig.Accounts, logger: StandIn.Log);
+        var panel = new FilingPanelViewModel(rig.Session, rig.Engine, rig.Filing, pane, StandIn.Ui, rig.Dialogs, StandIn.Log,
+            new ConversationGrouper(rig.Store), rig.Identity, StandIn.Ui, new NoFiles(),
+            new VaultBrowserViewModel(rig.Session, rig.Api, StandIn.Log), rig.Store);
+        pane.RequestFile += e => panel.RequestFile(e);
+        pane.DisplayedEmail = shown;
+        return (pane, panel);
     }
 
     [Fact]

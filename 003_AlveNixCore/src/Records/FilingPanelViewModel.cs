@@ -66,9 +66,12 @@ public class FilingPanelViewModel : ViewModelBase
         OpenNudgeCommand = new AsyncRelayCommand<FilingService.Nudge>(FileNudgeAsync);
         DismissNudgeCommand = new AsyncRelayCommand<FilingService.Nudge>(DismissNudgeAsync);
         TogglePanelCommand = new RelayCommand(() => IsPanelOpen = !IsPanelOpen);
+        RetryFilingCommand = new AsyncRelayCommand(() => _email is { } e ? _filing.RetryAllAsync(e.Id) : Task.CompletedTask);
+        CancelFilingCommand = new AsyncRelayCommand(() => _email is { } e ? _filing.CancelAllAsync(e.Id) : Task.CompletedTask);
+        CreateWorkspaceCommand = new AsyncRelayCommand(CreateWorkspaceAsync);
 
         // Events may come from worker threads; everything the view reads changes on the UI thread.
-        _session.Changed += () => _dispatcher.Invoke(() => OnPropertyChanged(nameof(IsVisible)));
+        _session.Changed += () => _dispatcher.Invoke(() => { OnPropertyChanged(nameof(IsVisible)); OnPropertyChanged(nameof(Collections)); });
         _filing.NudgesChanged += _ => _dispatcher.Invoke(RebuildNudges);
         _filing.FilingStateChanged += id => { if (id == _email?.Id) _dispatcher.Invoke(() => ReloadEmailAsync(id).SafeFireAndForget(_logger, nameof(ReloadEmailAsync))); };
         _readingPane.PropertyChanged += OnReadingPaneChanged;
@@ -114,6 +117,30 @@ public class FilingPanelViewModel : ViewModelBase
 
     public ICommand TogglePanelCommand { get; }
 
+    /// <summary>The message the rail follows; its filing chip ("Couldn't file to …") shows here.</summary>
+    public EmailMessage? Email => _email;
+
+    /// <summary>A filing of the shown message failed or waits to retry: Retry and Cancel are offered.</summary>
+    public bool IsFilingStuck => _email is { IsFiled: false, FilingStatus: "Failed" or "Retry" };
+
+    /// <summary>Why the shown message's filing failed, as the chip says it.</summary>
+    public string? FilingError => _email?.FilingError;
+
+    /// <summary>"Retry" / "Cancel" on the chip: every unfinished filing of the shown message.</summary>
+    public ICommand RetryFilingCommand { get; }
+    public ICommand CancelFilingCommand { get; }
+
+    /// <summary>"New workspace…": the collection and name of a workspace to create and file the shown message into.</summary>
+    public IReadOnlyList<CollectionDto> Collections => _session.MasterData?.Collections ?? new List<CollectionDto>();
+    public CollectionDto? NewWorkspaceCollection { get; set; }
+    private string _newWorkspaceName = string.Empty;
+    public string NewWorkspaceName
+    {
+        get => _newWorkspaceName;
+        set { if (_newWorkspaceName == value) return; _newWorkspaceName = value; OnPropertyChanged(); }
+    }
+    public ICommand CreateWorkspaceCommand { get; }
+
     // ---- following the reading pane ------------------------------------------------------------
 
     private EmailMessage? _email;
@@ -135,6 +162,9 @@ public class FilingPanelViewModel : ViewModelBase
         var shown = _readingPane.DisplayedEmail;
         if (ReferenceEquals(shown, _email)) return;
         _email = shown;
+        OnPropertyChanged(nameof(Email));
+        OnPropertyChanged(nameof(IsFilingStuck));
+        OnPropertyChanged(nameof(FilingError));
 
         // A proposal belongs to the message it was made for.
         if (_requested != null && _requested.Email.Id != shown?.Id)
@@ -149,6 +179,10 @@ public class FilingPanelViewModel : ViewModelBase
     {
         var fresh = await _store.GetEmailByIdAsync(emailId);
         if (fresh == null || _email?.Id != emailId) return;
+        // The worker wrote its own copy; the shown message takes its state so the chip follows.
+        _email.CopyFilingStateFrom(fresh);
+        OnPropertyChanged(nameof(IsFilingStuck));
+        OnPropertyChanged(nameof(FilingError));
         await RefreshSuggestionsAsync(fresh);
     }
 
@@ -348,6 +382,49 @@ public class FilingPanelViewModel : ViewModelBase
             // A filed inbox nudge is done with; the service recomputes the rest on its next pass.
             RebuildNudges();
             Nudges.Remove(nudge);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError("[Records] queueing the filing failed", ex);
+            _dialog.ShowError("File to Vault", Helper.UserFacingError.Explain(ex, "The message could not be queued for filing"));
+        }
+    }
+
+    /// <summary>
+    /// Creates the workspace in the chosen collection, with the sender's address so later mail from
+    /// them is recommended there, and queues the shown message into it. A name already in use offers
+    /// the existing workspace instead.
+    /// </summary>
+    private async Task CreateWorkspaceAsync()
+    {
+        if (_email is not { } email || NewWorkspaceCollection is not { } collection || string.IsNullOrWhiteSpace(NewWorkspaceName)) return;
+        var res = await _filing.CreateWorkspaceWhileFilingAsync(collection.Id, NewWorkspaceName.Trim(),
+            RecommendationEngine.ExtractAddress(email.From) ?? string.Empty);
+        if (res.Id is not { } workspaceId)
+        {
+            if (res.ExistingId is not { } existing)
+            {
+                if (res.Error != null) _dialog.ShowError("File to Vault", res.Error);
+                return;
+            }
+            if (!await _dialog.AskQuestionAsync("File to Vault", (res.Error ?? $"\"{res.ExistingName}\" already exists.") + " File into it?")) return;
+            workspaceId = existing;
+        }
+        NewWorkspaceName = string.Empty;
+
+        // A proposal shown for this message was passed over for the new place.
+        var shown = _requested?.Email.Id == email.Id ? _requested : null;
+        try
+        {
+            await _filing.EnqueueAsync(email, new FilingChoice
+            {
+                WorkspaceId = workspaceId,
+                Sensitivity = email.IsConfidential ? RecordSensitivity.Confidential : RecordSensitivity.Internal,
+            }, shown?.Recommendation, moveFromRecordId: MoveFromRecordId);
+            MoveFromRecordId = null;
+            if (shown != null) _requested = null;
+            _queued.Add(email.Id);
+            RebuildNudges();
         }
         catch (Exception ex)
         {
