@@ -189,6 +189,34 @@ public class ViewModelJobsTests
         Assert.True(desk.List.Emails.Single(e => e.Subject == subject).IsHighPriority);
     }
 
+    // ---- meeting invites ------------------------------------------------------------------------
+
+    [Fact]
+    public async Task Invitation_AcceptedFromTheReadingPane_SendsTheOrganiserAReply()
+    {
+        var walk = "Site walk " + Guid.NewGuid().ToString("N")[..6];
+        var ics = "BEGIN:VCALENDAR\r\nVERSION:2.0\r\nMETHOD:REQUEST\r\nBEGIN:VEVENT\r\nUID:" + walk.Replace(' ', '-') +
+                  "@example.net\r\nDTSTART:20300105T140000Z\r\nDTEND:20300105T150000Z\r\nSUMMARY:" + walk +
+                  "\r\nORGANIZER:mailto:" + Me + "\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n";
+        var subject = await Mailbox.DeliverAsync("Invitation: " + walk, "",
+            new MultipartAlternative { new TextPart("plain") { Text = "You are invited." }, new TextPart("calendar") { Text = ics } });
+        await using var desk = await Desk.StartAsync();
+        await desk.PayAsync();
+        // As MainViewModel configures it: the reading pane's answer goes out through the account.
+        MeetingResponseImporter.Configure(desk.Smtp, desk.Calendar, desk.Accounts, StandIn.Log);
+        await desk.SelectInboxAsync();
+        await desk.OpenAsync(subject);
+        Assert.Equal(walk, desk.Pane.Invite?.Summary);
+
+        await ((IAsyncRelayCommand<string?>)desk.Pane.RsvpCommand).ExecuteAsync("ACCEPTED");
+
+        var reply = await Mailbox.WaitForAsync("INBOX", "Accepted: " + walk);
+        var answer = reply.BodyParts.OfType<TextPart>().Single(p => p.ContentType.IsMimeType("text", "calendar")).Text;
+        Assert.Contains("METHOD:REPLY", answer);
+        Assert.Contains("PARTSTAT=ACCEPTED", answer);
+        Assert.Empty(desk.Ui.Errors);
+    }
+
     // ---- signatures -----------------------------------------------------------------------------
 
     [Fact]
@@ -435,10 +463,10 @@ public class ViewModelJobsTests
         }
 
         /// <summary>A message from the user's own address (the only one the stand-in delivers to) with a unique subject.</summary>
-        public static async Task<string> DeliverAsync(string subject, string text)
+        public static async Task<string> DeliverAsync(string subject, string text, MimeEntity? body = null)
         {
             subject += " " + Guid.NewGuid().ToString("N")[..6];
-            var message = new MimeMessage { Subject = subject, Body = new TextPart("plain") { Text = text } };
+            var message = new MimeMessage { Subject = subject, Body = body ?? new TextPart("plain") { Text = text } };
             message.From.Add(new MailboxAddress("Test User", Me));
             message.To.Add(MailboxAddress.Parse(Me));
             message.MessageId = MimeKit.Utils.MimeUtils.GenerateMessageId("alvenix.test");
