@@ -183,6 +183,9 @@ public class ViewModelJobsTests
 
         await recheck.ExecuteAsync(null);
         Assert.Equal(("Recheck importance", "AI features need a TelnoTor plan with full access."), Assert.Single(desk.Ui.Errors));
+        await desk.OpenAsync(subject);
+        await ((IAsyncRelayCommand)desk.Pane.SummarizeCommand).ExecuteAsync(null);
+        Assert.Equal("AI features need a TelnoTor plan with full access.", desk.Pane.AiError);
 
         await desk.PayAsync();
         await recheck.ExecuteAsync(null);
