@@ -7,6 +7,7 @@ using System.Text;
 using System.Net.Http.Json;
 using AlveNix.Core.DependencyInjection;
 using AlveNix.Core.Factories;
+using AlveNix.Core.Helper;
 using AlveNix.Core.Interfaces;
 using AlveNix.Core.LargeFiles;
 using AlveNix.Core.Models;
@@ -218,6 +219,37 @@ public class ViewModelJobsTests
         Assert.Contains("METHOD:REPLY", answer);
         Assert.Contains("PARTSTAT=ACCEPTED", answer);
         Assert.Empty(desk.Ui.Errors);
+    }
+
+    [Fact]
+    public async Task NewEvent_InvitesItsAttendees_AndAnAttendeesReplyIsImportedOntoTheEvent()
+    {
+        await using var desk = await Desk.StartAsync();
+        await desk.PayAsync();
+        MeetingResponseImporter.Configure(desk.Smtp, desk.Calendar, desk.Accounts, StandIn.Log);
+        var day = DateTime.Today.AddDays(4);
+        var title = "Crew briefing " + Guid.NewGuid().ToString("N")[..6];
+        var editor = new EventComposeViewModel(day, desk.Ui, desk.Calendar, StandIn.Log, desk.Directory, desk.Smtp, desk.Account, desk.MeetingLinks)
+        {
+            Subject = title,
+        };
+        editor.AddAttendeeCommand.Execute(new Contact { EmailAddress = "shared@alvenix.test" });
+        await ((IAsyncRelayCommand)editor.SaveCommand).ExecuteAsync(null);
+
+        var sent = await Mailbox.WaitForAsync("INBOX", "Invitation: " + title, "shared@alvenix.test", "shared-pass");
+        var invite = IcsInvite.Parse(sent.BodyParts.OfType<TextPart>().Single(p => p.ContentType.IsMimeType("text", "calendar")).Text);
+        var eventId = Assert.IsType<long>(IcsInvite.EventIdFromUid(invite.Uid));
+
+        // The colleague declines from their own mail program; the reply is read when it is opened.
+        var reply = IcsInvite.BuildReply(invite, "shared@alvenix.test", "Shared Desk", "DECLINED");
+        var subject = await Mailbox.DeliverAsync("Declined: " + title, "",
+            new MultipartAlternative { new TextPart("plain") { Text = "Declined." }, new TextPart("calendar") { Text = reply } });
+        await desk.SelectInboxAsync();
+        await desk.OpenAsync(subject);
+
+        var declined = await RecordsRig.UntilAsync(async () => (await desk.Calendar.GetResponsesAsync(eventId))
+            .FirstOrDefault(r => r.Email == "shared@alvenix.test" && r.Status == "Declined"));
+        Assert.NotNull(declined);
     }
 
     // ---- signatures -----------------------------------------------------------------------------
@@ -457,11 +489,11 @@ public class ViewModelJobsTests
     /// <summary>The test mailbox seen directly on dovecot: mail arriving from a colleague, and what the app sent.</summary>
     private static class Mailbox
     {
-        private static async Task<ImapClient> ConnectAsync()
+        private static async Task<ImapClient> ConnectAsync(string user = Me, string password = MyPassword)
         {
             var client = new ImapClient();
             await client.ConnectAsync("127.0.0.1", 1143, SecureSocketOptions.None);
-            await client.AuthenticateAsync(Me, MyPassword);
+            await client.AuthenticateAsync(user, password);
             return client;
         }
 
@@ -487,11 +519,11 @@ public class ViewModelJobsTests
             return f.Count;
         }
 
-        public static async Task<MimeMessage> WaitForAsync(string folder, string subject)
+        public static async Task<MimeMessage> WaitForAsync(string folder, string subject, string user = Me, string password = MyPassword)
         {
             for (var i = 0; i < 60; i++)
             {
-                using (var client = await ConnectAsync())
+                using (var client = await ConnectAsync(user, password))
                 {
                     var f = await client.GetFolderAsync(folder);
                     await f.OpenAsync(FolderAccess.ReadOnly);
