@@ -30,7 +30,7 @@ namespace AlveNix.Tests;
 /// SyvaNix.ViewModels.MainViewModel), against the mail stand-in (dovecot) and the company stand-in.
 /// The mailbox is reached as a mail provider offers it, over STARTTLS.
 /// </summary>
-public class ViewModelJobsTests
+public partial class ViewModelJobsTests
 {
     private const string Me = "tester@alvenix.test", MyPassword = "tester-pass";
 
