@@ -70,6 +70,24 @@ public class MailEngineTests
     }
 
     [Fact]
+    public async Task SyncWindow_AFirstSyncKeepsTheWindowsMail_AndOlderMailIsFoundOnTheServer()
+    {
+        var old = MailWorld.Unique("Quarry lease 2020");
+        await MailWorld.ArriveAsync("Quarry <quarry@example.net>", old, new TextPart("plain") { Text = "The lease." },
+            new DateTimeOffset(2020, 2, 3, 10, 0, 0, TimeSpan.Zero));
+        var recent = MailWorld.Unique("Quarry visit");
+        await MailWorld.ArriveAsync("Quarry <quarry@example.net>", recent, "The visit.");
+
+        // The window is the Settings default of 90 days.
+        await using var mail = await MailWorld.OpenAsync();
+
+        Assert.NotNull(await mail.FindAsync("INBOX", recent, sync: false));
+        Assert.Null(await mail.FindAsync("INBOX", old, sync: false));
+        var onServer = await new SearchService(mail.Data, StandIn.Log, null, mail.Accounts).SearchAsync(old, mail.Account.Id);
+        Assert.Contains(onServer, r => r.Title == old + " · Inbox");
+    }
+
+    [Fact]
     public async Task Invitation_ItsCalendarPartReachesTheReadingPaneAsTheInviteToAddToTheCalendar()
     {
         await using var mail = await MailWorld.OpenAsync();
@@ -274,7 +292,7 @@ internal sealed class MailWorld : IAsyncDisposable
     public static Task ArriveAsync(string from, string subject, string text) =>
         ArriveAsync(from, subject, new TextPart("plain") { Text = text });
 
-    public static async Task ArriveAsync(string from, string subject, MimeEntity body)
+    public static async Task ArriveAsync(string from, string subject, MimeEntity body, DateTimeOffset? received = null)
     {
         var message = new MimeMessage();
         message.From.Add(InternetAddress.Parse(from));
@@ -284,7 +302,7 @@ internal sealed class MailWorld : IAsyncDisposable
         using var client = new ImapClient();
         await client.ConnectAsync("127.0.0.1", ImapPort, SecureSocketOptions.None);
         await client.AuthenticateAsync(Address, Password);
-        await client.Inbox.AppendAsync(new AppendRequest(message, MessageFlags.None));
+        await client.Inbox.AppendAsync(new AppendRequest(message, MessageFlags.None) { InternalDate = received });
         await client.DisconnectAsync(true);
     }
 

@@ -105,12 +105,18 @@ public class EmailSyncService
                 changed = true;
             }
 
-            // New on the server: the newest first, so a big mailbox shows recent mail at once.
-            var missing = server.Where(u => !local.Contains(u)).OrderByDescending(u => u).ToList();
+            // New on the server: the newest first, so a big mailbox shows recent mail at once. With
+            // a sync window (Settings) a folder's first sync brings down the window's mail only, and
+            // later syncs what arrived above the newest stored message.
+            var days = UserSettingsStore.GetSyncWindowDays();
+            var newest = local.Count == 0 ? 0 : local.Max();
+            var missing = server.Where(u => !local.Contains(u) && (days == 0 || u > newest)).OrderByDescending(u => u).ToList();
             var toFetch = fullReconcile ? missing : missing.Take(SyncRange).ToList();
             if (toFetch.Count > 0)
             {
-                var fetched = await service.GetEmailSummariesByUidAsync(folderPath, toFetch);
+                var fetched = firstSync && days > 0
+                    ? await service.GetRecentEmailsAsync(folderPath, days)
+                    : await service.GetEmailSummariesByUidAsync(folderPath, toFetch);
                 foreach (var email in fetched)
                 {
                     email.AccountId = accountId;
