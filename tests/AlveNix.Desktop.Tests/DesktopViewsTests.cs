@@ -187,6 +187,26 @@ public class DesktopViewsTests
     }
 
     [AvaloniaFact]
+    public async Task Theme_PickedInSettings_IsWorn_AndKeptForTheNextStart()
+    {
+        await using var desk = await Desk.OpenAsync();
+        var main = desk.ShowMainWindow();
+        desk.Main.NavigateCommand.Execute("Settings");
+        var settings = await Page<SettingsView>(main);
+        desk.Main.SettingsVM.SelectedTabIndex = 3; // Sending, with Appearance at its foot
+        await WaitUntil(() => Texts(settings).Contains("Appearance"), "the Appearance section");
+
+        var graphite = Find<Button>(settings, b => b.Content as string == "Graphite");
+        graphite.Command!.Execute(graphite.CommandParameter);
+
+        Assert.Equal("Graphite", desk.Main.SelectedThemeName);
+        Assert.Equal(Avalonia.Media.Color.Parse("#3C4043"),
+            ((Avalonia.Media.ISolidColorBrush)Avalonia.Application.Current!.Resources["ThemePrimaryBrush"]!).Color);
+        // What App reads before the first window of the next start.
+        Assert.Equal("Graphite", AvaloniaThemeService.SavedThemeName);
+    }
+
+    [AvaloniaFact]
     public async Task StartWindows_ShowTheirState()
     {
         await using var desk = await Desk.OpenAsync();

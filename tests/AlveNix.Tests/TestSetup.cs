@@ -16,8 +16,10 @@ internal static class TestSetup
     {
         Directory.CreateDirectory(Home);
         Environment.SetEnvironmentVariable("HOME", Home);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
+        // As Program.Main does: the folders exist, or .NET reads them as unset and the stores write
+        // to a relative path.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Home, ".config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Home, ".local", "share")).FullName);
 
         // The mail stand-in's STARTTLS certificate, trusted as stubs/mailserver/start.sh trusts it for its user.
         var cert = Path.Combine(Environment.GetEnvironmentVariable("MAIL_STATE") ?? "/tmp/alvenix-mail", "cert.pem");

@@ -481,7 +481,7 @@ public partial class ViewModelJobsTests
         public Task<List<string>?> PickAttachmentFilesAsync() => Task.FromResult(PickedFiles);
 
         public string? PickFile() => null;
-        public Task<string?> PickFileAsync() => Task.FromResult<string?>(null);
+        public Task<string?> PickFileAsync() => Task.FromResult(PickedFiles?.FirstOrDefault());
         public Task<string?> SaveBytesAsync(string suggestedFileName, byte[] bytes, string? mimeType = null) => Task.FromResult<string?>(null);
         public Task<string?> SaveFileAsync(string suggestedFileName, string sourcePath, string? mimeType = null) => Task.FromResult<string?>(null);
     }
