@@ -107,6 +107,17 @@ public class MailListJobsTests
             await reloaded.LoadAccountsAsync();
             Assert.Equal(new[] { Me, "shared@alvenix.test" }, reloaded.Accounts.Select(a => a.EmailAddress));
             Assert.Equal("support1", reloaded.Accounts[1].SharedMailboxId);
+
+            // A reply sent from the shared mailbox is reported, and the reader shows who replied.
+            var mailbox = accounts.Accounts[1];
+            await shared.ReportReplyAsync(new EmailMessage { AccountId = mailbox.Id, InReplyTo = "<ask-7@example.net>" });
+            var reply = await shared.GetReplyAsync(mailbox, "<ask-7@example.net>");
+            Assert.StartsWith("Replied by Test User", SharedMailboxService.Describe(reply!));
+
+            // The grant taken back on the portal: the mailbox goes from this device.
+            using (var http = new HttpClient()) (await http.DeleteAsync(StandIn.BaseUrl + "/_test/shared-mailboxes/support1")).EnsureSuccessStatusCode();
+            await shared.RefreshAsync();
+            Assert.Equal(new[] { Me }, accounts.Accounts.Select(a => a.EmailAddress));
         }
         finally
         {

@@ -511,12 +511,13 @@ public partial class ViewModelJobsTests
             return subject;
         }
 
+        /// <summary>The messages of the folder inside the sync window (the Settings default of 90 days).</summary>
         public static async Task<int> CountAsync(string folder)
         {
             using var client = await ConnectAsync();
             var f = await client.GetFolderAsync(folder);
             await f.OpenAsync(FolderAccess.ReadOnly);
-            return f.Count;
+            return (await f.SearchAsync(SearchQuery.DeliveredAfter(DateTime.Today.AddDays(-UserSettingsStore.GetSyncWindowDays())))).Count;
         }
 
         public static async Task<MimeMessage> WaitForAsync(string folder, string subject, string user = Me, string password = MyPassword)
