@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using AlveNix.Core.Briefing;
+using AlveNix.Core.DependencyInjection;
 using AlveNix.Core.Factories;
 using AlveNix.Core.Interfaces;
 using AlveNix.Core.Models;
@@ -10,6 +11,7 @@ using AlveNix.Core.Voice;
 using CommunityToolkit.Mvvm.Input;
 using MailKit.Net.Imap;
 using MimeKit;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace AlveNix.Tests;
@@ -305,6 +307,31 @@ public class RecordsJobsTests
         await ((IAsyncRelayCommand)grid.SearchCommand).ExecuteAsync(null);
         var row = Assert.Single(grid.Items);
         Assert.Equal((filed.FiledRecordId, $"Clients · NewCo {rig.Tag}"), (row.Id.ToString(), row.Path));
+    }
+
+    [Fact]
+    public async Task FileToVault_WithNoSuggestion_ProposesTheLocationOpenOnTheVaultPage()
+    {
+        await using var rig = await RecordsRig.StartAsync();
+        var email = await rig.DeliverAsync("Bob <bob@lunch.example>", $"Lunch on Friday {rig.Tag}");
+        var grid = new VaultGridViewModel(rig.Session, rig.Api, rig.Identity, StandIn.Ui, new NoFiles(), rig.Dialogs, StandIn.Log);
+        grid.EnsureLocationTree();
+        grid.SelectLocationCommand.Execute(grid.LocationRows.Single(n => n.Name == "Office"));
+        var (pane, panel) = FilingRail(rig, email);
+
+        // The app's container holds the Vault page the person has open.
+        ServiceLocator.Provider = new ServiceCollection().AddSingleton(grid).BuildServiceProvider();
+        try
+        {
+            pane.FileCommand.Execute(null);
+            var nudge = await RecordsRig.UntilAsync(() => Task.FromResult(panel.Nudges.FirstOrDefault(n => n.Email.Id == email.Id)));
+            Assert.Equal((Guid.Parse("a0000000-0000-4000-8000-000000000003"), "The Vault location you have open."),
+                (nudge.Recommendation.WorkspaceId, nudge.Recommendation.Reason));
+        }
+        finally
+        {
+            ServiceLocator.Provider = null;
+        }
     }
 
     /// <summary>The reading pane and the filing rail beside it, wired as MailWorkspaceViewModel wires them.</summary>

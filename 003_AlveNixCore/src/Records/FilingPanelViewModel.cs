@@ -325,8 +325,10 @@ public class FilingPanelViewModel : ViewModelBase
             _logger.LogWarning($"[Records] recommendation failed ({ex.GetType().Name})");
         }
 
-        // The Vault location the user has open is an explicit choice of theirs.
-        if (_vault.Location is { CanFile: true, WorkspaceId: { } vaultWs } location
+        // The Vault location the user has open is an explicit choice of theirs: the Vault page's,
+        // else this panel's own browser's.
+        var open = DependencyInjection.ServiceLocator.GetOptional<VaultGridViewModel>()?.Location ?? _vault.Location;
+        if (open is { CanFile: true, WorkspaceId: { } vaultWs } location
             && _session.CanFileTo(vaultWs, location.Kind == "Folder" ? location.Id : null))
             return new FilingRecommendation
             {
