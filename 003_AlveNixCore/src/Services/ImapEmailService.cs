@@ -724,21 +724,20 @@ public class ImapEmailService : IImapEmailService, IAsyncDisposable
     {
         var message = await GetMessageAsync(_interactive, folderPath, emailUid, CancellationToken.None);
         var (_, infos, parts) = Render(message, raiseCalendar: false);
+        return await AttachmentBytesAsync(infos, parts, fileName, index);
+    }
 
-        // The remembered index is trusted only when the name there still matches; otherwise the
-        // first attachment with the name is taken.
-        var at = index >= 0 && index < parts.Count && string.Equals(infos[index].FileName, fileName, StringComparison.Ordinal)
-            ? index
-            : infos.FindIndex(i => string.Equals(i.FileName, fileName, StringComparison.Ordinal));
-        if (at < 0)
-            at = infos.FindIndex(i => string.Equals(i.FileName, fileName, StringComparison.OrdinalIgnoreCase));
-        if (at < 0 && index >= 0 && index < parts.Count)
-            at = index;
-        if (at < 0)
-            throw new FileNotFoundException("The attachment is not in this message any more.");
+    /// <summary>
+    /// The decoded bytes of the part the UI asked for, picked by <see cref="AttachmentPick"/> (the
+    /// remembered index when the name there still matches, else the name). Shared with Gmail.
+    /// </summary>
+    internal static async Task<byte[]> AttachmentBytesAsync(List<AttachmentInfo> infos, List<MimeEntity> parts, string fileName, int index)
+    {
+        var picked = AttachmentPick.Choose(parts, p => infos[parts.IndexOf(p)].FileName, fileName, index)
+            ?? throw new FileNotFoundException("The attachment is not in this message any more.");
 
         using var data = new MemoryStream();
-        switch (parts[at])
+        switch (picked)
         {
             case MessagePart attached:
                 await attached.Message.WriteToAsync(data);
@@ -747,7 +746,7 @@ public class ImapEmailService : IImapEmailService, IAsyncDisposable
                 if (part.Content != null) await part.Content.DecodeToAsync(data);
                 break;
             default:
-                await parts[at].WriteToAsync(data);
+                await picked.WriteToAsync(data);
                 break;
         }
         return data.ToArray();

@@ -412,28 +412,7 @@ public class GmailEmailService : IEmailService
     {
         var message = await GetMimeMessageAsync(folderPath, emailUid, CancellationToken.None);
         var (_, infos, parts) = Render(message);
-
-        // The remembered index is trusted only when the name there still matches.
-        var at = index >= 0 && index < parts.Count && string.Equals(infos[index].FileName, fileName, StringComparison.Ordinal)
-            ? index
-            : infos.FindIndex(i => string.Equals(i.FileName, fileName, StringComparison.OrdinalIgnoreCase));
-        if (at < 0 && index >= 0 && index < parts.Count) at = index;
-        if (at < 0) throw new FileNotFoundException("The attachment is not in this message any more.");
-
-        using var data = new MemoryStream();
-        switch (parts[at])
-        {
-            case MimeKit.MessagePart attached:
-                await attached.Message.WriteToAsync(data);
-                break;
-            case MimePart part:
-                if (part.Content != null) await part.Content.DecodeToAsync(data);
-                break;
-            default:
-                await parts[at].WriteToAsync(data);
-                break;
-        }
-        return data.ToArray();
+        return await ImapEmailService.AttachmentBytesAsync(infos, parts, fileName, index);
     }
 
     public async Task<byte[]> GetRawMessageAsync(string folderPath, uint uid, CancellationToken cancellationToken)
