@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
 using MimeKit;
+using RecipientCheck = AlveNix.Core.Helper.RecipientCheck;
 using AlveNix.Core.ViewModels;
 
 namespace AlveNix.Core.Contacts;
@@ -168,7 +169,7 @@ public class ContactListsViewModel : ViewModelBase
             if (line.Length == 0) continue;
             // "Name <address>" keeps the name; a bare address keeps none. Anything that is not one
             // address is reported rather than saved.
-            if (MailboxAddress.TryParse(line, out var mailbox) && mailbox.Address.Contains('@'))
+            if (RecipientCheck.IsAddress(line) && MailboxAddress.TryParse(line, out var mailbox))
             {
                 // The same address twice is kept once.
                 if (!members.Any(m => string.Equals(m.Email, mailbox.Address, StringComparison.OrdinalIgnoreCase)))

@@ -59,6 +59,10 @@ public static class UserSettingsStore
             ? code
             : "auto");
 
+    /// <summary>The account's writing language for the assistant, or null for "auto".</summary>
+    public static string? GetAssistantLanguageCode(string accountId) =>
+        ComposeLanguage.FromCode(GetComposeLanguage(accountId)) is { IsAuto: false } language ? language.Code : null;
+
     public static void SetComposeLanguage(string accountId, string code)
     {
         if (string.IsNullOrEmpty(accountId)) return;

@@ -1064,7 +1064,7 @@ public class ComposeViewModel : ViewModelBase, IComposeVoiceTarget
         IsAiBusy = true;
         try
         {
-            var result = await _aiService.RefineDraftAsync(text, _account.Id, LanguageCode(), linked.Token);
+            var result = await _aiService.RefineDraftAsync(text, _account.Id, UserSettingsStore.GetAssistantLanguageCode(_account.Id), linked.Token);
             if (!result.Success || string.IsNullOrWhiteSpace(result.Value))
             {
                 if (!result.Cancelled) StatusText = "The writing assistant isn't available right now.";
@@ -1090,7 +1090,7 @@ public class ComposeViewModel : ViewModelBase, IComposeVoiceTarget
         IsAiBusy = true;
         try
         {
-            var result = await _aiService.GenerateComposeDraftsAsync(Subject, notes, context, _account.Id, LanguageCode(), NewAiToken());
+            var result = await _aiService.GenerateComposeDraftsAsync(Subject, notes, context, _account.Id, UserSettingsStore.GetAssistantLanguageCode(_account.Id), NewAiToken());
             var drafts = result.Success && result.Value != null
                 ? result.Value.Select(d => new GeneratedDraft { Label = d.Label, Text = d.Text }).ToList()
                 : new List<GeneratedDraft>();
@@ -1114,13 +1114,6 @@ public class ComposeViewModel : ViewModelBase, IComposeVoiceTarget
         if (draft == null) return;
         Body = HtmlTextHelper.PlainTextToHtml(draft.Text) + _quotedTrail;
         IsComposeDraftsOpen = false;
-    }
-
-    /// <summary>The account's writing language for the assistant, or null for "auto".</summary>
-    private string? LanguageCode()
-    {
-        var language = ComposeLanguage.FromCode(UserSettingsStore.GetComposeLanguage(_account.Id));
-        return language.IsAuto ? null : language.Code;
     }
 
     private CancellationToken NewAiToken()
