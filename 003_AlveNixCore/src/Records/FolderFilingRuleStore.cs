@@ -233,18 +233,12 @@ public sealed class FolderFilingRuleStore
         return new StoreFile();
     }
 
-    /// <summary>Called under the lock. Written to a temporary file first, so a crash mid-write
-    /// leaves the previous file whole.</summary>
+    /// <summary>Called under the lock; see <see cref="Helper.AtomicFile"/>.</summary>
     private void Write()
     {
         try
         {
-            var dir = Path.GetDirectoryName(_path);
-            if (!string.IsNullOrEmpty(dir))
-                Directory.CreateDirectory(dir);
-            var tmp = _path + ".tmp";
-            File.WriteAllText(tmp, JsonSerializer.Serialize(_data, Json));
-            File.Move(tmp, _path, overwrite: true);
+            Helper.AtomicFile.WriteAllText(_path, JsonSerializer.Serialize(_data, Json));
         }
         catch
         {

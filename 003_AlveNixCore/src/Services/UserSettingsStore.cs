@@ -154,13 +154,7 @@ public static class UserSettingsStore
             change(data);
             try
             {
-                var folder = Folder();
-                Directory.CreateDirectory(folder);
-                var path = Path.Combine(folder, FileName);
-                // Written through a temporary file so a crash never leaves a half-written file.
-                var tmp = path + ".tmp";
-                File.WriteAllText(tmp, JsonSerializer.Serialize(data, Json));
-                File.Move(tmp, path, overwrite: true);
+                Helper.AtomicFile.WriteAllText(Path.Combine(Folder(), FileName), JsonSerializer.Serialize(data, Json));
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {

@@ -753,10 +753,7 @@ public class SettingsViewModel : ViewModelBase
     {
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(_settingsPath)!);
-            var tmp = _settingsPath + ".tmp";
-            File.WriteAllText(tmp, JsonSerializer.Serialize(CurrentSettings, Json));
-            File.Move(tmp, _settingsPath, overwrite: true);
+            Helper.AtomicFile.WriteAllText(_settingsPath, JsonSerializer.Serialize(CurrentSettings, Json));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
