@@ -893,8 +893,17 @@ public class ImapEmailService : IImapEmailService, IAsyncDisposable
             await source.MoveToAsync(new UniqueId(uid), destination);
         }, CancellationToken.None);
 
-    public Task DeleteMessageAsync(string folderPath, uint uid) =>
-        RunAsync(_interactive, async client =>
+    /// <summary>Moves the message to Trash; inside Trash it is expunged for good.</summary>
+    public async Task DeleteMessageAsync(string folderPath, uint uid)
+    {
+        var trash = await FindSpecialFolderAsync(SpecialFolder.Trash, FolderAttributes.Trash,
+            p => LeafIs(p, "Trash", "Deleted Items", "Deleted Messages"), createAs: "Trash");
+        if (!string.Equals(folderPath, trash, StringComparison.OrdinalIgnoreCase))
+        {
+            await MoveMessageAsync(uid, folderPath, trash);
+            return;
+        }
+        await RunAsync(_interactive, async client =>
         {
             var folder = await OpenAsync(client, folderPath, FolderAccess.ReadWrite, CancellationToken.None);
             var id = new UniqueId(uid);
@@ -905,6 +914,7 @@ public class ImapEmailService : IImapEmailService, IAsyncDisposable
             else
                 await folder.ExpungeAsync();
         }, CancellationToken.None);
+    }
 
     public Task MarkAsReadAsync(string folderPath, uint uid) => SetFlagAsync(folderPath, uid, MessageFlags.Seen, true);
 
