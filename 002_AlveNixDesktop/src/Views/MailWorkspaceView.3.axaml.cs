@@ -26,10 +26,10 @@ public partial class MailWorkspaceView : UserControl
 
         var newFolderItem = new MenuItem { Header = "New Folder…" };
         // The menu lives outside the visual tree, so the command comes from the enclosing
-        // TreeView's DataContext, not the row's.
+        // TreeView's DataContext, not the row's, found through the logical tree.
         newFolderItem.Bind(MenuItem.CommandProperty, new Binding("DataContext.FolderListVM.NewFolderCommand")
         {
-            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(TreeView) }
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(TreeView), Tree = TreeType.Logical }
         });
         // An empty binding passes the mailbox row's own DataContext as the parameter, so the new
         // folder goes to that mailbox.
