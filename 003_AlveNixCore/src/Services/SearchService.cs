@@ -113,13 +113,13 @@ public class SearchService
 
         if (_accounts == null) return results;
         // A search that found nothing anywhere stays empty, so the "no mail matches" line shows.
-        var server = await SearchServersAsync(query, accountIds);
+        var server = await SearchServersAsync(query, filter, accountIds);
         if (results.Count > 0 || server.Count > 1 || server[0].Title == ServerSearch.OfflineStatus) results.AddRange(server);
         return results;
     }
 
-    /// <summary>The server's hits that aren't on this device, under a status header; the offline status when a server can't be reached.</summary>
-    private async Task<List<SearchResultItem>> SearchServersAsync(string query, IReadOnlyList<string> accountIds)
+    /// <summary>The server's hits that meet the filter and aren't on this device, under a status header; the offline status when a server can't be reached.</summary>
+    private async Task<List<SearchResultItem>> SearchServersAsync(string query, SearchFilter filter, IReadOnlyList<string> accountIds)
     {
         var fresh = new List<EmailMessage>();
         var offline = false;
@@ -128,7 +128,7 @@ public class SearchService
             if (_accounts!.GetServiceForAccount(accountId) is not { } service) continue;
             try
             {
-                var hits = await service.SearchServerAsync(query, CancellationToken.None);
+                var hits = (await service.SearchServerAsync(query, CancellationToken.None)).Where(h => ServerSearch.Meets(h, filter)).ToList();
                 var cached = new Dictionary<string, HashSet<uint>>();
                 foreach (var folder in hits.Select(h => h.FolderPath ?? string.Empty).Distinct())
                     cached[folder] = (await _dataStore.GetEmailUidsAsync(folder, accountId)).ToHashSet();
