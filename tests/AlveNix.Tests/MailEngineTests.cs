@@ -136,7 +136,7 @@ public class MailEngineTests
     }
 
     [Fact]
-    public async Task MoveAndDelete_TheMessageLeavesTheInboxForArchive_AndIsThenGoneFromTheServer()
+    public async Task MoveAndDelete_TheMessageLeavesTheInboxForArchive_IsDeletedToTrash_AndIsGoneWhenDeletedThere()
     {
         await using var mail = await MailWorld.OpenAsync();
         var subject = MailWorld.Unique("Old newsletter");
@@ -150,12 +150,33 @@ public class MailEngineTests
         var archived = await mail.FindAsync("Archive", subject);
         Assert.NotNull(archived);
 
-        // Delete: marked locally first, then removed on the server.
+        // Delete: marked locally first, then moved to the server's Trash.
         await mail.Data.UpdateDeletedStatusAsync(new[] { archived!.Id }, true);
         await mail.Service.DeleteMessageAsync("Archive", archived.Uid);
         await mail.Data.DeleteEmailsByIdAsync(new[] { archived.Id });
         Assert.DoesNotContain(archived.Uid, await mail.Service.GetAllEmailUidsAsync("Archive"));
         Assert.Null(await mail.FindAsync("Archive", subject));
+        var trashed = await mail.FindAsync("Trash", subject);
+        Assert.NotNull(trashed);
+
+        // Deleted inside Trash, it is gone for good.
+        await mail.Service.DeleteMessageAsync("Trash", trashed!.Uid);
+        Assert.DoesNotContain(trashed.Uid, await mail.Service.GetAllEmailUidsAsync("Trash"));
+    }
+
+    [Fact]
+    public async Task ServerSearch_AnInTermLeavesOutTheServersHitsInOtherFolders()
+    {
+        await using var mail = await MailWorld.OpenAsync();
+        var subject = MailWorld.Unique("Walrus feeding");
+        await MailWorld.ArriveAsync("Zoo <zoo@example.org>", subject, "Fish at noon.");
+        var row = (await mail.FindAsync("INBOX", subject))!;
+        await mail.Service.MoveMessageAsync(row.Uid, "INBOX", "Archive");
+        await mail.Data.DeleteEmailsByIdAsync(new[] { row.Id });
+        var search = new SearchService(mail.Data, StandIn.Log, null, mail.Accounts);
+
+        Assert.Contains(await search.SearchAsync(subject, mail.Account.Id), r => r.Title == subject + " · Archive");
+        Assert.DoesNotContain(await search.SearchAsync(subject + " in:inbox", mail.Account.Id), r => r.Title == subject + " · Archive");
     }
 
     [Fact]
