@@ -29,6 +29,7 @@ public class GmailAndMicrosoftTests : IDisposable
 {
     private static readonly string SignInUrl = Environment.GetEnvironmentVariable("SIGNIN_URL") ?? "http://127.0.0.1:5090";
     private static readonly int ImapPort = int.Parse(Environment.GetEnvironmentVariable("IMAP_PORT") ?? "1143");
+    private static readonly int SmtpPort = int.Parse(Environment.GetEnvironmentVariable("SMTP_PORT") ?? "1587");
     private const string MailUser = "tester@alvenix.test";
     private static readonly HttpClient Http = new() { BaseAddress = new Uri(SignInUrl) };
     private static readonly ILoggerService Log = new AppLogger("AlveNix.Tests");
@@ -118,7 +119,7 @@ public class GmailAndMicrosoftTests : IDisposable
     }
 
     [Fact]
-    public async Task Microsoft_SignIn_SavesAccountWithEncryptedToken_ImapLogsInWithXoauth2()
+    public async Task Microsoft_SignIn_SavesAccountWithEncryptedTokenAndConfiguredServers_ImapLogsInWithXoauth2()
     {
         var (microsoft, accounts) = MicrosoftSignIn();
         var ui = new Ui();
@@ -130,18 +131,15 @@ public class GmailAndMicrosoftTests : IDisposable
         Assert.Empty(ui.Errors);
         var account = Assert.Single(accounts.Accounts);
         Assert.Equal(EmailAccountType.Office365, account.AccountType);
-        Assert.Equal(MicrosoftMailAuth.ImapHost, account.ImapServer);
+        Assert.Equal(("127.0.0.1", ImapPort, "127.0.0.1", SmtpPort), (account.ImapServer, account.ImapPort, account.SmtpServer, account.SmtpPort));
         var file = await File.ReadAllTextAsync(Path.Combine(_folder, "accounts", "accounts.json"));
         Assert.DoesNotContain(account.MicrosoftRefreshToken, file);
         Assert.StartsWith(AesGcmCredentialProtector.Prefix, account.EncryptedMicrosoftRefreshToken);
         Assert.Equal(account.MicrosoftRefreshToken, SecureCredentialHelper.DecryptPassword(account.EncryptedMicrosoftRefreshToken));
 
-        // The test's own setup: this machine's mail server, which accepts the stand-in's tokens, for Outlook's.
+        // The configured servers are this machine's mail server, which accepts the stand-in's tokens.
         // (SMTP is left out: dovecot's submission-login refuses an AUTH line over 1 KiB, and the
         // stand-in's XOAUTH2 answer is longer.)
-        account.ImapServer = "127.0.0.1";
-        account.ImapPort = ImapPort;
-        account.AllowUnencryptedImap = true;
         var imap = accounts.GetServiceForAccount(account.Id)!;
         await imap.ConnectAsync();
         Assert.Contains(await imap.GetFoldersAsync(), f => f.Path == "INBOX");
@@ -229,7 +227,7 @@ public class GmailAndMicrosoftTests : IDisposable
 
     /// <summary>
     /// "Sign in with Microsoft" as the desktop app sets it up: the system browser on a loopback
-    /// redirect (the browser stand-in, stubs/browser, first on PATH) and the authority from settings.
+    /// redirect (the browser stand-in, stubs/browser, first on PATH), the authority and the mail servers from settings.
     /// </summary>
     private (MicrosoftMailAuth, AccountManagerService) MicrosoftSignIn([CallerFilePath] string thisFile = "")
     {
@@ -239,7 +237,7 @@ public class GmailAndMicrosoftTests : IDisposable
 
         var browser = new LoopbackSystemBrowser("AlveNix");
         var microsoft = new MicrosoftMailAuth(Log, browser, browser.RedirectUri, "alvenix-desktop-mail",
-            SignInUrl + "/microsoft/common/v2.0");
+            SignInUrl + "/microsoft/common/v2.0", "127.0.0.1", ImapPort, "127.0.0.1", SmtpPort);
         return (microsoft, Accounts(oauth: microsoft));
     }
 

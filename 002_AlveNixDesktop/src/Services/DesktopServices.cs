@@ -234,7 +234,9 @@ public static class DesktopServices
             sp.GetRequiredService<ILoggerService>(),
             sp.GetRequiredService<LoopbackSystemBrowser>(),
             sp.GetRequiredService<LoopbackSystemBrowser>().RedirectUri,
-            Configuration["Microsoft:ClientId"], Configuration["Microsoft:Authority"]));
+            Configuration["Microsoft:ClientId"], Configuration["Microsoft:Authority"],
+            Configuration["Microsoft:ImapHost"], Configuration.GetValue<int?>("Microsoft:ImapPort"),
+            Configuration["Microsoft:SmtpHost"], Configuration.GetValue<int?>("Microsoft:SmtpPort")));
         // Forwards to the MicrosoftMailAuth singleton, so both service types share one instance
         // instead of creating a second one.
         services.AddSingleton<IMailOAuthTokenSource>(sp => sp.GetRequiredService<MicrosoftMailAuth>());

@@ -42,13 +42,19 @@ public sealed class MicrosoftMailAuth : IMailOAuthTokenSource
         "https://outlook.office.com/SMTP.Send";
 
     /// <summary>
-    /// Fixed Microsoft endpoints; IMAP on 993 uses implicit TLS, SMTP on 587 upgrades with
-    /// STARTTLS.
+    /// Microsoft's mail endpoints, given to a signed-in account unless the host names others;
+    /// IMAP on 993 uses implicit TLS, SMTP on 587 upgrades with STARTTLS.
     /// </summary>
-    public const string ImapHost = "outlook.office365.com";
-    public const int ImapPort = 993;
-    public const string SmtpHost = "smtp.office365.com";
-    public const int SmtpPort = 587;
+    public const string DefaultImapHost = "outlook.office365.com";
+    public const int DefaultImapPort = 993;
+    public const string DefaultSmtpHost = "smtp.office365.com";
+    public const int DefaultSmtpPort = 587;
+
+    /// <summary>The mail servers a signed-in account is given: the defaults above unless the host names others.</summary>
+    public string ImapHost { get; }
+    public int ImapPort { get; }
+    public string SmtpHost { get; }
+    public int SmtpPort { get; }
 
     // ---- internal state ---- the authentication machinery injected by the host at startup ------------
 
@@ -68,7 +74,8 @@ public sealed class MicrosoftMailAuth : IMailOAuthTokenSource
     private OidcClient? _oidc;
 
     public MicrosoftMailAuth(ILoggerService logger, IBrowser? browser = null, string? redirectUri = null,
-        string? clientId = null, string? authority = null)
+        string? clientId = null, string? authority = null,
+        string? imapHost = null, int? imapPort = null, string? smtpHost = null, int? smtpPort = null)
     {
         _logger = logger;
         _browser = browser;
@@ -77,6 +84,10 @@ public sealed class MicrosoftMailAuth : IMailOAuthTokenSource
         // empty ID to Microsoft.
         _clientId = string.IsNullOrWhiteSpace(clientId) ? null : clientId.Trim();
         _authority = string.IsNullOrWhiteSpace(authority) ? Authority : authority.Trim();
+        ImapHost = string.IsNullOrWhiteSpace(imapHost) ? DefaultImapHost : imapHost.Trim();
+        ImapPort = imapPort ?? DefaultImapPort;
+        SmtpHost = string.IsNullOrWhiteSpace(smtpHost) ? DefaultSmtpHost : smtpHost.Trim();
+        SmtpPort = smtpPort ?? DefaultSmtpPort;
     }
 
     /// <summary>

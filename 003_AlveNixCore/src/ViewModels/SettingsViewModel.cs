@@ -246,7 +246,8 @@ public class SettingsViewModel : ViewModelBase
                 Fill("imap.gmail.com", 993, "smtp.gmail.com", 587);
                 return;
             case EmailAccountType.Office365:
-                Fill(MicrosoftMailAuth.ImapHost, MicrosoftMailAuth.ImapPort, MicrosoftMailAuth.SmtpHost, MicrosoftMailAuth.SmtpPort);
+                Fill(_microsoftAuth?.ImapHost ?? MicrosoftMailAuth.DefaultImapHost, _microsoftAuth?.ImapPort ?? MicrosoftMailAuth.DefaultImapPort,
+                    _microsoftAuth?.SmtpHost ?? MicrosoftMailAuth.DefaultSmtpHost, _microsoftAuth?.SmtpPort ?? MicrosoftMailAuth.DefaultSmtpPort);
                 return;
         }
 
@@ -387,10 +388,10 @@ public class SettingsViewModel : ViewModelBase
 
             var account = NewAccount(email);
             account.AccountType = EmailAccountType.Office365;
-            account.ImapServer = MicrosoftMailAuth.ImapHost;
-            account.ImapPort = MicrosoftMailAuth.ImapPort;
-            account.SmtpServer = MicrosoftMailAuth.SmtpHost;
-            account.SmtpPort = MicrosoftMailAuth.SmtpPort;
+            account.ImapServer = _microsoftAuth.ImapHost;
+            account.ImapPort = _microsoftAuth.ImapPort;
+            account.SmtpServer = _microsoftAuth.SmtpHost;
+            account.SmtpPort = _microsoftAuth.SmtpPort;
             account.MicrosoftRefreshToken = refreshToken;
 
             FinishAdd(account);
