@@ -60,6 +60,7 @@ namespace SyvaNix
                 AppBranding.Configure(bootConfig["AppData:FolderName"]);
 
                 AlveNix.Core.AppData.ApiEndpoints.Configure((Microsoft.Extensions.Configuration.IConfiguration)bootConfig);
+                AlveNix.Core.Services.Gmail.GmailAuthService.Configure(bootConfig);
                 // Runs before services are configured so they open their data at the migrated
                 // location.
                 MigrateLegacyDataFolder();
