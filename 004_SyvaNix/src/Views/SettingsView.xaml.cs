@@ -49,5 +49,21 @@ namespace SyvaNix.Views
                 vm.Password = PasswordBox.Password;
             }
         }
+
+        // The view model's actions are methods, not commands, so the buttons call them here.
+        private async void ConnectAccount_Click(object sender, RoutedEventArgs e)
+        {
+            if (this.DataContext is SettingsViewModel vm) await vm.AddAccount();
+        }
+
+        private async void SignInWithMicrosoft_Click(object sender, RoutedEventArgs e)
+        {
+            if (this.DataContext is SettingsViewModel vm) await vm.AddOutlookAccount();
+        }
+
+        private async void ManageSubscription_Click(object sender, RoutedEventArgs e)
+        {
+            if (this.DataContext is SettingsViewModel vm) await vm.ManageSubscription();
+        }
     }
 }
