@@ -10,6 +10,7 @@ using AlveNix.Core.Models;
 using AlveNix.Core.Security;
 using AlveNix.Core.Security.SMime;
 using AlveNix.Core.Services;
+using AlveNix.Core.Templates;
 using AlveNix.Core.ViewModels;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -159,6 +160,11 @@ public class SecurityJobsTests : IDisposable
         foreach (var file in locations.Files)
             File.WriteAllText(file, "cache");
         Assert.True(File.Exists(SMimeStore.DefaultPath()));
+        // The company's reply templates, cached where the templates service keeps them.
+        await StandIn.ResetAsync();
+        await StandIn.PostAsync("/_test/reply-templates", new { name = "Company hello", subject = "Hi", body = "Hello from us." });
+        await new ReplyTemplatesService(StandIn.Log, StandIn.Tokens).RefreshAsync();
+        Assert.NotEmpty(new ReplyTemplatesService(StandIn.Log).Templates);
 
         var sub = Guid.NewGuid().ToString();
         var guard = Guard(SignInUrl, locations);
@@ -174,6 +180,7 @@ public class SecurityJobsTests : IDisposable
             Assert.All(listed, dir => Assert.False(Directory.Exists(dir), dir));
             Assert.All(locations.Files, file => Assert.False(File.Exists(file), file));
             Assert.False(File.Exists(SMimeStore.DefaultPath()));
+            Assert.Empty(new ReplyTemplatesService(StandIn.Log).Templates);
             Assert.True(guard.RemovedMarkerPresent);
             Assert.True(guard.WipePending);
             Assert.Null(guard.StoredSubject);
@@ -278,6 +285,24 @@ public class SecurityJobsTests : IDisposable
 
         await vm.StopAsync();
         Assert.Empty(vm.QrText);
+    }
+
+    [Fact]
+    public async Task QrTransfer_SwitchingToTheOfflineCode_RevokesThePortalTransferThatWasShowing()
+    {
+        await StandIn.ResetAsync();
+        var account = new EmailAccount { EmailAddress = "tester@alvenix.test", Password = "app-password-1", ImapServer = "127.0.0.1", ImapPort = 1143 };
+        using var vm = new AccountTransferViewModel(new AccountTransferService(StandIn.Log, StandIn.Tokens), StandIn.Ui);
+        await vm.StartAsync(account);
+        var code = Regex.Match(vm.QrText, "code=([^&]+)").Groups[1].Value;
+        Assert.NotEmpty(code);
+
+        await ((AsyncRelayCommand)vm.UseOfflineCommand).ExecuteAsync(null);
+        Assert.True(vm.IsOffline);
+        // What the phone would call with the scanned portal code: the transfer is gone.
+        using var redeem = await new HttpClient().PostAsync($"{StandIn.BaseUrl}/portal/api/v1/account-transfers/{code}/redeem", null);
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, redeem.StatusCode);
+        await vm.StopAsync();
     }
 
     // ---- job 32: S/MIME ----------------------------------------------------------------------------

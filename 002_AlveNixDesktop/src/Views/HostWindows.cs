@@ -43,6 +43,9 @@ public static class HostWindows
     public static void ShowMessageViewer(MessageViewerViewModel vm) =>
         new MessageViewerWindow { DataContext = vm }.Show();
 
+    public static void ShowVault(AlveNix.Core.Records.VaultGridViewModel vm) =>
+        new Window { Title = "Vault", Width = 1200, Height = 760, Content = new VaultGridView { DataContext = vm } }.Show();
+
     public static void ShowFolderFiling(AlveNix.Core.Models.Folder folder)
     {
         var services = DesktopServices.Services;

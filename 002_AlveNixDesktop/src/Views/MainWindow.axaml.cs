@@ -81,13 +81,21 @@ public partial class MainWindow : Window
         {
             _vm.OpenComposers.CollectionChanged -= OnComposersChanged;
             _vm.PropertyChanged -= OnVmChanged;
+            _vm.VaultPopOutRequested -= OnVaultPopOut;
         }
         _vm = DataContext as MainViewModel;
         if (_vm is not null)
         {
             _vm.OpenComposers.CollectionChanged += OnComposersChanged;
             _vm.PropertyChanged += OnVmChanged;
+            _vm.VaultPopOutRequested += OnVaultPopOut;
         }
+    }
+
+    private void OnVaultPopOut()
+    {
+        if (_vm is not null)
+            HostWindows.ShowVault(_vm.VaultGridVM);
     }
 
     private void OnVmChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)

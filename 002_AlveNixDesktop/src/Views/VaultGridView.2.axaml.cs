@@ -136,6 +136,12 @@ public partial class VaultGridView : UserControl
         ToolTip.SetTip(refresh, "Refresh");
         refresh.Bind(Button.CommandProperty, new Binding("RefreshCommand"));
         tools.Children.Add(refresh);
+        var popOut = new Button { Content = new MaterialIcon { Kind = MaterialIconKind.OpenInNew, Width = 20, Height = 20 } };
+        popOut.Classes.Add("plain");
+        ToolTip.SetTip(popOut, "Open in its own window");
+        // The main window's view model moves the Vault out; in the popped-out window there is none.
+        popOut.Click += (_, _) => (TopLevel.GetTopLevel(this)?.DataContext as SyvaNix.ViewModels.MainViewModel)?.RequestVaultPopOut();
+        tools.Children.Add(popOut);
         header.Children.Add(tools);
 
         // Filters

@@ -132,9 +132,9 @@ public partial class VaultGridView : UserControl
         folder.Bind(ToolTip.TipProperty, new Binding("FolderPath"));
         row.Children.Add(folder);
 
-        var category = CreateCell(4, "Category");
-        category.FontSize = 12;
-        row.Children.Add(category);
+        var filedAt = CreateCell(4, "FiledAtDisplay");
+        filedAt.FontSize = 12;
+        row.Children.Add(filedAt);
 
         var size = CreateCell(5, "SizeDisplay");
         size.FontSize = 12;

@@ -50,6 +50,8 @@ public sealed class VaultRecordDto
     [JsonIgnore] public bool HasPreview => !string.IsNullOrWhiteSpace(Preview);
     /// <summary>The message's own date when known, else when it was filed; local time.</summary>
     [JsonIgnore] public string DateDisplay => (SourceDate ?? FiledAt).ToLocalTime().ToString("d MMM yyyy");
+    /// <summary>When it was filed; local time.</summary>
+    [JsonIgnore] public string FiledAtDisplay => FiledAt.ToLocalTime().ToString("d MMM yyyy");
     [JsonIgnore] public string SizeDisplay => SizeBytes > 0 ? RecordObjectDto.FormatSize(SizeBytes) : string.Empty;
     /// <summary>Empty without attachments, so the cell hides.</summary>
     [JsonIgnore] public string AttachmentsDisplay => AttachmentCount > 0 ? AttachmentCount.ToString() : string.Empty;

@@ -38,7 +38,8 @@ public class CoreDataLocations : IDeviceDataLocations
             var db = Path.Combine(local, AppBranding.LocalFolderName + "_Cache.db3");
             // The write-ahead log, shared-memory and rollback journal companions are listed too,
             // since deleting only the main database file would leave data in them.
-            return new[] { db, db + "-wal", db + "-shm", db + "-journal" };
+            // Off Windows ReplyTemplatesService keeps the company's templates directly in this folder.
+            return new[] { db, db + "-wal", db + "-shm", db + "-journal", Path.Combine(local, "reply-templates.json") };
         }
     }
 

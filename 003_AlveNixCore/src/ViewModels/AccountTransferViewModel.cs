@@ -108,12 +108,13 @@ public class AccountTransferViewModel : INotifyPropertyChanged, IDisposable
     {
         if (_account is null) return Task.CompletedTask;
         var created = _transferService.BuildOfflineQr(_account);
+        // The Portal code on show is taken for revoking before Apply replaces it with the offline
+        // QR's (none); the offline QR shows while the returned task revokes it.
+        var revoke = RevokeCurrentAsync();
         Apply(created,
             $"Offline transfer. After scanning, type this code on the phone: {created.OfflineCode}   " +
             $"Don't share the QR and the code together. Both disappear in 2 minutes.");
-        // The offline QR is shown first; any Portal code is then revoked in the background of the
-        // returned task.
-        return RevokeCurrentAsync();
+        return revoke;
     }
 
     private void Apply(AccountTransferService.CreatedTransfer created, string status)
