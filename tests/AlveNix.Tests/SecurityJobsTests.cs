@@ -203,6 +203,7 @@ public class SecurityJobsTests : IDisposable
         finally
         {
             await SignIn.PostAsJsonAsync($"/_test/identity/access-status/{sub}", new { removed = false });
+            await StandIn.ResetAsync();
         }
     }
 
