@@ -64,19 +64,44 @@ public partial class ViewModelJobsTests
     }
 
     [Fact]
+    public async Task Draft_RecipientLinesJoinedWithSemicolons_KeepEveryAddress_APartThatIsNoAddressIsRefused()
+    {
+        await using var desk = await Desk.StartAsync();
+        var subject = "Crew call " + Guid.NewGuid().ToString("N")[..6];
+        // The lines as contact lists write them into the composer.
+        var composer = desk.Launch.CreateComposer(null!, "vikram.shah@alvenix.test; Asha Rao <asha.rao@alvenix.test>; ", subject, "<p>Eight sharp.</p>", desk.Account!);
+        composer.Cc = "Meera Iyer <meera.iyer@alvenix.test>; billing@shop.example; ";
+        composer.Bcc = "\"Rao, Nikhil\" <nikhil.rao@example.net>;ravi@example.net";
+        var save = (IAsyncRelayCommand)composer.SaveDraftCommand;
+
+        await save.ExecuteAsync(null);
+
+        Assert.Empty(desk.Ui.Errors);
+        var saved = Assert.Single(await DraftsAsync(subject));
+        Assert.Equal(new[] { "vikram.shah@alvenix.test", "asha.rao@alvenix.test" }, saved.To.Mailboxes.Select(m => m.Address));
+        Assert.Equal(new[] { "meera.iyer@alvenix.test", "billing@shop.example" }, saved.Cc.Mailboxes.Select(m => m.Address));
+        Assert.Equal(new[] { "nikhil.rao@example.net", "ravi@example.net" }, saved.Bcc.Mailboxes.Select(m => m.Address));
+
+        composer.Cc = "meera.iyer@alvenix.test; Meera";
+        await save.ExecuteAsync(null);
+        Assert.Equal(("Draft not saved", "Your draft couldn't be saved. 'Meera' doesn't look like an email address."), Assert.Single(desk.Ui.Errors));
+        Assert.Single(await DraftsAsync(subject));
+    }
+
+    [Fact]
     public async Task Draft_Autosave_KeepsTheTypedTextAtOnce_ThenWaitsThirtySecondsBeforeTheNext()
     {
         await using var desk = await Desk.StartAsync();
         var subject = "Gutter notes " + Guid.NewGuid().ToString("N")[..6];
         var composer = desk.Launch.CreateComposer(null!, "", subject, "", desk.Account!);
 
-        // The editor reports its text while the person types.
-        await composer.HandleDraftTextChanged("Clear the gutters before the rain.");
-        await composer.HandleDraftTextChanged("Clear the gutters before the rain. Check the downpipe too.");
+        // The editor reports its HTML while the person types (here with a large file's link).
+        await composer.HandleDraftTextChanged("<p><a href=\"https://files.example/plan\">plan.pdf</a></p><p>Clear the gutters before the rain.</p>");
+        await composer.HandleDraftTextChanged("<p><a href=\"https://files.example/plan\">plan.pdf</a></p><p>Clear the gutters before the rain. Check the downpipe too.</p>");
 
         Assert.True(composer.HasUnsavedWork);
         var saved = Assert.Single(await DraftsAsync(subject));
-        Assert.Contains("Clear the gutters before the rain.", saved.HtmlBody);
+        Assert.Contains("<a href=\"https://files.example/plan\">plan.pdf</a></p><p>Clear the gutters before the rain.", saved.HtmlBody);
         Assert.DoesNotContain("downpipe", saved.HtmlBody);
     }
 

@@ -302,7 +302,7 @@ public partial class ComposeWindow : Window
               document.addEventListener('input', function () {
                 mxRefresh();
                 clearTimeout(mxTimer);
-                mxTimer = setTimeout(function () { window.mxSend('TextChanged:' + document.body.innerText); }, 400);
+                mxTimer = setTimeout(function () { window.mxSend('TextChanged:' + document.body.innerHTML); }, 400);
               });
               // Dropping a file must never navigate the editor away. Files are read here and handed to the app to attach.
               var mxDepth = 0;

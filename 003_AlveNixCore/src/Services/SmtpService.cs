@@ -83,11 +83,10 @@ namespace AlveNix.Core.Services
             // RFC 5322 requires exactly one Message-ID.
             OutgoingMail.EnsureMessageId(message, account.EmailAddress);
 
-            // A list that fails to parse is dropped as a whole, with no error, and the send goes
-            // on without those recipients.
-            if (!string.IsNullOrEmpty(to) && InternetAddressList.TryParse(to, out var toList)) message.To.AddRange(toList);
-            if (!string.IsNullOrEmpty(cc) && InternetAddressList.TryParse(cc, out var ccList)) message.Cc.AddRange(ccList);
-            if (!string.IsNullOrEmpty(bcc) && InternetAddressList.TryParse(bcc, out var bccList)) message.Bcc.AddRange(bccList);
+            // Each line is split as RecipientCheck splits it; a part that is not an address stops the build.
+            AddRecipients(message.To, to);
+            AddRecipients(message.Cc, cc);
+            AddRecipients(message.Bcc, bcc);
 
             message.Subject = subject ?? string.Empty;
             if (isHighPriority)
@@ -140,6 +139,17 @@ namespace AlveNix.Core.Services
             }
 
             return message;
+        }
+
+        private static void AddRecipients(InternetAddressList list, string line)
+        {
+            if (string.IsNullOrEmpty(line)) return;
+            foreach (var part in RecipientCheck.Split(line))
+            {
+                if (!RecipientCheck.IsAddress(part))
+                    throw new InvalidOperationException($"'{part}' doesn't look like an email address.");
+                list.Add(MailboxAddress.Parse(part));
+            }
         }
 
         /// <summary>Sends a built message over the account's SMTP server.</summary>

@@ -547,6 +547,8 @@ public class ComposeViewModel : ViewModelBase, IComposeVoiceTarget
             var personal = _signatureService == null || string.IsNullOrEmpty(_account?.EmailAddress)
                 ? string.Empty
                 : await _signatureService.GetPersonalSignatureAsync(_account.EmailAddress) ?? string.Empty;
+            // A plain-text signature goes into the HTML body with its line breaks.
+            if (!HtmlTextHelper.LooksLikeHtml(personal)) personal = HtmlTextHelper.PlainTextToHtml(personal);
             // Where the company signature applies to this mailbox its block comes first.
             return ServiceLocator.GetOptional<CompanySignatureService>() is { } company && _account != null
                 ? company.Combine(_account.EmailAddress, personal)
@@ -776,15 +778,16 @@ public class ComposeViewModel : ViewModelBase, IComposeVoiceTarget
     // ------------------------------------------------------------------ drafts
 
     /// <summary>
-    /// The editor's text changed (sent at most every 400 ms while typing). Marks the work unsaved
-    /// and saves the draft to the server when the last save is older than <see cref="AutosaveInterval"/>.
+    /// The editor's content changed (its HTML, or a plain-text editor's text; sent at most every 400 ms
+    /// while typing). Marks the work unsaved and saves the draft to the server when the last save is
+    /// older than <see cref="AutosaveInterval"/>.
     /// </summary>
     public async Task HandleDraftTextChanged(string currentText)
     {
         if (_closed || IsSending) return;
         _lastEditorText = currentText ?? string.Empty;
         HasUnsavedWork = true;
-        if (string.IsNullOrWhiteSpace(currentText)) return;
+        if (string.IsNullOrWhiteSpace(HtmlTextHelper.HtmlToPlainText(currentText))) return;
         if (DateTime.UtcNow - _lastSavedUtc < AutosaveInterval) return;
         await SaveDraftAsync(autosave: true);
     }
@@ -799,10 +802,10 @@ public class ComposeViewModel : ViewModelBase, IComposeVoiceTarget
         _lastSavedUtc = DateTime.UtcNow;
         try
         {
-            // An autosave runs between the editor's own saves: it has the typed text, not yet the
-            // editor's HTML, so that is what it keeps.
-            var body = autosave && !string.IsNullOrEmpty(_lastEditorText) && !BodyMatchesEditor()
-                ? HtmlTextHelper.PlainTextToHtml(_lastEditorText)
+            // An autosave keeps what the editor reported last: its HTML, as ⌘S saves it (a plain-text
+            // editor's text is turned into HTML).
+            var body = autosave && !string.IsNullOrEmpty(_lastEditorText)
+                ? HtmlTextHelper.LooksLikeHtml(_lastEditorText) ? _lastEditorText : HtmlTextHelper.PlainTextToHtml(_lastEditorText)
                 : Body;
 
             var previous = _draftMessageId;
@@ -826,7 +829,8 @@ public class ComposeViewModel : ViewModelBase, IComposeVoiceTarget
                 _continuedRowId = null;
             }
 
-            HasUnsavedWork = false;
+            // A plain-text editor's text keeps no formatting or links, so that work still counts as unsaved.
+            HasUnsavedWork = body != Body && !HtmlTextHelper.LooksLikeHtml(_lastEditorText);
             StatusText = $"Draft saved {DateTime.Now:t}";
             DraftSavedToServer?.Invoke(_account.Id);
             return true;
@@ -841,15 +845,6 @@ public class ComposeViewModel : ViewModelBase, IComposeVoiceTarget
             return false;
         }
     }
-
-    private bool BodyMatchesEditor()
-    {
-        var plain = HtmlTextHelper.LooksLikeHtml(Body) ? HtmlTextHelper.HtmlToPlainText(Body) : Body;
-        return string.Equals(Normalize(plain), Normalize(_lastEditorText), StringComparison.Ordinal);
-    }
-
-    private static string Normalize(string? text)
-        => string.Join(' ', (text ?? string.Empty).Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
 
     /// <summary>
     /// Removes the saved draft this composer replaces: the resumed one, and the copy an earlier
@@ -1067,7 +1062,8 @@ public class ComposeViewModel : ViewModelBase, IComposeVoiceTarget
             var result = await _aiService.RefineDraftAsync(text, _account.Id, UserSettingsStore.GetAssistantLanguageCode(_account.Id), linked.Token);
             if (!result.Success || string.IsNullOrWhiteSpace(result.Value))
             {
-                if (!result.Cancelled) StatusText = "The writing assistant isn't available right now.";
+                if (!result.Cancelled)
+                    StatusText = string.IsNullOrEmpty(result.Error) ? "The writing assistant isn't available right now." : result.Error;
                 return false;
             }
             await _dispatcher.InvokeAsync(() => Body = HtmlTextHelper.PlainTextToHtml(result.Value.Trim()) + _quotedTrail);
@@ -1100,7 +1096,9 @@ public class ComposeViewModel : ViewModelBase, IComposeVoiceTarget
                 foreach (var d in drafts) ComposeDrafts.Add(d);
                 IsComposeDraftsOpen = drafts.Count > 0;
                 if (drafts.Count == 0 && !result.Cancelled)
-                    StatusText = "No suggestions right now — the writing assistant isn't available.";
+                    StatusText = !result.Success && !string.IsNullOrEmpty(result.Error)
+                        ? result.Error
+                        : "No suggestions right now — the writing assistant isn't available.";
             });
         }
         finally
