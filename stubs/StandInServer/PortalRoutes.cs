@@ -19,8 +19,10 @@ public static class PortalRoutes
 
         // ---- registration, billing, features ----------------------------------------------------
 
-        me.MapGet("/registration", (HttpContext ctx, Store store) =>
+        me.MapGet("/registration", async (HttpContext ctx, Store store) =>
         {
+            // As the portal: no answer without a valid sign-in, which is how the app learns its sign-in is lost.
+            if (!await Http.SignedInAsync(ctx)) return Results.Unauthorized();
             var caller = Http.Me(ctx);
             lock (store.Gate)
             {

@@ -1,12 +1,15 @@
 // Stand-in for the company's servers: one ASP.NET Core host on 127.0.0.1 (port 5080 unless --urls or
 // STANDIN_PORT says otherwise) that answers every call the AlveNix Core clients make — the Telnotor
 // Portal API (registration and billing, Records, me/* settings, support), the calendar and directory
-// APIs, the AI/voice gateway and ML engine, and the update feed — from what it was sent.
+// APIs, the AI/voice gateway and ML engine, and the update feed — from what it was sent; and runs the
+// mail rules handed to the server on their mailboxes (RulesRunner).
 // Test-control routes under /_test let a test set the paid level and produce the denials.
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Http.Features;
+using Microsoft.IdentityModel.JsonWebTokens;
+using Microsoft.IdentityModel.Tokens;
 using StandInServer;
 
 // appsettings.json, seed.json and the key are read from beside the program, wherever it is started from.
@@ -40,6 +43,7 @@ var updateKey = UpdateFeed.LoadOrCreateKey(options.UpdateKeyFile);
 builder.Services.AddSingleton(options);
 builder.Services.AddSingleton(store);
 builder.Services.AddSingleton(updateKey);
+builder.Services.AddHostedService<RulesRunner>();
 
 var app = builder.Build();
 
@@ -77,6 +81,8 @@ public sealed class StandInOptions
     public string StateFolder { get; set; } = "";
     public string SeedFile { get; set; } = "seed.json";
     public string DefaultUser { get; set; } = "tester@alvenix.test";
+    /// <summary>The sign-in service's published keys, which a bearer token must be signed with where it is checked.</summary>
+    public string SignInJwksUrl { get; set; } = "http://127.0.0.1:5090/.well-known/openid-configuration/jwks";
     public long LargeFileMaxBytes { get; set; } = 2L * 1024 * 1024 * 1024;
     public long RecordMaxBytes { get; set; } = 256L * 1024 * 1024;
     public long SupportAttachmentMaxBytes { get; set; } = 10L * 1024 * 1024;
@@ -87,7 +93,7 @@ public sealed class StandInOptions
 
 namespace StandInServer
 {
-    /// <summary>Who is calling, read from the bearer token's claims (not verified: the identity server is another stand-in).</summary>
+    /// <summary>Who is calling, read from the bearer token's claims (verified only where <see cref="Http.SignedInAsync"/> is asked).</summary>
     public sealed record Caller(string Email, string Name, string? Sub, string? TenantId);
 
     public static class Http
@@ -134,6 +140,30 @@ namespace StandInServer
                 var address = (person?.Email ?? email ?? options.DefaultUser).Trim().ToLowerInvariant();
                 return new Caller(address, person?.Name ?? name ?? address, person?.Sub ?? sub, tenant);
             }
+        }
+
+        private static readonly HttpClient JwksClient = new();
+
+        /// <summary>
+        /// Whether the request's bearer token is signed (RS256) with a key of the sign-in service's JWKS
+        /// and has not expired, as the portal checks it. The keys are read on each call, so a sign-in
+        /// stand-in started afresh (a new key) is followed.
+        /// </summary>
+        public static async Task<bool> SignedInAsync(HttpContext ctx)
+        {
+            var auth = ctx.Request.Headers.Authorization.ToString();
+            if (!auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)) return false;
+            var url = ctx.RequestServices.GetRequiredService<StandInOptions>().SignInJwksUrl;
+            var keys = new JsonWebKeySet(await JwksClient.GetStringAsync(url)).GetSigningKeys();
+            var result = await new JsonWebTokenHandler().ValidateTokenAsync(auth[7..].Trim(), new TokenValidationParameters
+            {
+                IssuerSigningKeys = keys,
+                ValidAlgorithms = new[] { SecurityAlgorithms.RsaSha256 },
+                ValidateIssuer = false,
+                ValidateAudience = false,
+                ClockSkew = TimeSpan.Zero,
+            });
+            return result.IsValid;
         }
 
         private static string? Claim(JsonElement root, string name)

@@ -1,7 +1,7 @@
 // Stand-in for the company servers' databases and file storage: everything the app sends is kept
 // here (in memory, and in <StateFolder>/state.json plus <StateFolder>/blobs/ when a state folder is
-// set) and every answer is read from it. The admin set-up (people, rooms, Records master data,
-// releases) comes from seed.json.
+// set) and every answer is read from it. The admin set-up (people, rooms, the test user's events,
+// Records master data, releases) comes from seed.json.
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -476,6 +476,30 @@ public sealed class Store
             state.RecordsSeed = (JsonObject)records.DeepClone();
         if (seed["releases"] is JsonArray releases)
             state.Releases = releases.Deserialize<List<ReleaseData>>(Json) ?? new();
+        // Events are dated "day" days from today (local), so they fall in the month the calendar opens on.
+        foreach (var e in (seed["events"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+        {
+            var day = DateTime.Today.AddDays((int?)e["day"] ?? 0);
+            var allDay = (bool?)e["isAllDay"] == true;
+            var start = allDay ? day : day + TimeSpan.Parse((string)e["at"]!, System.Globalization.CultureInfo.InvariantCulture);
+            var organizer = (string)e["organizerEmail"]!;
+            var attendees = e["attendees"]?.Deserialize<List<string>>(Json) ?? new();
+            state.Events.Add(new EventData
+            {
+                Id = state.NextEventId++,
+                Title = (string)e["title"]!,
+                Location = (string?)e["location"],
+                StartTimeUtc = start.ToUniversalTime(),
+                EndTimeUtc = (allDay ? day.AddDays(1) : start.AddMinutes((int)e["minutes"]!)).ToUniversalTime(),
+                IsAllDay = allDay,
+                EventType = (int?)e["eventType"] ?? 1,
+                Attendees = attendees,
+                OrganizerEmail = organizer,
+                OrganizerUserId = state.People.FirstOrDefault(x => x.Email == organizer)?.Sub ?? organizer,
+                RoomId = e["roomId"] is JsonNode room ? Guid.Parse((string)room!) : null,
+                Responses = attendees.Select(a => new ResponseData { Email = a }).ToList(),
+            });
+        }
         return state;
     }
 

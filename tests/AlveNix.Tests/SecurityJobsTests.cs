@@ -1,5 +1,4 @@
 using System.Net.Http.Json;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
@@ -13,11 +12,8 @@ using AlveNix.Core.Services;
 using AlveNix.Core.Templates;
 using AlveNix.Core.ViewModels;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Extensions.Logging.Abstractions;
 using MimeKit;
 using MimeKit.Cryptography;
-using Telnotor.Identity.Client;
-using Telnotor.Identity.Client.Wpf;
 using Xunit;
 using X509KeyUsageFlags = System.Security.Cryptography.X509Certificates.X509KeyUsageFlags;
 
@@ -215,11 +211,13 @@ public class SecurityJobsTests : IDisposable
         await StandIn.ResetAsync();
         await StandIn.PostAsync("/_test/access-level", new { level = "Full" });
         (await SignIn.DeleteAsync("/_test/identity/user")).EnsureSuccessStatusCode();
+        // Access tokens short-lived, so every call needs a refresh first.
+        (await SignIn.PostAsJsonAsync("/_test/identity/settings", new { accessTokenLifetimeSeconds = 20 })).EnsureSuccessStatusCode();
 
-        var tokens = new MemoryTokenStore();
-        var auth = TelnotorSignIn(tokens);
+        var tokens = new StandIn.MemoryTokenStore();
+        var auth = StandIn.TelnotorSignIn(tokens);
         var identity = new IdentitySession();
-        var recheck = new AccessRecheckService(new PortalApiService(StandIn.Log, new AuthTokens(auth)), identity, StandIn.Log, new AccessStateStore());
+        var recheck = new AccessRecheckService(new PortalApiService(StandIn.Log, new StandIn.AuthTokens(auth)), identity, StandIn.Log, new AccessStateStore());
         var vm = new SignInAgainViewModel(auth, tokens, identity, recheck, StandIn.Log);
         try
         {
@@ -249,6 +247,7 @@ public class SecurityJobsTests : IDisposable
         finally
         {
             await SignIn.DeleteAsync("/_test/identity/user");
+            await SignIn.PostAsJsonAsync("/_test/identity/settings", new { accessTokenLifetimeSeconds = (int?)null });
         }
     }
 
@@ -370,10 +369,13 @@ public class SecurityJobsTests : IDisposable
     private AccessGuard Guard(string authority, IDeviceDataLocations? locations = null) =>
         new(locations ?? new TempHomeLocations(), statusFolder: StatusFolder, identityAuthority: authority);
 
-    /// <summary>A 401 from the portal on the next re-check: the sign-in is lost, mail goes read-only.</summary>
+    /// <summary>
+    /// The user's sign-in revoked on the sign-in service: the next re-check's refresh is refused, the call
+    /// goes without a token, the portal answers 401, and the sign-in is lost, mail read-only.
+    /// </summary>
     private static async Task LoseSignInAsync(AccessRecheckService recheck, IdentitySession identity)
     {
-        await StandIn.FaultAsync(new { path = "/portal/api/v1/me/registration", status = 401, times = 1 });
+        (await SignIn.PostAsync($"/_test/identity/revoke-refresh-tokens?sub={identity.UserId}", null)).EnsureSuccessStatusCode();
         await recheck.RecheckNowAsync();
         Assert.True(identity.SignInLost);
         Assert.True(identity.IsReadOnly);
@@ -387,17 +389,6 @@ public class SecurityJobsTests : IDisposable
         for (var i = 0; i < 600 && vm.IsBusy; i++)
             await Task.Delay(100);
         Assert.False(vm.IsBusy);
-    }
-
-    /// <summary>The sign-in client as DesktopServices builds it, with the browser stand-in (stubs/browser) first on PATH.</summary>
-    private static TelnotorAuthClient TelnotorSignIn(ITokenStore tokens, [CallerFilePath] string thisFile = "")
-    {
-        var browserStandIn = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(thisFile)!, "..", "..", "stubs", "browser"));
-        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
-        if (!path.StartsWith(browserStandIn + ":")) Environment.SetEnvironmentVariable("PATH", browserStandIn + ":" + path);
-        var browser = new LoopbackSystemBrowser("AlveNix");
-        var options = new RnIdentityOptions { Authority = SignInUrl, ClientId = "telnotor-email-desktop" };
-        return new TelnotorAuthClient(options, tokens, browser, NullLogger<TelnotorAuthClient>.Instance, browser.RedirectUri);
     }
 
     /// <summary>A self-signed S/MIME certificate for <paramref name="email"/>: a .pfx with its key, or (no password) a .cer.</summary>
@@ -446,21 +437,6 @@ public class SecurityJobsTests : IDisposable
             if (SecureStoreFailuresLeft-- > 0) throw new IOException("The Keychain is locked.");
             return Task.CompletedTask;
         }
-    }
-
-    /// <summary>tokens.json, kept in memory.</summary>
-    private sealed class MemoryTokenStore : ITokenStore
-    {
-        private TokenBundle? _tokens;
-        public Task<TokenBundle?> LoadAsync(CancellationToken ct = default) => Task.FromResult(_tokens);
-        public Task SaveAsync(TokenBundle tokens, CancellationToken ct = default) { _tokens = tokens; return Task.CompletedTask; }
-        public Task ClearAsync(CancellationToken ct = default) { _tokens = null; return Task.CompletedTask; }
-    }
-
-    /// <summary>The portal's bearer token from the sign-in client, as the app's token provider gives it.</summary>
-    private sealed class AuthTokens(TelnotorAuthClient auth) : IAccessTokenProvider
-    {
-        public Task<string?> GetAccessTokenAsync(CancellationToken ct = default) => auth.GetAccessTokenAsync(ct);
     }
 
     /// <summary>The file chooser: answers with the file the test put up.</summary>

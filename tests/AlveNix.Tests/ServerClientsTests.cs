@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using System.Runtime.CompilerServices;
 using System.Security.Claims;
 using System.Text;
 using AlveNix.Core.AppData;
@@ -12,6 +13,9 @@ using AlveNix.Core.Templates;
 using AlveNix.Core.Updates;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging.Abstractions;
+using Telnotor.Identity.Client;
+using Telnotor.Identity.Client.Wpf;
 using Xunit;
 
 namespace AlveNix.Tests;
@@ -284,12 +288,14 @@ internal static class StandIn
 
     /// <summary>The stand-in's update-signing key, as the app's appsettings.json names it.</summary>
     private const string TrustedKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEzik2zf2++2KEbSrWvWN+oJ7WBJo3qiHgKQV2WQKeSMwI/SnD5oB78DV21uD9moOArpGxi2GiW8+G6Gm1oOp6TA==";
+    /// <summary>The one test user: the sign-in stand-in's (stubs/SignInServer/appsettings.json) and the directory's (seed.json).</summary>
     private const string Sub = "5e0f0000-0000-4000-8000-000000000001", Email = "tester@alvenix.test";
-    private static readonly Guid Tenant = Guid.Parse("7a000000-0000-4000-8000-000000000001");
+    private static readonly Guid Tenant = Guid.Parse("7b1e4d2a-9c3f-4a6b-8e5d-1f2a3b4c5d6e");
+    private static readonly string SignInUrl = Environment.GetEnvironmentVariable("SIGNIN_URL") ?? "http://127.0.0.1:5090";
 
     private static readonly HttpClient Http = new() { BaseAddress = new Uri(BaseUrl) };
     public static readonly ILoggerService Log = new AppLogger("AlveNix.Tests");
-    public static readonly IAccessTokenProvider Tokens = new TesterToken();
+    public static readonly IAccessTokenProvider Tokens = new SignedInTokens();
     public static readonly InlineUi Ui = new();
 
     /// <summary>Back to the seed, with the app's settings pointing at the stand-in.</summary>
@@ -366,14 +372,54 @@ internal static class StandIn
 
     public static ReportDraft Draft(string title) => new("problem", title, "Steps: open the app, look.", "always", null, null, false);
 
-    /// <summary>An unsigned token naming the seed's test user (the stand-in reads its claims unchecked).</summary>
-    private sealed class TesterToken : IAccessTokenProvider
+    /// <summary>The sign-in client as DesktopServices builds it, with the browser stand-in (stubs/browser) first on PATH.</summary>
+    public static TelnotorAuthClient TelnotorSignIn(ITokenStore tokens, [CallerFilePath] string thisFile = "")
     {
-        public Task<string?> GetAccessTokenAsync(CancellationToken ct = default)
+        var browserStandIn = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(thisFile)!, "..", "..", "stubs", "browser"));
+        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
+        if (!path.StartsWith(browserStandIn + ":")) Environment.SetEnvironmentVariable("PATH", browserStandIn + ":" + path);
+        var browser = new LoopbackSystemBrowser("AlveNix");
+        var options = new RnIdentityOptions { Authority = SignInUrl, ClientId = "telnotor-email-desktop" };
+        return new TelnotorAuthClient(options, tokens, browser, NullLogger<TelnotorAuthClient>.Instance, browser.RedirectUri);
+    }
+
+    /// <summary>tokens.json, kept in memory.</summary>
+    public sealed class MemoryTokenStore : ITokenStore
+    {
+        private TokenBundle? _tokens;
+        public Task<TokenBundle?> LoadAsync(CancellationToken ct = default) => Task.FromResult(_tokens);
+        public Task SaveAsync(TokenBundle tokens, CancellationToken ct = default) { _tokens = tokens; return Task.CompletedTask; }
+        public Task ClearAsync(CancellationToken ct = default) { _tokens = null; return Task.CompletedTask; }
+    }
+
+    /// <summary>The portal's bearer token from the sign-in client, as the app's token provider gives it.</summary>
+    public sealed class AuthTokens(TelnotorAuthClient auth) : IAccessTokenProvider
+    {
+        public Task<string?> GetAccessTokenAsync(CancellationToken ct = default) => auth.GetAccessTokenAsync(ct);
+    }
+
+    /// <summary>
+    /// The test user's token from the sign-in stand-in, as the app gets it: signed in through the
+    /// browser stand-in on first use, and again after a test ended that sign-in.
+    /// </summary>
+    private sealed class SignedInTokens : IAccessTokenProvider
+    {
+        private readonly TelnotorAuthClient _auth = TelnotorSignIn(new MemoryTokenStore());
+        private readonly SemaphoreSlim _gate = new(1, 1);
+
+        public async Task<string?> GetAccessTokenAsync(CancellationToken ct = default)
         {
-            static string Part(string json) => Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-            var payload = $"{{\"sub\":\"{Sub}\",\"email\":\"{Email}\",\"name\":\"Test User\",\"tenant_id\":\"{Tenant}\"}}";
-            return Task.FromResult<string?>(Part("{\"alg\":\"none\"}") + "." + Part(payload) + ".x");
+            await _gate.WaitAsync(ct);
+            try
+            {
+                if (await _auth.GetAccessTokenAsync(ct) is { } token) return token;
+                var login = await _auth.LoginAsync(ct);
+                return login.IsError ? throw new InvalidOperationException("The test user could not sign in: " + login.Error) : login.AccessToken;
+            }
+            finally
+            {
+                _gate.Release();
+            }
         }
     }
 }

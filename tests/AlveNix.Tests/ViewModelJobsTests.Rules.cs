@@ -72,7 +72,7 @@ public partial class ViewModelJobsTests
     // ---- server-side mail rules -----------------------------------------------------------------
 
     [Fact]
-    public async Task MailRules_SavedWithoutConsent_StayOnTheDevice_OnceAgreed_RunOnThePortal()
+    public async Task MailRules_SavedWithoutConsent_StayOnTheDevice_OnceAgreed_RunOnThePortal_OnNewMailAndBlockedSenders()
     {
         await using var desk = await Desk.StartAsync();
         // As Settings → Rules opens the window: the server's rule sets fetched first.
@@ -96,6 +96,17 @@ public partial class ViewModelJobsTests
         Assert.Equal(MyPassword, (string?)set["imap"]!["password"]);
         await RecordsRig.UntilAsync(() => Task.FromResult(server.RunsOnServer(desk.Account!) ? "" : null));
         Assert.Equal("Rules run on the TelnoTor server every minute — also when your apps are closed.", rules.ServerStatus);
+
+        // A sender blocked in Settings → Blocked senders; then new mail, which the server handles within a minute or so.
+        var token = Guid.NewGuid().ToString("N")[..8];
+        var blocked = new BlockedSendersViewModel(new BlockedSendersService(new MailRuleStore(Path.Combine(desk.AccountsFolder, "mail-rules.json")), StandIn.Log, StandIn.Tokens), desk.Account!, server);
+        blocked.NewEntry = $"offers-{token}@spam.example";
+        await ((IAsyncRelayCommand)blocked.AddCommand).ExecuteAsync(null);
+        Assert.Null(blocked.Error);
+        await MailWorld.ArriveAsync($"offers-{token}@spam.example", $"You won {token}", "Click here.");
+        await MailWorld.ArriveAsync("billing@shop.example", $"Your invoice {token}", "Attached.");
+        await Mailbox.WaitForAsync("Junk", $"You won {token}", tries: 300);
+        await Mailbox.WaitForAsync("Archive", $"Your invoice {token}", tries: 300);
 
         // Deleting the last rule takes the set, and the password with it, off the server.
         await ((IAsyncRelayCommand<MailRule?>)rules.DeleteCommand).ExecuteAsync(rules.Rules[0]);

@@ -326,6 +326,30 @@ public partial class ViewModelJobsTests
         Assert.Equal("Baker Street", stored.Location);
     }
 
+    // ---- the calendar page ----------------------------------------------------------------------
+
+    [Fact]
+    public async Task CalendarPage_OfTheSignedInUser_ShowsTheirEvents_OneWithAColleague_OneAllDay()
+    {
+        await StandIn.ResetAsync();
+        // As App signs in: the session from the sign-in stand-in's answer, the calendar called with its token.
+        var auth = StandIn.TelnotorSignIn(new StandIn.MemoryTokenStore());
+        var login = await auth.LoginAsync();
+        Assert.False(login.IsError, login.Error);
+        var identity = new IdentitySession();
+        identity.SetFromClaims(login.User.Claims);
+        var ui = new TestUi();
+        var calendar = new CalendarViewModel(new CalendarApiService(identity, StandIn.Log, new StandIn.AuthTokens(auth)), identity, ui, ui, StandIn.Log);
+
+        // What the page does each time it appears.
+        await ((IAsyncRelayCommand)calendar.RefreshCommand).ExecuteAsync(null);
+
+        Assert.Null(calendar.Error);
+        var shown = calendar.Days.SelectMany(d => d.Events.Concat(d.AllDayEvents)).Where(e => !e.IsHoliday).ToList();
+        Assert.Contains(shown, e => !e.IsAllDay && e.Attendees == "asha.rao@alvenix.test");
+        Assert.Contains(shown, e => e.IsAllDay);
+    }
+
     // ---- the app, as DesktopServices and MainViewModel put it together --------------------------
 
     private sealed class Desk : IAsyncDisposable
@@ -520,9 +544,9 @@ public partial class ViewModelJobsTests
             return (await f.SearchAsync(SearchQuery.DeliveredAfter(DateTime.Today.AddDays(-UserSettingsStore.GetSyncWindowDays())))).Count;
         }
 
-        public static async Task<MimeMessage> WaitForAsync(string folder, string subject, string user = Me, string password = MyPassword)
+        public static async Task<MimeMessage> WaitForAsync(string folder, string subject, string user = Me, string password = MyPassword, int tries = 60)
         {
-            for (var i = 0; i < 60; i++)
+            for (var i = 0; i < tries; i++)
             {
                 using (var client = await ConnectAsync(user, password))
                 {
