@@ -187,6 +187,49 @@ public class DesktopViewsTests
     }
 
     [AvaloniaFact]
+    public async Task SavedDraftWithoutSignature_ReadThenEditedFromTheDraftsList_GetsNoPersonalSignature()
+    {
+        await using var desk = await Desk.OpenAsync();
+        using var opened = new OpenedWindows();
+        desk.ShowMainWindow();
+        var subject = "Fence stain " + Guid.NewGuid().ToString("N")[..6];
+        using (var client = new MailKit.Net.Imap.ImapClient())
+        {
+            await client.ConnectAsync("127.0.0.1", ImapPort, MailKit.Security.SecureSocketOptions.None);
+            await client.AuthenticateAsync(Me, Password);
+            var draft = new MimeKit.MimeMessage { Subject = subject, Body = new MimeKit.TextPart("html") { Text = "<p>Two coats.</p>" } };
+            draft.From.Add(MimeKit.MailboxAddress.Parse(Me));
+            await (await client.GetFolderAsync("Drafts")).AppendAsync(new MailKit.AppendRequest(draft, MailKit.MessageFlags.Draft));
+        }
+        // The account has a personal signature by the time the draft is edited.
+        var signatures = desk.Services.GetRequiredService<SignatureService>();
+        var kept = await signatures.GetPersonalSignatureAsync(Me);
+        await signatures.SaveSignatureAsync(new UserSignature { AccountEmail = Me, IsDefault = true, HtmlContent = "<p>Cheers, Tess</p>" });
+        try
+        {
+            // Drafts synced and listed; the draft read in the reading pane, then its row's "Edit draft".
+            await desk.Services.GetRequiredService<IDataStore>().SaveFoldersAsync(
+                await desk.Services.GetRequiredService<AccountManagerService>().GetServiceForAccount(desk.Account.Id)!.GetFoldersAsync(), desk.Account.Id);
+            await desk.Services.GetRequiredService<EmailSyncService>().SynchronizeFolderAsync(desk.Account.Id, "Drafts", false);
+            var list = desk.Main.EmailListVM;
+            await list.LoadEmailsForFolder("Drafts", desk.Account.Id);
+            list.SelectedSummary = list.Emails.Single(e => e.Subject == subject);
+            await WaitUntil(() => list.SelectedEmail is { IsBodyDownloaded: true }, "the draft in the reading pane");
+            list.EditDraftCommand.Execute(list.SelectedSummary);
+            var composer = (ComposeViewModel)(await opened.Wait<ComposeWindow>()).DataContext!;
+            var fresh = desk.Services.GetRequiredService<IComposeLaunchService>().CreateComposer(null, "", "", null, desk.Account);
+            await WaitUntil(() => composer.Subject == subject && fresh.Body.Contains("Cheers"), "the draft, and the signature on a new message");
+
+            Assert.Contains("Two coats.", composer.Body);
+            Assert.DoesNotContain("Cheers", composer.Body);
+        }
+        finally
+        {
+            await signatures.SaveSignatureAsync(new UserSignature { AccountEmail = Me, IsDefault = true, HtmlContent = kept });
+        }
+    }
+
+    [AvaloniaFact]
     public async Task Theme_PickedInSettings_IsWorn_AndKeptForTheNextStart()
     {
         await using var desk = await Desk.OpenAsync();

@@ -887,6 +887,9 @@ public class ComposeViewModel : ViewModelBase, IComposeVoiceTarget
     {
         if (draft == null) return;
         _editingDraft = draft;
+        // The saved draft already carries the signature; marked before any wait, so the signature
+        // still being read for the composer's first (empty) body is not added to the draft.
+        _signatureApplied = true;
         _threadInReplyTo = draft.InReplyTo;
         _threadReferences = draft.References;
 
@@ -913,8 +916,6 @@ public class ComposeViewModel : ViewModelBase, IComposeVoiceTarget
 
         await _dispatcher.InvokeAsync(() =>
         {
-            // The saved draft already carries the signature.
-            _signatureApplied = true;
             To = draft.To ?? string.Empty;
             Cc = draft.Cc ?? string.Empty;
             Bcc = draft.Bcc ?? string.Empty;
