@@ -255,7 +255,7 @@ public class ServerClientsTests
         await StandIn.PostAsync("/_test/updates/tamper", new { mode = "installer" });
         var offer = await updates.CheckNowAsync();
         Assert.NotNull(offer);
-        File.Delete(UpdateDownload.DownloadPath("3.0.0"));
+        if (File.Exists(UpdateDownload.DownloadPath("3.0.0"))) File.Delete(UpdateDownload.DownloadPath("3.0.0"));
         var download = await updates.DownloadAsync(offer!.Release);
         Assert.Equal(DownloadOutcome.Mismatched, download.Outcome);
         Assert.False(File.Exists(UpdateDownload.DownloadPath("3.0.0")));
