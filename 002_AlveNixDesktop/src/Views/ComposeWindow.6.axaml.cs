@@ -91,7 +91,14 @@ public partial class ComposeWindow : Window
         base.OnClosing(e);
         if (_closeRequested || _vm is null) return;
         e.Cancel = true;
-        _vm.CloseAsync().SafeFireAndForget();
+        CloseWithEditorBodyAsync(_vm).SafeFireAndForget();
+    }
+
+    private async Task CloseWithEditorBodyAsync(ComposeViewModel vm)
+    {
+        // Typing since the last save is read from the editor first, so a save on closing keeps it.
+        if (vm.HasUnsavedWork) vm.Body = await ReadBodyAsync();
+        await vm.CloseAsync();
     }
 
     // ------------- buttons -------------
@@ -130,6 +137,19 @@ public partial class ComposeWindow : Window
     private async void Send_Click(object? sender, RoutedEventArgs e) => await SendAsync();
     private async void Schedule_Click(object? sender, RoutedEventArgs e) => await ScheduleSendAsync();
     private async void SaveDraft_Click(object? sender, RoutedEventArgs e) => await SaveDraftAsync();
+
+    private void Discard_Click(object? sender, RoutedEventArgs e)
+    {
+        if (_vm is not null) CloseWithEditorBodyAsync(_vm).SafeFireAndForget();
+    }
+
+    private async void LargeFile_Click(object? sender, RoutedEventArgs e)
+    {
+        if (_vm is null) return;
+        // The link goes above what is in the editor now, not the body last read from it.
+        _vm.Body = await ReadBodyAsync();
+        if (_vm.AddLargeFileCommand.CanExecute(null)) _vm.AddLargeFileCommand.Execute(null);
+    }
 
     private void Priority_Click(object? sender, RoutedEventArgs e) { if (_vm is not null) _vm.IsHighPriority = !_vm.IsHighPriority; }
     private void Confidential_Click(object? sender, RoutedEventArgs e) { if (_vm is not null) _vm.IsConfidential = !_vm.IsConfidential; }
