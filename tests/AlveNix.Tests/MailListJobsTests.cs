@@ -41,7 +41,7 @@ public class MailListJobsTests
         }
 
         var log = StandIn.Log;
-        var ui = new AskingUi(folderName);
+        var ui = new ViewModelJobsTests.TestUi { InputAnswer = folderName };
         var folder = Path.Combine(TestSetup.Home, "list-" + Guid.NewGuid().ToString("N"));
         var store = new LiteDbDataStore(log, null, Path.Combine(folder, "mail-cache.db"));
         await store.InitializeAsync();
@@ -139,32 +139,5 @@ public class MailListJobsTests
         var f = await client.GetFolderAsync(folderName);
         await f.OpenAsync(FolderAccess.ReadOnly);
         return (await f.SearchAsync(SearchQuery.SubjectContains(subject))).Count;
-    }
-
-    /// <summary>Inline dispatcher and dialogs; the name prompt answers with the folder's name.</summary>
-    private sealed class AskingUi(string answer) : IDispatcherService, IDialogService, IFileService
-    {
-        public readonly List<(string Title, string Text)> Errors = new();
-
-        public void Invoke(Action action) => action();
-        public Task InvokeAsync(Action action) { action(); return Task.CompletedTask; }
-        public void ShowEmojiPicker() { }
-        public void RefreshUI() { }
-        public void EnableCollectionSynchronization(System.Collections.IEnumerable collection, object lockObject) { }
-
-        public void ShowMessage(string title, string message) { }
-        public void ShowError(string title, string error) { lock (Errors) Errors.Add((title, error)); }
-        public bool AskQuestion(string title, string question) => false;
-        public Task<string?> GetInputAsync(string title, string prompt, string defaultValue = "") => Task.FromResult<string?>(answer);
-        public Task<DateTime?> PickDateTimeAsync(string title, DateTime defaultTime) => Task.FromResult<DateTime?>(null);
-        public Task<bool> AskQuestionAsync(string title, string message) => Task.FromResult(false);
-        public void ShowSignatureEditor() { }
-        public string? ShowSaveFileDialog(string defaultFileName) => null;
-        public Task<List<string>?> PickAttachmentFilesAsync() => Task.FromResult<List<string>?>(null);
-
-        public string? PickFile() => null;
-        public Task<string?> PickFileAsync() => Task.FromResult<string?>(null);
-        public Task<string?> SaveBytesAsync(string suggestedFileName, byte[] bytes, string? mimeType = null) => Task.FromResult<string?>(null);
-        public Task<string?> SaveFileAsync(string suggestedFileName, string sourcePath, string? mimeType = null) => Task.FromResult<string?>(null);
     }
 }

@@ -482,11 +482,12 @@ public partial class ViewModelJobsTests
         }
     }
 
-    /// <summary>The dispatcher, dialogs and file pickers: inline, with the errors shown kept for the test.</summary>
-    private sealed class TestUi : IDispatcherService, IDialogService, IFileService
+    /// <summary>The dispatcher, dialogs and file pickers: inline, with the errors shown kept for the test; a name prompt answers <see cref="InputAnswer"/>.</summary>
+    internal sealed class TestUi : IDispatcherService, IDialogService, IFileService
     {
         public readonly List<(string Title, string Text)> Errors = new();
         public List<string>? PickedFiles;
+        public string? InputAnswer;
 
         public void Invoke(Action action) => action();
         public Task InvokeAsync(Action action) { action(); return Task.CompletedTask; }
@@ -497,7 +498,7 @@ public partial class ViewModelJobsTests
         public void ShowMessage(string title, string message) { }
         public void ShowError(string title, string error) { lock (Errors) Errors.Add((title, error)); }
         public bool AskQuestion(string title, string question) => false;
-        public Task<string?> GetInputAsync(string title, string prompt, string defaultValue = "") => Task.FromResult<string?>(null);
+        public Task<string?> GetInputAsync(string title, string prompt, string defaultValue = "") => Task.FromResult(InputAnswer);
         public Task<DateTime?> PickDateTimeAsync(string title, DateTime defaultTime) => Task.FromResult<DateTime?>(null);
         public Task<bool> AskQuestionAsync(string title, string message) => Task.FromResult(false);
         public void ShowSignatureEditor() { }
