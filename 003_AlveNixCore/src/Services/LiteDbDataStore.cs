@@ -506,22 +506,7 @@ public class LiteDbDataStore : IDataStore, IDisposable
     public Task<List<EmailMessage>> SearchEmailsAdvancedAsync(SearchFilter filter, string accountId) =>
         Run(() =>
         {
-            var rows = Emails.Find(x => x.AccountId == accountId).Where(e => !e.IsDeleted);
-            if (!string.IsNullOrWhiteSpace(filter.From)) rows = rows.Where(e => Has(e.From, filter.From.Trim()));
-            if (!string.IsNullOrWhiteSpace(filter.To)) rows = rows.Where(e => Has(e.To, filter.To.Trim()) || Has(e.Cc, filter.To.Trim()));
-            if (!string.IsNullOrWhiteSpace(filter.Subject)) rows = rows.Where(e => Has(e.Subject, filter.Subject.Trim()));
-            if (filter.HasAttachment) rows = rows.Where(e => e.HasAttachments);
-            if (filter.IsUnread) rows = rows.Where(e => !e.IsRead);
-            if (filter.IsHighPriority) rows = rows.Where(e => e.IsHighPriority);
-            if (filter.NewerThanDays is > 0)
-            {
-                var since = DateTime.UtcNow.AddDays(-filter.NewerThanDays.Value);
-                rows = rows.Where(e => e.ReceivedDate >= since);
-            }
-            if (!string.IsNullOrWhiteSpace(filter.Folder))
-                rows = rows.Where(e => SearchService.IsInFolder(e.FolderPath, filter.Folder));
-
-            var list = rows.ToList();
+            var list = Emails.Find(x => x.AccountId == accountId).Where(e => !e.IsDeleted && SearchService.Meets(e, filter)).ToList();
             if (!string.IsNullOrWhiteSpace(filter.GeneralText) || !string.IsNullOrWhiteSpace(filter.ExcludedText))
             {
                 // The body is looked at only for the messages the other criteria left.

@@ -128,7 +128,7 @@ public class SearchService
             if (_accounts!.GetServiceForAccount(accountId) is not { } service) continue;
             try
             {
-                var hits = (await service.SearchServerAsync(query, CancellationToken.None)).Where(h => ServerSearch.Meets(h, filter)).ToList();
+                var hits = (await service.SearchServerAsync(query, CancellationToken.None)).Where(h => Meets(h, filter)).ToList();
                 var cached = new Dictionary<string, HashSet<uint>>();
                 foreach (var folder in hits.Select(h => h.FolderPath ?? string.Empty).Distinct())
                     cached[folder] = (await _dataStore.GetEmailUidsAsync(folder, accountId)).ToHashSet();
@@ -259,6 +259,22 @@ public class SearchService
             }
         }
         if (current.Length > 0) yield return current.ToString();
+    }
+
+    /// <summary>
+    /// Whether a message meets the typed terms other than its words (<c>from:</c>, <c>to:</c>,
+    /// <c>subject:</c>, <c>has:attachment</c>, <c>is:</c>, <c>newer:</c>, <c>in:</c>), checked on its
+    /// summary: a stored message on the device, or a hit the server found by its words.
+    /// </summary>
+    public static bool Meets(EmailMessage message, SearchFilter filter)
+    {
+        static bool Has(string? value, string? term) =>
+            string.IsNullOrWhiteSpace(term) || (value ?? string.Empty).Contains(term.Trim(), StringComparison.OrdinalIgnoreCase);
+        return Has(message.From, filter.From) && (Has(message.To, filter.To) || Has(message.Cc, filter.To)) && Has(message.Subject, filter.Subject)
+               && (!filter.HasAttachment || message.HasAttachments) && (!filter.IsUnread || !message.IsRead)
+               && (!filter.IsHighPriority || message.IsHighPriority)
+               && (filter.NewerThanDays is not > 0 || message.ReceivedDate >= DateTime.UtcNow.AddDays(-filter.NewerThanDays.Value))
+               && (string.IsNullOrWhiteSpace(filter.Folder) || IsInFolder(message.FolderPath, filter.Folder));
     }
 
     /// <summary>

@@ -40,22 +40,6 @@ public static class ServerSearch
         return string.Empty;
     }
 
-    /// <summary>
-    /// Whether a server hit meets the typed terms the server was not asked about (<c>in:</c>,
-    /// <c>from:</c>, <c>to:</c>, <c>subject:</c>, <c>has:attachment</c>, <c>is:</c>, <c>newer:</c>),
-    /// checked on its summary as the device's own search checks a stored message.
-    /// </summary>
-    public static bool Meets(EmailMessage hit, SearchFilter filter)
-    {
-        static bool Has(string? value, string? term) =>
-            string.IsNullOrWhiteSpace(term) || (value ?? string.Empty).Contains(term.Trim(), StringComparison.OrdinalIgnoreCase);
-        return Has(hit.From, filter.From) && (Has(hit.To, filter.To) || Has(hit.Cc, filter.To)) && Has(hit.Subject, filter.Subject)
-               && (!filter.HasAttachment || hit.HasAttachments) && (!filter.IsUnread || !hit.IsRead)
-               && (!filter.IsHighPriority || hit.IsHighPriority)
-               && (filter.NewerThanDays is not > 0 || hit.ReceivedDate >= DateTime.UtcNow.AddDays(-filter.NewerThanDays.Value))
-               && (string.IsNullOrWhiteSpace(filter.Folder) || SearchService.IsInFolder(hit.FolderPath, filter.Folder));
-    }
-
     public static bool ShouldSearchFolder(FolderAttributes attributes)
     {
         // Virtual folders (All, Flagged, Important) repeat messages held elsewhere, so searching
