@@ -326,6 +326,35 @@ public partial class ViewModelJobsTests
         Assert.Equal("Baker Street", stored.Location);
     }
 
+    [Fact]
+    public async Task OpenedEvent_KeepsItsOwnRoomWithoutAWarning_AndAnAllDayOneSavedUnchangedKeepsItsDay()
+    {
+        await using var desk = await Desk.StartAsync(addAccount: false);
+        await desk.PayAsync();
+        var day = DateTime.Today.AddDays(5);
+        CalendarEvent? saved = null;
+        var editor = new EventComposeViewModel(day, desk.Ui, desk.Calendar, StandIn.Log, desk.Directory, desk.Smtp, desk.Account, desk.MeetingLinks)
+        {
+            Subject = "Away day", IsAllDay = true, OnSave = e => saved = e,
+        };
+        await RecordsRig.UntilAsync(() => Task.FromResult(editor.SelectedRoom));
+        editor.SelectedRoom = editor.Rooms.Single(r => r.Name == "Lotus");
+        await ((IAsyncRelayCommand)editor.SaveCommand).ExecuteAsync(null);
+
+        // As CalendarVM.OpenEventEditorForEditAction opens it again, then Save with nothing changed.
+        editor = new EventComposeViewModel(saved!, desk.Ui, desk.Calendar, StandIn.Log, desk.Directory, desk.Smtp, desk.Account, desk.MeetingLinks)
+        {
+            OnSave = e => saved = e,
+        };
+        var room = await RecordsRig.UntilAsync(() => Task.FromResult(editor.SelectedRoom is { IsFree: not null } r ? r : null));
+        Assert.Equal(("Lotus", true, false), (room.Name, room.IsFree, editor.HasRoomWarning));
+        Assert.Equal(day, editor.EndDate);
+        await ((IAsyncRelayCommand)editor.SaveCommand).ExecuteAsync(null);
+
+        Assert.Empty(desk.Ui.Errors);
+        Assert.Equal((day, day.AddDays(1)), (saved!.StartTime, saved.EndTime));
+    }
+
     // ---- the calendar page ----------------------------------------------------------------------
 
     [Fact]

@@ -231,15 +231,17 @@ public class CalendarApiService
 
     /// <summary>
     /// Whether one room is free for the whole UTC range: true free, false booked, null when it
-    /// could not be asked (the editor then shows no badge).
+    /// could not be asked (the editor then shows no badge). One slot at <paramref name="ownUtc"/>, the
+    /// booking of the event being edited, is not counted.
     /// </summary>
     public async Task<bool?> IsRoomFreeAsync(
-        Guid roomId, DateTime fromUtc, DateTime toUtc, CancellationToken ct = default)
+        Guid roomId, DateTime fromUtc, DateTime toUtc, (DateTime Start, DateTime End)? ownUtc = null, CancellationToken ct = default)
     {
         try
         {
             var busy = await GetRoomBusyAsync(new[] { roomId }, fromUtc, toUtc, ct);
             var slots = busy.FirstOrDefault(b => b.RoomId == roomId)?.Busy ?? new List<RoomBusySlot>();
+            if (ownUtc is { } own && slots.FindIndex(s => s.StartTimeUtc == own.Start && s.EndTimeUtc == own.End) is var i and >= 0) slots.RemoveAt(i);
             var from = fromUtc.Kind == DateTimeKind.Local ? fromUtc.ToUniversalTime() : fromUtc;
             var to = toUtc.Kind == DateTimeKind.Local ? toUtc.ToUniversalTime() : toUtc;
             // Touching ends are not a clash: a 10:00 booking after a 9:00–10:00 one is free.

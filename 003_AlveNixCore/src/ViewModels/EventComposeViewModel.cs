@@ -80,7 +80,8 @@ public class EventComposeViewModel : ViewModelBase
         _description = evt.Description;
         _location = evt.Location ?? string.Empty;
         _start = evt.StartTime;
-        _end = evt.EndTime;
+        // An all-day event is stored to the midnight after it; the editor shows the last day it covers.
+        _end = evt.IsAllDay ? evt.EndTime.AddDays(-1) : evt.EndTime;
         _isAllDay = evt.IsAllDay;
         _selectedColor = evt.ColorHex;
         _initialRoomId = evt.RoomId;
@@ -270,7 +271,10 @@ public class EventComposeViewModel : ViewModelBase
     {
         var (from, to) = Span();
         bool? free;
-        try { free = await _calendarApi.IsRoomFreeAsync(roomId, from.ToUniversalTime(), to.ToUniversalTime(), ct); }
+        // The event's own booking of the room it was opened with, at its saved times, is no clash.
+        var own = _original != null && roomId == _initialRoomId
+            ? (_original.StartTime.ToUniversalTime(), _original.EndTime.ToUniversalTime()) : default((DateTime, DateTime)?);
+        try { free = await _calendarApi.IsRoomFreeAsync(roomId, from.ToUniversalTime(), to.ToUniversalTime(), own, ct); }
         catch (OperationCanceledException) { return; }
         if (ct.IsCancellationRequested) return;
 
