@@ -26,6 +26,7 @@ public class RecordsJobsTests
     private static readonly Guid ExampleCorp = Guid.Parse("a0000000-0000-4000-8000-000000000001");
     private static readonly Guid ShopSupplies = Guid.Parse("a0000000-0000-4000-8000-000000000002");
     private static readonly Guid ExampleInvoices = Guid.Parse("f0000000-0000-4000-8000-000000000002");
+    private static readonly Guid Office = Guid.Parse("a0000000-0000-4000-8000-000000000003");
     private static readonly Guid AuditJob = Guid.Parse("b0000000-0000-4000-8000-000000000001");
 
     [Fact]
@@ -314,19 +315,49 @@ public class RecordsJobsTests
     {
         await using var rig = await RecordsRig.StartAsync();
         var email = await rig.DeliverAsync("Bob <bob@lunch.example>", $"Lunch on Friday {rig.Tag}");
-        var grid = new VaultGridViewModel(rig.Session, rig.Api, rig.Identity, StandIn.Ui, new NoFiles(), rig.Dialogs, StandIn.Log);
-        grid.EnsureLocationTree();
-        grid.SelectLocationCommand.Execute(grid.LocationRows.Single(n => n.Name == "Office"));
         var (pane, panel) = FilingRail(rig, email);
-
-        // The app's container holds the Vault page the person has open.
-        ServiceLocator.Provider = new ServiceCollection().AddSingleton(grid).BuildServiceProvider();
-        try
+        await WithOfficeOpenAsync(rig, async () =>
         {
             pane.FileCommand.Execute(null);
             var nudge = await RecordsRig.UntilAsync(() => Task.FromResult(panel.Nudges.FirstOrDefault(n => n.Email.Id == email.Id)));
-            Assert.Equal((Guid.Parse("a0000000-0000-4000-8000-000000000003"), "The Vault location you have open."),
-                (nudge.Recommendation.WorkspaceId, nudge.Recommendation.Reason));
+            Assert.Equal((Office, "The Vault location you have open."), (nudge.Recommendation.WorkspaceId, nudge.Recommendation.Reason));
+        });
+    }
+
+    [Fact]
+    public async Task MoveTo_ProposesTheLocationOpenOnTheVaultPage_AndFileMovesTheRecordThere()
+    {
+        await using var rig = await RecordsRig.StartAsync();
+        var email = await rig.DeliverAsync("Jo Lane <jo@example.com>", $"Site survey {rig.Tag}");
+        rig.Filing.Start();
+        await rig.Filing.EnqueueAsync(email, new FilingChoice { WorkspaceId = ExampleCorp }, null);
+        var filed = await rig.UntilFiledAsync(email.Id);
+        var (pane, panel) = FilingRail(rig, filed);
+
+        // The message window's Move to…, with the Vault page open at another place.
+        var oldRecordId = panel.MoveFromRecordId = filed.FiledRecordId;
+        await WithOfficeOpenAsync(rig, async () =>
+        {
+            pane.FileCommand.Execute(null);
+            var nudge = await RecordsRig.UntilAsync(() => Task.FromResult(panel.Nudges.FirstOrDefault(n => n.Email.Id == email.Id)));
+            Assert.Equal(Office, nudge.Recommendation.WorkspaceId);
+            await ((IAsyncRelayCommand<FilingService.Nudge>)panel.OpenNudgeCommand).ExecuteAsync(nudge);
+        });
+        var moved = await RecordsRig.UntilAsync(async () =>
+            (await rig.Api.LookupBySourceIdsAsync(new[] { email.MessageId! }))[email.MessageId!] is [{ WorkspaceId: var ws } only] && ws == Office ? only : null);
+        Assert.NotEqual(oldRecordId, moved.RecordId);
+    }
+
+    /// <summary>Runs <paramref name="act"/> with the app's container holding the Vault page, open at Office.</summary>
+    private static async Task WithOfficeOpenAsync(RecordsRig rig, Func<Task> act)
+    {
+        var grid = new VaultGridViewModel(rig.Session, rig.Api, rig.Identity, StandIn.Ui, new NoFiles(), rig.Dialogs, StandIn.Log);
+        grid.EnsureLocationTree();
+        grid.SelectLocationCommand.Execute(grid.LocationRows.Single(n => n.Name == "Office"));
+        ServiceLocator.Provider = new ServiceCollection().AddSingleton(grid).BuildServiceProvider();
+        try
+        {
+            await act();
         }
         finally
         {

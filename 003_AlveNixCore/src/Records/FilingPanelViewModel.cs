@@ -284,9 +284,11 @@ public class FilingPanelViewModel : ViewModelBase
     /// <summary>
     /// Where the message should go: the recommendation engine (rules and memory, then the AI when
     /// the plan allows), else where its thread was filed, else the Vault location the user has open.
+    /// A move goes only to the open location: the others name the place the record already is.
     /// </summary>
     private async Task<FilingRecommendation?> ProposeAsync(EmailMessage email)
     {
+        if (MoveFromRecordId != null) return OpenLocation();
         try
         {
             using var cts = new CancellationTokenSource(RecommendationEngine.AiBudget + TimeSpan.FromSeconds(4));
@@ -324,7 +326,11 @@ public class FilingPanelViewModel : ViewModelBase
         {
             _logger.LogWarning($"[Records] recommendation failed ({ex.GetType().Name})");
         }
+        return OpenLocation();
+    }
 
+    private FilingRecommendation? OpenLocation()
+    {
         // The Vault location the user has open is an explicit choice of theirs: the Vault page's,
         // else this panel's own browser's.
         var open = DependencyInjection.ServiceLocator.GetOptional<VaultGridViewModel>()?.Location ?? _vault.Location;
