@@ -763,7 +763,7 @@ public class ImapEmailService : IImapEmailService, IAsyncDisposable
     private Task<MimeMessage> GetMessageAsync(Connection connection, string folderPath, uint uid, CancellationToken ct) =>
         RunAsync(connection, async client =>
         {
-            var folder = await OpenAsync(client, folderPath, FolderAccess.ReadOnly, ct);
+            var folder = await OpenAsync(client, folderPath, FolderAccess.ReadOnly, ct, refresh: true);
             return await folder.GetMessageAsync(new UniqueId(uid), ct);
         }, ct);
 
