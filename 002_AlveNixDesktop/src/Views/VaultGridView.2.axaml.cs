@@ -139,8 +139,9 @@ public partial class VaultGridView : UserControl
         var popOut = new Button { Content = new MaterialIcon { Kind = MaterialIconKind.OpenInNew, Width = 20, Height = 20 } };
         popOut.Classes.Add("plain");
         ToolTip.SetTip(popOut, "Open in its own window");
-        // The main window's view model moves the Vault out; in the popped-out window there is none.
+        // The main window's view model moves the Vault out; the popped-out window has none, so no button there.
         popOut.Click += (_, _) => (TopLevel.GetTopLevel(this)?.DataContext as SyvaNix.ViewModels.MainViewModel)?.RequestVaultPopOut();
+        popOut.AttachedToVisualTree += (_, _) => popOut.IsVisible = TopLevel.GetTopLevel(this)?.DataContext is SyvaNix.ViewModels.MainViewModel;
         tools.Children.Add(popOut);
         header.Children.Add(tools);
 
