@@ -391,7 +391,7 @@ public class ComposeViewModel : ViewModelBase, IComposeVoiceTarget
         if (list == null) return;
         var entries = list.Members
             .Where(m => !string.IsNullOrWhiteSpace(m.Email))
-            .Select(m => string.IsNullOrWhiteSpace(m.Name) ? m.Email.Trim() : $"{m.Name.Trim()} <{m.Email.Trim()}>");
+            .Select(m => string.IsNullOrWhiteSpace(m.Name) ? m.Email.Trim() : ReplyRecipients.Format(new[] { new MimeKit.MailboxAddress(m.Name.Trim(), m.Email.Trim()) }));
         switch (line)
         {
             case AddressLine.Cc: Cc = AppendAddresses(Cc, entries); break;
@@ -403,15 +403,12 @@ public class ComposeViewModel : ViewModelBase, IComposeVoiceTarget
     /// <summary>Appends entries to an address line, skipping addresses the line already holds.</summary>
     internal static string AppendAddresses(string line, IEnumerable<string> entries)
     {
-        var present = new HashSet<string>(Split(line).Select(AddressOf), StringComparer.OrdinalIgnoreCase);
-        var parts = Split(line).ToList();
+        var present = new HashSet<string>(RecipientCheck.Split(line).Select(AddressOf), StringComparer.OrdinalIgnoreCase);
+        var parts = RecipientCheck.Split(line).ToList();
         foreach (var entry in entries)
             if (present.Add(AddressOf(entry))) parts.Add(entry);
         return parts.Count == 0 ? string.Empty : string.Join("; ", parts) + "; ";
     }
-
-    private static IEnumerable<string> Split(string? line)
-        => (line ?? string.Empty).Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
     private static string AddressOf(string entry)
     {
