@@ -64,6 +64,29 @@ public partial class ViewModelJobsTests
     }
 
     [Fact]
+    public async Task Draft_SavedSeveralTimes_LeavesOneCopyInDrafts_AndNoneInTrash_EvenAfterASaveRefusedForABadAddress()
+    {
+        await using var desk = await Desk.StartAsync();
+        var subject = "Re: Quarterly report " + Guid.NewGuid().ToString("N")[..6];
+        var composer = desk.Launch.CreateComposer(null!, "asha.rao@alvenix.test", subject, "<p>Figures below.</p>", desk.Account!);
+        var save = (IAsyncRelayCommand)composer.SaveDraftCommand;
+
+        await save.ExecuteAsync(null);
+        // Drafts synced once (the folder open in the main window), then saved again with the Inbox open.
+        await desk.Store.SaveFoldersAsync(await desk.Accounts.GetServiceForAccount(desk.Account!.Id)!.GetFoldersAsync(), desk.Account.Id);
+        await desk.Sync.SynchronizeFolderAsync(desk.Account.Id, "Drafts", false);
+        await save.ExecuteAsync(null);
+        composer.To = "Asha";
+        await save.ExecuteAsync(null);
+        composer.To = "asha.rao@alvenix.test";
+        await save.ExecuteAsync(null);
+
+        Assert.Equal("Draft not saved", Assert.Single(desk.Ui.Errors).Item1);
+        Assert.Single(await DraftsAsync(subject));
+        Assert.Empty(await DraftsAsync(subject, "Trash"));
+    }
+
+    [Fact]
     public async Task Draft_RecipientLinesJoinedWithSemicolons_KeepEveryAddress_APartThatIsNoAddressIsRefused()
     {
         await using var desk = await Desk.StartAsync();
@@ -253,13 +276,13 @@ public partial class ViewModelJobsTests
         public Task<byte[]?> PickAndCropAsync() => Task.FromResult<byte[]?>(bytes);
     }
 
-    /// <summary>The copies of a message with this subject in the tester's Drafts folder on dovecot.</summary>
-    private static async Task<List<MimeMessage>> DraftsAsync(string subject)
+    /// <summary>The copies of a message with this subject in the tester's Drafts folder (or another) on dovecot.</summary>
+    private static async Task<List<MimeMessage>> DraftsAsync(string subject, string folder = "Drafts")
     {
         using var client = new ImapClient();
         await client.ConnectAsync("127.0.0.1", 1143, SecureSocketOptions.None);
         await client.AuthenticateAsync(Me, MyPassword);
-        var drafts = await client.GetFolderAsync("Drafts");
+        var drafts = await client.GetFolderAsync(folder);
         await drafts.OpenAsync(FolderAccess.ReadOnly);
         var found = new List<MimeMessage>();
         foreach (var uid in await drafts.SearchAsync(SearchQuery.SubjectContains(subject)))

@@ -115,6 +115,13 @@ public interface IEmailService
     Task DeleteMessageAsync(string folderPath, uint uid);
 
     /// <summary>
+    /// Removes for good a saved draft that a newer save replaced, where Delete moves mail to Trash:
+    /// the message with that UID, or every copy in the account's Drafts folder that carries the Message-ID.
+    /// </summary>
+    Task DeleteDraftAsync(string folderPath, uint uid);
+    Task DeleteDraftAsync(string messageId);
+
+    /// <summary>
     /// Mark a message as read (adds the \Seen flag on the IMAP server).
     /// Must be called from the IMAP persistent thread when one is available (i.e. not in import phase).
     /// </summary>

@@ -903,18 +903,28 @@ public class ImapEmailService : IImapEmailService, IAsyncDisposable
             await MoveMessageAsync(uid, folderPath, trash);
             return;
         }
-        await RunAsync(_interactive, async client =>
+        await ExpungeAsync(folderPath, SearchQuery.Uids(new[] { new UniqueId(uid) }));
+    }
+
+    /// <summary>A replaced draft is expunged for good, not moved to Trash.</summary>
+    public Task DeleteDraftAsync(string folderPath, uint uid) => ExpungeAsync(folderPath, SearchQuery.Uids(new[] { new UniqueId(uid) }));
+
+    public async Task DeleteDraftAsync(string messageId) =>
+        await ExpungeAsync(await FindDraftsFolderAsync(), SearchQuery.HeaderContains("Message-ID", messageId));
+
+    private Task ExpungeAsync(string folderPath, SearchQuery query) =>
+        RunAsync(_interactive, async client =>
         {
-            var folder = await OpenAsync(client, folderPath, FolderAccess.ReadWrite, CancellationToken.None);
-            var id = new UniqueId(uid);
-            await folder.AddFlagsAsync(id, MessageFlags.Deleted, true);
-            // UID EXPUNGE removes only this message; without UIDPLUS a plain EXPUNGE is the only way.
+            var folder = await OpenAsync(client, folderPath, FolderAccess.ReadWrite, CancellationToken.None, refresh: true);
+            var ids = await folder.SearchAsync(query);
+            if (ids.Count == 0) return;
+            await folder.AddFlagsAsync(ids, MessageFlags.Deleted, true);
+            // UID EXPUNGE removes only these messages; without UIDPLUS a plain EXPUNGE is the only way.
             if ((client.Capabilities & ImapCapabilities.UidPlus) != 0)
-                await folder.ExpungeAsync(new[] { id });
+                await folder.ExpungeAsync(ids);
             else
                 await folder.ExpungeAsync();
         }, CancellationToken.None);
-    }
 
     public Task MarkAsReadAsync(string folderPath, uint uid) => SetFlagAsync(folderPath, uid, MessageFlags.Seen, true);
 

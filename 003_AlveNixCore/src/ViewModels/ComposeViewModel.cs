@@ -805,8 +805,7 @@ public class ComposeViewModel : ViewModelBase, IComposeVoiceTarget
                 ? HtmlTextHelper.LooksLikeHtml(_lastEditorText) ? _lastEditorText : HtmlTextHelper.PlainTextToHtml(_lastEditorText)
                 : Body;
 
-            var previous = _draftMessageId;
-            _draftMessageId = OutgoingMail.NewMessageId(_account.EmailAddress);
+            var messageId = OutgoingMail.NewMessageId(_account.EmailAddress);
             var (inReplyTo, references) = OriginalEmail != null
                 ? ReplyThreading.For(OriginalEmail)
                 : (_threadInReplyTo, _threadReferences);
@@ -815,10 +814,12 @@ public class ComposeViewModel : ViewModelBase, IComposeVoiceTarget
             var message = builder.BuildMessage(_account, To, Cc, Bcc, Subject, body,
                 Attachments.Select(a => a.FileName).Where(File.Exists).ToList(),
                 IsHighPriority, IsConfidential, RequestReadReceipt, isEncrypted: false,
-                messageId: _draftMessageId, inReplyTo: inReplyTo, references: references, isSigned: false);
+                messageId: messageId, inReplyTo: inReplyTo, references: references, isSigned: false);
             await _accountService.AppendMessageAsync(message);
 
             // The copy saved before this one (or the draft this composer resumed) is now stale.
+            var previous = _draftMessageId;
+            _draftMessageId = messageId;
             await DeleteSavedDraftAsync(previous);
             if (_continuedRowId != null)
             {
@@ -844,26 +845,24 @@ public class ComposeViewModel : ViewModelBase, IComposeVoiceTarget
     }
 
     /// <summary>
-    /// Removes the saved draft this composer replaces: the resumed one, and the copy an earlier
-    /// save of its own left (<paramref name="earlierMessageId"/>).
+    /// Removes for good the saved draft this composer replaces: the resumed one, and the copy an
+    /// earlier save of its own left in Drafts (<paramref name="earlierMessageId"/>).
     /// </summary>
     private async Task DeleteSavedDraftAsync(string? earlierMessageId = null)
     {
         if (_editingDraft is { } resumed)
         {
             _editingDraft = null;
-            if (resumed.Uid > 0) await _accountService.DeleteMessageAsync(resumed.FolderPath, resumed.Uid);
+            if (resumed.Uid > 0) await _accountService.DeleteDraftAsync(resumed.FolderPath, resumed.Uid);
             if (!string.IsNullOrEmpty(resumed.Id)) await _dataStore.DeleteEmailsByIdAsync(new[] { resumed.Id });
         }
 
         if (string.IsNullOrEmpty(earlierMessageId)) return;
-        // The earlier copy is found once the Drafts folder has synced it; until then it stays.
+        // Found on the server by its Message-ID, whether or not the Drafts folder has synced it.
+        await _accountService.DeleteDraftAsync(earlierMessageId);
         var stored = await _dataStore.GetEmailByMessageIdAsync(earlierMessageId);
         if (stored is { Uid: > 0 } && stored.AccountId == _account.Id)
-        {
-            await _accountService.DeleteMessageAsync(stored.FolderPath, stored.Uid);
             await _dataStore.DeleteEmailsByIdAsync(new[] { stored.Id });
-        }
     }
 
     /// <summary>Whether this composer is editing that saved draft.</summary>

@@ -546,6 +546,19 @@ public class GmailEmailService : IEmailService
             await CallAsync(s => s.Users.Messages.Trash(Me, id).ExecuteAsync());
     }
 
+    /// <summary>A replaced draft is deleted for good, not trashed.</summary>
+    public async Task DeleteDraftAsync(string folderPath, uint uid)
+    {
+        var id = ResolveId(folderPath, uid);
+        await CallAsync(s => s.Users.Messages.Delete(Me, id).ExecuteAsync());
+    }
+
+    public async Task DeleteDraftAsync(string messageId)
+    {
+        foreach (var id in await ListIdsAsync(DraftsFolder, "rfc822msgid:" + messageId, int.MaxValue))
+            await CallAsync(s => s.Users.Messages.Delete(Me, id).ExecuteAsync());
+    }
+
     public Task MarkAsReadAsync(string folderPath, uint uid) => SetUnreadAsync(folderPath, uid, unread: false);
 
     public Task MarkAsUnreadAsync(string folderPath, uint uid) => SetUnreadAsync(folderPath, uid, unread: true);
