@@ -403,8 +403,8 @@ public class ComposeViewModel : ViewModelBase, IComposeVoiceTarget
     /// <summary>Appends entries to an address line, skipping addresses the line already holds.</summary>
     internal static string AppendAddresses(string line, IEnumerable<string> entries)
     {
-        var present = new HashSet<string>(RecipientCheck.Split(line).Select(AddressOf), StringComparer.OrdinalIgnoreCase);
         var parts = RecipientCheck.Split(line).ToList();
+        var present = new HashSet<string>(parts.Select(AddressOf), StringComparer.OrdinalIgnoreCase);
         foreach (var entry in entries)
             if (present.Add(AddressOf(entry))) parts.Add(entry);
         return parts.Count == 0 ? string.Empty : string.Join("; ", parts) + "; ";
