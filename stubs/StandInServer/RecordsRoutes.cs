@@ -81,7 +81,7 @@ public static class RecordsRoutes
                             documentTypeId = last.DocumentTypeId,
                             hits = g.Count(),
                             lastUsedAt = last.FiledAt,
-                            filedByUserId = UserGuid(last.FiledByEmail),
+                            filedByUserId = last.FiledByUserId,
                             filedByName = last.FiledByName,
                         };
                     }).ToList());
@@ -181,7 +181,7 @@ public static class RecordsRoutes
                     FiledAt = DateTimeOffset.UtcNow,
                     FiledByEmail = caller.Email,
                     FiledByName = caller.Name,
-                    FiledByUserId = UserGuid(caller.Email).ToString(),
+                    FiledByUserId = caller.Sub,
                     WorkspaceId = workspaceId,
                     FolderId = folderId,
                     DocumentTypeId = documentTypeId,
@@ -670,7 +670,7 @@ public static class RecordsRoutes
                 folderId = x.FolderId,
                 path = PathOf(t.MasterData, x.WorkspaceId, x.FolderId),
                 sensitivity = x.Sensitivity,
-                filedByUserId = UserGuid(x.FiledByEmail),
+                filedByUserId = x.FiledByUserId,
                 filedByName = x.FiledByName,
                 filedAt = x.FiledAt,
             }).ToList();
@@ -687,7 +687,7 @@ public static class RecordsRoutes
         sourceDate = r.SourceDate,
         filedAt = r.FiledAt,
         filedByName = r.FiledByName,
-        filedByUserId = UserGuid(r.FiledByEmail),
+        filedByUserId = r.FiledByUserId,
         workspaceId = r.WorkspaceId,
         folderId = r.FolderId,
         documentTypeId = r.DocumentTypeId,
@@ -791,10 +791,6 @@ public static class RecordsRoutes
         var sorted = addresses.Select(a => a.ToLowerInvariant()).Distinct().OrderBy(a => a, StringComparer.Ordinal);
         return Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(string.Join(';', sorted)))).ToLowerInvariant();
     }
-
-    /// <summary>A stable id for a person, made from the address (the directory keys people by address).</summary>
-    public static Guid? UserGuid(string? email)
-        => string.IsNullOrEmpty(email) ? null : new Guid(MD5.HashData(Encoding.UTF8.GetBytes(email.ToLowerInvariant())));
 
     private static string Haystack(RecordData r)
         => string.Join("\n", r.Subject, r.From, r.To, r.Preview, r.Text, string.Join(" ", r.Objects.Select(o => o.FileName)));

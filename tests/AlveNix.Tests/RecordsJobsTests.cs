@@ -27,6 +27,7 @@ public class RecordsJobsTests
     private static readonly Guid ShopSupplies = Guid.Parse("a0000000-0000-4000-8000-000000000002");
     private static readonly Guid ExampleInvoices = Guid.Parse("f0000000-0000-4000-8000-000000000002");
     private static readonly Guid Office = Guid.Parse("a0000000-0000-4000-8000-000000000003");
+    private static readonly Guid Correspondence = Guid.Parse("d0000000-0000-4000-8000-000000000001");
     private static readonly Guid AuditJob = Guid.Parse("b0000000-0000-4000-8000-000000000001");
 
     [Fact]
@@ -316,7 +317,7 @@ public class RecordsJobsTests
         await using var rig = await RecordsRig.StartAsync();
         var email = await rig.DeliverAsync("Bob <bob@lunch.example>", $"Lunch on Friday {rig.Tag}");
         var (pane, panel) = FilingRail(rig, email);
-        await WithOfficeOpenAsync(rig, async () =>
+        await WithVaultOpenAtAsync(rig, "Office", async () =>
         {
             pane.FileCommand.Execute(null);
             var nudge = await RecordsRig.UntilAsync(() => Task.FromResult(panel.Nudges.FirstOrDefault(n => n.Email.Id == email.Id)));
@@ -330,30 +331,43 @@ public class RecordsJobsTests
         await using var rig = await RecordsRig.StartAsync();
         var email = await rig.DeliverAsync("Jo Lane <jo@example.com>", $"Site survey {rig.Tag}");
         rig.Filing.Start();
-        await rig.Filing.EnqueueAsync(email, new FilingChoice { WorkspaceId = ExampleCorp }, null);
+        await rig.Filing.EnqueueAsync(email, new FilingChoice { WorkspaceId = ExampleCorp, DocumentTypeId = Correspondence, Sensitivity = RecordSensitivity.Confidential }, null);
         var filed = await rig.UntilFiledAsync(email.Id);
-        var (pane, panel) = FilingRail(rig, filed);
 
-        // The message window's Move to…, with the Vault page open at another place.
-        var oldRecordId = panel.MoveFromRecordId = filed.FiledRecordId;
-        await WithOfficeOpenAsync(rig, async () =>
+        // The message window opened for the Vault page's row, as MainViewModel opens it.
+        var row = Assert.Single((await rig.Api.SearchAsync(new VaultSearchFilters { Query = rig.Tag }, 1, 50)).Items);
+        var viewer = new MessageViewerViewModel(filed, row, false, rig.Account, rig.Ai, rig.Store, StandIn.Ui, rig.Dialogs,
+            new MlEngineApiService(rig.Accounts, rig.Identity, StandIn.Log), rig.Accounts, null!, rig.Session, rig.Engine, rig.Filing,
+            new ConversationGrouper(rig.Store), rig.Identity, StandIn.Ui, new NoFiles(), rig.Api, StandIn.Log);
+        var panel = viewer.FilingPanelVM;
+
+        // Its Move to…, with the Vault page open at another place; then again from the same window.
+        foreach (var (place, name) in new[] { (Office, "Office"), (ShopSupplies, "Shop Supplies") })
         {
-            pane.FileCommand.Execute(null);
-            var nudge = await RecordsRig.UntilAsync(() => Task.FromResult(panel.Nudges.FirstOrDefault(n => n.Email.Id == email.Id)));
-            Assert.Equal(Office, nudge.Recommendation.WorkspaceId);
-            await ((IAsyncRelayCommand<FilingService.Nudge>)panel.OpenNudgeCommand).ExecuteAsync(nudge);
-        });
-        var moved = await RecordsRig.UntilAsync(async () =>
-            (await rig.Api.LookupBySourceIdsAsync(new[] { email.MessageId! }))[email.MessageId!] is [{ WorkspaceId: var ws } only] && ws == Office ? only : null);
-        Assert.NotEqual(oldRecordId, moved.RecordId);
+            await WithVaultOpenAtAsync(rig, name, async () =>
+            {
+                viewer.StartMoveCommand.Execute(null);
+                viewer.ReadingPaneVM.FileCommand.Execute(null);
+                var nudge = await RecordsRig.UntilAsync(() => Task.FromResult(panel.Nudges.FirstOrDefault(n => n.Email.Id == email.Id)));
+                Assert.Equal(place, nudge.Recommendation.WorkspaceId);
+                await ((IAsyncRelayCommand<FilingService.Nudge>)panel.OpenNudgeCommand).ExecuteAsync(nudge);
+            });
+            var moved = await RecordsRig.UntilAsync(async () =>
+                (await rig.Api.LookupBySourceIdsAsync(new[] { email.MessageId! }))[email.MessageId!] is [{ WorkspaceId: var ws } only] && ws == place ? only : null);
+            Assert.NotEqual(row.Id.ToString(), moved.RecordId);
+        }
+
+        // One live record, in the last place, with the first record's type and sensitivity.
+        var last = Assert.Single((await rig.Api.SearchAsync(new VaultSearchFilters { Query = rig.Tag }, 1, 50)).Items);
+        Assert.Equal((ShopSupplies, Correspondence, RecordSensitivity.Confidential), (last.WorkspaceId, last.DocumentTypeId, last.Sensitivity));
     }
 
-    /// <summary>Runs <paramref name="act"/> with the app's container holding the Vault page, open at Office.</summary>
-    private static async Task WithOfficeOpenAsync(RecordsRig rig, Func<Task> act)
+    /// <summary>Runs <paramref name="act"/> with the app's container holding the Vault page, open at <paramref name="place"/>.</summary>
+    private static async Task WithVaultOpenAtAsync(RecordsRig rig, string place, Func<Task> act)
     {
         var grid = new VaultGridViewModel(rig.Session, rig.Api, rig.Identity, StandIn.Ui, new NoFiles(), rig.Dialogs, StandIn.Log);
         grid.EnsureLocationTree();
-        grid.SelectLocationCommand.Execute(grid.LocationRows.Single(n => n.Name == "Office"));
+        grid.SelectLocationCommand.Execute(grid.LocationRows.Single(n => n.Name == place));
         ServiceLocator.Provider = new ServiceCollection().AddSingleton(grid).BuildServiceProvider();
         try
         {

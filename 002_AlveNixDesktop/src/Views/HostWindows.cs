@@ -43,8 +43,12 @@ public static class HostWindows
     public static void ShowMessageViewer(MessageViewerViewModel vm) =>
         new MessageViewerWindow { DataContext = vm }.Show();
 
-    public static void ShowVault(AlveNix.Core.Records.VaultGridViewModel vm) =>
-        new Window { Title = "Vault", Width = 1200, Height = 760, Content = new VaultGridView { DataContext = vm } }.Show();
+    public static void ShowVault(AlveNix.Core.Records.VaultGridViewModel vm, Action closed)
+    {
+        var window = new Window { Title = "Vault", Width = 1200, Height = 760, Content = new VaultGridView { DataContext = vm } };
+        window.Closed += (_, _) => closed();
+        window.Show();
+    }
 
     public static void ShowFolderFiling(AlveNix.Core.Models.Folder folder)
     {

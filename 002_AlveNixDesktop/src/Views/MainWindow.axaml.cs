@@ -95,7 +95,7 @@ public partial class MainWindow : Window
     private void OnVaultPopOut()
     {
         if (_vm is not null)
-            HostWindows.ShowVault(_vm.VaultGridVM);
+            HostWindows.ShowVault(_vm.VaultGridVM, _vm.DockVaultBack);
     }
 
     private void OnVmChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)

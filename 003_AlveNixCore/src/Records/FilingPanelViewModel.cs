@@ -94,13 +94,14 @@ public class FilingPanelViewModel : ViewModelBase
 
     /// <summary>
     /// Set when the message was opened from a Vault record and is being moved: the next filing
-    /// carries this record id so the old place is removed once the new one holds it.
+    /// carries this record's id so the old place is removed once the new one holds it, and its
+    /// document type and sensitivity.
     /// </summary>
-    private string? _moveFromRecordId;
-    public string? MoveFromRecordId
+    private VaultRecordDto? _moveFromRecord;
+    public VaultRecordDto? MoveFromRecord
     {
-        get => _moveFromRecordId;
-        set { if (_moveFromRecordId == value) return; _moveFromRecordId = value; OnPropertyChanged(); }
+        get => _moveFromRecord;
+        set { if (_moveFromRecord == value) return; _moveFromRecord = value; OnPropertyChanged(); }
     }
 
     /// <summary>Where the shown message's conversation is already filed.</summary>
@@ -288,7 +289,7 @@ public class FilingPanelViewModel : ViewModelBase
     /// </summary>
     private async Task<FilingRecommendation?> ProposeAsync(EmailMessage email)
     {
-        if (MoveFromRecordId != null) return OpenLocation();
+        if (MoveFromRecord != null) return OpenLocation();
         try
         {
             using var cts = new CancellationTokenSource(RecommendationEngine.AiBudget + TimeSpan.FromSeconds(4));
@@ -371,20 +372,21 @@ public class FilingPanelViewModel : ViewModelBase
 
         try
         {
-            // Confidential mail stays confidential; otherwise the document type's own rating, or Internal.
-            var sensitivity = nudge.Email.IsConfidential ? RecordSensitivity.Confidential
-                : _session.DocumentType(rec.DocumentTypeId)?.DefaultSensitivity ?? RecordSensitivity.Internal;
-            var moveFrom = ReferenceEquals(nudge, _requested) ? MoveFromRecordId : null;
+            var moveFrom = ReferenceEquals(nudge, _requested) ? MoveFromRecord : null;
+            // A move keeps the record's sensitivity. Confidential mail stays confidential; otherwise
+            // the document type's own rating, or Internal.
+            var sensitivity = moveFrom?.Sensitivity ?? (nudge.Email.IsConfidential ? RecordSensitivity.Confidential
+                : _session.DocumentType(rec.DocumentTypeId)?.DefaultSensitivity ?? RecordSensitivity.Internal);
 
             await _filing.EnqueueAsync(nudge.Email, new FilingChoice
             {
                 WorkspaceId = workspaceId,
                 FolderId = rec.FolderId,
-                DocumentTypeId = rec.DocumentTypeId,
+                DocumentTypeId = moveFrom?.DocumentTypeId ?? rec.DocumentTypeId,
                 Sensitivity = sensitivity,
-            }, rec, moveFromRecordId: moveFrom);
+            }, rec, moveFromRecordId: moveFrom?.Id.ToString());
 
-            if (moveFrom != null) MoveFromRecordId = null;
+            if (moveFrom != null) MoveFromRecord = null;
             if (ReferenceEquals(nudge, _requested)) _requested = null;
             _queued.Add(nudge.Email.Id);
             // A filed inbox nudge is done with; the service recomputes the rest on its next pass.
@@ -427,9 +429,10 @@ public class FilingPanelViewModel : ViewModelBase
             await _filing.EnqueueAsync(email, new FilingChoice
             {
                 WorkspaceId = workspaceId,
-                Sensitivity = email.IsConfidential ? RecordSensitivity.Confidential : RecordSensitivity.Internal,
-            }, shown?.Recommendation, moveFromRecordId: MoveFromRecordId);
-            MoveFromRecordId = null;
+                DocumentTypeId = MoveFromRecord?.DocumentTypeId,
+                Sensitivity = MoveFromRecord?.Sensitivity ?? (email.IsConfidential ? RecordSensitivity.Confidential : RecordSensitivity.Internal),
+            }, shown?.Recommendation, moveFromRecordId: MoveFromRecord?.Id.ToString());
+            MoveFromRecord = null;
             if (shown != null) _requested = null;
             _queued.Add(email.Id);
             RebuildNudges();

@@ -44,7 +44,7 @@ public class MessageViewerViewModel
     private readonly ILoggerService _logger;
     private readonly IFileService _fileService;
     private readonly IDialogService _dialogService;
-    private readonly string? _sourceRecordId;
+    private VaultRecordDto? _sourceRecord;
     private readonly EmailAccount? _fallbackAccount;
 
     public event Action<ComposeViewModel>? RequestOpenComposer;
@@ -52,7 +52,7 @@ public class MessageViewerViewModel
 
     public MessageViewerViewModel(
         EmailMessage email,
-        string? sourceRecordId,
+        VaultRecordDto? sourceRecord,
         bool isFromVault,
         EmailAccount? fallbackAccount,
         AiAssistantService aiService,
@@ -74,7 +74,7 @@ public class MessageViewerViewModel
         Action<MeetingDetails>? onAddMeetingToCalendar = null,
         SharedMailboxService? sharedMailboxes = null)
     {
-        _sourceRecordId = sourceRecordId;
+        _sourceRecord = sourceRecord;
         _accountManager = accountManager;
         _composeLaunch = composeLaunch;
         _logger = logger;
@@ -121,10 +121,16 @@ public class MessageViewerViewModel
         StartMoveCommand = new RelayCommand(
             () =>
             {
-                FilingPanelVM.MoveFromRecordId = _sourceRecordId;
+                FilingPanelVM.MoveFromRecord = _sourceRecord;
                 FilingPanelVM.IsPanelOpen = true;
             },
-            () => !string.IsNullOrEmpty(_sourceRecordId));
+            () => _sourceRecord != null);
+        // After a move, the next Move to… moves the record that move made (same type and sensitivity).
+        filingService.Filed += (item, recordId) =>
+        {
+            if (_sourceRecord is { } moved && item.MoveFromRecordId == moved.Id.ToString())
+                _sourceRecord = new VaultRecordDto { Id = Guid.Parse(recordId), DocumentTypeId = moved.DocumentTypeId, Sensitivity = moved.Sensitivity };
+        };
         DownloadAttachmentCommand = new AsyncRelayCommand<AttachmentInfo>(DownloadAttachmentAsync);
     }
 

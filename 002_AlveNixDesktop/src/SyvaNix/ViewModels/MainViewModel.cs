@@ -143,13 +143,13 @@ namespace SyvaNix.ViewModels
 
             // fromVault tells the viewer whether the message came from the Vault or from this
             // device's cache.
-            OpenMessageViewer(email, record.Id.ToString(), fromVault);
+            OpenMessageViewer(email, record, fromVault);
         }
 
         /// <summary>
         /// Builds the viewer ViewModel and opens it in its own message viewer window.
         /// </summary>
-        private void OpenMessageViewer(EmailMessage email, string? recordId, bool isFromVault)
+        private void OpenMessageViewer(EmailMessage email, VaultRecordDto? record, bool isFromVault)
         {
             // The viewer model and its window are created on the UI thread, because callers reach
             // here from async continuations.
@@ -157,7 +157,7 @@ namespace SyvaNix.ViewModels
             {
                 var vm = new MessageViewerViewModel(
                     email,
-                    recordId, // Passed to VM
+                    record, // Passed to VM
                     isFromVault, // Passed to VM
                     CurrentAccount,
                     _aiService,
