@@ -61,6 +61,19 @@ public partial class ViewModelJobsTests
         var copies = await DraftsAsync(subject);
         Assert.Contains("1,350", Assert.Single(copies).HtmlBody);
         Assert.Empty(desk.Ui.Errors);
+
+        // A received message in the Inbox: its row's "Edit draft" is off and resumes nothing; a save from
+        // whatever composer is open leaves the message on the server.
+        var invoice = await Mailbox.DeliverAsync("Your invoice", "Invoice 1042 is due in 14 days.");
+        await desk.Sync.SynchronizeFolderAsync(desk.Account.Id, "INBOX", false);
+        await desk.List.LoadEmailsForFolder("INBOX", desk.Account.Id);
+        var received = Assert.Single(desk.List.Emails, e => e.Subject == invoice);
+        Assert.False(desk.List.EditDraftCommand.CanExecute(received));
+        reopened = null;
+        await ((IAsyncRelayCommand<object?>)desk.List.EditDraftCommand).ExecuteAsync(received);
+        await resumed;
+        await ((IAsyncRelayCommand)(reopened ?? composer).SaveDraftCommand).ExecuteAsync(null);
+        Assert.Single(await DraftsAsync(invoice, "INBOX"));
     }
 
     [Fact]
@@ -226,7 +239,7 @@ public partial class ViewModelJobsTests
         contacts.RequestCompose += contact =>
         {
             if (desk.Account == null || !desk.Identity.CanSendMail) return;
-            opened.Add(desk.Launch.CreateComposer(null!, contact.Name + " <" + contact.EmailAddress + ">; ", "", null!, desk.Account));
+            opened.Add(desk.Launch.CreateComposer(null!, ReplyRecipients.Format(new[] { new MailboxAddress(contact.Name, contact.EmailAddress) }) + "; ", "", null!, desk.Account));
         };
 
         contacts.SearchText = "rao";

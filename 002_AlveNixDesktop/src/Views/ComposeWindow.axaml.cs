@@ -91,10 +91,9 @@ public partial class ComposeWindow : Window
     private static void ShowAddressHint(string text, TextBlock hint)
     {
         var odd = new List<string>();
-        // A blank or null line gives no entries, so the hint is cleared and hidden. Commas and
-        // semicolons both separate entries, so each piece is judged on its own.
-        foreach (var item in (text ?? string.Empty).Split([';', ','],
-            StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        // A blank or null line gives no entries, so the hint is cleared and hidden. The line is split
+        // as Save splits it (a comma inside a quoted name separates nothing); each piece is judged on its own.
+        foreach (var item in RecipientCheck.Split(text ?? string.Empty))
         {
             int start = item.LastIndexOf('<');
             int end = item.LastIndexOf('>');

@@ -54,7 +54,7 @@ public static class RecipientCheck
     }
 
     // Mirrors MimeKit's header tokeniser: a separator only counts outside quotes and outside <…> groups.
-    internal static IEnumerable<string> Split(string list)
+    public static IEnumerable<string> Split(string list)
     {
         var current = new System.Text.StringBuilder();
         var inQuotes = false;

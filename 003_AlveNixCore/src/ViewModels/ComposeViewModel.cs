@@ -17,6 +17,7 @@ using AlveNix.Core.Records;
 using AlveNix.Core.Services;
 using AlveNix.Core.Templates;
 using AlveNix.Core.Voice;
+using FolderKindHelper = AlveNix.Core.Helper.FolderKindHelper;
 using HtmlTextHelper = AlveNix.Core.Helper.HtmlTextHelper;
 using OutgoingMail = AlveNix.Core.Helper.OutgoingMail;
 using QuotedTrail = AlveNix.Core.Helper.QuotedTrail;
@@ -846,11 +847,12 @@ public class ComposeViewModel : ViewModelBase, IComposeVoiceTarget
 
     /// <summary>
     /// Removes for good the saved draft this composer replaces: the resumed one, and the copy an
-    /// earlier save of its own left in Drafts (<paramref name="earlierMessageId"/>).
+    /// earlier save of its own left in Drafts (<paramref name="earlierMessageId"/>). A resumed
+    /// message outside Drafts is no saved draft and stays where it is.
     /// </summary>
     private async Task DeleteSavedDraftAsync(string? earlierMessageId = null)
     {
-        if (_editingDraft is { } resumed)
+        if (_editingDraft is { } resumed && FolderKindHelper.IsDraftsPath(resumed.FolderPath))
         {
             _editingDraft = null;
             if (resumed.Uid > 0) await _accountService.DeleteDraftAsync(resumed.FolderPath, resumed.Uid);

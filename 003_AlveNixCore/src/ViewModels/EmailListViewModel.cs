@@ -9,6 +9,7 @@ using AlveNix.Core.Interfaces;
 using AlveNix.Core.Models;
 using AlveNix.Core.Rules;
 using AlveNix.Core.Services;
+using FolderKindHelper = AlveNix.Core.Helper.FolderKindHelper;
 using UserFacingError = AlveNix.Core.Helper.UserFacingError;
 
 namespace AlveNix.Core.ViewModels;
@@ -94,7 +95,7 @@ public class EmailListViewModel : ViewModelBase
         ReplyAllCommand = new RelayCommand(() => { if (SelectedEmail is { } e) ReplyAllRequested?.Invoke(e); }, () => SelectedEmail != null);
         ForwardCommand = new RelayCommand(() => { if (SelectedEmail is { } e) ForwardRequested?.Invoke(e); }, () => SelectedEmail != null);
         FileCommand = new RelayCommand(() => { if (SelectedEmail is { } e) RequestFile?.Invoke(e); }, () => SelectedEmail != null);
-        EditDraftCommand = new AsyncRelayCommand<object?>(EditDraftAsync);
+        EditDraftCommand = new AsyncRelayCommand<object?>(EditDraftAsync, row => DraftRow(row) != null);
         CategorizeCommand = new RelayCommand(Categorize, () => !string.IsNullOrEmpty(CurrentAccountId));
         RecheckImportanceCommand = new AsyncRelayCommand(RecheckImportanceAsync, () => _mlEngineApi != null && Emails.Count > 0);
 
@@ -660,9 +661,13 @@ public class EmailListViewModel : ViewModelBase
         }
     }
 
+    /// <summary>The row Edit draft acts on when it is a saved draft (in the account's Drafts folder); else null.</summary>
+    private EmailSummary? DraftRow(object? row) =>
+        Targets(row).FirstOrDefault() is { } t && FolderKindHelper.IsDraftsPath(t.FolderPath) ? t : null;
+
     private async Task EditDraftAsync(object? row)
     {
-        var target = Targets(row).FirstOrDefault();
+        var target = DraftRow(row);
         if (target == null) return;
         var draft = await _dataStore.GetEmailByIdAsync(target.Id);
         if (draft != null) RequestEditSavedDraft?.Invoke(draft);

@@ -719,7 +719,7 @@ namespace SyvaNix.ViewModels
                 if (!CanCompose(null)) return;
                 var recipient = string.IsNullOrWhiteSpace(contact.Name)
                     ? contact.EmailAddress + "; "
-                    : contact.Name + " <" + contact.EmailAddress + ">; ";
+                    : ReplyRecipients.Format(new[] { new MimeKit.MailboxAddress(contact.Name, contact.EmailAddress) }) + "; ";
                 var composer = CreateComposer(null, recipient, string.Empty, null);
                 if (composer != null) OpenNewComposer(composer);
             };
