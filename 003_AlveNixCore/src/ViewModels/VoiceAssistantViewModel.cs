@@ -830,10 +830,11 @@ public sealed class VoiceAssistantViewModel : ViewModelBase
         // from a picker that was cancelled.
         if (distinct.Count == 0) { StatusText = VoiceStrings.Format("NoContactFor", entity); return; }
         if (contact == null) { StatusText = VoiceStrings.Get("Cancelled"); return; }
-        // A nameless contact becomes a bare address. Otherwise the line reads "Name <address>; ".
+        // A nameless contact becomes a bare address. Otherwise the line reads "Name <address>; ", a name
+        // with a comma quoted as a reply line writes it.
         var to = string.IsNullOrWhiteSpace(contact.Name)
             ? contact.EmailAddress + "; "
-            : contact.Name + " <" + contact.EmailAddress + ">; ";
+            : ReplyRecipients.Format(new[] { new MimeKit.MailboxAddress(contact.Name, contact.EmailAddress) }) + "; ";
         await _nav.OpenComposerAsync(to);
         StatusText = VoiceStrings.Get("ComposerOpened");
     }
@@ -1082,7 +1083,7 @@ public sealed class VoiceAssistantViewModel : ViewModelBase
         }
         var to = string.IsNullOrWhiteSpace(contact.Name)
             ? contact.EmailAddress + "; "
-            : contact.Name + " <" + contact.EmailAddress + ">; ";
+            : ReplyRecipients.Format(new[] { new MimeKit.MailboxAddress(contact.Name, contact.EmailAddress) }) + "; ";
         // The To line is written on the dispatcher because the composer is UI-bound.
         _dispatcher.Invoke(() => composer.To = to);
     }
