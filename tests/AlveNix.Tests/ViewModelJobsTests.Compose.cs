@@ -254,6 +254,16 @@ public partial class ViewModelJobsTests
         await desk.PayAsync();
         contacts.EmailContactCommand.Execute(asha);
         Assert.Equal("Asha Rao <asha.rao@alvenix.test>; ", Assert.Single(opened).To);
+
+        // Typing "nik" after her in To, as ComposeWindow.SetUpSuggestions asks and picks: the contact takes the typed part's place, once.
+        var composer = opened[0];
+        composer.To += "nik";
+        var nikhil = Assert.Single(await composer.SuggestContactsAsync(AddressLine.To), c => c.EmailAddress == "nikhil.rao@example.net");
+        composer.PickContact(nikhil, AddressLine.To);
+        Assert.Equal("Asha Rao <asha.rao@alvenix.test>; Nikhil Rao <nikhil.rao@example.net>; ", composer.To);
+        composer.To += "rao";
+        composer.PickContact(nikhil, AddressLine.To);
+        Assert.Equal("Asha Rao <asha.rao@alvenix.test>; Nikhil Rao <nikhil.rao@example.net>; ", composer.To);
     }
 
     // ---- profile photo --------------------------------------------------------------------------

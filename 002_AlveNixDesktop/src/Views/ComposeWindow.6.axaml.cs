@@ -4,6 +4,7 @@ using System.ComponentModel;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using AlveNix.Core;
+using AlveNix.Core.Contacts;
 using AlveNix.Core.ViewModels;
 
 namespace AlveNix.Desktop.Views;
@@ -43,12 +44,17 @@ public partial class ComposeWindow : Window
         // execCommand's fontSize takes 1-7; "12" (index 2, size 3) is the browser's normal size.
         sizes.SelectedIndex = 2;
 
-        // The hints are only advice: they show on leaving a line and never stop sending.
+        // The hints are only advice: they show on leaving a line and never stop sending. Each line
+        // suggests the contacts that match the entry being typed.
         foreach (var which in new[] { "To", "Cc", "Bcc" })
         {
             var box = this.FindControl<AutoCompleteBox>(which + "Box")!;
             var hint = this.FindControl<TextBlock>(which + "Hint")!;
             box.LostFocus += (_, _) => ShowAddressHint(box.Text ?? string.Empty, hint);
+            var line = Enum.Parse<AddressLine>(which);
+            // Choosing with the mouse has already taken focus off the line, so its hint is checked again on the new line.
+            SetUpSuggestions(box, vm => vm.SuggestContactsAsync(line),
+                (vm, contact) => { vm.PickContact(contact, line); ShowAddressHint(vm.LineText(line), hint); }, vm => vm.LineText(line));
         }
 
         Closed += (_, _) => _bridge.Dispose();

@@ -507,7 +507,7 @@ public partial class ComposeWindow : Window
 
     /// <summary>Autocomplete from contacts (spec 16): suggestions after 1 character, insert the address of the selected contact.</summary>
     private void SetUpSuggestions(AutoCompleteBox box,
-                                  Func<ComposeViewModel, System.Collections.Generic.IEnumerable<Contact>> suggestions,
+                                  Func<ComposeViewModel, Task<List<Contact>>> suggestions,
                                   Action<ComposeViewModel, Contact> pick,
                                   Func<ComposeViewModel, string> field)
     {
@@ -518,7 +518,7 @@ public partial class ComposeWindow : Window
             // A new keystroke cancels this delay, so contacts are only queried after a 250 ms
             // pause in typing.
             await Task.Delay(250, ct);
-            return _vm is null ? [] : suggestions(_vm).Cast<object>().ToList();
+            return _vm is null ? [] : (await suggestions(_vm)).Cast<object>().ToList();
         };
         box.ItemSelector = (_, item) =>
         {

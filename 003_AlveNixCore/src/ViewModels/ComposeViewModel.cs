@@ -411,6 +411,34 @@ public class ComposeViewModel : ViewModelBase, IComposeVoiceTarget
         return parts.Count == 0 ? string.Empty : string.Join("; ", parts) + "; ";
     }
 
+    /// <summary>The contacts that match the entry being typed on an address line (nothing for an empty entry).</summary>
+    public Task<List<Contact>> SuggestContactsAsync(AddressLine line) =>
+        _dataStore.GetContactSuggestionsAsync(TypedEntry(LineText(line)));
+
+    /// <summary>Puts a chosen contact in place of the entry being typed, keeping the entries before it (each address once).</summary>
+    public void PickContact(Contact contact, AddressLine line)
+    {
+        var text = LineText(line);
+        var picked = AppendAddresses(text.TrimEnd()[..^TypedEntry(text).Length],
+            new[] { ReplyRecipients.Format(new[] { new MimeKit.MailboxAddress(contact.Name, contact.EmailAddress) }) });
+        switch (line)
+        {
+            case AddressLine.Cc: Cc = picked; break;
+            case AddressLine.Bcc: Bcc = picked; break;
+            default: To = picked; break;
+        }
+    }
+
+    /// <summary>The text of one address line.</summary>
+    public string LineText(AddressLine line) => line switch { AddressLine.Cc => Cc, AddressLine.Bcc => Bcc, _ => To };
+
+    // The entry still being typed: the part of the line after its last separator (empty when the line ends with one).
+    private static string TypedEntry(string line)
+    {
+        var last = RecipientCheck.Split(line).LastOrDefault() ?? string.Empty;
+        return line.TrimEnd().EndsWith(last, StringComparison.Ordinal) ? last : string.Empty;
+    }
+
     private static string AddressOf(string entry)
     {
         var lt = entry.LastIndexOf('<');
