@@ -335,27 +335,38 @@ public class RecordsJobsTests
         var filed = await rig.UntilFiledAsync(email.Id);
 
         // The message window opened for the Vault page's row, as MainViewModel opens it.
+        MessageViewerViewModel Open(EmailMessage shown, VaultRecordDto record, bool fromVault) => new(shown, record, fromVault, rig.Account,
+            rig.Ai, rig.Store, StandIn.Ui, rig.Dialogs, new MlEngineApiService(rig.Accounts, rig.Identity, StandIn.Log), rig.Accounts, null!,
+            rig.Session, rig.Engine, rig.Filing, new ConversationGrouper(rig.Store), rig.Identity, StandIn.Ui, new NoFiles(), rig.Api, StandIn.Log);
         var row = Assert.Single((await rig.Api.SearchAsync(new VaultSearchFilters { Query = rig.Tag }, 1, 50)).Items);
-        var viewer = new MessageViewerViewModel(filed, row, false, rig.Account, rig.Ai, rig.Store, StandIn.Ui, rig.Dialogs,
-            new MlEngineApiService(rig.Accounts, rig.Identity, StandIn.Log), rig.Accounts, null!, rig.Session, rig.Engine, rig.Filing,
-            new ConversationGrouper(rig.Store), rig.Identity, StandIn.Ui, new NoFiles(), rig.Api, StandIn.Log);
-        var panel = viewer.FilingPanelVM;
 
         // Its Move to…, with the Vault page open at another place; then again from the same window.
-        foreach (var (place, name) in new[] { (Office, "Office"), (ShopSupplies, "Shop Supplies") })
+        async Task MoveTwiceAsync(MessageViewerViewModel viewer)
         {
-            await WithVaultOpenAtAsync(rig, name, async () =>
+            var panel = viewer.FilingPanelVM;
+            foreach (var (place, name) in new[] { (Office, "Office"), (ShopSupplies, "Shop Supplies") })
             {
-                viewer.StartMoveCommand.Execute(null);
-                viewer.ReadingPaneVM.FileCommand.Execute(null);
-                var nudge = await RecordsRig.UntilAsync(() => Task.FromResult(panel.Nudges.FirstOrDefault(n => n.Email.Id == email.Id)));
-                Assert.Equal(place, nudge.Recommendation.WorkspaceId);
-                await ((IAsyncRelayCommand<FilingService.Nudge>)panel.OpenNudgeCommand).ExecuteAsync(nudge);
-            });
-            var moved = await RecordsRig.UntilAsync(async () =>
-                (await rig.Api.LookupBySourceIdsAsync(new[] { email.MessageId! }))[email.MessageId!] is [{ WorkspaceId: var ws } only] && ws == place ? only : null);
-            Assert.NotEqual(row.Id.ToString(), moved.RecordId);
+                await WithVaultOpenAtAsync(rig, name, async () =>
+                {
+                    viewer.StartMoveCommand.Execute(null);
+                    viewer.ReadingPaneVM.FileCommand.Execute(null);
+                    var nudge = await RecordsRig.UntilAsync(() => Task.FromResult(panel.Nudges.FirstOrDefault(n => n.Email == panel.Email)));
+                    Assert.Equal(place, nudge.Recommendation.WorkspaceId);
+                    await ((IAsyncRelayCommand<FilingService.Nudge>)panel.OpenNudgeCommand).ExecuteAsync(nudge);
+                });
+                var moved = await RecordsRig.UntilAsync(async () =>
+                    (await rig.Api.LookupBySourceIdsAsync(new[] { email.MessageId! }))[email.MessageId!] is [{ WorkspaceId: var ws } only] && ws == place ? only : null);
+                Assert.NotEqual(row.Id.ToString(), moved.RecordId);
+                // The window says where it was filed.
+                await RecordsRig.UntilAsync(() => Task.FromResult(panel.Email is { FilingStatus: "Done", FiledLabel: var at } && at.EndsWith(name) ? at : null));
+            }
         }
+        await MoveTwiceAsync(Open(filed, row, false));
+
+        // Once the message is gone from this device, the window opens the record's own message from the Vault.
+        await rig.Store.DeleteEmailsByIdAsync(new[] { email.Id });
+        row = Assert.Single((await rig.Api.SearchAsync(new VaultSearchFilters { Query = rig.Tag }, 1, 50)).Items);
+        await MoveTwiceAsync(Open((await VaultMessageLoader.LoadAsync(rig.Api, row)).message!, row, true));
 
         // One live record, in the last place, with the first record's type and sensitivity.
         var last = Assert.Single((await rig.Api.SearchAsync(new VaultSearchFilters { Query = rig.Tag }, 1, 50)).Items);

@@ -178,7 +178,7 @@ public class FilingPanelViewModel : ViewModelBase
 
     private async Task ReloadEmailAsync(string emailId)
     {
-        var fresh = await _store.GetEmailByIdAsync(emailId);
+        var fresh = await _store.GetEmailByIdAsync(emailId) ?? _filing.OffDeviceCopy(emailId);
         if (fresh == null || _email?.Id != emailId) return;
         // The worker wrote its own copy; the shown message takes its state so the chip follows.
         _email.CopyFilingStateFrom(fresh);

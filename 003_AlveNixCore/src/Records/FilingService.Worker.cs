@@ -33,9 +33,21 @@ public partial class FilingService
         item = current;
 
         var email = await _store.GetEmailByIdAsync(item.EmailId);
-        if (email == null)
+        byte[]? raw = null;
+        string? error = null;
+        // A move of a record whose message is no longer on this device files the record's own stored
+        // message, as the Vault page opens it; the window follows that copy (OffDeviceCopy).
+        if (email == null && item.MoveFromRecordId is { } moveFrom)
         {
-            await Finish(item, null, FilingResult.Fail("The message is no longer on this device.", null, false));
+            (var copy, error, raw) = await VaultMessageLoader.LoadAsync(_api,
+                new VaultRecordDto { Id = Guid.Parse(moveFrom), SourceId = item.SourceMessageId }, ct);
+            _offDevice[item.EmailId] = email = copy ?? new EmailMessage();
+            email.Id = item.EmailId;
+            email.FiledLabel = _session.DestinationLabel(item.TargetWorkspaceId, item.TargetFolderId);
+        }
+        if (email == null || error != null)
+        {
+            await Finish(item, email, FilingResult.Fail(error ?? "The message is no longer on this device.", null, false));
             return;
         }
 
@@ -72,13 +84,13 @@ public partial class FilingService
                 return;
 
             var service = _accounts.GetServiceForAccount(item.AccountId);
-            if (service == null)
+            if (service == null && raw == null)
             {
                 await Finish(item, email, FilingResult.Fail("The mailbox this message is in is no longer on this device.", null, false));
                 return;
             }
 
-            var raw = await service.GetRawMessageAsync(item.FolderPath, item.Uid, ct);
+            raw ??= await service!.GetRawMessageAsync(item.FolderPath, item.Uid, ct);
             if (raw == null || raw.Length == 0)
             {
                 await Defer(item, email, "Couldn't read the message from the mail server; will retry.", Backoff(item.Attempts));
@@ -112,6 +124,11 @@ public partial class FilingService
             await Defer(item, email, UserFacingError.Explain(ex, "Couldn't file this message") + "; will retry.", Backoff(item.Attempts));
         }
     }
+
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, EmailMessage> _offDevice = new();
+
+    /// <summary>The Vault copy a move of a message no longer on this device filed, by the item's message id.</summary>
+    public EmailMessage? OffDeviceCopy(string emailId) => _offDevice.GetValueOrDefault(emailId);
 
     /// <summary>
     /// Gives the item the conversation its key belongs to — a sibling's, or a new one — and

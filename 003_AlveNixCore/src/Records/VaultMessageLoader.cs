@@ -19,7 +19,8 @@ public static class VaultMessageLoader
 {
     ///   message — the full message, or null
     ///   error   — why it couldn't be shown, or null on success
-    public static async Task<(EmailMessage? message, string? error)> LoadAsync(
+    ///   raw     — the stored message as downloaded, or null
+    public static async Task<(EmailMessage? message, string? error, byte[]? raw)> LoadAsync(
         RecordsApiClient api,
         VaultRecordDto record,
         CancellationToken ct = default)
@@ -28,19 +29,19 @@ public static class VaultMessageLoader
         // use the same form.
         var detail = await api.GetRecordAsync(record.Id.ToString(), ct);
         if (detail == null)
-            return (null, "Couldn't load this record from the Vault.");
+            return (null, "Couldn't load this record from the Vault.", null);
 
         // Only the object flagged as the message itself is opened; when several carry the flag,
         // the first in list order wins.
         var stored = detail.Objects.FirstOrDefault(o => o.IsMessageItself);
         if (stored == null)
-            return (null, "This record has no stored message to open.");
+            return (null, "This record has no stored message to open.", null);
 
         var (bytes, dlError) = await api.DownloadObjectAsync(record.Id.ToString(), stored.Id, ct);
         // A null byte array is the failure signal; the client's own reason is preferred over the
         // generic text.
         if (bytes == null)
-            return (null, dlError ?? "Couldn't download this message from the Vault.");
+            return (null, dlError ?? "Couldn't download this message from the Vault.", null);
 
         try
         {
@@ -76,6 +77,7 @@ public static class VaultMessageLoader
             var email = new EmailMessage
             {
                 Id = $"vault:{record.Id}",
+                MessageId = record.SourceId,
                 Subject = string.IsNullOrEmpty(mime.Subject) ? record.Subject : mime.Subject,
                 From = mime.From?.Count > 0 ? mime.From.ToString() : record.From ?? string.Empty,
                 To = mime.To?.Count > 0 ? mime.To.ToString() : string.Empty,
@@ -111,13 +113,13 @@ public static class VaultMessageLoader
 
             email.Attachments = attachments;
             email.HasAttachments = attachments.Count > 0;
-            return (email, null);
+            return (email, null, bytes);
         }
         catch (Exception ex)
         {
             // Any parse or decode failure, including cancellation, becomes a message for the user
             // rather than an exception.
-            return (null, UserFacingError.Explain(ex, "Couldn't read this message."));
+            return (null, UserFacingError.Explain(ex, "Couldn't read this message."), null);
         }
     }
 }

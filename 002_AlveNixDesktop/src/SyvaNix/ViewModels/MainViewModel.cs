@@ -129,7 +129,7 @@ namespace SyvaNix.ViewModels
             {
                 string? notFound;
                 IsLoading = true;
-                try { (email, notFound) = await VaultMessageLoader.LoadAsync(_recordsApiClient, record); }
+                try { (email, notFound, _) = await VaultMessageLoader.LoadAsync(_recordsApiClient, record); }
                 finally { IsLoading = false; }
                 if (email == null)
                 {
