@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using AlveNix.Core.enums;
+using AlveNix.Core.Factories;
 using AlveNix.Core.Models;
 using AlveNix.Core.OutOfOffice;
 using AlveNix.Core.Rules;
@@ -48,6 +49,15 @@ public partial class ViewModelJobsTests
         row = Assert.Single(await PortalAsync("outOfOffice"))!;
         Assert.False((bool)row["enabled"]!);
         Assert.Null(row["server"]);
+        Assert.False(bar.IsVisible);
+
+        // On again, then the account removed in Settings ("Yes"): its setting leaves the portal, and the bar goes.
+        await ((IAsyncRelayCommand)window.SaveCommand).ExecuteAsync(null);
+        Assert.True(bar.IsVisible);
+        var settings = new SettingsViewModel(desk.Accounts, new ImapClientFactory(), new AnsweringUi(), desk.Ui, StandIn.Log, desk.Identity,
+            new PortalApiService(StandIn.Log, StandIn.Tokens), StandIn.Ui, service);
+        await ((IAsyncRelayCommand)settings.RemoveAccountCommand).ExecuteAsync(desk.Account);
+        Assert.Empty(await PortalAsync("outOfOffice"));
         Assert.False(bar.IsVisible);
         Assert.Empty(desk.Ui.Errors);
     }
@@ -142,6 +152,15 @@ public partial class ViewModelJobsTests
         var settings = new BlockedSendersViewModel(
             new BlockedSendersService(new MailRuleStore(Path.Combine(desk.AccountsFolder, "other-device.json")), StandIn.Log, StandIn.Tokens), desk.Account);
         Assert.Equal(spammer, (await RecordsRig.UntilAsync(() => Task.FromResult(settings.Entries.FirstOrDefault()))).Value);
+
+        // "Not junk" on it in Junk, from the row menu, offers to unblock; "Yes" takes the block off.
+        await desk.Sync.SynchronizeFolderAsync(desk.Account.Id, "Junk", false);
+        await list.LoadEmailsForFolder("Junk", desk.Account.Id);
+        desk.Ui.Answer = true;
+        await ((IAsyncRelayCommand<object?>)list.NotJunkCommand).ExecuteAsync(list.Emails.Single(e => e.Subject == $"You won {token}"));
+        await Mailbox.WaitForAsync("INBOX", $"You won {token}");
+        Assert.False(list.WillBlock(desk.Account.Id, spammer));
+        Assert.Empty(await PortalAsync("personalBlocks"));
         Assert.Empty(desk.Ui.Errors);
     }
 

@@ -517,6 +517,8 @@ public partial class ViewModelJobsTests
         public readonly List<(string Title, string Text)> Errors = new();
         public List<string>? PickedFiles;
         public string? InputAnswer;
+        /// <summary>What a yes/no question is answered ("No" unless a test says otherwise).</summary>
+        public bool Answer;
 
         public void Invoke(Action action) => action();
         public Task InvokeAsync(Action action) { action(); return Task.CompletedTask; }
@@ -529,7 +531,7 @@ public partial class ViewModelJobsTests
         public bool AskQuestion(string title, string question) => false;
         public Task<string?> GetInputAsync(string title, string prompt, string defaultValue = "") => Task.FromResult(InputAnswer);
         public Task<DateTime?> PickDateTimeAsync(string title, DateTime defaultTime) => Task.FromResult<DateTime?>(null);
-        public Task<bool> AskQuestionAsync(string title, string message) => Task.FromResult(false);
+        public Task<bool> AskQuestionAsync(string title, string message) => Task.FromResult(Answer);
         public void ShowSignatureEditor() { }
         public string? ShowSaveFileDialog(string defaultFileName) => null;
         public Task<List<string>?> PickAttachmentFilesAsync() => Task.FromResult(PickedFiles);

@@ -86,7 +86,7 @@ public class EmailListViewModel : ViewModelBase
         MarkAsUnreadCommand = new AsyncRelayCommand<object?>(p => SetReadAsync(p, false));
         ArchiveEmailCommand = new AsyncRelayCommand<object?>(p => MoveToAsync(p, s => s.GetArchiveFolderAsync(), "Couldn't archive"));
         MarkAsSpamCommand = new AsyncRelayCommand<object?>(p => MoveToAsync(p, s => s.GetJunkFolderAsync(), "Couldn't move to Junk"));
-        NotJunkCommand = new AsyncRelayCommand<object?>(p => MoveToAsync(p, _ => Task.FromResult(UnifiedInbox.FolderPath), "Couldn't move to Inbox"));
+        NotJunkCommand = new AsyncRelayCommand<object?>(NotJunkAsync);
         MoveEmailCommand = new AsyncRelayCommand<string?>(destination =>
             string.IsNullOrEmpty(destination)
                 ? Task.CompletedTask
@@ -725,10 +725,19 @@ public class EmailListViewModel : ViewModelBase
         }
     }
 
-    private async Task MoveToAsync(object? parameter, Func<IEmailService, Task<string>> destinationOf, string failTitle)
+    /// <summary>Moves the rows back to the Inbox, then offers to unblock the sender of each one moved.</summary>
+    private async Task NotJunkAsync(object? parameter)
     {
         var targets = Targets(parameter);
-        if (targets.Count == 0) return;
+        var moved = await MoveToAsync(targets, _ => Task.FromResult(UnifiedInbox.FolderPath), "Couldn't move to Inbox");
+        foreach (var row in targets.Where(t => moved.Contains(t.Id)))
+            if (_blockSender != null) await _blockSender.OfferUnblockAsync(row.AccountId, row.From);
+    }
+
+    private async Task<List<string>> MoveToAsync(object? parameter, Func<IEmailService, Task<string>> destinationOf, string failTitle)
+    {
+        var targets = Targets(parameter);
+        if (targets.Count == 0) return new();
         var moved = new List<string>();
         try
         {
@@ -763,6 +772,7 @@ public class EmailListViewModel : ViewModelBase
                 RemoveRows(moved);
             }
         }
+        return moved;
     }
 
     private async Task DeleteAsync(object? parameter)

@@ -72,7 +72,8 @@ public class MessageViewerViewModel
         RecordsApiClient recordsApiClient,
         ILoggerService logger,
         Action<MeetingDetails>? onAddMeetingToCalendar = null,
-        SharedMailboxService? sharedMailboxes = null)
+        SharedMailboxService? sharedMailboxes = null,
+        AlveNix.Core.Rules.BlockSenderActions? blockSender = null)
     {
         _sourceRecord = sourceRecord;
         _accountManager = accountManager;
@@ -85,7 +86,7 @@ public class MessageViewerViewModel
 
         // The window gets its own reading pane instance, so its state is separate from the main
         // window's pane.
-        ReadingPaneVM = new ReadingPaneViewModel(aiService, dataStore, dispatcherService, dialogService, mlEngineApi, accountManager, sharedMailboxes)
+        ReadingPaneVM = new ReadingPaneViewModel(aiService, dataStore, dispatcherService, dialogService, mlEngineApi, accountManager, sharedMailboxes, blockSender: blockSender)
         {
             DisplayedEmail = email
         };

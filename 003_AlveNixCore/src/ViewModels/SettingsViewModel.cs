@@ -126,7 +126,10 @@ public class SettingsViewModel : ViewModelBase
             if (!await _accountManager.RemoveAccount(account))
                 _dialogService.ShowError("Remove account", "The account could not be removed.");
             else
+            {
                 _logger.LogInformation("Account removed from settings.");
+                if (_outOfOffice != null) await _outOfOffice.RemoveForAccountAsync(account);
+            }
         }
         catch (Exception ex)
         {

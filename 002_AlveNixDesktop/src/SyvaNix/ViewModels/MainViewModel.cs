@@ -72,6 +72,7 @@ namespace SyvaNix.ViewModels
         private EmailAccount _currentAccount;
         private string? _profilePhotoPath;
         private readonly SharedMailboxService? _sharedMailboxes;
+        private readonly AlveNix.Core.Rules.BlockSenderActions? _blockSender;
         private Timer? _undoCountdownTimer;
 
         /// <summary>
@@ -208,7 +209,8 @@ namespace SyvaNix.ViewModels
                         // show it.
                         ActivateMainWindow();
                     },
-                    _sharedMailboxes);
+                    _sharedMailboxes,
+                    _blockSender);
 
                 // Replies started inside the viewer open as separate compose windows, not in this
                 // window's embedded composer stack.
@@ -663,9 +665,11 @@ namespace SyvaNix.ViewModels
             SignInAgainViewModel? signInAgain = null,
             OutOfOfficeBarViewModel? outOfOfficeBar = null,
             SharedMailboxService? sharedMailboxes = null,
-            UpdateBannerViewModel? updateBar = null)
+            UpdateBannerViewModel? updateBar = null,
+            AlveNix.Core.Rules.BlockSenderActions? blockSender = null)
         {
             _sharedMailboxes = sharedMailboxes;
+            _blockSender = blockSender;
             // updateBar, signInAgain and outOfOfficeBar default to null. The '!' only silences the
             // compiler, so these properties can hold null, and callers must check, as
             // UpdateBar?.Start does.
