@@ -259,11 +259,10 @@ public partial class ViewModelJobsTests
         var composer = opened[0];
         composer.To += "nik";
         var nikhil = Assert.Single(await composer.SuggestContactsAsync(AddressLine.To), c => c.EmailAddress == "nikhil.rao@example.net");
-        composer.PickContact(nikhil, AddressLine.To);
-        Assert.Equal("Asha Rao <asha.rao@alvenix.test>; Nikhil Rao <nikhil.rao@example.net>; ", composer.To);
-        composer.To += "rao";
-        composer.PickContact(nikhil, AddressLine.To);
-        Assert.Equal("Asha Rao <asha.rao@alvenix.test>; Nikhil Rao <nikhil.rao@example.net>; ", composer.To);
+        Assert.Equal("Asha Rao <asha.rao@alvenix.test>; Nikhil Rao <nikhil.rao@example.net>; ", ComposeViewModel.PickContact(nikhil, composer.To));
+        Assert.Equal("Asha Rao <asha.rao@alvenix.test>; nik", composer.To);
+        Assert.Equal("Asha Rao <asha.rao@alvenix.test>; Nikhil Rao <nikhil.rao@example.net>; ",
+            ComposeViewModel.PickContact(nikhil, "Asha Rao <asha.rao@alvenix.test>; Nikhil Rao <nikhil.rao@example.net>; rao"));
     }
 
     // ---- profile photo --------------------------------------------------------------------------

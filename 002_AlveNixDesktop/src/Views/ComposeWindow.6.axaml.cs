@@ -52,9 +52,13 @@ public partial class ComposeWindow : Window
             var hint = this.FindControl<TextBlock>(which + "Hint")!;
             box.LostFocus += (_, _) => ShowAddressHint(box.Text ?? string.Empty, hint);
             var line = Enum.Parse<AddressLine>(which);
-            // Choosing with the mouse has already taken focus off the line, so its hint is checked again on the new line.
-            SetUpSuggestions(box, vm => vm.SuggestContactsAsync(line),
-                (vm, contact) => { vm.PickContact(contact, line); ShowAddressHint(vm.LineText(line), hint); }, vm => vm.LineText(line));
+            // Choosing with the mouse has already taken focus off the line, so a hint judged on the typed text is judged again on the new line.
+            SetUpSuggestions(box, vm => vm.SuggestContactsAsync(line), (typed, contact) =>
+            {
+                var picked = ComposeViewModel.PickContact(contact, typed);
+                if (hint.IsVisible) ShowAddressHint(picked, hint);
+                return picked;
+            });
         }
 
         Closed += (_, _) => _bridge.Dispose();

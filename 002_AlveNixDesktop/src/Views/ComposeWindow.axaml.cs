@@ -508,11 +508,11 @@ public partial class ComposeWindow : Window
     /// <summary>Autocomplete from contacts (spec 16): suggestions after 1 character, insert the address of the selected contact.</summary>
     private void SetUpSuggestions(AutoCompleteBox box,
                                   Func<ComposeViewModel, Task<List<Contact>>> suggestions,
-                                  Action<ComposeViewModel, Contact> pick,
-                                  Func<ComposeViewModel, string> field)
+                                  Func<string, Contact, string> pick)
     {
         box.MinimumPrefixLength = 1;
-        // The line is only rewritten once, when a suggestion is chosen — never while the user is still typing.
+        // The model's line is never rewritten here: the box shows the line a highlighted suggestion gives,
+        // keeps it when it is chosen (its binding carries it to the model) and gives back the typed text on Escape.
         box.AsyncPopulator = async (_, ct) =>
         {
             // A new keystroke cancels this delay, so contacts are only queried after a 250 ms
@@ -520,14 +520,12 @@ public partial class ComposeWindow : Window
             await Task.Delay(250, ct);
             return _vm is null ? [] : (await suggestions(_vm)).Cast<object>().ToList();
         };
-        box.ItemSelector = (_, item) =>
+        box.ItemSelector = (typed, item) =>
         {
             // When the item is not a contact, the typed text is returned unchanged.
             if (_vm is null || item is not Contact contact) return box.Text ?? string.Empty;
-            pick(_vm, contact);
-            // The whole line is replaced with the field the view model rebuilt after adding the
-            // contact.
-            return field(_vm);
+            // The whole line is replaced with the line the contact gives from the text as typed.
+            return pick(typed ?? string.Empty, contact);
         };
     }
 }

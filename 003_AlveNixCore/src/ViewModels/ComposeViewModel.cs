@@ -415,19 +415,10 @@ public class ComposeViewModel : ViewModelBase, IComposeVoiceTarget
     public Task<List<Contact>> SuggestContactsAsync(AddressLine line) =>
         _dataStore.GetContactSuggestionsAsync(TypedEntry(LineText(line)));
 
-    /// <summary>Puts a chosen contact in place of the entry being typed, keeping the entries before it (each address once).</summary>
-    public void PickContact(Contact contact, AddressLine line)
-    {
-        var text = LineText(line);
-        var picked = AppendAddresses(text.TrimEnd()[..^TypedEntry(text).Length],
+    /// <summary>The line a contact gives in place of the entry being typed, keeping the entries before it (each address once).</summary>
+    public static string PickContact(Contact contact, string text) =>
+        AppendAddresses(text.TrimEnd()[..^TypedEntry(text).Length],
             new[] { ReplyRecipients.Format(new[] { new MimeKit.MailboxAddress(contact.Name, contact.EmailAddress) }) });
-        switch (line)
-        {
-            case AddressLine.Cc: Cc = picked; break;
-            case AddressLine.Bcc: Bcc = picked; break;
-            default: To = picked; break;
-        }
-    }
 
     /// <summary>The text of one address line.</summary>
     public string LineText(AddressLine line) => line switch { AddressLine.Cc => Cc, AddressLine.Bcc => Bcc, _ => To };
