@@ -136,11 +136,11 @@ public sealed class TelnotorAuthClient
                 return !string.IsNullOrEmpty(bundle.AccessToken) ? bundle.AccessToken : null;
             }
 
-            // Replaces the whole bundle, including a rotated refresh token.
+            // Replaces the bundle, including a rotated refresh token; tokens not returned are kept.
             await _tokenStore.SaveAsync(new TokenBundle(
                 refresh.AccessToken,
-                refresh.IdentityToken,
-                refresh.RefreshToken,
+                refresh.IdentityToken ?? bundle.IdToken,
+                refresh.RefreshToken ?? bundle.RefreshToken,
                 refresh.AccessTokenExpiration), ct);
 
             return refresh.AccessToken;
