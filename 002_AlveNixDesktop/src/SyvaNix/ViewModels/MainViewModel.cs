@@ -919,7 +919,7 @@ namespace SyvaNix.ViewModels
             _debounceTimer.AutoReset = false;
             // Elapsed fires on a thread-pool thread, not the UI thread, which is why ExecuteSearch
             // moves every change to SearchResults and the no-results flags through the dispatcher.
-            _debounceTimer.Elapsed += async (sender, e) => await ExecuteSearch();
+            _debounceTimer.Elapsed += (sender, e) => TaskExtensions.SafeFireAndForget(ExecuteSearch(), _logger, nameof(ExecuteSearch));
 
             ActiveView = "Mail";
             CurrentContentViewModel = MailWorkspaceVM;
