@@ -71,9 +71,11 @@ public static class EmailHtmlSafety
     public static string WithReadingPolicy(string? html)
     {
         html ??= string.Empty;
-        // Only a bare "<head>" tag matches. A head carrying attributes counts as absent and gets a
-        // new head put in front of the document.
-        int head = html.IndexOf("<head>", StringComparison.OrdinalIgnoreCase);
+        // Only a bare "<head>" tag at the document start, after an optional doctype and <html> tag,
+        // matches. Any other head counts as absent and gets a new head put in front of the document.
+        var start = Regex.Match(html, @"^\s*(?:<!doctype[^>]*>\s*)?(?:<html\b(?:[^>""']|""[^""]*""|'[^']*')*>\s*)?<head>",
+            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+        int head = start.Success ? start.Index + start.Length - "<head>".Length : -1;
         return head < 0
             ? "<head>" + ReadingPolicyMeta + "</head>" + html
             : html.Insert(head + "<head>".Length, ReadingPolicyMeta);
