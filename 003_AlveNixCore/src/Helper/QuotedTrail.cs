@@ -25,6 +25,8 @@ public static class QuotedTrail
         // Only the last "On " ahead of the quote counts, and only when "wrote:" follows it
         // somewhere before the blockquote.
         var wrote = head.LastIndexOf("On ", StringComparison.OrdinalIgnoreCase);
+        while (wrote > 0 && char.IsLetterOrDigit(head[wrote - 1]))
+            wrote = head.LastIndexOf("On ", wrote - 1, StringComparison.OrdinalIgnoreCase);
         if (wrote >= 0 && head[wrote..].Contains("wrote:", StringComparison.OrdinalIgnoreCase))
             anchor = wrote;
 
