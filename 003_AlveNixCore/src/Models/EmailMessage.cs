@@ -91,6 +91,9 @@ namespace AlveNix.Core.Models
             _body = other._body;
             _lockedStoredBody = other._lockedStoredBody;
             OnPropertyChanged(nameof(Body));
+            OnPropertyChanged(nameof(SecurityNote));
+            OnPropertyChanged(nameof(HasSecurityNote));
+            OnPropertyChanged(nameof(SecurityNoteIsWarning));
         }
 
         // This is what must go to storage, not Body itself: a message in a
