@@ -80,9 +80,13 @@ public class ConversationGrouper
 
         // 2) Pull in the chains of related rows, so a chain that only connects
         //    through the subject query still lands whole (up to 400 per query).
+        var seedIds = new HashSet<string>(ids, StringComparer.Ordinal);
         foreach (var r in rows)
-            foreach (var k in RecommendationEngine.ThreadKeys(r))
-                ids.Add(k);
+            if (RecommendationEngine.ThreadKeys(r).Any(seedIds.Contains)
+                || (RecommendationEngine.AllAddresses(r).Any(seedPeople.Contains)
+                    && string.Equals(NormalizeSubject(r.Subject), normalized, StringComparison.OrdinalIgnoreCase)))
+                foreach (var k in RecommendationEngine.ThreadKeys(r))
+                    ids.Add(k);
         // The second query passes an empty subject so it matches on keys only. Rows from it that
         // are already present are skipped by id, so no email appears twice.
         if (ids.Count > 0)
@@ -102,8 +106,8 @@ public class ConversationGrouper
         foreach (var e in rows.Concat(new[] { seed })
                      .GroupBy(e => e.Id).Select(g => g.First()).OrderBy(e => e.ReceivedDate))
         {
-            // ids now includes keys taken from subject-query rows, so any row that came back only
-            // through the subject query also counts as a chain member.
+            // ids now also includes keys of subject-query rows that share people with the seed, so
+            // rows in those chains also count as chain members.
             bool inChain = e.Id == seed.Id
                 || RecommendationEngine.ThreadKeys(e).Any(ids.Contains);
             // A non-chain row must share at least one address with the seed and have an equal
