@@ -67,7 +67,7 @@ public partial class RecordsApiClient
    }
    return (JsonSerializer.Deserialize<AskResultDto>(body, Json), null);
   }
-  catch (OperationCanceledException)
+  catch (OperationCanceledException) when (ct.IsCancellationRequested)
   {
    // Cancellation returns no result and no error, so the caller has nothing to show.
    return (null, null);
