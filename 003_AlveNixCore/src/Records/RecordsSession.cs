@@ -208,7 +208,18 @@ public class RecordsSession : IDisposable
 	{
 		// Signed-out or tenant-less sessions never call the Portal; this check runs before the
 		// gate, so it never takes or holds a slot.
-		if (!_identity.IsSignedIn || _identity.TenantId == null) return;
+		if (!_identity.IsSignedIn || _identity.TenantId == null)
+		{
+			// The previous user's state must not outlive their session.
+			bool held = MasterData != null || _cacheAccepted || !FlagsAreStale || LastRefreshUtc != null;
+			Flags          = new FeatureFlagsDto();
+			MasterData     = null;
+			FlagsAreStale  = true;
+			LastRefreshUtc = null;
+			_cacheAccepted = false;
+			if (held) Changed?.Invoke();
+			return;
+		}
 
 		// Activation can fire more than once in quick succession - never let two passes run
 		// at once. See _refreshGate's declaration for why "skip if busy", not "wait".
