@@ -124,6 +124,8 @@ public class VaultBrowserViewModel : INotifyPropertyChanged
         // Without a fileable location the list is cleared at once, and no request is made.
         if (!HasLocation || _location?.WorkspaceId is not { } workspaceId)
         {
+            _cts?.Cancel();
+            IsBusy = false;
             Items.Clear();
             Total = 0;
             Error = null;
