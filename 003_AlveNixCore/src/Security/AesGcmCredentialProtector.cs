@@ -29,6 +29,8 @@ public sealed class AesGcmCredentialProtector : ICredentialProtector
 
     public string Protect(string plainText)
     {
+        if (string.IsNullOrWhiteSpace(plainText) || plainText.StartsWith(Prefix, StringComparison.Ordinal))
+            return plainText;
         var plain = Encoding.UTF8.GetBytes(plainText);
         // Layout is nonce (12) | tag (16) | ciphertext; a 5-byte password gives a 33-byte payload.
         var payload = new byte[NonceSize + TagSize + plain.Length];
@@ -43,8 +45,8 @@ public sealed class AesGcmCredentialProtector : ICredentialProtector
 
     public string? Unprotect(string protectedText)
     {
-        if (!protectedText.StartsWith(Prefix, StringComparison.Ordinal))
-            return null;
+        if (protectedText is null || !protectedText.StartsWith(Prefix, StringComparison.Ordinal))
+            return protectedText;
         try
         {
             var payload = Convert.FromBase64String(protectedText[Prefix.Length..]);
