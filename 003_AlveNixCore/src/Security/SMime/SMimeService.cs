@@ -323,9 +323,17 @@ public class SMimeService
                         result = opened;
                         break;
                     case SecureMimeType.SignedData:
-                        var signatures = p7.Verify(ctx, out var inside);
-                        Record(status, signatures, fromAddress);
-                        result = inside;
+                        try
+                        {
+                            var signatures = p7.Verify(ctx, out var inside);
+                            Record(status, signatures, fromAddress);
+                            result = inside;
+                        }
+                        catch (Exception)
+                        {
+                            status.Signers.Add(new SMimeSigner { Email = fromAddress ?? "", Name = "", Valid = false, Trusted = false });
+                            return (result, status);
+                        }
                         break;
                     case SecureMimeType.CompressedData:
                         result = p7.Decompress(ctx);
@@ -483,6 +491,7 @@ public class SMimeService
         // lists; the timeout still limits how long fetching a missing intermediate may take.
         chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
         chain.ChainPolicy.UrlRetrievalTimeout = TimeSpan.FromSeconds(10);
+        chain.ChainPolicy.ApplicationPolicy.Add(new System.Security.Cryptography.Oid("1.3.6.1.5.5.7.3.4"));
         try
         {
             if (chain.Build(cert))
