@@ -112,6 +112,7 @@ public class AccountManagerService
 
     /// <summary>The accounts file has been read (or there is none yet); until then Accounts is not the saved list.</summary>
     public bool IsLoaded { get; private set; }
+    private bool _loadFailed;
 
     public async Task LoadAccountsAsync()
     {
@@ -245,6 +246,7 @@ public class AccountManagerService
         }
         catch (Exception ex)
         {
+            _loadFailed = true;
             _logger.LogError($"Error loading accounts: {ex.Message}");
         }
     }
@@ -334,6 +336,12 @@ public class AccountManagerService
 
     private bool SaveAccountsToDisk()
     {
+        // An accounts file that could not be read is not overwritten with what is in memory.
+        if (_loadFailed && !IsLoaded)
+        {
+            _logger.LogError("Accounts were not saved because the stored accounts file could not be loaded.");
+            return false;
+        }
         try
         {
             var options = new JsonSerializerOptions { WriteIndented = true };
@@ -392,6 +400,10 @@ public class AccountManagerService
         if (existing != null)
         {
             // Update the AI API key specifically (extensible to other fields as needed)
+            // A key that was set and is now cleared drops its stored copy too; a key that could
+            // not be decrypted at load (empty here) keeps it.
+            if (!string.IsNullOrEmpty(existing.AiApiKey) && string.IsNullOrEmpty(updatedAccount.AiApiKey))
+                existing.EncryptedAiKey = string.Empty;
             existing.AiApiKey = updatedAccount.AiApiKey;
 
             SaveAccountsToDisk();
