@@ -52,7 +52,7 @@ public static class LogRedactor
     /// </summary>
     private static readonly Regex KeyEquals = new(
         "(?<key>(?<![A-Za-z0-9_.\\-])[A-Za-z0-9_.\\-]+)(?<sep>\\s*=\\s*)" +
-        "(?<q>[\"']?)(?<val>[^\\s\"'&,;)}\\]]+)",
+        "(?<q>[\"']?)(?<val>(?:[A-Za-z]+\\s+(?![A-Za-z0-9_.\\-]+\\s*[:=]))?[^\\s\"'&,;)}\\]]+)",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>
@@ -61,7 +61,7 @@ public static class LogRedactor
     /// </summary>
     private static readonly Regex KeyColon = new(
         "(?<key>(?<![A-Za-z0-9_.\\-\"])[A-Za-z0-9_.\\-]+)(?<sep>:[ \\t]*)" +
-        "(?<q>[\"']?)(?<val>[^\\s\"'&,;)}\\]]+)",
+        "(?<q>[\"']?)(?<val>(?:[A-Za-z]+\\s+(?![A-Za-z0-9_.\\-]+\\s*[:=]))?[^\\s\"'&,;)}\\]]+)",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>
@@ -142,7 +142,7 @@ public static class LogRedactor
             ? $"\"{m.Groups["key"].Value}\"{m.Groups["sep"].Value}\"{Mask}\""
             : m.Value);
 
-        // Before KeyEquals/KeyColon, which would mask only the credential and leave the scheme.
+        // Before KeyEquals/KeyColon, so the header's whole value is masked here.
         line = AuthHeader.Replace(line, m => m.Groups["val"].Value == Mask ? m.Value
             : m.Groups["key"].Value + m.Groups["sep"].Value + m.Groups["q"].Value + Mask);
         line = KeyEquals.Replace(line, LogRedactor.MaskSensitiveAssignmentMatch);
