@@ -166,7 +166,7 @@ public class ReplyTemplatesService
             await RefreshAsync(ct);
             return null;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             _logger.LogWarning("[Templates] save failed (" + ex.GetType().Name + ")");
             return "Couldn't reach TelnoTor, so the template was not saved. Try again when you're online.";
@@ -193,7 +193,7 @@ public class ReplyTemplatesService
             await RefreshAsync(ct);
             return null;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             _logger.LogWarning("[Templates] delete failed (" + ex.GetType().Name + ")");
             return "Couldn't reach TelnoTor, so the template was not removed.";
