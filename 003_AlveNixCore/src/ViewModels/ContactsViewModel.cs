@@ -167,6 +167,7 @@ namespace AlveNix.Core.ViewModels
                 _hasLoaded = true;
                 OnPropertyChanged(nameof(IsEmpty));
                 StatusMessage = null;
+                IsLoading = false;
 
                 // Below the directory's 2-character minimum, stop with what
                 // we have locally. No "Searching…" flash, no notice — this
