@@ -66,19 +66,23 @@ namespace AlveNix.Core.ViewModels
             // accounts nothing is selected, and Save does nothing.
             if (Accounts.Any()) SelectedAccount = Accounts.First();
 
-            SaveCommand = new RelayCommand(async () => await SaveAsync());
+            SaveCommand = new RelayCommand(() => SaveAsync().SafeFireAndForget(null, nameof(SaveAsync)));
             CancelCommand = new RelayCommand(() => RequestClose?.Invoke());
         }
+
+        private int _loadVersion;
 
         private async Task LoadSignatureForSelected()
         {
             if (SelectedAccount == null) return;
+            var version = ++_loadVersion;
             IsLoading = true;
             try
             {
-                HtmlContent = await _signatureService.GetPersonalSignatureAsync(SelectedAccount.EmailAddress);
+                var html = await _signatureService.GetPersonalSignatureAsync(SelectedAccount.EmailAddress);
+                if (version == _loadVersion) HtmlContent = html;
             }
-            finally { IsLoading = false; }
+            finally { if (version == _loadVersion) IsLoading = false; }
         }
 
         private async Task SaveAsync()
