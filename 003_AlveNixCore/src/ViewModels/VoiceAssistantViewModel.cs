@@ -1004,21 +1004,21 @@ public sealed class VoiceAssistantViewModel : ViewModelBase
         { StatusText = VoiceStrings.Get("NothingOpen"); await SpeakIfEnabledAsync(StatusText); return; }
 
         StatusText = VoiceStrings.Get("Summarizing");
+        var before = _readingPane.AiSummary ?? string.Empty;
         _readingPane.SummarizeCommand.Execute(null);
 
         // The summary command fills AiSummary asynchronously — wait briefly for it.
-        var before = _readingPane.AiSummary ?? string.Empty;
         // This waits up to about 15 s (150 × 100 ms) for a non-empty summary that differs from the
-        // earlier one.
+        // earlier one, or returns at once when a summary was already shown.
         for (int i = 0; i < 150; i++)
         {
             await Task.Delay(100);
             var cur = _readingPane.AiSummary ?? string.Empty;
-            if (cur.Length > 0 && cur != before) break;
+            if (cur.Length > 0 && (cur != before || before.Length > 0)) break;
         }
         var summary = _readingPane.AiSummary ?? string.Empty;
-        // A summary that is empty or unchanged after the wait is reported as a failure.
-        if (summary.Length == 0 || summary == before)
+        // A summary that is empty after the wait is reported as a failure.
+        if (summary.Length == 0)
         { StatusText = VoiceStrings.Get("SummaryFailed"); await SpeakIfEnabledAsync(StatusText); return; }
 
         StatusText = summary;
