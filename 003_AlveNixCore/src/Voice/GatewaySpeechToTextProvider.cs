@@ -140,7 +140,7 @@ public sealed class GatewaySpeechToTextProvider : ISpeechToTextProvider
                 // rather than failing.
                 var transcript = root.TryGetProperty("transcript", out var t) ? t.GetString() ?? string.Empty : string.Empty;
                 var language = root.TryGetProperty("language", out var l) ? l.GetString() : null;
-                var duration = root.TryGetProperty("durationSeconds", out var d) && d.TryGetDouble(out var v) ? v : 0d;
+                var duration = root.TryGetProperty("durationSeconds", out var d) && d.ValueKind == JsonValueKind.Number && d.TryGetDouble(out var v) ? v : 0d;
                 return new SttResult(transcript, language, duration);
             }
             catch (JsonException)
