@@ -221,6 +221,9 @@ public static class VoiceCommandGrammar
             new Regex(@"^(?:what'?s|what is|whats) (?:the |my )?(?:latest|last|newest|most recent) " + Noun + @"(?: about| say)?$", O),
             new Regex(@"^(?:latest|last|newest|naya|nayi|sabse naya|sabse nayi|abhi ka|abhi wala|abhi wali) " + Noun + @" (?:padho|padh ke sunao|sunao|padhkar sunao|read karo|kholo|khol do|dikhao|batao|vach|vacha|vachun dakhav)$", O),
             new Regex(@"^(?:read|padho|sunao) (?:the |my )?new " + Noun + @"$", O),
+        }),
+        new(VoiceIntentKind.ReadThis, new[]
+        {
             new Regex(@"^(?:read it|read that|padho|padh ke sunao|sunao|isko padho|ise padho|yeh padho|ye padho|he vach|he vacha)$", O),
         }),
         new(VoiceIntentKind.OpenEmail, new[]
@@ -264,7 +267,7 @@ public static class VoiceCommandGrammar
         {
             new Regex(@"^(?:compose|write|create|draft|start|new|type|prepare|make)(?: up)? (?:an? |a |one )?(?:new |fresh |quick |short )?" + Noun + @" (?:to|for|addressed to) (?<e>.+)$", O),
             new Regex(@"^(?:send|bhejo|shoot|drop|fire off) (?:an? |a |one )?(?:new |quick |short )?" + Noun + @" to (?<e>.+)$", O),
-            new Regex(@"^(?:mail|email|message|write to|write) (?<e>[^ ]+(?: [^ ]+)?)$", O),
+            new Regex(@"^(?:mail|email|message|write to|write) (?<e>(?!(?:back|delete)\b)[^ ]+(?: [^ ]+)?)$", O),
             new Regex(@"^(?<e>.+?) ko (?:ek |naya |nayi |new )?" + Noun + @" (?:likho|likh do|likhna hai|bhejo|bhej do|bhejna hai|karo|kar do|karna hai|draft karo|compose karo)$", O),
             new Regex(@"^(?<e>.+?) (?:la|sathi) (?:ek |navin |nava )?" + Noun + @" (?:liha|lihaycha aahe|pathav|pathva|pathvaycha aahe|kar)$", O),
             new Regex(@"^(?:naya|nayi|new|ek) " + Noun + @" (?:likho|likhna hai|compose karo|draft karo|banao) (?<e>.+?) (?:ko|ke liye|ke naam|sathi|la)$", O),
@@ -302,7 +305,7 @@ public static class VoiceCommandGrammar
             new Regex(@"^(?:kya|kyaa|kay) naya (?:hai|aahe)$", O),
             new Regex(@"^naya kya (?:hai|aahe)$", O),
             new Regex(@"^(?:aaj|aj) (?:kya|kya kya|kay kay|kay) (?:hai|aahe|hua|jhala)$", O),
-            new Regex(@"^(?:aaj )?(?:ka |ki |cha |che )?(?:briefing|summary|update) (?:sunao|padho|batao|do|de|sang|saang)$", O),
+            new Regex(@"^(?!summary (?:do|batao|de|sang|saang)$)(?:aaj )?(?:ka |ki |cha |che )?(?:briefing|summary|update) (?:sunao|padho|batao|do|de|sang|saang)$", O),
         }),
         // =============================================================================
         // DEVANAGARI TIER
@@ -670,7 +673,7 @@ public static class VoiceCommandGrammar
             new Regex(@"^(?:show|display|see)(?: me)?(?: the| my)? (?<e>.+?) (?:folder|items)$", O),
             new Regex(@"^(?<e>.+?) (?:folder )?(?:kholo|khol do|khol|dikhao|dikha do|dikha|open karo|open kar|me jao|mein jao|pe jao|par jao|madhe ja|madhye ja|ughad|ughada|dakhav|dakhava|dakhva|batao|chala|chalo)$", O),
             new Regex(@"^(?<e>\S+(?: \S+)?) (?:फोल्डर )?(?:खोलो|खोल दो|खोल|दिखाओ|दिखा दो|दिखा|में जाओ|मध्ये जा|उघड|उघडा|दाखव|दाखवा|बताओ|चला|चलो)$", O),
-            new Regex(@"^(?:sent|sent items|drafts|trash|spam|junk|starred|important|bin|deleted items|bheje hue|masude|kachra|faltu|tara|zaroori|jaruri|mahatvache|pathavlele|pathvlele|भेजे हुए|पाठवलेले|मसुदे|ड्राफ्ट|कचरा|कचरापेटी|स्पॅम|स्पैम|जंक|तारांकित|ज़रूरी|जरूरी|महत्वाचे|महत्त्वाचे)$", O),
+            new Regex(@"^(?<e>sent|sent items|drafts|trash|spam|junk|starred|important|bin|deleted items|bheje hue|masude|kachra|faltu|tara|zaroori|jaruri|mahatvache|pathavlele|pathvlele|भेजे हुए|पाठवलेले|मसुदे|ड्राफ्ट|कचरा|कचरापेटी|स्पॅम|स्पैम|जंक|तारांकित|ज़रूरी|जरूरी|महत्वाचे|महत्त्वाचे)$", O),
         }),
         new(VoiceIntentKind.SearchFromSender, new[]
         {
