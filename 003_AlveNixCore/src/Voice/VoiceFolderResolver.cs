@@ -83,8 +83,8 @@ public static class VoiceFolderResolver
 
     /// <summary>
     /// Compares both the leaf name and the full path, so provider folders such as a nested "Sent
-    /// Mail" path still match. The "bin" substring check on the path also catches any path that
-    /// happens to contain those letters.
+    /// Mail" path still match. The "bin" check on the path only matches a path whose last word is
+    /// bin (Norm turns separators into spaces).
     /// </summary>
     private static bool MatchesWellKnown(Folder f, string key)
     {
@@ -95,7 +95,7 @@ public static class VoiceFolderResolver
             "inbox" => path == "inbox" || name == "inbox",
             "sent" => name is "sent" or "sent items" or "sent mail" || path.Contains("sent mail") || path.EndsWith("/sent"),
             "drafts" => name is "drafts" or "draft" || path.Contains("drafts"),
-            "trash" => name is "trash" or "bin" or "deleted items" or "deleted messages" || path.Contains("trash") || path.Contains("bin"),
+            "trash" => name is "trash" or "bin" or "deleted items" or "deleted messages" || path.Contains("trash") || path == "bin" || path.EndsWith(" bin"),
             "spam" => name is "spam" or "junk" or "junk e-mail" or "junk email" || path.Contains("spam") || path.Contains("junk"),
             "starred" => name is "starred" or "flagged" || path.Contains("starred"),
             "important" => name == "important" || path.Contains("important"),
