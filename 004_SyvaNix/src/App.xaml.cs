@@ -191,13 +191,26 @@ namespace SyvaNix
         /// Each shutdown step has its own try block so one failing service does not skip the rest.
         /// The log is flushed last so their messages are kept.
         /// </summary>
-        protected override async void OnExit(ExitEventArgs e)
+        protected override void OnExit(ExitEventArgs e)
         {
             _logger?.LogInformation("Application Exiting...");
             SystemEvents.PowerModeChanged -= SystemEvents_PowerModeChanged;
             SystemEvents.SessionSwitch -= SystemEvents_SessionSwitch;
 
             // Stop background work before flushing logs.
+            var stopTask = StopBackgroundWorkAsync();
+            var frame = new System.Windows.Threading.DispatcherFrame();
+            stopTask.ContinueWith(_ => frame.Continue = false, System.Threading.Tasks.TaskScheduler.Default);
+            System.Windows.Threading.Dispatcher.PushFrame(frame);
+
+            // Flush and close the log file so the final lines are not lost on exit
+            Log.CloseAndFlush();
+
+            base.OnExit(e);
+        }
+
+        private async System.Threading.Tasks.Task StopBackgroundWorkAsync()
+        {
             try { if (AppServices.Services.GetService<BackgroundSyncService>() is { } sync) await sync.DisposeAsync(); } catch { }
             try { AppServices.Services.GetService<UndoSendService>()?.ReleaseAllNow(); } catch { }
             try { if (AppServices.Services.GetService<EmailOutboxService>() is { } outbox) await outbox.StopAsync(); } catch { }
@@ -209,11 +222,6 @@ namespace SyvaNix
                     await mainVm.ShutdownAsync();
             }
             catch { }
-
-            // Flush and close the log file so the final lines are not lost on exit
-            Log.CloseAndFlush();
-
-            base.OnExit(e);
         }
 
         private static void MigrateLegacyDataFolder()
