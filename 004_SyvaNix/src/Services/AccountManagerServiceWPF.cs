@@ -19,6 +19,7 @@ namespace SyvaNix.Services
         public ObservableCollection<EmailAccount> Accounts { get; private set; } = new();
         private Dictionary<string, ImapEmailService> _activeServices = new();
         private readonly IImapClientFactory _clientFactory;
+        private bool _loadFailed;
         /// <summary>
         /// Relative path, so the file is resolved against the current working directory, not the
         /// executable's folder.
@@ -32,8 +33,8 @@ namespace SyvaNix.Services
 
         public async Task LoadAccountsAsync()
         {
-            // A missing file, a null result or any read or parse error leaves Accounts as it was,
-            // and no error is shown.
+            // A missing file, a null result or any read or parse error leaves Accounts as it was.
+            // A read or parse error is shown and blocks later saves so the file is not overwritten.
             try
             {
                 if (File.Exists(AccountsFile))
@@ -54,7 +55,11 @@ namespace SyvaNix.Services
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                _loadFailed = true;
+                MessageBox.Show("Failed to load accounts from disk: " + ex.Message);
+            }
         }
 
         public void AddAccount(EmailAccount newAccount)
@@ -88,6 +93,11 @@ namespace SyvaNix.Services
 
         private void SaveAccountsToDisk()
         {
+            if (_loadFailed)
+            {
+                MessageBox.Show("Accounts were not saved because the stored accounts file could not be loaded.");
+                return;
+            }
             try
             {
                 var options = new JsonSerializerOptions { WriteIndented = true };
