@@ -98,6 +98,7 @@ namespace SyvaNix.ViewModels
             {
                 _currentAccount = value;
                 OnPropertyChanged(nameof(CurrentAccount));
+                if (NewMessageCommand is RelayCommand<object> compose) compose.NotifyCanExecuteChanged();
             }
         }
 
@@ -564,7 +565,7 @@ namespace SyvaNix.ViewModels
             // Setup debounce timer for search (300 ms delay)
             _debounceTimer = new Timer(300);
             _debounceTimer.AutoReset = false;
-            _debounceTimer.Elapsed += async (s, e) => await ExecuteSearch();
+            _debounceTimer.Elapsed += (s, e) => ExecuteSearch().SafeFireAndForget(_logger, "ExecuteSearch");
 
             ActiveView = "Mail";
             CurrentContentViewModel = MailWorkspaceVM;
@@ -1339,7 +1340,7 @@ namespace SyvaNix.ViewModels
             // "a<br/>b" and not "a\r<br/>b".
             if (!cleanOriginalBody.TrimStart().StartsWith("<"))
             {
-                cleanOriginalBody = cleanOriginalBody.Replace("\r\n", "<br/>").Replace("\n", "<br/>");
+                cleanOriginalBody = System.Net.WebUtility.HtmlEncode(cleanOriginalBody).Replace("\r\n", "<br/>").Replace("\n", "<br/>");
             }
 
             string headerHtml;
@@ -1350,16 +1351,16 @@ namespace SyvaNix.ViewModels
                 headerHtml = $@"
             <br/><br/>
             <div style='border:none; border-top:solid #E1E1E1 1.0pt; padding:3.0pt 0in 0in 0in'>
-                <p><b>From:</b> {original.From}<br/>
+                <p><b>From:</b> {System.Net.WebUtility.HtmlEncode(original.From)}<br/>
                 <b>Sent:</b> {original.ReceivedDate:f}<br/>
-                <b>To:</b> {original.To}<br/>
-                <b>Subject:</b> {original.Subject}</p>
+                <b>To:</b> {System.Net.WebUtility.HtmlEncode(original.To)}<br/>
+                <b>Subject:</b> {System.Net.WebUtility.HtmlEncode(original.Subject)}</p>
             </div>
             <br/>";
             }
             else
             {
-                headerHtml = $@"<br/><br/>On {original.ReceivedDate:g}, {original.From} wrote:<br/>";
+                headerHtml = $@"<br/><br/>On {original.ReceivedDate:g}, {System.Net.WebUtility.HtmlEncode(original.From)} wrote:<br/>";
             }
 
             string quotedSection = $"<blockquote style='margin-top:0px; margin-bottom:0px; margin-left:0.8ex; border-left:1px solid rgb(204,204,204); padding-left:1ex;'>{cleanOriginalBody}</blockquote>";
