@@ -227,12 +227,14 @@ public partial class ComposeView : UserControl
 
     private async void ItalicButton_Click(object sender, RoutedEventArgs e)
     {
+        if (BodyWebView?.CoreWebView2 == null) return;
         await BodyWebView.CoreWebView2.ExecuteScriptAsync("document.execCommand('italic', false, null)");
         await UpdateFormattingButtonsAsync();
     }
 
     private async void UnderlineButton_Click(object sender, RoutedEventArgs e)
     {
+        if (BodyWebView?.CoreWebView2 == null) return;
         await BodyWebView.CoreWebView2.ExecuteScriptAsync("document.execCommand('underline', false, null)");
         await UpdateFormattingButtonsAsync();
     }
@@ -336,24 +338,29 @@ public partial class ComposeView : UserControl
 
     private async void AlignLeftButton_Click(object sender, RoutedEventArgs e)
     {
+        if (BodyWebView?.CoreWebView2 == null) return;
         await BodyWebView.CoreWebView2.ExecuteScriptAsync("document.execCommand('justifyLeft', false, null)");
     }
     private async void AlignCenterButton_Click(object sender, RoutedEventArgs e)
     {
+        if (BodyWebView?.CoreWebView2 == null) return;
         await BodyWebView.CoreWebView2.ExecuteScriptAsync("document.execCommand('justifyCenter', false, null)");
     }
     private async void AlignRightButton_Click(object sender, RoutedEventArgs e)
     {
+        if (BodyWebView?.CoreWebView2 == null) return;
         await BodyWebView.CoreWebView2.ExecuteScriptAsync("document.execCommand('justifyRight', false, null)");
     }
 
     private async void BulletListButton_Click(object sender, RoutedEventArgs e)
     {
+        if (BodyWebView?.CoreWebView2 == null) return;
         await BodyWebView.CoreWebView2.ExecuteScriptAsync("document.execCommand('insertUnorderedList', false, null)");
     }
 
     private async void NumberedListButton_Click(object sender, RoutedEventArgs e)
     {
+        if (BodyWebView?.CoreWebView2 == null) return;
         await BodyWebView.CoreWebView2.ExecuteScriptAsync("document.execCommand('insertOrderedList', false, null)");
     }
     private async void InsertImage_Click(object sender, RoutedEventArgs e)
@@ -431,6 +438,7 @@ public partial class ComposeView : UserControl
 
     private async void TextColorMenuItem_Click(object sender, RoutedEventArgs e)
     {
+        if (BodyWebView?.CoreWebView2 == null) return;
         if (sender is MenuItem menuItem && menuItem.Tag is string colorHex)
         {
             // The Tag values are the fixed hex colours set on the menu items.
@@ -440,6 +448,7 @@ public partial class ComposeView : UserControl
     }
     private async void HighlightColorMenuItem_Click(object sender, RoutedEventArgs e)
     {
+        if (BodyWebView?.CoreWebView2 == null) return;
         if (sender is MenuItem menuItem && menuItem.Tag is string colorHex)
         {
             string script = $"document.execCommand('hiliteColor', false, '{colorHex}')";
@@ -448,6 +457,7 @@ public partial class ComposeView : UserControl
     }
     private async void FontFamilyPicker_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
+        if (BodyWebView?.CoreWebView2 == null) return;
         if (FontFamilyPicker.SelectedItem is System.Windows.Media.FontFamily selectedFont)
         {
             var fontName = selectedFont.Source;
@@ -459,6 +469,7 @@ public partial class ComposeView : UserControl
     }
     private async void FontSizePicker_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
+        if (BodyWebView?.CoreWebView2 == null) return;
         if (FontSizePicker.SelectedItem is ComboBoxItem selectedSize)
         {
             var size = selectedSize.Tag as string;
@@ -479,14 +490,15 @@ public partial class ComposeView : UserControl
 
     private async void SaveDraftButton_Click(object sender, RoutedEventArgs e)
     {
-        var htmlResult = await BodyWebView.CoreWebView2.ExecuteScriptAsync("document.body.innerHTML;");
+        // Without a ready editor, the draft is saved with the Body it already holds.
+        var htmlResult = BodyWebView?.CoreWebView2 == null ? null : await BodyWebView.CoreWebView2.ExecuteScriptAsync("document.body.innerHTML;");
         // innerHTML comes back as a JSON-encoded string, and deserializing unwraps it. A null
         // result becomes an empty body.
-        var outputHtml = System.Text.Json.JsonSerializer.Deserialize<string>(htmlResult);
+        var outputHtml = htmlResult == null ? null : System.Text.Json.JsonSerializer.Deserialize<string>(htmlResult);
 
         if (DataContext is ComposeViewModel vm)
         {
-            vm.Body = outputHtml ?? string.Empty;
+            if (htmlResult != null) vm.Body = outputHtml ?? string.Empty;
             // Body must hold the current editor HTML before the command runs. Otherwise the draft
             // would save stale content.
             vm.SaveDraftCommand.Execute(null);
@@ -499,10 +511,14 @@ public partial class ComposeView : UserControl
         {
             // The editor's HTML is copied into Body first, so the send command sees what is on
             // screen.
-            var htmlResult = await BodyWebView.CoreWebView2.ExecuteScriptAsync("document.body.innerHTML;");
-            var deserializedHtmlBody = System.Text.Json.JsonSerializer.Deserialize<string>(htmlResult);
+            // Without a ready editor, the mail is sent with the Body it already holds.
+            if (BodyWebView?.CoreWebView2 != null)
+            {
+                var htmlResult = await BodyWebView.CoreWebView2.ExecuteScriptAsync("document.body.innerHTML;");
+                var deserializedHtmlBody = System.Text.Json.JsonSerializer.Deserialize<string>(htmlResult);
 
-            viewModel.Body = deserializedHtmlBody ?? string.Empty;
+                viewModel.Body = deserializedHtmlBody ?? string.Empty;
+            }
 
             if (viewModel.SendEmailCommand.CanExecute(null))
                 viewModel.SendEmailCommand.Execute(null);
@@ -511,6 +527,7 @@ public partial class ComposeView : UserControl
 
     private async void AiPolishButton_Click(object sender, RoutedEventArgs e)
     {
+        if (BodyWebView?.CoreWebView2 == null) return;
         if (DataContext is ComposeViewModel vm)
         {
             var innerText = await BodyWebView.CoreWebView2.ExecuteScriptAsync("document.body.innerText");
@@ -535,6 +552,7 @@ public partial class ComposeView : UserControl
 
     private async void AiDraftsButton_Click(object sender, RoutedEventArgs e)
     {
+        if (BodyWebView?.CoreWebView2 == null) return;
         if (DataContext is ComposeViewModel vm)
         {
             var htmlResult = await BodyWebView.CoreWebView2.ExecuteScriptAsync("document.body.innerHTML");
