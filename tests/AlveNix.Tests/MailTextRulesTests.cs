@@ -20,6 +20,9 @@ public class MailTextRulesTests
         var html = "<p>Thanks, see below</p><p>On Mon, Jane wrote:</p><blockquote>old</blockquote>";
         Assert.Equal(html.IndexOf("On Mon", StringComparison.Ordinal), QuotedTrail.FindStart(html));
         Assert.Equal(-1, QuotedTrail.FindStart("<p>no quote here</p>"));
+        // "on " inside a name before "wrote:" is not the attribution.
+        var named = "<p>Thanks</p><p>On Mon, Jane Gordon wrote:</p><blockquote>old</blockquote>";
+        Assert.Equal(named.IndexOf("On Mon", StringComparison.Ordinal), QuotedTrail.FindStart(named));
     }
 
     [Fact]
@@ -40,6 +43,10 @@ public class MailTextRulesTests
         Assert.Contains("hi", clean);
 
         Assert.StartsWith("<head><meta http-equiv=\"Content-Security-Policy\"", EmailHtmlSafety.WithReadingPolicy("<p>x</p>"));
+        // A "<head>" that is only text in an attribute doesn't take the policy; the document's own head does.
+        Assert.StartsWith("<head><meta http-equiv=", EmailHtmlSafety.WithReadingPolicy("<p title=\"<head>\">x</p>"));
+        Assert.StartsWith("<!DOCTYPE html><html lang=\"en\"><head><meta http-equiv=",
+            EmailHtmlSafety.WithReadingPolicy("<!DOCTYPE html><html lang=\"en\"><head><title>t</title></head><body>x</body></html>"));
         Assert.True(EmailHtmlSafety.HasRemoteContent("<img src=\"https://tracker.example/p.gif\">"));
         Assert.False(EmailHtmlSafety.HasRemoteContent("<a href=\"https://example.com\">link</a>"));
     }

@@ -123,6 +123,11 @@ public class RecordsJobsTests
         Assert.Equal(data.Etag, nextStart.MasterData?.Etag);
         Assert.True(nextStart.FlagsAreStale);
         Assert.True(nextStart.CanFile);
+
+        // Signing out leaves nothing of that user's Records state behind.
+        rig.Identity.Clear();
+        Assert.Null(session.MasterData);
+        Assert.False(session.IsVisible || session.CanFile);
     }
 
     [Fact]

@@ -11,6 +11,7 @@ public class SupportAndVoiceRulesTests
     public void LogRedactor_MasksSecretsAndWithholdsMailContent()
     {
         var text = "login user=jane password=hunter2 status=ok\n"
+                 + "retry token=Bearer abc123 status=401\n"
                  + "{\"access_token\":\"abc\",\"url\":\"/x\"}\n"
                  + "Authorization: Bearer eyJhbGci\n"
                  + "[Body] Dear Jane, the secret plan\n"
@@ -19,10 +20,11 @@ public class SupportAndVoiceRulesTests
         var lines = LogRedactor.Redact(text).Split('\n', StringSplitOptions.RemoveEmptyEntries);
 
         Assert.Equal("login user=jane password=*** status=ok", lines[0]);
-        Assert.Equal("{\"access_token\":\"***\",\"url\":\"/x\"}", lines[1]);
-        Assert.Equal("Authorization: ***", lines[2]);
-        Assert.Equal("{\"body\":\"\"}", lines[3]);
-        Assert.Equal(4, lines.Length);
+        Assert.Equal("retry token=*** status=401", lines[1]);
+        Assert.Equal("{\"access_token\":\"***\",\"url\":\"/x\"}", lines[2]);
+        Assert.Equal("Authorization: ***", lines[3]);
+        Assert.Equal("{\"body\":\"\"}", lines[4]);
+        Assert.Equal(5, lines.Length);
     }
 
     [Fact]
