@@ -26,7 +26,7 @@ public partial class ReadingPaneView : UserControl
     public ReadingPaneView()
     {
         InitializeComponent();
-        // The lists' item templates are built in code (ReadingPaneView.2.axaml.cs, .axaml.g.cs).
+        // The lists' item templates are built in code (ReadingPaneView.Templates.axaml.cs, ReadingPaneView.ItemTemplates.axaml.cs).
         CategoryList.ItemTemplate = new FuncDataTemplate<object>((_, _) => ItemTemplates.BuildCategoryButton());
         ActionList.ItemsPanel = new FuncTemplate<Panel?>(ItemTemplates.BuildActionsPanel);
         ActionList.ItemTemplate = new FuncDataTemplate<object>((_, _) => ItemTemplates.BuildActionButton());
