@@ -50,7 +50,7 @@ public sealed class LoginWindow : Window
         _signIn.Click += (_, _) => { if (_vm.SignInCommand.CanExecute(null)) _vm.SignInCommand.Execute(null); };
 
         var brand = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, Spacing = 4, Margin = new Thickness(0, 8, 0, 24) };
-        brand.Children.Add(new MaterialIcon { Kind = (MaterialIconKind)6021, Width = 56, Height = 56, Foreground = Brand.Primary });
+        brand.Children.Add(new MaterialIcon { Kind = MaterialIconKind.ShieldLockOutline, Width = 56, Height = 56, Foreground = Brand.Primary });
         brand.Children.Add(new TextBlock { Text = "AlveNix", FontSize = 22, FontWeight = FontWeight.SemiBold, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 10, 0, 0) });
         brand.Children.Add(new TextBlock { Text = "Secure sign-in", FontSize = 13, Foreground = Brand.Muted, HorizontalAlignment = HorizontalAlignment.Center });
 

@@ -42,11 +42,9 @@ public partial class MailWorkspaceView : UserControl
 
     private static Control CreateAttachmentChip()
     {
-        // The icon kind is cast from a raw enum number, so it depends on the Material.Icons enum
-        // ordering of the package in use.
         var icon = new MaterialIcon
         {
-            Kind = (MaterialIconKind)2863,
+            Kind = MaterialIconKind.FileDocumentOutline,
             Width = 14,
             Height = 14
         };

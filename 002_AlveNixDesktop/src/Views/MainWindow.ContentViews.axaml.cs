@@ -10,32 +10,32 @@ using Material.Icons.Avalonia;
 namespace AlveNix.Desktop.Views;
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_14
+    private partial class ContentViewBuilders
     {
         /// <summary>
         /// Each call returns a new view instance; none are cached here.
         /// </summary>
-        public static object Build_1(IServiceProvider serviceProvider)
+        public static object BuildMailWorkspaceView(IServiceProvider serviceProvider)
         {
             return new MailWorkspaceView();
         }
 
-        public static object Build_2(IServiceProvider serviceProvider)
+        public static object BuildCalendarView(IServiceProvider serviceProvider)
         {
             return new CalendarView();
         }
 
-        public static object Build_3(IServiceProvider serviceProvider)
+        public static object BuildContactsView(IServiceProvider serviceProvider)
         {
             return new ContactsView();
         }
 
-        public static object Build_4(IServiceProvider serviceProvider)
+        public static object BuildSettingsView(IServiceProvider serviceProvider)
         {
             return new SettingsView();
         }
 
-        public static object Build_5(IServiceProvider serviceProvider)
+        public static object BuildVaultGridView(IServiceProvider serviceProvider)
         {
             return new VaultGridView();
         }
@@ -44,7 +44,7 @@ public partial class MainWindow : Window
         /// Builds one account entry. Every path below resolves against that entry's DataContext,
         /// apart from the command.
         /// </summary>
-        public static object Build_6(IServiceProvider serviceProvider)
+        public static object BuildAccountEntry(IServiceProvider serviceProvider)
         {
             var panel = new Panel();
 
@@ -52,7 +52,7 @@ public partial class MainWindow : Window
             {
                 FontSize = 12,
                 FontWeight = FontWeight.SemiBold,
-                Foreground = new ImmutableSolidColorBrush(4284441448),
+                Foreground = Brand.Muted,
                 Margin = new Thickness(12, 10, 12, 2),
                 IsHitTestVisible = false
             };
@@ -105,7 +105,7 @@ public partial class MainWindow : Window
             {
                 Width = 20,
                 Height = 20,
-                Foreground = new ImmutableSolidColorBrush(4284441448)
+                Foreground = Brand.Muted
             };
             iconBorder.Child = icon;
             icon.Bind(MaterialIcon.KindProperty, new Binding("Icon")
@@ -132,7 +132,7 @@ public partial class MainWindow : Window
             var emailText = new TextBlock
             {
                 FontSize = 12,
-                Foreground = new ImmutableSolidColorBrush(4284441448),
+                Foreground = Brand.Muted,
                 Margin = new Thickness(0, 2, 0, 0),
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
@@ -154,7 +154,7 @@ public partial class MainWindow : Window
             {
                 FontSize = 11,
                 FontWeight = FontWeight.Medium,
-                Foreground = new ImmutableSolidColorBrush(4284441448)
+                Foreground = Brand.Muted
             };
             badge.Child = badgeText;
             badgeText.Bind(TextBlock.TextProperty, new Binding("Color"));

@@ -54,7 +54,7 @@ public partial class VaultGridView : UserControl
         var size = new TextBlock
         {
             FontSize = 11,
-            Foreground = new ImmutableSolidColorBrush(0xFF5F6368),
+            Foreground = MutedBrush,
             Margin = new Thickness(6, 0, 0, 0),
         };
         Grid.SetColumn(size, 2);

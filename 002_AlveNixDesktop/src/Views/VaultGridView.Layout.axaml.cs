@@ -18,16 +18,12 @@ using AlveNix.Core.Records;
 
 public partial class VaultGridView : UserControl
 {
-    /// <summary>
-    /// These icon kinds are raw values of the library's enum, so a change in its numbering would
-    /// quietly show different icons.
-    /// </summary>
-    private const MaterialIconKind VaultIconKind = (MaterialIconKind)426;
-    private const MaterialIconKind RefreshIconKind = (MaterialIconKind)5632;
-    private const MaterialIconKind LocationIconKind = (MaterialIconKind)3192;
-    private const MaterialIconKind DropDownIconKind = (MaterialIconKind)4491;
-    private const MaterialIconKind PreviousPageIconKind = (MaterialIconKind)1723;
-    private const MaterialIconKind NextPageIconKind = (MaterialIconKind)1728;
+    private const MaterialIconKind VaultIconKind = MaterialIconKind.Archive;
+    private const MaterialIconKind RefreshIconKind = MaterialIconKind.Refresh;
+    private const MaterialIconKind LocationIconKind = MaterialIconKind.FolderOutline;
+    private const MaterialIconKind DropDownIconKind = MaterialIconKind.MenuDown;
+    private const MaterialIconKind PreviousPageIconKind = MaterialIconKind.ChevronLeft;
+    private const MaterialIconKind NextPageIconKind = MaterialIconKind.ChevronRight;
 
     /// <summary>
     /// These four brushes are fixed colours that do not follow the theme; the themed brushes are
@@ -60,7 +56,7 @@ public partial class VaultGridView : UserControl
         head.Setters.Add(new Setter(TemplatedControl.FontWeightProperty, FontWeight.SemiBold));
         // This foreground uses the same colour as MutedBrush, keeping header buttons in line with
         // header text.
-        head.Setters.Add(new Setter(TemplatedControl.ForegroundProperty, new Avalonia.Media.Immutable.ImmutableSolidColorBrush(Avalonia.Media.Color.FromRgb(0x5F, 0x63, 0x68))));
+        head.Setters.Add(new Setter(TemplatedControl.ForegroundProperty, MutedBrush));
         head.Setters.Add(new Setter(HorizontalAlignmentProperty, HorizontalAlignment.Stretch));
         head.Setters.Add(new Setter(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Left));
         Styles.Add(head);

@@ -61,7 +61,7 @@ public partial class VaultGridView : UserControl
         var alertText = new TextBlock
         {
             FontSize = 10,
-            Foreground = Brush(0xFFC5221F),
+            Foreground = ErrorBrush,
         };
         alertText.Bind(TextBlock.TextProperty, new Binding("AlertLabel"));
         // The tag's visibility follows HasAlert, while its text follows AlertLabel.
@@ -79,7 +79,7 @@ public partial class VaultGridView : UserControl
         {
             Text = "Archived",
             FontSize = 10,
-            Foreground = Brush(0xFF5F6368),
+            Foreground = MutedBrush,
         };
         headline.Children.Add(CreateTag(0xFFF1F3F4, "IsArchived", archivedText));
 
@@ -93,7 +93,7 @@ public partial class VaultGridView : UserControl
         var sender = new TextBlock
         {
             FontSize = 11,
-            Foreground = Brush(0xFF5F6368),
+            Foreground = MutedBrush,
         };
         sender.Bind(TextBlock.TextProperty, new Binding("SenderDisplay"));
         addressLine.Children.Add(sender);
@@ -101,7 +101,7 @@ public partial class VaultGridView : UserControl
         var recipients = new TextBlock
         {
             FontSize = 11,
-            Foreground = Brush(0xFF5F6368),
+            Foreground = MutedBrush,
         };
         recipients.Bind(TextBlock.TextProperty, new Binding("RecipientsDisplay"));
         recipients.Bind(Visual.IsVisibleProperty, new Binding("HasRecipients"));
