@@ -770,7 +770,6 @@ namespace SyvaNix.ViewModels
             RemoveProfilePhotoCommand = new RelayCommand(() => TaskExtensions.SafeFireAndForget(RemoveProfilePhotoAsync(), _logger, nameof(RemoveProfilePhotoAsync)));
             TaskExtensions.SafeFireAndForget(LoadProfilePhotoAsync(), _logger, nameof(LoadProfilePhotoAsync));
 
-            // FIX-U3
             ReadingPaneVM.AssignReplyAction((email, content) => ReplyToEmailWithContent(email, content));
             SwitchAccountCommand = new AsyncRelayCommand<object>(async p =>
             {
@@ -1487,7 +1486,7 @@ namespace SyvaNix.ViewModels
             if (originalEmail == null) return;
             var subject = originalEmail.Subject.StartsWith("Re:") ? originalEmail.Subject : "Re: " + originalEmail.Subject;
 
-            // Note: FIX-U3—Append replyBody properly above the wrapped citation box
+            // The reply text goes above the wrapped citation box.
             var combinedBody = $"<p>{replyBody}</p><br/><br/>" + _composeLaunch.BuildQuotedBodyAsHtml(originalEmail, "reply");
             var composer = _composeLaunch.CreateComposer(originalEmail, ReplyRecipients.ForReply(originalEmail).To, subject, combinedBody);
             if (composer != null) OpenNewComposer(composer);
@@ -1708,7 +1707,6 @@ namespace SyvaNix.ViewModels
             // The query is captured before the await. Typing during the search changes SearchText,
             // and the comparison below uses the captured value to detect that.
             var asked = SearchText;
-            // FIX-S3
             var results = EmailListVM.IsUnifiedView
                 ? await _searchService.SearchAcrossAsync(asked, _accountManager.Accounts.Select(account => account.Id).ToList())
                 : await _searchService.SearchAsync(asked, CurrentAccount.Id);
