@@ -59,7 +59,7 @@ namespace SyvaNix
                 // use the AppBranding folder names.
                 AppBranding.Configure(bootConfig["AppData:FolderName"]);
 
-                AlveNix.Core.AppData.ApiEndpoints.Configure((Microsoft.Extensions.Configuration.IConfiguration)bootConfig);
+                AlveNix.Core.AppData.ApiEndpoints.Configure(bootConfig);
                 AlveNix.Core.Services.Gmail.GmailAuthService.Configure(bootConfig);
                 // Runs before services are configured so they open their data at the migrated
                 // location.

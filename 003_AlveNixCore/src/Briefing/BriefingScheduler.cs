@@ -51,8 +51,7 @@ public static class BriefingScheduler
         // With a last brief three days old, the start is clamped to 48 hours ago; with none, it is
         // 24 hours ago.
         var cap = nowUtc.AddHours(-48);
-        var twenty_four = nowUtc.AddHours(-24);
-        var last = lastGeneratedUtc ?? twenty_four;
+        var last = lastGeneratedUtc ?? nowUtc.AddHours(-24);
         return last < cap ? cap : last;
     }
 

@@ -329,8 +329,8 @@ public partial class RecordsApiClient
     // null.
     var filedAt = doc.RootElement.TryGetProperty("filedAt", out var ft)
      && ft.ValueKind == JsonValueKind.String
-     && DateTimeOffset.TryParse(ft.GetString(), out var ffa)
-     ? (DateTimeOffset?)ffa : null;
+     && DateTimeOffset.TryParse(ft.GetString(), out var parsed)
+     ? (DateTimeOffset?)parsed : null;
     // A 2xx without an id must not read as success.
     if (recordId == null)
      return FilingResult.Fail("Vault accepted the filing but returned no record id.", (int)resp.StatusCode, false);

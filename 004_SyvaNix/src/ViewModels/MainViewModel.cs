@@ -1078,8 +1078,8 @@ namespace SyvaNix.ViewModels
 
         private void OpenNewComposer(object parameter)
         {
-            var newWin = CreateComposer(null, "", "", null);
-            if (newWin != null) OpenNewComposer(newWin);
+            var composer = CreateComposer(null, "", "", null);
+            if (composer != null) OpenNewComposer(composer);
         }
 
         /// <summary>
@@ -1271,8 +1271,8 @@ namespace SyvaNix.ViewModels
             // RE: Plan". The reply goes only to the original From.
             var subject = email.Subject.StartsWith("Re:") ? email.Subject : $"Re: {email.Subject}";
             string contentHtml = BuildQuotedBodyAsHtml(email, "reply");
-            var newWin = CreateComposer(email, email.From, subject, contentHtml);
-            if (newWin != null) OpenNewComposer(newWin);
+            var composer = CreateComposer(email, email.From, subject, contentHtml);
+            if (composer != null) OpenNewComposer(composer);
         }
 
         public void ReplyToEmailWithContent(EmailMessage originalEmail, string replyBody)
@@ -1281,8 +1281,8 @@ namespace SyvaNix.ViewModels
             var subject = originalEmail.Subject.StartsWith("Re:") ? originalEmail.Subject : $"Re: {originalEmail.Subject}";
             // replyBody is inserted as HTML inside a paragraph, ahead of the quoted original.
             string contentHtml = $"<p>{replyBody}</p><br/><br/>" + BuildQuotedBodyAsHtml(originalEmail, "reply");
-            var newWin = CreateComposer(originalEmail, originalEmail.From, subject, contentHtml);
-            if (newWin != null) OpenNewComposer(newWin);
+            var composer = CreateComposer(originalEmail, originalEmail.From, subject, contentHtml);
+            if (composer != null) OpenNewComposer(composer);
         }
 
         private void ForwardEmail()
@@ -1294,8 +1294,8 @@ namespace SyvaNix.ViewModels
             // empty.
             var subject = email.Subject.StartsWith("Fwd:") ? email.Subject : $"Fwd: {email.Subject}";
             string contentHtml = BuildQuotedBodyAsHtml(email, "forward");
-            var newWin = CreateComposer(email, "", subject, contentHtml);
-            if (newWin != null) OpenNewComposer(newWin);
+            var composer = CreateComposer(email, "", subject, contentHtml);
+            if (composer != null) OpenNewComposer(composer);
         }
 
         /// <summary>
@@ -1586,8 +1586,7 @@ namespace SyvaNix.ViewModels
                     {
                         if (result.DataObject is EmailMessage email)
                         {
-                            var list = new List<EmailMessage> { email };
-                            listVM.LoadSearchResults(list, "Search Result");
+                            listVM.LoadSearchResults(new List<EmailMessage> { email }, "Search Result");
                             ReadingPaneVM.DisplayedEmail = email;
                         }
                     }

@@ -106,8 +106,7 @@ public partial class ComposeView : UserControl
         // The focus call is deferred so it runs after the Loaded processing has finished.
         Dispatcher.BeginInvoke((Action)(() =>
         {
-            var toTextBox = FindName("ToTextBox") as TextBox;
-            toTextBox?.Focus();
+            ToTextBox.Focus();
         }));
     }
 
@@ -162,7 +161,7 @@ public partial class ComposeView : UserControl
         var scriptNonce = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
 
         // Wrapping body content into a full HTML document with styles and event listeners
-        var stringHtDoc = $@"
+        var htmlDocument = $@"
                 <!DOCTYPE html>
                 <html>
                 <head>
@@ -192,7 +191,7 @@ public partial class ComposeView : UserControl
 
         // NavigateToString replaces the whole document. Every reload drops the caret position and
         // the editor's undo history.
-        BodyWebView.NavigateToString(stringHtDoc);
+        BodyWebView.NavigateToString(htmlDocument);
     }
 
     private void CcToggle_Checked(object sender, RoutedEventArgs e)

@@ -232,16 +232,16 @@ public class SMimeService
                     ? "To encrypt, import your own certificate in Settings → Secure mail first."
                     : "You can't encrypt to " + string.Join(", ", missing) + " yet — TelnoTor needs a signed mail from them first, or their certificate (.cer) in Settings → Secure mail.");
             }
-            var bcs = new CmsRecipientCollection();
+            var cmsRecipients = new CmsRecipientCollection();
             foreach (var address in people)
             {
                 // Each address has passed MissingCertificates just above, so ContactCertificate is
                 // expected to find a certificate for every one here.
-                bcs.Add(new CmsRecipient(ContactCertificate(address), SubjectIdentifierType.IssuerAndSerialNumber));
+                cmsRecipients.Add(new CmsRecipient(ContactCertificate(address), SubjectIdentifierType.IssuerAndSerialNumber));
             }
             // Encryption is applied after signing, so the signature sits inside the envelope and
             // only the recipients can see who signed.
-            result = ApplicationPkcs7Mime.Encrypt(ctx, bcs, result);
+            result = ApplicationPkcs7Mime.Encrypt(ctx, cmsRecipients, result);
         }
         return result;
     }

@@ -417,8 +417,7 @@ public class GmailEmailService : IEmailService
 
     public async Task<byte[]> GetRawMessageAsync(string folderPath, uint uid, CancellationToken cancellationToken)
     {
-        var id = ResolveId(folderPath, uid);
-        return await GetRawAsync(id, cancellationToken);
+        return await GetRawAsync(ResolveId(folderPath, uid), cancellationToken);
     }
 
     private async Task<MimeMessage> GetMimeMessageAsync(string folderPath, uint uid, CancellationToken ct)
