@@ -49,7 +49,7 @@ public partial class VaultGridView : UserControl
         // Buttons with the "head" class get a fully transparent background and no border, so
         // column headers read as plain text.
         var head = new Style(s => s.OfType<Button>().Class("head"));
-        head.Setters.Add(new Setter(TemplatedControl.BackgroundProperty, new Avalonia.Media.Immutable.ImmutableSolidColorBrush(Avalonia.Media.Color.FromArgb(0, 255, 255, 255))));
+        head.Setters.Add(new Setter(TemplatedControl.BackgroundProperty, Brushes.Transparent));
         head.Setters.Add(new Setter(TemplatedControl.BorderThicknessProperty, new Avalonia.Thickness(0)));
         head.Setters.Add(new Setter(TemplatedControl.PaddingProperty, new Avalonia.Thickness(6, 4)));
         head.Setters.Add(new Setter(TemplatedControl.FontSizeProperty, 12.0));

@@ -133,10 +133,10 @@ public class OutOfOfficeService
     {
         ImapHost = account.ImapServer,
         ImapPort = account.ImapPort,
-        ImapSecurity = account.ImapPort == 993 ? "Tls" : "StartTls",
+        ImapSecurity = account.ImapPort == MailTransportSecurity.ImapsPort ? "Tls" : "StartTls",
         SmtpHost = account.SmtpServer,
         SmtpPort = account.SmtpPort,
-        SmtpSecurity = account.SmtpPort == 465 ? "Tls" : "StartTls",
+        SmtpSecurity = account.SmtpPort == MailTransportSecurity.SmtpsPort ? "Tls" : "StartTls",
         Username = account.EmailAddress,
         Password = withPassword ? StoredPasswordOf(account) : null,
     };

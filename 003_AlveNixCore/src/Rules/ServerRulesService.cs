@@ -6,6 +6,7 @@ using AlveNix.Core.AppData;
 using AlveNix.Core.Auth;
 using AlveNix.Core.Interfaces;
 using AlveNix.Core.Models;
+using AlveNix.Core.Security;
 using AlveNix.Core.OutOfOffice;
 using AlveNix.Core.Services;
 
@@ -210,7 +211,7 @@ public class ServerRulesService
                 {
                     host = account.ImapServer,
                     port = account.ImapPort,
-                    security = account.ImapPort == 993 ? "Tls" : "StartTls",
+                    security = account.ImapPort == MailTransportSecurity.ImapsPort ? "Tls" : "StartTls",
                     username = account.EmailAddress,
                     password,
                 },
