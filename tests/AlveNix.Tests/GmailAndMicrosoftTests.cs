@@ -20,9 +20,9 @@ using Xunit;
 namespace AlveNix.Tests;
 
 /// <summary>
-/// Microsoft 365 and Gmail accounts (jobs 8 and 9, and Gmail's automatic reply of job 27) against the
+/// Microsoft 365 and Gmail accounts, and Gmail's automatic reply, against the
 /// sign-in stand-in (stubs/SignInServer: Microsoft sign-in, Google's token server, the Gmail API) and
-/// this machine's mail server (stubs/mailserver), both started before the tests: one test a job,
+/// this machine's mail server (stubs/mailserver), both started before the tests: one test for each,
 /// then token refresh and the refusals the code checks.
 /// </summary>
 public class GmailAndMicrosoftTests : IDisposable

@@ -20,7 +20,7 @@ using X509KeyUsageFlags = System.Security.Cryptography.X509Certificates.X509KeyU
 namespace AlveNix.Tests;
 
 /// <summary>
-/// Issue 14 — the Master PIN's rules, the access guard (remote removal, wipe, 24-hour offline
+/// The Master PIN's rules, the access guard (remote removal, wipe, 24-hour offline
 /// limit) against the sign-in stand-in (stubs/SignInServer), signing in again after the portal
 /// stand-in (stubs/StandInServer) answers 401, the offline QR transfer and S/MIME.
 /// </summary>
@@ -41,7 +41,7 @@ public class SecurityJobsTests : IDisposable
 
     public void Dispose() => SecureCredentialHelper.Protector = _savedProtector;
 
-    // ---- job 5: Master PIN ------------------------------------------------------------------
+    // ---- Master PIN -------------------------------------------------------------------------
 
     [Fact]
     public void NewPin_IsFourDigits_StoredOnlyHashed_RenewedAfter90Days_AndNeedsASignInWhenLostWithAccounts()
@@ -102,7 +102,7 @@ public class SecurityJobsTests : IDisposable
         Assert.Same(PinUnlockResult.Unlocked, PinLock.Evaluate(PinHasher.Verify("0427", stored), 2, now.AddMinutes(-1), now));
     }
 
-    // ---- job 6: access guard -------------------------------------------------------------------
+    // ---- access guard --------------------------------------------------------------------------
 
     [Fact]
     public async Task AccessGuard_ActiveAccountIsOk_AndTheOfflineLimitCountsFromTheLastCheck()
@@ -203,7 +203,7 @@ public class SecurityJobsTests : IDisposable
         }
     }
 
-    // ---- job 3: sign in again --------------------------------------------------------------------
+    // ---- sign in again ---------------------------------------------------------------------------
 
     [Fact]
     public async Task SignInAgain_After401_SameUserRestoresSendAndAi_AnotherUserIsRefusedAndItsTokensDropped()
@@ -251,7 +251,7 @@ public class SecurityJobsTests : IDisposable
         }
     }
 
-    // ---- job 31: QR transfer -------------------------------------------------------------------
+    // ---- QR transfer ---------------------------------------------------------------------------
 
     [Fact]
     public async Task QrTransfer_PortalUnreachable_OfflineQrOpensWithItsCode_ForTwoMinutesOnly()
@@ -305,7 +305,7 @@ public class SecurityJobsTests : IDisposable
         await vm.StopAsync();
     }
 
-    // ---- job 32: S/MIME ----------------------------------------------------------------------------
+    // ---- S/MIME ------------------------------------------------------------------------------------
 
     [Fact]
     public async Task SecureMail_ImportOwnAndContactCertificates_SignAndEncryptInCompose_OpenIt_ThenRemove()

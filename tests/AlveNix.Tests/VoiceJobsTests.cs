@@ -14,7 +14,7 @@ using Xunit;
 namespace AlveNix.Tests;
 
 /// <summary>
-/// Jobs 40-41: a command spoken into the microphone (a WAV made by espeak-ng, played by the
+/// A command spoken into the microphone (a WAV made by espeak-ng, played by the
 /// microphone stand-in) goes through the session, the gateway's speech-to-text on the stand-in
 /// server and the command grammar to its action; a dictated sentence reaches the composer's body.
 /// Without the ONNX models the program listens with the energy detector and has no wake word, and

@@ -15,7 +15,7 @@ public sealed class BriefingViewModel : ViewModels.ViewModelBase, IDisposable
 {
     // Mental-model cap: the deterministic displays describe at most this many
     // recent messages. The window itself is whatever the elapsed interval
-    // implies (spec §8.2) and may be larger.
+    // implies and may be larger.
     public const int WindowMessageCap = 200;
     private const int PageSize = 50;
     private static readonly TimeSpan NarrativeTimeout = TimeSpan.FromSeconds(10);
@@ -107,7 +107,7 @@ public sealed class BriefingViewModel : ViewModels.ViewModelBase, IDisposable
     public bool IsEntitled => _records.IsBriefingEnabled && UserSettingsStore.GetBriefingEnabled();
 
     /// <summary>A company admin previewing a disabled plan: the feature is visible but
-    /// switched off, and the surface shows calm upsell text instead (spec §3.1).
+    /// switched off, and the surface shows calm upsell text instead.
     /// Gated on the SETTING, not on a stale snapshot lingering in the store.</summary>
     public bool IsUpsell => _records.IsBriefingUpsell && UserSettingsStore.GetBriefingEnabled();
 
@@ -204,7 +204,7 @@ public sealed class BriefingViewModel : ViewModels.ViewModelBase, IDisposable
 
     /// <summary>Start the local-clock task. Idempotent. The minute tick checks the
     /// WALL clock, so a suspended desktop wakes, notices the local day rolled over,
-    /// and generates exactly one briefing (spec §5.2).</summary>
+    /// and generates exactly one briefing.</summary>
     public void Start()
     {
         if (_clockCts != null) return;
@@ -246,7 +246,7 @@ public sealed class BriefingViewModel : ViewModels.ViewModelBase, IDisposable
     }
 
     /// <summary>Generate one briefing. Automatic and manual requests share the same
-    /// single-flight guard (spec §5.3).</summary>
+    /// single-flight guard.</summary>
     public async Task GenerateAsync(bool manual)
     {
         if (!IsEntitled) return;
@@ -333,7 +333,7 @@ public sealed class BriefingViewModel : ViewModels.ViewModelBase, IDisposable
                     var batch = await _dataStore.GetEmailSummariesAsync("INBOX", account.Id, page, PageSize, false, null);
                     // Paging stops on an empty or null page instead of asking for a total up
                     // front.
-                    if (batch == null || batch.Count == 0) break;   // no count query is used (spec §7.1)
+                    if (batch == null || batch.Count == 0) break;   // no count query is used
                     var reachedBeyond = false;
                     foreach (var m in batch)   // date DESC page order
                     {
@@ -476,8 +476,7 @@ public sealed class BriefingViewModel : ViewModels.ViewModelBase, IDisposable
     }
 
     /// <summary>Deterministic read-aloud text, spoken in the local locale at the single
-    /// speech seam (UI copy is not translated). Names speakers, never mailboxes
-    /// (spec §9).</summary>
+    /// speech seam (UI copy is not translated). Names speakers, never mailboxes.</summary>
     internal string SpokenFallback(BriefingDigest d)
     {
         var sb = new StringBuilder();
@@ -553,7 +552,7 @@ public sealed class BriefingViewModel : ViewModels.ViewModelBase, IDisposable
 
     /// <summary>First name derived from the first word of the local part of the sign-in
     /// email. Null when it can't be read — the header then drops the name rather than
-    /// inventing one (spec §6).</summary>
+    /// inventing one.</summary>
     public string? FirstName => FirstNameFrom(_identity.Email);
 
     public static string? FirstNameFrom(string? email)

@@ -4,8 +4,7 @@ namespace AlveNix.Core.Records;
 /// How new mail is handled.
 ///
 /// Numbering kept across the split — servers and devices have stored these values since the
-/// feature existed, and a silent reorder would change what one means for them
-/// (mailbox-management-plan.md, decision 2).
+/// feature existed, and a silent reorder would change what one means for them.
 /// </summary>
 public enum AutoFileMode
 {

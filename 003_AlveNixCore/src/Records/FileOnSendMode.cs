@@ -3,7 +3,7 @@ namespace AlveNix.Core.Records;
 /// <summary>
 /// Filing after a message actually leaves. Numbering kept across the split — servers and
 /// devices have stored these values since the feature existed, and a silent reorder would
-/// change what one means for them (mailbox-management-plan.md, decision 2).
+/// change what one means for them.
 /// </summary>
 public enum FileOnSendMode
 {

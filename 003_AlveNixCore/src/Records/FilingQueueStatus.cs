@@ -7,9 +7,8 @@ namespace AlveNix.Core.Records;
 /// by the product ("Queued for Records", "Could not be filed"). The others
 /// exist so a restart can recover work that was interrupted rather than lose it.
 ///
-/// One of the records-management constants lifted into files of their own on
-/// 2026-06-13 so each weighs what it costs on its own (mailbox-management-plan.md,
-/// decision 2).
+/// One of the records-management constants lifted into files of their own so
+/// each weighs what it costs on its own.
 /// </summary>
 public enum FilingQueueStatus
 {

@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace AlveNix.Core.Records;
 
 /// <summary>
-/// Arranges master data (ADR-0052) as the filing tree: FAVOURITES, Public, Archived, Private, and each
+/// Arranges master data as the filing tree: FAVOURITES, Public, Archived, Private, and each
 /// Collection as its own section. Recent locations are a working view on top. Any workspace may carry
 /// jobs (free-form or job-tracked), so the tree always offers workspaces and job folders.
 /// </summary>
@@ -165,7 +165,7 @@ public static class FilingTreeBuilder
         }
     }
 
-    /// <summary>Job JobNo is the identity (ADR-0043); a descriptive title follows it, unless the title
+    /// <summary>Job JobNo is the identity; a descriptive title follows it, unless the title
     /// merely repeats the job number.</summary>
     public static string JobLabel(JobMdDto job) =>
         !string.IsNullOrWhiteSpace(job.Title) && !job.Title.StartsWith(job.JobNo, StringComparison.OrdinalIgnoreCase)

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace AlveNix.Core.Records;
 
 /// <summary>
-/// A folder watch rule (ADR-0053): when a message lands anywhere in a watched mailbox folder —
+/// A folder watch rule: when a message lands anywhere in a watched mailbox folder —
 /// either copy of a sent item is in the associated folder — the headless sweeper files ONE record
 /// per message into every configured Records location.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace AlveNix.Core.Records;
 
 /// <summary>
-/// The rules layer of folder watch (ADR-0036 style: a pure functional core). <see cref="Resolve"/>
+/// The rules layer of folder watch (a pure functional core). <see cref="Resolve"/>
 /// selects the governing rule for a folder — the folder's own rule, else the nearest ancestor's
 /// rule that includes subfolders. <see cref="Plan"/> decides what one folder sweep files.
 /// </summary>

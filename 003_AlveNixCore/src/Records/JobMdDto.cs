@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 
 namespace AlveNix.Core.Records;
 
-/// <summary>A job of a job-tracked workspace, as master data carries it (ADR-0043: JobNo is the identity).</summary>
+/// <summary>A job of a job-tracked workspace, as master data carries it (JobNo is the identity).</summary>
 public sealed class JobMdDto
 {
     [JsonPropertyName("id")] public Guid Id { get; set; }

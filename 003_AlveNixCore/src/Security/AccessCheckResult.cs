@@ -8,7 +8,7 @@ namespace AlveNix.Core.Security;
 /// different ones: the first means nobody can get in right now, the second means
 /// this particular user was removed and their local copy of the mail must go.
 /// Collapsing them is exactly how a routing mistake could delete everyone's mail
-/// at once (Architecture review 2026-06-15, Part 10 §7).
+/// at once.
 /// </summary>
 public enum AccessCheckResult
 {

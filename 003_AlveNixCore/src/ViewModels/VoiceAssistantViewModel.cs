@@ -18,9 +18,9 @@ using AlveNix.Core.Voice;
 namespace AlveNix.Core.ViewModels;
 
 /// <summary>
-/// Backs the voice assistant mic (US-511): runs the listen/understand/act loop. Availability is
-/// gated on the user's Voice Assistant toggle (default on, US-513) *and* the plan carrying the
-/// records pack (US-500/US-502) — i.e. only while the user currently has the access.
+/// Backs the voice assistant mic: runs the listen/understand/act loop. Availability is
+/// gated on the user's Voice Assistant toggle (default on) *and* the plan carrying the
+/// records pack — i.e. only while the user currently has the access.
 /// </summary>
 public sealed class VoiceAssistantViewModel : ViewModelBase
 {
@@ -97,7 +97,7 @@ public sealed class VoiceAssistantViewModel : ViewModelBase
             _wakeMonitor.WakeDetected += () => _dispatcher.Invoke(() => _ = OnWakeAsync());
 
         // Dictation (the mic button or a spoken command) owns the mic — release the wake word
-        // for its duration, then take it back (US-525).
+        // for its duration, then take it back.
         DictationController.ActiveChanged += () => _dispatcher.Invoke(() => _ = UpdateWakeListeningAsync());
     }
 
@@ -139,7 +139,7 @@ public sealed class VoiceAssistantViewModel : ViewModelBase
     public ICommand MicCommand { get; }
 
     /// <summary>Raises the audible wake-word confirmation — a synthesized dual-tone chime,
-    /// never TTS (US-513). Assigned by the window; null in tests.</summary>
+    /// never TTS. Assigned by the window; null in tests.</summary>
     public Action? WakeChime { get; set; }
 
     /// <summary>Availability inputs changed (plan pack or toggle) — refresh the mic's visibility.</summary>
@@ -147,7 +147,7 @@ public sealed class VoiceAssistantViewModel : ViewModelBase
 
     /// <summary>True when the wake monitor may listen: a monitor exists, wake listening is not
     /// suspended, voice is available, the wake word is toggled on, and no dictation is
-    /// listening (US-525).</summary>
+    /// listening.</summary>
     private bool ShouldWakeListen
         => _wakeMonitor != null
            && !_wakeSuspended
@@ -175,14 +175,14 @@ public sealed class VoiceAssistantViewModel : ViewModelBase
             await _wakeMonitor.StopAsync();
     }
 
-    /// <summary>Stops the wake listener so its mic capture can't overlap another consumer (US-521).</summary>
+    /// <summary>Stops the wake listener so its mic capture can't overlap another consumer.</summary>
     public async Task SuspendWakeListeningAsync()
     {
         _wakeSuspended = true;
         if (_wakeMonitor != null) await _wakeMonitor.StopAsync();
     }
 
-    /// <summary>Re-evaluates and restarts the wake listener if its gates still hold (US-521).</summary>
+    /// <summary>Re-evaluates and restarts the wake listener if its gates still hold.</summary>
     public Task ResumeWakeListeningAsync()
     {
         _wakeSuspended = false;
@@ -236,7 +236,7 @@ public sealed class VoiceAssistantViewModel : ViewModelBase
             return;
         }
 
-        // The mic capture is single-owner (US-521): stop the wake listener before a voice session
+        // The mic capture is single-owner: stop the wake listener before a voice session
         // opens its own stream, then re-evaluate it once the session is done.
         if (_wakeMonitor != null) await _wakeMonitor.StopAsync();
         await RunVoiceFlowAsync();
@@ -302,8 +302,8 @@ public sealed class VoiceAssistantViewModel : ViewModelBase
 
         var language = UserSettingsStore.GetVoiceLanguage();
         // The stored value "auto" maps to null, which leaves language detection to the session.
-        _session.PreferredLanguage = language == "auto" ? null : language;   // "auto" = detect (US-514)
-        _session.AccountId = _nav.CurrentAccountId;   // scopes the 30-day command memory (US-515)
+        _session.PreferredLanguage = language == "auto" ? null : language;   // "auto" = detect
+        _session.AccountId = _nav.CurrentAccountId;   // scopes the 30-day command memory
         var outcome = await _session.RunSessionAsync();
         // A null outcome ends the flow with the status and transcript left empty.
         if (outcome == null) return;
@@ -327,14 +327,14 @@ public sealed class VoiceAssistantViewModel : ViewModelBase
                 await ExecuteIntentAsync(outcome.Intent!);
                 break;
             case VoiceOutcomeKind.Dictation:
-                StatusText = string.Empty;     // dictation-in-progress cues are US-516
+                StatusText = string.Empty;
                 break;
             case VoiceOutcomeKind.NotUnderstood:
                 // The silent exit applies only to a wake-word session with a blank transcript. A
                 // mic-button press, or any heard text, still gets the "didn't get that" reply.
                 if (_wokenByWakeWord && string.IsNullOrWhiteSpace(outcome.Transcript))
                 {
-                    // Woken, then nothing said at all (US-516): exit silently so stray noise
+                    // Woken, then nothing said at all: exit silently so stray noise
                     // can't produce a "didn't get that".
                     StatusText = string.Empty;
                 }
@@ -436,7 +436,7 @@ public sealed class VoiceAssistantViewModel : ViewModelBase
                     if (composer == null)
                     {
                         // With no composer up, speaking "dictate" is a natural way to try to start
-                        // one — say how (US-525 COULD-16).
+                        // one — say how.
                         StatusText = VoiceStrings.Get("NoComposerStatus");
                         await SpeakIfEnabledAsync(VoiceStrings.Get("NoComposerSpoken"));
                     }
@@ -448,7 +448,7 @@ public sealed class VoiceAssistantViewModel : ViewModelBase
                 case VoiceIntentKind.ComposeAndDictate:
                 {
                     // Compose to the recipient, then wait for the new composer and dictate the
-                    // body into it (US-516).
+                    // body into it.
                     var before = _nav.ActiveComposer;
                     await ComposeToAsync(intent.Entity!, accountId);
                     ComposeViewModel? opened = null;
@@ -469,7 +469,7 @@ public sealed class VoiceAssistantViewModel : ViewModelBase
 
                 case VoiceIntentKind.Briefing:
                     if (_briefing == null) { StatusText = VoiceStrings.Get("BriefingUnavailable"); break; }
-                    await _nav.ShowMailViewAsync();       // See your day, hear your day (US-521)
+                    await _nav.ShowMailViewAsync();       // See your day, hear your day
                     StatusText = VoiceStrings.Get("HeresYourBriefing");
                     var briefingSpoken = await _briefing.GetSpokenTextAsync();
                     // Briefing speech always plays, whatever the spoken-responses setting, because
@@ -728,10 +728,10 @@ public sealed class VoiceAssistantViewModel : ViewModelBase
     }
 
     /// <summary>Open one list summary in the reading pane and (when voice responses are on) read it
-    /// aloud back — sender, subject and the opening sentences of the body (US-522 parity).</summary>
+    /// aloud back — sender, subject and the opening sentences of the body.</summary>
     private async Task OpenAndSpeakAsync(EmailSummary summary, string status)
     {
-        // Highlight AND load on the same path as clicking the row (US-528).
+        // Highlight AND load on the same path as clicking the row.
         _dispatcher.Invoke(() => _emailList.SelectedSummary = summary);
         await _nav.OpenEmailAsync(summary);
         StatusText = status;
@@ -741,7 +741,7 @@ public sealed class VoiceAssistantViewModel : ViewModelBase
 
         var spoken = VoiceStrings.Format("EmailFromSubject", summary.From, summary.Subject);
 
-        // The pane body is delay-loaded from the server (US-524) — wait briefly for it.
+        // The pane body is delay-loaded from the server — wait briefly for it.
         for (int i = 0; i < 30 && !PaneShowsBodyOf(summary); i++)
             await Task.Delay(100);
         var body = PaneShowsBodyOf(summary) ? _readingPane.DisplayedEmail!.Body : null;
@@ -781,7 +781,7 @@ public sealed class VoiceAssistantViewModel : ViewModelBase
     /// <summary>
     /// Compose To: an email address opens the composer directly with that address. A contact NAME
     /// must resolve to an address — local addresses first, then (when a directory is reachable)
-    /// every address any org user publishes under that name (US-516, MUST-7: directory-wide). One
+    /// every address any org user publishes under that name (directory-wide). One
     /// match opens; several matches ask "which one?" instead of silently taking the first.
     /// </summary>
     private async Task ComposeToAsync(string entity, string accountId)
@@ -851,20 +851,20 @@ public sealed class VoiceAssistantViewModel : ViewModelBase
             return;
         }
         // The chime is the same audible cue that the wake word uses.
-        WakeChime?.Invoke();                       // the audible "I'm listening" (US-513)
+        WakeChime?.Invoke();                       // the audible "I'm listening"
         StatusText = VoiceStrings.Get("DictatingStatus");
         await composer.StartDictationAsync();
     }
 
-    /// <summary>Every folder under the account's node(s) in the folder list (US-525 parity).</summary>
+    /// <summary>Every folder under the account's node(s) in the folder list.</summary>
     private IEnumerable<Folder> FolderTree(string accountId)
         => _folders?.AccountNodes.Where(n => n.AccountId == accountId)
                 .SelectMany(n => n.Folders)
            ?? Array.Empty<Folder>();
 
-    /// <summary>Navigate to a mailbox folder from a spoken name (US-516). The folder is selected
+    /// <summary>Navigate to a mailbox folder from a spoken name. The folder is selected
     /// in the sidebar tree when there is one, otherwise loaded straight into the email list —
-    /// navigation mirrors the mouse (US-525).</summary>
+    /// navigation mirrors the mouse.</summary>
     private async Task OpenFolderAsync(string spoken, string accountId)
     {
         // Only the open-folder intent may fall back to well-known navigation. When that fallback
@@ -879,7 +879,7 @@ public sealed class VoiceAssistantViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Resolve a spoken destination to ONE real folder from the user's tree (US-525). One match
+    /// Resolve a spoken destination to ONE real folder from the user's tree. One match
     /// is returned directly; several ask the user to pick (the recipient-disambiguation pattern),
     /// cancellation returns null. Universal well-known names still navigate directly when
     /// <paramref name="allowWellKnownNavigation"/> is set and no concrete folder matched.
@@ -922,7 +922,7 @@ public sealed class VoiceAssistantViewModel : ViewModelBase
         return null;
     }
 
-    /// <summary>Speak a yes/no question and listen for the answer (US-523 — a gate
+    /// <summary>Speak a yes/no question and listen for the answer (a gate
     /// between a spoken intent and a destructive action).</summary>
     private async Task<bool> ConfirmAsync(string question)
     {
@@ -961,17 +961,17 @@ public sealed class VoiceAssistantViewModel : ViewModelBase
         if (list.Count == 0) { StatusText = VoiceStrings.Get("NoEmailsHere"); return; }
 
         var item = list[target];
-        _dispatcher.Invoke(() => _emailList.SelectedSummary = item);   // see OpenAndSpeakAsync (US-528)
+        _dispatcher.Invoke(() => _emailList.SelectedSummary = item);   // see OpenAndSpeakAsync
         await _nav.OpenEmailAsync(item);
     }
 
-    /// <summary>Read the open email back aloud (US-516).</summary>
+    /// <summary>Read the open email back aloud.</summary>
     private async Task ReadOpenEmailAsync()
     {
         var open = _readingPane.DisplayedEmail;
         if (open == null && _emailList.SelectedSummary != null)
         {
-            // Selection now loads the body in place (US-528) — wait briefly for it to render.
+            // Selection now loads the body in place — wait briefly for it to render.
             _dispatcher.Invoke(() => _emailList.SelectedSummary = _emailList.SelectedSummary);
             // This waits up to about 3 s for a non-empty body. The pane's email is read again
             // afterwards, because it may still be null.
@@ -1039,7 +1039,7 @@ public sealed class VoiceAssistantViewModel : ViewModelBase
     }
 
     /// <summary>During an open overlay (Reply/Forward), fill its To line from a spoken name or
-    /// address (US-525 forward parity).</summary>
+    /// address.</summary>
     private async Task AddressActiveComposerAsync(string entity, string accountId)
     {
         ComposeViewModel? composer = null;

@@ -3,7 +3,7 @@ namespace AlveNix.Core.Voice;
 /// <summary>
 /// Resolves a command the deterministic grammar did not recognise.
 ///
-/// An unrecognised command is refused rather than guessed at (§4.1).
+/// An unrecognised command is refused rather than guessed at.
 /// </summary>
 public interface ILlmIntentFallback
 {
@@ -14,7 +14,7 @@ public interface ILlmIntentFallback
 
     /// <summary>
     /// Never throws on a refusal: a timeout, an unreadable answer or a rate limit all come back
-    /// as <see cref="VoiceIntentKind.None"/> (LLD §4.4).
+    /// as <see cref="VoiceIntentKind.None"/>.
     /// </summary>
     Task<VoiceIntent> ResolveAsync(string transcript, string accountId, CancellationToken ct = default);
 }

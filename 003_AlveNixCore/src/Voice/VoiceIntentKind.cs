@@ -25,7 +25,7 @@ public enum VoiceIntentKind
     Dictate,
     /// <summary>"compose an email to X ..." — opens a window AND dictates, as one command:
     /// the name goes through the same resolution as <see cref="ComposeTo"/>, the rest through
-    /// dictation's own grammar (LLD §4.3).</summary>
+    /// dictation's own grammar.</summary>
     ComposeAndDictate,
     /// <summary>
     /// OpenFolder and MoveTo need a folder name taken from the spoken transcript.
@@ -56,11 +56,10 @@ public enum VoiceIntentKind
     ShowImportant,
     NextPage,
     PreviousPage,
-    /// <summary>"reply and" … — the reply window opens, THEN dictation starts appending (LLD §4.3).</summary>
+    /// <summary>"reply and" … — the reply window opens, THEN dictation starts appending.</summary>
     ReplyAndDictate,
     /// <summary>"open the second one" — activates the Nth entry of the list the person is looking at.</summary>
     OpenEmail,
-    /// <summary>Moves the selected message to Deleted Items, behind a read-back confirmation
-    /// (commands.md §2.9).</summary>
+    /// <summary>Moves the selected message to Deleted Items, behind a read-back confirmation.</summary>
     Delete,
 }
