@@ -106,12 +106,12 @@ namespace AlveNix.Desktop
                     .AddJsonFile("appsettings.json", optional: true, reloadOnChange: false)
                     .Build();
                 AlveNix.Core.AppData.AppBranding.Configure(configRoot["AppData:FolderName"]);
-                ApiEndpoints.Configure(configRoot); // Spec 037 R3 — one source of URLs
+                ApiEndpoints.Configure(configRoot); // One source of URLs
                 AlveNix.Core.Services.Gmail.GmailAuthService.Configure(configRoot);
 
-                // Spec 036/038 — holder password in the Keychain (no per-machine key derivation).
+                // Holder password in the Keychain (no per-machine key derivation).
                 SecureCredentialHelper.Protector = KeychainCredentialKey.CreateProtector();
-                SecureCredentialHelper.RequireProtector = true; // Spec 038: no base64 wash on Mac
+                SecureCredentialHelper.RequireProtector = true; // No base64 wash on Mac
                 if (SecureCredentialHelper.Protector == null)
                     Program.Log("[Keychain] no password protector — passwords fall back to base64");
 
@@ -184,12 +184,12 @@ namespace AlveNix.Desktop
                     return;
                 }
 
-                // Spec 022 — gate the app behind AlveNix registration. We're here only after
+                // Gate the app behind AlveNix registration. We're here only after
                 // sign-in, so the identity is verified; check the Email product row against
                 // the API. Refused only if the API explicitly says the user has no portal
                 // registration or the registration is disabled; offline/API outages keep
                 // the recorded access level.
-                // Spec 044 — bind offline access to the signed-in holder before checking.
+                // Bind offline access to the signed-in holder before checking.
                 _accessGuard.RememberSubject(services.GetRequiredService<IdentitySession>().UserId?.ToString());
                 // This second check has the signed-in user id; only an explicit Removed result
                 // wipes, while Offline just continues.
@@ -208,7 +208,7 @@ namespace AlveNix.Desktop
                     return;
                 }
 
-                // Spec 010 — the app locks behind the user's Master PIN. Touch ID is tried
+                // The app locks behind the user's Master PIN. Touch ID is tried
                 // first when available; cancel or failure falls back to the PIN pad.
                 bool pinSignedOut = false;
                 // When the PIN file is gone but accounts exist, the user must sign in again before
@@ -274,20 +274,20 @@ namespace AlveNix.Desktop
                 // accounts that are already known.
                 services.GetRequiredService<EmailOutboxService>().Start();
 
-                // Spec 010 — while the app is open, listen for the wake word and run
+                // While the app is open, listen for the wake word and run
                 // the voice assistant.
                 var voice = services.GetRequiredService<VoiceAssistantViewModel>();
                 voice.WakeChime = MacNative.Beep;
                 voice.UpdateWakeListeningAsync();
 
-                // Spec 035 §8 — the daily briefing is generated once, announced once, kept for retry.
+                // The daily briefing is generated once, announced once, kept for retry.
                 var briefing = services.GetRequiredService<BriefingViewModel>();
                 briefing.RequestOpenEmail += (id, account) => mainViewModel.OpenEmailFromBriefingAsync(id, account);
                 briefing.RequestOpenCalendar += () => Dispatcher.UIThread.Post(
                     () => mainViewModel.NavigateCommand.Execute("Calendar"));
                 briefing.Start();
 
-                // Job-work work cards (044.1): follow-up timers + the cross-window event service.
+                // Job-work work cards: follow-up timers + the cross-window event service.
                 services.GetRequiredService<JobWorkCardViewModel>().Start();
                 var workFollowUps = services.GetRequiredService<JobWorkFollowUpService>();
                 workFollowUps.Outcome += outcome => MacNative.Notify(outcome.Title, outcome.Message);
@@ -316,7 +316,7 @@ namespace AlveNix.Desktop
                 // window to cause an unexpected exit.
                 splash.Close();
 
-                // Spec 011 — ask for the macOS banner permission, then keep the Dock icon in
+                // Ask for the macOS banner permission, then keep the Dock icon in
                 // step with the unread count from then on.
                 MacNative.RequestNotifications();
                 MacNative.OnNotificationClicked(payload => OpenFromNotificationAsync(main, mainViewModel, payload));
@@ -326,7 +326,7 @@ namespace AlveNix.Desktop
                 StartDockBadge(mainViewModel);
                 HintIfNotificationsOffAsync(main);
 
-                // Spec 010 §3 — beyond the wake signal, also lock after 10 min with no
+                // Beyond the wake signal, also lock after 10 min with no
                 // keyboard/mouse input.
                 _idleLockTimer = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
                 _idleLockTimer.Tick += (_, _) =>
@@ -335,7 +335,7 @@ namespace AlveNix.Desktop
                 };
                 _idleLockTimer.Start();
 
-                // Spec 044 — company-wide stop as soon as the portal revokes, then a soft re-check.
+                // Company-wide stop as soon as the portal revokes, then a soft re-check.
                 AccessRemovedSignal.Raised += () => Dispatcher.UIThread.Post(async () => await RecheckAccessAsync(main));
                 _accessTimer = new global::Avalonia.Threading.DispatcherTimer { Interval = AccessGuard.CheckInterval };
                 _accessTimer.Tick += async (_, _) => await RecheckAccessAsync(main);
@@ -343,7 +343,7 @@ namespace AlveNix.Desktop
             }
             catch (Exception ex)
             {
-                // Spec 027: no stack in dialogs. The full trace goes to the log.
+                // No stack in dialogs. The full trace goes to the log.
                 Program.Log($"FATAL startup: {ex}");
                 _logger?.LogError("Fatal Startup Error: " + ex.Message, ex);
                 // Only the HResult is shown, as eight hex digits, for example 0x80004005; the
@@ -358,7 +358,7 @@ namespace AlveNix.Desktop
 
         private void Quit() => _desktop?.Shutdown();
 
-        /// <summary>Point at notifications-off in System Settings (§10 — discoverable, never nags).
+        /// <summary>Point at notifications-off in System Settings (discoverable, never nags).
         /// Once per install, shown only when macOS explicitly denies notifications.</summary>
         private static async Task HintIfNotificationsOffAsync(Window main)
         {
@@ -386,7 +386,7 @@ namespace AlveNix.Desktop
 
         /// <summary>Soft re-check on resume / periodically: only an explicit Portal refusal
         /// triggers company wipe. Network or Portal-API failures are treated as transient
-        /// unavailability and keep the existing offline-access policy (Spec 044).</summary>
+        /// unavailability and keep the existing offline-access policy.</summary>
         private async Task RecheckAccessAsync(Window main)
         {
             var subject = DesktopServices.Services.GetService<IdentitySession>()?.UserId?.ToString();
@@ -411,7 +411,7 @@ namespace AlveNix.Desktop
             }
         }
 
-        /// <summary>Spec 044 — the company removed access: stop background work, erase what is
+        /// <summary>The company removed access: stop background work, erase what is
         /// local, then close. Runs at most once.</summary>
         private async Task WipeAndQuitAsync(Window? main)
         {
@@ -444,7 +444,7 @@ namespace AlveNix.Desktop
             Quit();
         }
 
-        /// <summary>Spec 011 §3 — a notification was clicked: bring the app and that email
+        /// <summary>A notification was clicked: bring the app and that email
         /// forward. A payload that can't be read just opens the app.</summary>
         private static async Task OpenFromNotificationAsync(Window main, MainViewModel vm, string payload)
         {
@@ -462,7 +462,7 @@ namespace AlveNix.Desktop
                 await vm.NavigateToEmailAsync(p.AccountId, p.FolderPath, p.Uid);
         }
 
-        /// <summary>Spec 010 §3 — lock on wake or after idle: hide the window, re-authenticate
+        /// <summary>Lock on wake or after idle: hide the window, re-authenticate
         /// via Touch ID or the PIN pad, then show it again. A failed unlock quits.</summary>
         private async Task LockAfterWakeAsync(Window main)
         {
@@ -525,7 +525,7 @@ namespace AlveNix.Desktop
                 // "999+".
                 MacNative.SetDockBadge(unread > 0 ? (unread > 999 ? "999+" : unread.ToString()) : null);
 
-                // §9 diagnostics: log transitions, not every tick.
+                // Diagnostics: log transitions, not every tick.
                 int state = MacNative.NotificationState;
                 if (unread != lastUnread || state != lastState)
                 {
@@ -565,7 +565,7 @@ namespace AlveNix.Desktop
                 var vm = DesktopServices.Services.GetService<MainViewModel>();
                 if (vm != null) await RunBoundedAsync(() => vm.ShutdownAsync());
 
-                // Spec 010: the always-on wake-word mic must not stay hot after the app
+                // The always-on wake-word mic must not stay hot after the app
                 // exits — stop the loop and dispose the voice activity detector explicitly,
                 // don't rely on process death.
                 var wake = DesktopServices.Services.GetService<WakeWordMonitor>();
@@ -624,7 +624,7 @@ namespace AlveNix.Desktop
             return await SignInInteractivelyAsync();
         }
 
-        /// <summary>Shows the login window and awaits its outcome (§16).</summary>
+        /// <summary>Shows the login window and awaits its outcome.</summary>
         private static async Task<bool> SignInInteractivelyAsync()
         {
             var services = DesktopServices.Services;
@@ -635,7 +635,7 @@ namespace AlveNix.Desktop
             return result;
         }
 
-        /// <summary>Spec 038 — no PIN file while accounts exist (Mac has no TPM):
+        /// <summary>No PIN file while accounts exist (Mac has no TPM):
         /// sign in and set a Keychain PIN before locking — never the Windows setup dialog.</summary>
         private static bool PinFileMissing() =>
             AlveNix.Core.Security.PinLock.MustSignInAgainToSetPin(
@@ -645,7 +645,7 @@ namespace AlveNix.Desktop
 
 
         /// <summary>
-        /// Spec 022 — makes sure the signed-in user has the AlveNix product. Uses
+        /// Makes sure the signed-in user has the AlveNix product. Uses
         /// the verified sign-in session.
         /// Returns (true, _) when the product row is active, or (false, reason) when
         /// the API explicitly says the account is not allowed.

@@ -171,7 +171,7 @@ public static class DesktopServices
         services.AddSingleton<IComposeLaunchService, AlveNix.Core.Services.ComposeLaunchService>();
 
         // Voice Intelligence (gateway) — open mic + wake-word session.
-        // ---- Phase 5B voice assistant wiring --------------------------
+        // ---- Voice assistant wiring --------------------------
         // Use the native Mac capture/playback implementations.
         if (OperatingSystem.IsMacOS()) services.AddSingleton<IVoiceAudioCapture, MacVoiceCapture>();
         else services.AddSingleton<IVoiceAudioCapture, AlveNix.Stubs.WavVoiceCapture>();
@@ -190,7 +190,7 @@ public static class DesktopServices
         // The detector is chosen once, when this singleton is first resolved.
         services.AddSingleton<AlveNix.Core.Voice.IVoiceActivityDetector>(_ =>
         {
-            // Phase 5: prefer Silero VAD; fall back to energy VAD if the model / runtime is missing.
+            // Prefer Silero VAD; fall back to energy VAD if the model / runtime is missing.
             return AlveNix.Core.Voice.LazyVoiceActivityDetector.SileroOrEnergy();
         });
         services.AddSingleton<AlveNix.Core.Voice.ILlmIntentFallback>(sp => new AlveNix.Core.Voice.LlmIntentFallback(

@@ -36,7 +36,7 @@ public partial class ComposeWindow : Window
         switch (e.PropertyName)
         {
             case nameof(ComposeViewModel.Body):
-                // For example Reply/Reply all — the content comes in after the initialization (spec 19).
+                // For example Reply/Reply all — the content comes in after the initialization.
                 Dispatcher.UIThread.Post(() => LoadContent(_vm.Body));
                 break;
             case nameof(ComposeViewModel.Cc):
@@ -56,7 +56,7 @@ public partial class ComposeWindow : Window
         }
     }
 
-    // ------------- the Cc/Bcc rows are extra: hidden until they are wanted (spec 003) -------------
+    // ------------- the Cc/Bcc rows are extra: hidden until they are wanted -------------
 
     /// <summary>Show a row (from the link above it, or when a filled one appears).</summary>
     private void ShowRow(string which, bool focus)
@@ -79,7 +79,7 @@ public partial class ComposeWindow : Window
         this.FindControl<TextBlock>(which + "Hint")!.IsVisible = false;
     }
 
-    /// <summary>A reply or a template fills its own row: make sure the person isn't behind a hidden row (EMX-36).</summary>
+    /// <summary>A reply or a template fills its own row: make sure the person isn't behind a hidden row.</summary>
     private void RevealFilledRows()
     {
         if (_vm is null) return;
@@ -87,7 +87,7 @@ public partial class ComposeWindow : Window
         if (!string.IsNullOrWhiteSpace(_vm.Bcc)) ShowRow("Bcc", focus: false);
     }
 
-    /// <summary>Which entries of a recipient line are not email addresses — never blocks (spec 003).</summary>
+    /// <summary>Which entries of a recipient line are not email addresses — never blocks.</summary>
     private static void ShowAddressHint(string text, TextBlock hint)
     {
         var odd = new List<string>();
@@ -109,7 +109,7 @@ public partial class ComposeWindow : Window
         hint.IsVisible = odd.Count > 0;
     }
 
-    /// <summary>Mark the options that are on (tinted button + a chip at the top) — spec 036.</summary>
+    /// <summary>Mark the options that are on (tinted button + a chip at the top).</summary>
     private void UpdateOptions()
     {
         if (_vm is null) return;
@@ -143,11 +143,11 @@ public partial class ComposeWindow : Window
         Dispatcher.UIThread.Post(UpdateAttachmentSummary);
     }
 
-    /// <summary>Under the list: how many files and how big together; a heads-up above ~20 MB (EMD-2/EMD-9).</summary>
+    /// <summary>Under the list: how many files and how big together; a heads-up above ~20 MB.</summary>
     private void UpdateAttachmentSummary()
     {
         if (_vm is null) return;
-        // The whole message has to fit (remote issue #49) — which is smaller than what processing allows.
+        // The whole message has to fit — which is smaller than what processing allows.
         long kept = 0;
         foreach (var path in _vm.Attachments)
         {
@@ -189,7 +189,7 @@ public partial class ComposeWindow : Window
             $"{names} {verb} over 25 MB. Most mail servers refuse a message that big — share it as a link instead.", owner: this).SafeFireAndForget();
     }
 
-    /// <summary>A file dropped straight into the editor (EMX-221): the page hands us name + base64, we write it to temp and attach it.</summary>
+    /// <summary>A file dropped straight into the editor: the page hands us name + base64, we write it to temp and attach it.</summary>
     private void AttachDroppedFromEditor(string json)
     {
         try
@@ -257,7 +257,7 @@ public partial class ComposeWindow : Window
               p { margin: 0 0 10px 0; }
               img { max-width: 100%; height: auto; }
               a { color: #1A73E8; }
-              /* Spec 034: a hint in the empty body, and a drop target while files are dragged over it. */
+              /* A hint in the empty body, and a drop target while files are dragged over it. */
               body.mx-empty::before { content: 'Write your message…'; color: #9AA0A6; position: absolute; pointer-events: none; }
               body.mx-drag { background: #E8F0FE; box-shadow: inset 0 0 0 2px #1A73E8; }
               body.mx-drag::after { content: 'Drop files to attach'; position: fixed; left: 50%; top: 50%; transform: translate(-50%,-50%);
@@ -273,19 +273,19 @@ public partial class ComposeWindow : Window
                 window.mxSend('Words:' + c.innerText.trim().split(/\s+/).filter(Boolean).length);
               }
               document.addEventListener('keydown', function (e) {
-                if (!e.isTrusted) return; // real key presses only: script in quoted mail can't send or save (EMD-1)
+                if (!e.isTrusted) return; // real key presses only: script in quoted mail can't send or save
                 var cmd = e.metaKey || e.ctrlKey;
                 if (cmd && e.key === 'Enter') { e.preventDefault(); window.mxSend('CtrlEnter'); }
                 else if (cmd && !e.shiftKey && (e.key === 's' || e.key === 'S')) { e.preventDefault(); window.mxSend('CtrlS'); }
                 else if (cmd && !e.shiftKey && (e.key === 'k' || e.key === 'K')) { e.preventDefault(); window.mxSend('CtrlK'); }
-                // WKWebView has no Bold/Italic/Underline menu items behind ⌘B/⌘I/⌘U, so the page does them (remote regression H06).
+                // WKWebView has no Bold/Italic/Underline menu items behind ⌘B/⌘I/⌘U, so the page does them.
                 else if (cmd && !e.shiftKey && /^[biu]$/i.test(e.key)) {
                   e.preventDefault();
                   document.execCommand({ b: 'bold', i: 'italic', u: 'underline' }[e.key.toLowerCase()], false, null);
                 }
               });
               // Toolbar clicks take focus out of the page; remember the last selection so a command applies to what was
-              // selected, not to nothing (remote regression H06/H07).
+              // selected, not to nothing.
               var mxRange = null;
               document.addEventListener('selectionchange', function () {
                 var s = window.getSelection();
@@ -369,14 +369,14 @@ public partial class ComposeWindow : Window
         // literal, and a missing value becomes JS null. The command name itself is placed inside
         // single quotes as it stands.
         string arg = value is null ? "null" : JsonSerializer.Serialize(value);
-        _web.Focus(); // keep the key focus on the editor, so ⌘S/⌘Enter keep working (remote regressions H07/H08)
+        _web.Focus(); // keep the key focus on the editor, so ⌘S/⌘Enter keep working
         try { await _web.InvokeScript($"window.mxExec('{command}', {arg});"); }
         catch (Exception e) { Program.Log("[Compose] " + command + " failed: " + e.GetType().Name); }
     }
 
     /// <summary>
     /// <c>innerHTML</c> with no attributes is usually a JSON string, but WKWebView throws for some
-    /// documents (field regression #2) — then we keep what the VM already has.
+    /// documents — then we keep what the VM already has.
     /// </summary>
     private async Task<string> ReadBodyAsync()
     {
@@ -417,11 +417,11 @@ public partial class ComposeWindow : Window
         _vm.SaveDraftCommand.Execute(null);
     }
 
-    /// <summary>Contact lists for compose: "insert" — add a list and close, or just pick a single address (spec 006).</summary>
+    /// <summary>Contact lists for compose: "insert" — add a list and close, or just pick a single address.</summary>
     private async Task ShowContactListsAsync()
     {
         // Also in compose: the header button only shows on settled message views, and a list has to be
-        // reachable from the moment a window opens (spec 023 T-023-06).
+        // reachable from the moment a window opens.
         if (_vm is null) return;
         var lists = DesktopServices.Services.GetService<ContactListsService>(); if (lists is null) return;
         var manager = new ContactListsViewModel(lists);
@@ -448,7 +448,7 @@ public partial class ComposeWindow : Window
         await new ReplyTemplatesWindow(vm).ShowDialog(this);
     }
 
-    /// <summary>An optional draft aid (EMD-21): off until the user clicks; the result is pasted after their own words and counts as a server call (spec 025).</summary>
+    /// <summary>An optional draft aid: off until the user clicks; the result is pasted after their own words and counts as a server call.</summary>
     private async Task RunAiAsync(Func<ComposeViewModel, System.Windows.Input.ICommand> command)
     {
         if (_vm is null) return;
@@ -466,7 +466,7 @@ public partial class ComposeWindow : Window
         Exec("createLink", url.Trim());
     }
 
-    /// <summary>Picks a picture and puts it into the body as a data URI (spec 15).</summary>
+    /// <summary>Picks a picture and puts it into the body as a data URI.</summary>
     private async Task InsertImageAsync()
     {
         var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
@@ -505,7 +505,7 @@ public partial class ComposeWindow : Window
         AttachFiles(files.Select(f => f.TryGetLocalPath()).Where(p => p is not null)!);
     }
 
-    /// <summary>Autocomplete from contacts (spec 16): suggestions after 1 character, insert the address of the selected contact.</summary>
+    /// <summary>Autocomplete from contacts: suggestions after 1 character, insert the address of the selected contact.</summary>
     private void SetUpSuggestions(AutoCompleteBox box,
                                   Func<ComposeViewModel, Task<List<Contact>>> suggestions,
                                   Func<string, Contact, string> pick)

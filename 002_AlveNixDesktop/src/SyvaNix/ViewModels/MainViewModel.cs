@@ -117,7 +117,7 @@ namespace SyvaNix.ViewModels
             CurrentContentViewModel = VaultGridVM;
         }
 
-        // (DD-53): opens this specific record's own message. Prefers the copy already cached on
+        // Opens this specific record's own message. Prefers the copy already cached on
         // this device; only falls back to loading it from the Vault when this mailbox never held
         // the message.
         private async Task ShowVaultRecordInMailboxAsync(VaultRecordDto record)
@@ -179,7 +179,7 @@ namespace SyvaNix.ViewModels
                     _logger,
                     details =>
                     {
-                        // P3-6741 bug 1: constructed directly, not via
+                        // Constructed directly, not via
                         // OpenEventEditorAction -- that lives on CalendarViewModel.
                         // Same EventComposeViewModel construction calendarVM's own
                         // handler uses, just seeded from the detected details rather
@@ -360,11 +360,11 @@ namespace SyvaNix.ViewModels
             _identitySession.IsReadOnly || !_identitySession.IsPortalSeatActive ? "#E09F1A" :
             "#2EA04A";
 
-        // (DD-36-B) The persistent banner: "your mail is still here, read-only."
+        // The persistent banner: "your mail is still here, read-only."
         // Bound in MainView.
         public bool ShowReadOnlyBanner => _identitySession.IsReadOnly;
 
-        // (DD-36-C) State 3's "SignInLost" clause: when the sign-in itself is lost
+        // The "SignInLost" case: when the sign-in itself is lost
         // the subscription-lapse-era read-only wording would misstate what's
         // actually happening. Pure concatenation of the existing endpoint-returned
         // dates -- no computed/invented dates. Bound in MainView.
@@ -394,7 +394,7 @@ namespace SyvaNix.ViewModels
             }
         }
 
-        // DD-36-C: the embedded, non-blocking State 3 prompt ("your mail is still
+        // The embedded, non-blocking sign-in-again prompt ("your mail is still
         // here, read-only, to restore send & AI sign in again").
         public SignInAgainViewModel SignInAgainVM { get; }
         public OutOfOfficeBarViewModel OutOfOfficeBar { get; }
@@ -429,7 +429,7 @@ namespace SyvaNix.ViewModels
         private bool _isLoading;
         public bool IsLoading { get => _isLoading; set { _isLoading = value; OnPropertyChanged(nameof(IsLoading)); } }
 
-        /// <summary>(DD-41): opens a briefing's email, switching to its account only if that account is known here.</summary>
+        /// <summary>Opens a briefing's email, switching to its account only if that account is known here.</summary>
         public async Task OpenEmailFromBriefingAsync(string emailId, string? accountId)
         {
             try
@@ -682,7 +682,7 @@ namespace SyvaNix.ViewModels
             _accessRecheck = accessRecheck;
             _accessRecheck?.Start();
 
-            // (DD-36-B/C) One event, three states: refresh the banner AND the bar
+            // One event, three states: refresh the banner AND the bar
             // that sits underneath it. NotifySendCommands needs no extra branching
             // here either: IdentitySession.CanSendMail already reflects the
             // ReadOnly/SignInLost composition.
@@ -840,7 +840,7 @@ namespace SyvaNix.ViewModels
 
             AlveNix.Core.Services.MeetingResponseImporter.Configure(_smtpService, _calendarApi, _accountManager, _logger);
 
-            // (2026-09-01) Sends the meeting cancellation after a server-side delete,
+            // Sends the meeting cancellation after a server-side delete,
             // when there is a current account to send it from.
             CalendarVM.AfterServerDelete = evt =>
                 CurrentAccount == null
@@ -872,7 +872,7 @@ namespace SyvaNix.ViewModels
             // converted to local time.
             ReadingPaneVM.RequestAddMeetingToCalendar += details =>
             {
-                // P3-6741 bug 1: constructed directly -- see OpenMessageViewer's own
+                // Constructed directly -- see OpenMessageViewer's own
                 // matching handler. Same extension-point, different call site.
                 var start = details.StartTimeUtc!.Value.ToLocalTime();
                 // The editor is shown as the overlay in this window. OnSave adds the event to the
@@ -903,11 +903,11 @@ namespace SyvaNix.ViewModels
             EmailListVM.ReplyRequested += email => { if (_identitySession.CanSendMail) ReplyToEmailWithContent(email, string.Empty); };
             EmailListVM.PropertyChanged += EmailListVM_PropertyChanged;
 
-            // (2026-09-08, DD-47) A saved, unsent draft opened via the list's
+            // A saved, unsent draft opened via the list's
             // right-click "Edit".
             EmailListVM.RequestEditSavedDraft += OnRequestEditSavedDraft;
 
-            // Production readiness, DD-55.7a: network/sleep/wake recovery.
+            // Network/sleep/wake recovery.
             SubscribeNetworkAndPowerEvents();
 
             // The timer must exist before anything sets SearchText, because the SearchText setter
@@ -969,7 +969,7 @@ namespace SyvaNix.ViewModels
         }
 
         /// <summary>
-        /// Production readiness, DD-55.7a — defensive only: restarts background
+        /// Defensive only: restarts background
         /// sync on every wake.
         /// </summary>
         private void OnSystemResumed()
@@ -994,7 +994,7 @@ namespace SyvaNix.ViewModels
                 // Connect backoff is cleared before the restart, so reconnection is not delayed by
                 // waits built up from earlier failures.
                 _accountManager.ResetConnectBackoffForAll(); _backgroundSyncService.Start();
-                // (DD-36-B): a returned network connection re-arms an account-status re-check.
+                // A returned network connection re-arms an account-status re-check.
                 _accessRecheck?.RecheckNowAsync();
             }
         }
@@ -1174,7 +1174,7 @@ namespace SyvaNix.ViewModels
             }
             catch (Exception ex)
             {
-                // (2026-08-31, DD-46 continuation): the startup load itself failed —
+                // The startup load itself failed —
                 // surface it, so a bad credential / network down at launch doesn't look
                 // like a silent empty-looking inbox with no explanation.
                 _logger.LogError("Error during LoadInitialDataAsync", ex);
@@ -1282,7 +1282,7 @@ namespace SyvaNix.ViewModels
             }
             catch (Exception ex)
             {
-                // (2026-08-31, DD-46 continuation): same user-facing surfacing as
+                // Same user-facing surfacing as
                 // LoadInitialDataAsync's own catch.
                 _logger.LogError("Error applying settings after save", ex);
                 _dialogService.ShowError("Couldn't apply settings", UserFacingError.Explain(ex, "Your settings couldn't be applied."));
@@ -1292,7 +1292,7 @@ namespace SyvaNix.ViewModels
                 // This block runs after both success and failure, so the loading flag clears and
                 // the send commands are re-queried either way.
                 IsLoading = false;
-                // 2026-10-01: the saved account's DD-36-A restriction may have just been
+                // The saved account's access restriction may have just been
                 // lifted; recompute the UI and the send commands.
                 _dispatcherService.RefreshUI();
                 NotifySendCommands();
@@ -1412,14 +1412,14 @@ namespace SyvaNix.ViewModels
                 var savePath = await PickAttachmentSavePathAsync(attachmentInfo.FileName);
                 if (savePath != null)
                 {
-                    // (2026-08-31, DD-46 continuation): failures are shown to the user,
+                    // Failures are shown to the user,
                     // matching the rest of this file's user-facing mail failures.
                     try
                     {
                         // Only the file extension is logged, never the attachment's file name.
                         _logger!.LogInformation($"Downloading an attachment ({Path.GetExtension(attachmentInfo.FileName)})");
                         SetBusyCursor(true);
-                        // NEW-7 fix: Use the normalized folder name
+                        // Use the normalized folder name
                         var normalizedFolderName = NormalizeFolderName(selectedEmail.FolderPath ?? EmailListVM.CurrentFolderName, CurrentAccount?.ImapServer);
                         await service.DownloadAttachmentAsync(normalizedFolderName, selectedEmail.Uid, attachmentInfo.FileName, savePath, attachmentInfo.Index);
                         _dialogService.ShowMessage("Success", $"Saved to {savePath}");
@@ -1463,7 +1463,7 @@ namespace SyvaNix.ViewModels
             var subject = original.Subject.StartsWith("Re:") ? original.Subject : "Re: " + original.Subject;
             var replyBody = _composeLaunch.BuildQuotedBodyAsHtml(original, "reply");
 
-            // FSD-83/DD-63 #3: own address from the message's account, else the current one.
+            // Own address from the message's account, else the current one.
             var myAddress = _accountManager.Accounts.FirstOrDefault(a => a.Id == original.AccountId)?.EmailAddress
                             ?? CurrentAccount?.EmailAddress;
             var recipients = ReplyRecipients.ForReplyAll(original, myAddress);
@@ -1519,7 +1519,7 @@ namespace SyvaNix.ViewModels
             var composer = CreateComposer(original, "", "Fwd: " + original.Subject, "");
             if (composer == null) return;
 
-            // (2026-07-24): a failed raw-message fetch must not veto the share.
+            // A failed raw-message fetch must not veto the share.
             // Non-fatal: share the text alone, rather than blocking the whole
             // action on one failed sub-fetch.
             try
@@ -1662,7 +1662,7 @@ namespace SyvaNix.ViewModels
             OpenNewComposer(cv);
         }
 
-        // (2026-09-08, DD-47): the list's right-click "Edit" on a saved draft —
+        // The list's right-click "Edit" on a saved draft —
         // reuses the composer if this exact draft is already open (or minimized),
         // otherwise opens a new one and resumes the draft in it.
         private void OnRequestEditSavedDraft(EmailMessage draft)
@@ -1780,8 +1780,7 @@ namespace SyvaNix.ViewModels
                     }
                     else if (result.Type == "Email" && result.DataObject is EmailMessage email)
                     {
-                        var singleList = new List<EmailMessage> { email };
-                        listVM.LoadSearchResults(singleList, "Search Result");
+                        listVM.LoadSearchResults(new List<EmailMessage> { email }, "Search Result");
                         ReadingPaneVM.DisplayedEmail = email;
                     }
                 }
