@@ -118,6 +118,14 @@ public class MailListJobsTests
             using (var http = new HttpClient()) (await http.DeleteAsync(StandIn.BaseUrl + "/_test/shared-mailboxes/support1")).EnsureSuccessStatusCode();
             await shared.RefreshAsync();
             Assert.Equal(new[] { Me }, accounts.Accounts.Select(a => a.EmailAddress));
+
+            // A saved list that can't be read is not written over by an account added afterwards.
+            var file = Directory.GetFiles(folder, "accounts.json", SearchOption.AllDirectories).Single();
+            File.WriteAllText(file, "{ not json");
+            var unread = new AccountManagerService(new ImapClientFactory(), log, store, null, folder);
+            await unread.LoadAccountsAsync();
+            Assert.False(unread.AddAccount(Tester()));
+            Assert.Equal("{ not json", File.ReadAllText(file));
         }
         finally
         {
