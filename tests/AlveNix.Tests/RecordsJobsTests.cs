@@ -221,6 +221,11 @@ public class RecordsJobsTests
         var automated = await Recommend("alerts@bank.test", "Your statement is ready");
         Assert.True(automated!.NotARecord);
         Assert.False(automated.HasDestination);
+
+        // A personal mailbox writing in is not outbound mail: our own domain in To files nothing.
+        var personal = await Recommend("Sam <sam@gmail.com>", "Lunch on Friday");
+        Assert.True(personal!.NotARecord);
+        Assert.False(personal.HasDestination);
     }
 
     [Fact]

@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using AlveNix.Core.Interfaces;
 using AlveNix.Core.Models;
+using AlveNix.Core.Rules;
 using AlveNix.Core.Services;
 
 namespace AlveNix.Core.Records;
@@ -430,7 +431,7 @@ public class RecommendationEngine
     }
 
     /// <summary>Mail in a sent or outbox folder, or from one of our own domains.</summary>
-    private static bool IsOutbound(EmailMessage email, MasterDataDto md)
+    private bool IsOutbound(EmailMessage email, MasterDataDto md)
     {
         // Any folder path containing "sent" or "outbox", in any case, counts as outbound.
         if (!string.IsNullOrEmpty(email.FolderPath)
@@ -454,8 +455,9 @@ public class RecommendationEngine
         }
     }
 
-    private static HashSet<string> OwnDomains(MasterDataDto md)
-        => FreeMailDomains.ToHashSet(StringComparer.OrdinalIgnoreCase);
+    /// <summary>The signed-in user's company domains, public mail services left out.</summary>
+    private HashSet<string> OwnDomains(MasterDataDto md)
+        => BlockGuard.For(Array.Empty<string>(), _session.Email).CompanyDomains.ToHashSet(StringComparer.OrdinalIgnoreCase);
 
     public static string? ExtractAddress(string? header)
     {

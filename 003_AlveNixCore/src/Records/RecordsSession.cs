@@ -80,6 +80,7 @@ public class RecordsSession : IDisposable
 	public bool FlagsAreStale { get; private set; } = true;
 
 	public Guid?			UserId => _identity.UserId;
+	public string			Email  => _identity.Email;
 	public MasterDataDto	MasterData { get; private set; }
 	public DateTimeOffset?  LastRefreshUtc { get; private set; }
 
