@@ -287,9 +287,7 @@ public static class KeychainCredentialKey
     // security(1) rather than Security.framework. The managed route would add an interop
     // surface for one write the platform will make once.
     //
-    // Not -A on the first two attempts: that grants every application on the machine. Every
-    // attempt READS THE ITEM BACK, and only when nothing else reads back is the item put the
-    // old way rather than left missing.
+    // Never -A: that grants every application on the machine. Every attempt READS THE ITEM BACK.
     private static bool Store(string account, string label, string secret)
     {
         try
@@ -300,7 +298,7 @@ public static class KeychainCredentialKey
         catch { /* there was no item - which is the case when this is the first launch */ }
 
         // Tries the command that keeps the secret off the process arguments first. The argument
-        // form, and after it the -A form, are tried only when the item cannot be read back.
+        // form is tried only when the item cannot be read back.
         if (StoreViaStdin(account, label, secret) && ReadsBack(account, secret))
             return true;
 
@@ -309,10 +307,10 @@ public static class KeychainCredentialKey
         if (viaArgs.Code == 0 && ReadsBack(account, secret))
             return true;
 
-        Program.Log("[Keychain] restoring the item in its previous form");
-        // Last resort: -A lets every application read the item. It runs only when neither earlier
-        // form could be read back, so the key is never left missing.
-        Run("add-generic-password", "-s", Service, "-a", account, "-l", label, "-A", "-U", "-w", secret);
+        Program.Log("[Keychain] writing the item once more");
+        // Last resort, still without -A, so the item is not left missing; when it does not read
+        // back either, the store fails.
+        Run("add-generic-password", "-s", Service, "-a", account, "-l", label, "-U", "-w", secret);
         return ReadsBack(account, secret);
     }
 
